@@ -1,0 +1,123 @@
+using Newtonsoft.Json;
+using Serilog;
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using VideoOS.Platform;
+using WebSocketSharp.Server;
+
+namespace proxyServer
+{
+    public partial class controls : WebSocketBehavior
+    {
+        /// <summary>
+        /// Stops the announcement microphone for one camera. Every path that gets past the timer
+        /// check answers the client, success or failure.
+        /// </summary>
+        private void AutoMicOff(string identifier, string streamingId, string sensorId)
+        {
+            string res = string.Empty;
+            string cameraNumber = null;
+            // Failure paths attach this object empty; only success sets its command member.
+            dynamic responseData = new System.Dynamic.ExpandoObject();
+            dynamic response = new System.Dynamic.ExpandoObject();
+
+            try
+            {
+                // Timers are keyed by identifier and sensorId joined with "_". With no entry, the
+                // microphone counts as already off, so nothing is sent to the client.
+                if (!micTimers.ContainsKey(identifier + "_" + sensorId))
+                {
+                    Log.Information($"Audio already closed for sensorId: {sensorId}");
+                    return;
+                }
+
+                // A successful lookup stores the device in the _device field, which the steps
+                // below use.
+                if (!SessionManager.instances.TryGetValue(identifier, out _device))
+                {
+                    response.responseData = "Device not found in the session manager.";
+                    response.response = responseData;
+                    SendFinalResponse(response);
+                    return;
+                }
+
+                if (!_device.GetCamIdFromStreamingID(streamingId, ref cameraNumber))
+                {
+                    response.responseData = "Failed to find camera ID from streaming ID.";
+                    response.response = responseData;
+                    SendFinalResponse(response);
+                    return;
+                }
+
+                NameValueCollection controlRequest = new NameValueCollection
+                {
+                    { "identifier", identifier },
+                    { "cameraNumber", cameraNumber },
+                    { "action", "0" },
+                    { "streamingid", streamingId }
+                };
+
+                res = _device.AudioAnnoucementControl(controlRequest);
+
+                responseData.command = "AUDIO_MIC_OFF";
+                response.responseData = res;
+                response.response = responseData;
+
+                // Marks the device session as recently used.
+                _device.SetLastAccess();
+
+                micTimers.Remove(identifier); // Remove the timer for this identifier after execution.
+
+                // Once the socket has closed the result cannot reach the client, so it is only
+                // logged.
+                if (this.ReadyState.ToString() != "Closed")
+                {
+                    SendFinalResponse(response);
+                }
+                else
+                {
+                    Log.Information($"Connection closed before response could be sent. Identifier: {identifier}");
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"Error in AutoMicOff for identifier: {identifier}. Exception: {ex.Message}", ex);
+                response.responseData = "An error occurred while processing the request.";
+                response.response = responseData;
+
+                SendFinalResponse(response);
+            }
+        }
+
+        /// <summary>
+        /// The expando is serialized as it stands, so only members that were assigned appear in the
+        /// JSON.
+        /// </summary>
+        private void SendFinalResponse(dynamic finalResponse)
+        {
+            string jsonData = JsonConvert.SerializeObject(finalResponse);
+            Send(jsonData);
+        }
+
+        protected override void OnOpen()
+        {
+            try
+            {
+                // "hh" is a 12-hour clock with no AM/PM marker, so morning and evening times look
+                // the same.
+                Logger.Log(SessionManager.ConstructJSON(true, DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff") + " Controls: OnOpen", -1), LogType.WebSocketProcessing);
+                Console.WriteLine("Controls Open");
+            }
+            catch (Exception ex)
+            {
+                string response = SessionManager.ConstructJSON(true, "Error while establishing the connection " + ex.Message, -1);
+                Console.WriteLine("Exception in WEBSOCKET");
+                Console.WriteLine(ex);
+                // The failure is reported to the client as JSON over the socket that is opening.
+                Send(response);
+            }
+        }
+
+    }
+}

@@ -1,0 +1,72 @@
+using Honeywells35_DotNet_PInvoke;
+using proxyServer.Honeywells35.Interfaces;
+using System;
+
+namespace proxyServer.Honeywells35.Implementations
+{
+    /// <summary>
+    /// Two-way audio wrappers. The streamingId parameters are accepted but not passed to the SDK.
+    /// </summary>
+    public class Honeywells35Audio : IHoneywells35Audio
+    {
+        public void StartTalk(IntPtr deviceHandle, int channel, string streamingId)
+        {
+            if (deviceHandle == IntPtr.Zero)
+                throw new ArgumentException("Invalid device handle");
+
+            // Uses a shared static callback from the imports class and passes no user context.
+            int result = Honeywells35SDKImports.sdks_dev_talk_start(
+                (uint)deviceHandle, channel, Honeywells35SDKImports.intercomCallback, IntPtr.Zero);
+            
+            if (result != 0)
+                throw new Exception($"Failed to start talk: {result}");
+        }
+
+        /// <summary>
+        /// The SDK result is ignored, so stopping never reports failure.
+        /// </summary>
+        public void StopTalk(IntPtr deviceHandle, int channel)
+        {
+            if (deviceHandle == IntPtr.Zero)
+                throw new ArgumentException("Invalid device handle");
+
+            Honeywells35SDKImports.sdks_dev_talk_stop((uint)deviceHandle, channel);
+        }
+
+        public void OpenMicrophone(IntPtr deviceHandle, int channel, string streamingId)
+        {
+            if (deviceHandle == IntPtr.Zero)
+                throw new ArgumentException("Invalid device handle");
+
+            int result = Honeywells35SDKImports.sdks_dev_mic_open(
+                (uint)deviceHandle, channel, Honeywells35SDKImports.microphoneCallback, IntPtr.Zero);
+            
+            if (result != 0)
+                throw new Exception($"Failed to open microphone: {result}");
+        }
+
+        public void CloseMicrophone(IntPtr deviceHandle, int channel)
+        {
+            if (deviceHandle == IntPtr.Zero)
+                throw new ArgumentException("Invalid device handle");
+
+            Honeywells35SDKImports.sdks_dev_mic_close((uint)deviceHandle, channel);
+        }
+
+        public void SendAudioData(IntPtr deviceHandle, byte[] data)
+        {
+            if (deviceHandle == IntPtr.Zero)
+                throw new ArgumentException("Invalid device handle");
+
+            // Null or empty data is rejected before reaching the SDK.
+            if (data == null || data.Length == 0)
+                throw new ArgumentException("Invalid audio data");
+
+            int result = Honeywells35SDKImports.sdks_dev_mic_send_data(
+                (uint)deviceHandle, 0, data, data.Length);
+
+            if (result != 0)
+                throw new Exception($"Failed to send audio data: {result}");
+        }
+    }
+}

@@ -1,0 +1,144 @@
+using MilestoneSensor;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using proxyServer.models;
+using Serilog;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Collections;
+using System.Collections.Specialized;
+using System.Dynamic;
+using VideoOS.Platform;
+using VideoOS.Platform.Client;
+using VideoOS.Platform.Data;
+using VideoOS.Platform.Export;
+using VideoOS.Platform.Messaging;
+using VideoOS.Platform.Util;
+using VideoOS.Platform.ConfigurationItems;
+using System.Net.WebSockets;
+using VideoOS.Platform.SDK.UI.ExportElements.AVIOutputExport;
+using VideoOS.Platform.SDK.Platform;
+using VideoOS.Platform.Background;
+using VideoOS.Platform.Live.AudioDevice;
+using proxyServer;
+using System.Windows.Forms;
+using Microsoft.ApplicationInsights;
+using Microsoft.ApplicationInsights.Extensibility;
+
+namespace proxyServer
+{
+    public partial class MilestoneReceiver : Device
+    {
+        /// <summary>
+        /// Queues or updates one playback action per stream and returns JSON; a bad camera id
+        /// returns errorCode -1, otherwise errorCode 0 with the resolved camera id as "port".
+        /// </summary>
+        public new string PlaybackControl(string identifier, string cameraIdentifier, string flag, string options, string streamingid, DateTime? starttime = null)
+        {
+            Guid cameraId;
+            if(!Guid.TryParse(cameraIdentifier, out cameraId))
+            {
+                // A non-GUID camera id is read as an index into this device's sensor list, so "2"
+                // picks its third entry; a non-numeric value makes Convert.ToInt32 throw.
+                cameraIdentifier = sensorDetails[this.deviceId][Convert.ToInt32(cameraIdentifier)].ToString();
+                if(!Guid.TryParse(cameraIdentifier, out cameraId))
+                {
+                    dynamic error = new ExpandoObject();
+                    error.errorCode = -1;
+                    error.errorMessage = "Invalid Command";
+                    error.DeviceID = this.deviceId;
+                    return JsonConvert.SerializeObject(error);
+                }
+            }
+            // Port keys start with the camera GUID before the first underscore; with no match the
+            // stream id is null.
+            string streamIdentifier = portList.Where(x => x.Key.Split('_')[0] == cameraId.ToString()).Select(x => x.Key).FirstOrDefault();
+            
+            // Throws on a null or non-numeric options string, even for pause or step commands.
+            double speedvalue = Convert.ToDouble(options);
+
+            var isForward = false;
+            var isPlay = true;
+            var isFastForward = false;
+            bool fastseq = false;
+            bool isStepForward = false;
+            bool isStepReverse = false;
+
+            //Check if we are going forward or backwards
+            if (flag.ToString().Equals(capability.PLAYBACK_REVERSE.ToString()))
+                isForward = false;
+            else if (flag.ToString().Equals(capability.PLAYBACK_STEP_FORWARD.ToString()))
+                isStepForward = true;
+            else if (flag.ToString().Equals(capability.PLAYBACK_STEP_REVERSE.ToString()))
+                isStepReverse = true;
+            else
+                isForward = true;
+
+            //Check if we are playing or puasing
+            if (flag.ToString().Equals(capability.PLAYBACK_PAUSE.ToString()))
+                isPlay = false;
+
+
+            //prevent controller from initiating duplicate request
+            var actionexists = actionList.FirstOrDefault(x => x.StreamID == streamIdentifier);
+            // An existing action for the stream is updated in place instead of adding a second
+            // action for it.
+            if (actionexists != null && actionexists.StreamID != null)
+            {
+                actionList.FirstOrDefault(x => x.StreamID.Equals(streamIdentifier)).isForward = isForward;
+                actionList.FirstOrDefault(x => x.StreamID.Equals(streamIdentifier)).isOneTimeCallComplete = false;
+                actionList.FirstOrDefault(x => x.StreamID.Equals(streamIdentifier)).isPlay = isPlay;
+                // Speed is set only when the action is first created; later commands keep the
+                // first speed.
+                actionList.FirstOrDefault(x => x.StreamID.Equals(streamIdentifier)).StartSwitchTime = starttime;
+                var action = actionList.FirstOrDefault(x => x.StreamID.Equals(streamIdentifier));
+                // Each step command adds one entry, true for forward and false for reverse, so
+                // repeated steps queue up in order.
+                if (isStepForward || isStepReverse)
+                {
+                    action.StepList.Enqueue(isStepForward);
+                }
+                else
+                {
+                    // Any non-step command drops pending steps so they do not run after play,
+                    // pause or reverse.
+                    action.StepList.Clear();
+                }
+
+                Console.WriteLine(string.Format("Step Queue:{0}", action.StepList.Count));
+            }
+            else
+            {
+                var stepQueue = new Queue<bool>();
+                if (isStepForward || isStepReverse)
+                {
+                    stepQueue = new Queue<bool>();
+                    stepQueue.Enqueue(isStepForward);
+                }
+                actionList.Add(new ActionListDetails { StreamID = streamIdentifier, isForward = isForward, isPlay = isPlay, isFastForward = isFastForward, fastseq = fastseq, Speed = speedvalue, StepList = stepQueue, StartSwitchTime = starttime});
+            }
+
+            dynamic res = new ExpandoObject();
+            res.errorCode = 0;
+            res.port = cameraIdentifier;
+            res.pid = currentProcess.Id;
+
+            return JsonConvert.SerializeObject(res);
+        }
+
+        /// <summary>
+        /// Only identifier, action, cameraNumber and timeoutSeconds are passed on; "control" is
+        /// read but not used.
+        /// </summary>
+        public override string AudioAnnoucementControl(NameValueCollection queryString)
+        {
+            string identifier = queryString["identifier"];
+            string input_value = queryString["action"];
+            string cameraNumber = queryString["cameraNumber"];
+            string control = queryString["control"];
+            string timeoutSeconds = queryString["timeoutSeconds"];
+            return AudioAnnoucementControl(identifier, cameraNumber, input_value, timeoutSeconds);
+        }
+    }
+}

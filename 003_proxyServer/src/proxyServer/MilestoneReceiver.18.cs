@@ -1,0 +1,8 @@
+namespace proxyServer
+{
+
+    public partial class MilestoneReceiver : VideoOS.Platform.Data.Device
+    {
+
+    }
+}

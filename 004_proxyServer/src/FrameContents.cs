@@ -1,0 +1,42 @@
+using System;
+
+
+namespace proxyServer
+{
+    /*
+     * @brief Structure for frame buffer. 
+     */
+    public class FrameContents
+    {
+        /// <summary>
+        /// Raw frame bytes; nSize gives the count of valid bytes.
+        /// </summary>
+        public byte[] pBuf;
+        public string base64Image;
+        public Int32 nSize;
+        public Int32 nHeight;
+        public Int32 nWidth;
+        public Int32 nframeRate;
+        public UInt32  nframeNo;
+        public System.DateTime frameReceiveTime;
+        /// <summary>
+        /// Not set by the constructor, so it stays 0 unless assigned later.
+        /// </summary>
+        public Int32 queueSize;
+
+        public FrameContents(byte[] _pBuf, Int32 _nSize, Int32 _nHeight, Int32 _nWidth , Int32 _frameRate, UInt32 _frameNo, System.DateTime _frameReceiveTime)
+        {
+            this.pBuf = _pBuf;
+            this.nSize = _nSize;
+            this.nHeight = _nHeight;
+            this.nWidth = _nWidth;
+            this.nframeRate = _frameRate;
+            this.nframeNo = _frameNo;
+            this.frameReceiveTime = _frameReceiveTime;
+            // Starts null; the encoded image is only present once something fills it.
+            this.base64Image = null;
+        }
+
+    }
+
+}
