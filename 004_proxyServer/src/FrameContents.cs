@@ -24,6 +24,21 @@ namespace proxyServer
         /// </summary>
         public Int32 queueSize;
 
+        public DateTime? FrameTime { get; set; }
+        public DateTime? NextFrameTime { get; set; }
+        public StreamDiagnosis Diagnosis { get; set; }
+        public StreamingMode StreamingMode { get; set; }
+
+        public FrameContents(byte[] _pBuf, Int32 _nSize, Int32 _nHeight, Int32 _nWidth, Int32 _frameRate, UInt32 _frameNo, System.DateTime _frameReceiveTime,
+            DateTime? _frameTime, DateTime? _nextFrameTime, StreamDiagnosis _diagnosis, StreamingMode _streamingMode)
+            : this(_pBuf, _nSize, _nHeight, _nWidth, _frameRate, _frameNo, _frameReceiveTime)
+        {
+            this.FrameTime = _frameTime;
+            this.NextFrameTime = _nextFrameTime;
+            this.Diagnosis = _diagnosis;
+            this.StreamingMode = _streamingMode;
+        }
+
         public FrameContents(byte[] _pBuf, Int32 _nSize, Int32 _nHeight, Int32 _nWidth , Int32 _frameRate, UInt32 _frameNo, System.DateTime _frameReceiveTime)
         {
             this.pBuf = _pBuf;

@@ -1,4 +1,3 @@
-using proxyServer.Service;
 using System.Text.Json;
 
 namespace proxyServer

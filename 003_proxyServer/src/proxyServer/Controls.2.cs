@@ -28,7 +28,7 @@ namespace proxyServer
                 // microphone counts as already off, so nothing is sent to the client.
                 if (!micTimers.ContainsKey(identifier + "_" + sensorId))
                 {
-                    Log.Information($"Audio already closed for sensorId: {sensorId}");
+                    Serilog.Log.Information($"Audio already closed for sensorId: {sensorId}");
                     return;
                 }
 
@@ -71,18 +71,18 @@ namespace proxyServer
 
                 // Once the socket has closed the result cannot reach the client, so it is only
                 // logged.
-                if (this.ReadyState.ToString() != "Closed")
+                if (this.State.ToString() != "Closed")
                 {
                     SendFinalResponse(response);
                 }
                 else
                 {
-                    Log.Information($"Connection closed before response could be sent. Identifier: {identifier}");
+                    Serilog.Log.Information($"Connection closed before response could be sent. Identifier: {identifier}");
                 }
             }
             catch (Exception ex)
             {
-                Log.Error($"Error in AutoMicOff for identifier: {identifier}. Exception: {ex.Message}", ex);
+                Serilog.Log.Error($"Error in AutoMicOff for identifier: {identifier}. Exception: {ex.Message}", ex);
                 response.responseData = "An error occurred while processing the request.";
                 response.response = responseData;
 

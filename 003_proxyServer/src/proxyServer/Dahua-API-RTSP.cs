@@ -112,5 +112,17 @@ namespace proxyServer
         return JsonConvert.SerializeObject(response);
       }
     }
+    /// <summary>
+    /// Runs when the last viewer of a live stream disconnects: stops the real play and drops the stream's port entry.
+    /// </summary>
+    private System.Threading.Tasks.Task ReleaseDeviceResources(string streamId)
+    {
+      return System.Threading.Tasks.Task.Run(() =>
+      {
+        StopRealPlay(streamId);
+        if (portDetailsMap.TryRemove(streamId, out PortDetails details))
+          details.TCPHelper?.StopTcpServer();
+      });
+    }
   }
 }

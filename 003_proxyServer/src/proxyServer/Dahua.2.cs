@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using NetSDKCS;
 using System.Timers;
 using VideoOS.Platform.SDK.Export;
-using VideoOS.Platform.UI;
 using Newtonsoft.Json.Linq;
 using System.Dynamic;
 

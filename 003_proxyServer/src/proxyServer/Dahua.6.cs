@@ -78,7 +78,7 @@ namespace proxyServer
             }
             // The result is ignored. On failure the channel names keep their defaults, and a null
             // szName falls through to the generated "Camera NN" name below.
-            _ = this.GetNewDevConfig(_LoginID, -1, "ChannelTitle", ref objChannelNames, typeof(AV_CFG_ChannelName), m_WaitTime);
+            _ = GetNewDevConfig(_LoginID, -1, "ChannelTitle", ref objChannelNames, typeof(AV_CFG_ChannelName), m_WaitTime);
 
             dynamic returnData = new JObject();
             returnData.errorCode = 0;

@@ -1,4 +1,3 @@
-using AvigilonSdkDotNet;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NetSDKCS;

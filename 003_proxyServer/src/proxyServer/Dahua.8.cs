@@ -222,7 +222,7 @@ namespace proxyServer
 
             if (IntPtr.Zero == realHandle)
             {
-                iLastErr = CHCNetSDK.NET_DVR_GetLastError();
+                iLastErr = NetSDKCS.DHNetSDK.CLIENT_GetLastError();
                 return ConstructErrorResponse(-1, "Playback Streaming request failed", iLastErr);
             }
             UpdatePlayIdWithUniqueValue(streamingId, realHandle);
@@ -255,15 +255,15 @@ namespace proxyServer
 
             // Create port details
             var portDetails = new PortDetails(
-                onlyStart: true,
-                connectedThread: null,
-                cameraIdentifier: cameraIdentifier,
-                streaming_MediaType: streamingMediaType,
-                streamingRecord: false,
-                TCPHelper: tcpHelper,
-                remoteEndPoint: new IPEndPoint(IPAddress.Parse("192.168.1.100"), 5000),
-                nextKeyFrameTimeStamp: null,
-                port: port
+                true,
+                null,
+                cameraIdentifier,
+                streamingMediaType,
+                false,
+                tcpHelper,
+                new IPEndPoint(IPAddress.Parse("192.168.1.100"), 5000),
+                null,
+                port
             );
 
             // Frames reach clients only once this entry exists, because the data callback looks up

@@ -140,7 +140,7 @@ namespace proxyServer
                 status = false;
                 responseToReturn.errorFlag = true;
                 responseToReturn.errorCode = -1;
-                responseToReturn.response = "Connection failed:" + CHCNetSDK.NET_DVR_GetLastError().ToString();
+                responseToReturn.response = "Connection failed:" + DHNetSDK.CLIENT_GetLastError().ToString();
                 responseToReturn.DeviceID = deviceId;
                 var resp = JsonConvert.SerializeObject(responseToReturn);
                 deviceConnectionState = false;

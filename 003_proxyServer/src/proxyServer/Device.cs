@@ -430,6 +430,10 @@ namespace proxyServer
             return ErrorResponse("Not Implemented", -1, "");
         }
 
+        public virtual FrameContents GetByteFrame()
+        {
+            return null;
+        }
         public virtual bool SocketStatus(string streamingID)
         {
             return false;

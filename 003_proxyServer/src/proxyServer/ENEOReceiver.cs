@@ -338,15 +338,15 @@ bool flag, string streamingid, int startPort, int endPort, StreamingMediaType st
                 _streamIds[newStreamingId] = newHandle;
                 
                 var pDetails = new PortDetails(
-                    isLive: true,
-                    eventSubscription: null, 
-                    channelDeviceId: cameraIdentifier,
-                    mediaType: streamingMediaType,
-                    audit: false,
-                    tcpHelper: tcpUtils,
-                    jsonMessageCallback: null, 
-                    ctimeStamp: null, 
-                    tCPPort: tcpPort
+                    true,
+                    null, 
+                    cameraIdentifier,
+                    streamingMediaType,
+                    false,
+                    tcpUtils,
+                    null, 
+                    null, 
+                    tcpPort
                 );
                 _portDetails[newStreamingId] = pDetails;
 
@@ -598,15 +598,15 @@ bool flag, string streamingid, int startPort, int endPort, StreamingMediaType st
 
                     // Create PortDetails object for centralized TCP management
                     var pDetails = new PortDetails(
-                        isLive: false, // playback
-                        eventSubscription: null,
-                        channelDeviceId: cameraIdentifier,
-                        mediaType: StreamingMediaType.RAW,
-                        audit: false,
-                        tcpHelper: tcpUtils,
-                        jsonMessageCallback: null,
-                        ctimeStamp: null,
-                        tCPPort: tcpPort
+                        false, // playback
+                        null,
+                        cameraIdentifier,
+                        StreamingMediaType.RAW,
+                        false,
+                        tcpUtils,
+                        null,
+                        null,
+                        tcpPort
                     );
                     _portDetails[newPlaybackId] = pDetails;
 
@@ -1056,15 +1056,15 @@ bool flag, string streamingid, int startPort, int endPort, StreamingMediaType st
 
                         // Create PortDetails object for centralized TCP management
                         var pDetails = new PortDetails(
-                            isLive: false, // playback
-                            eventSubscription: null,
-                            channelDeviceId: cameraIdentifier,
-                            mediaType: StreamingMediaType.RAW,
-                            audit: false,
-                            tcpHelper: tcpUtils,
-                            jsonMessageCallback: null,
-                            ctimeStamp: null,
-                            tCPPort: tcpPort
+                            false, // playback
+                            null,
+                            cameraIdentifier,
+                            StreamingMediaType.RAW,
+                            false,
+                            tcpUtils,
+                            null,
+                            null,
+                            tcpPort
                         );
                         _portDetails[playbackId] = pDetails;
                         

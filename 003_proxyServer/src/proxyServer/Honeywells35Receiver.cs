@@ -241,15 +241,15 @@ namespace proxyServer
 
                 // Create and register port details
                 var newPortDetails = new PortDetails(
-                    isLive: true,
-                    streamId: null,
-                    cameraId: cameraIdentifier,
-                    mediaType: streamingMediaType,
-                    isCameraStop: false,
-                    tcpHelper: newTcpHelper,
-                    appHandle: null,
-                    isCameraStopTime: null,
-                    tcpPort: port
+                    true,
+                    null,
+                    cameraIdentifier,
+                    streamingMediaType,
+                    false,
+                    newTcpHelper,
+                    null,
+                    null,
+                    port
                 );
                 _portDetails[newStreamingId] = newPortDetails;
                 _streaming.RegisterPortDetails(newStreamingId, newPortDetails);
@@ -413,15 +413,15 @@ namespace proxyServer
 
                 // Create and register port details before playback starts
                 var newPortDetails = new proxyServer.models.PortDetails(
-                    isLive: false,
-                    streamId: null,
-                    cameraId: cameraIdentifier,
-                    mediaType: StreamingMediaType.RAW,
-                    isCameraStop: false,
-                    tcpHelper: newTcpHelper,
-                    appHandle: null,
-                    isCameraStopTime: null,
-                    tcpPort: port
+                    false,
+                    null,
+                    cameraIdentifier,
+                    StreamingMediaType.RAW,
+                    false,
+                    newTcpHelper,
+                    null,
+                    null,
+                    port
                 );
                 _portDetails[playbackId] = newPortDetails;
                 _playback.RegisterPortDetails(playbackId, newPortDetails);
@@ -531,15 +531,15 @@ namespace proxyServer
                         };
                         newTcpHelper.StartTcpServer(port);
                         var newPortDetails = new proxyServer.models.PortDetails(
-                            isLive: false,
-                            streamId: null,
-                            cameraId: cameraIdentifier,
-                            mediaType: StreamingMediaType.RAW,
-                            isCameraStop: false,
-                            tcpHelper: newTcpHelper,
-                            appHandle: null,
-                            isCameraStopTime: null,
-                            tcpPort: port
+                            false,
+                            null,
+                            cameraIdentifier,
+                            StreamingMediaType.RAW,
+                            false,
+                            newTcpHelper,
+                            null,
+                            null,
+                            port
                         );
                         _portDetails[playbackId] = newPortDetails;
                         _playback.RegisterPortDetails(playbackId, newPortDetails);

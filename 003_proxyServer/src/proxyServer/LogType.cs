@@ -1,6 +1,5 @@
 using VideoOS.Platform.Util;
 using System.Windows.Forms;
-using proxyServer.Messages;
 using System.Diagnostics.Eventing.Reader;
 using Serilog;
 

@@ -3,21 +3,18 @@ using System.Collections.Specialized;
 using VideoOS.Platform.Data;
 using System.Diagnostics;
 using Newtonsoft.Json;
-using websocket;
 using WebSocketSharp.Net.WebSockets;
 using WebSocketSharp;
 using Newtonsoft.Json.Linq;
 using VideoOS.Platform;
-using VideoOS.Platform.Client;
 using VideoOS.Platform.SDK;
 using VideoOS.Platform.SDK.Media;
 using System.Net.Http;
 using VideoOS.Platform.Util;
-using VideoOS.Platform.SDK.Proxy.Status2;
 
 namespace proxyServer
 {
-    public class MilestoneReceiver : Device
+    public partial class MilestoneReceiver : Device
     {
         /// <summary>
         /// Variant that enqueues a fixed 640x360, 25 FPS frame whose raw buffer stays zero-filled.

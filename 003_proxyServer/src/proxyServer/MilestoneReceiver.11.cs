@@ -1,6 +1,4 @@
-using AvigilonSdkDotNet;
 using Newtonsoft.Json;
-using NPushAxis;
 using Serilog;
 using Serilog.Core;
 using System;
@@ -18,9 +16,6 @@ using System.Timers;
 using System.Windows.Forms;
 using VideoOS.Platform;
 using VideoOS.Platform.Data;
-using VideoOS.Platform.ServerAddon;
-using VMSManager;
-using static PushToCloudInterface.IPushToCloudInterface;
 
 namespace proxyServer
 {
@@ -31,7 +26,7 @@ namespace proxyServer
         /// registered stream with that id. Always returns a JSON string: errorCode 0 on success, -1
         /// with an errorMessage on any failure.
         /// </summary>
-        public string PlaybackRewamp(string identifier, string cameraIdentifier, string externalSensorId, string startTime, string endTime, string streamingid, VideoOS.Platform.StreamingProtocolType streamingProtocol, proxyServer.StreamingMediaType streamingMediaType, bool fileDump, int? liveWidth, int? liveHeight, int? liveFPS, int? liveCompression, bool? liveNoTransmit, bool? diagnostics)
+        public string PlaybackRewamp(string identifier, string cameraIdentifier, string externalSensorId, string startTime, string endTime, string streamingid, StreamingProtocolType streamingProtocol, proxyServer.StreamingMediaType streamingMediaType, bool fileDump, int? liveWidth, int? liveHeight, int? liveFPS, int? liveCompression, bool? liveNoTransmit, bool? diagnostics)
         {
             // 1. INITIAL PROCESSING
             dynamic request = new System.Dynamic.ExpandoObject();
@@ -116,7 +111,7 @@ namespace proxyServer
                         // Called for its side effect of filling cameraListCache; its return value
                         // is not read. If the device is still absent, Value is null and Find
                         // throws, giving "Unknown Error".
-                        var _cameraList = getSelectedCamera(deviceId);
+                        getSelectedCamera(deviceId);
                         getCameraList = cameraListCache.Where(c => c.Key == deviceId).FirstOrDefault();
                         camer = getCameraList.Value.Find(c => c.FQID.ObjectId == cameraId);
                     }
@@ -165,7 +160,7 @@ namespace proxyServer
                                 }
 
                                 // 6. Prepare WS host to relay the playback data
-                                proxyServer.models.PortDetails detailsRes = new proxyServer.models.PortDetails(socketOnly: false, _jpegVideoSourceNew, cameraIdentifier, streamingMediaType, fileDump, fileProcessType: null, folderPath: null, RSRecordingKey: null, portNum: null, livewidth: liveWidth, liveHeight: liveHeight, liveFPS: liveFPS, liveCompression: liveCompression, liveNoTransmit: liveNoTransmit, fileSplit: null, cameraName: camer.Name, null);
+                                proxyServer.models.PortDetails detailsRes = new proxyServer.models.PortDetails(false, _jpegVideoSourceNew, cameraIdentifier, streamingMediaType, fileDump, null, null, null, null, liveWidth, liveHeight, liveFPS, liveCompression, liveNoTransmit, null, camer.Name, null);
                                 // portList.Add throws on a duplicate key, which the GUID in the id
                                 // avoids for new streams.
                                 Logger.Log("portList ==> streamIdentifier : " + streamingid, LogType.Default);

@@ -1,4 +1,3 @@
-using Microsoft.ApplicationInsights;
 using Newtonsoft.Json;
 using proxyServer.models;
 using System;

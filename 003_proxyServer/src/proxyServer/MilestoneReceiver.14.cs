@@ -1,13 +1,5 @@
-using Avigilon;
 using Newtonsoft.Json;
-using Pipedream.APIs.SDK.Fcsdk;
-using Proxy.Avigilon;
-using proxyServer.Avigilon;
-using proxyServer.controller;
-using proxyServer.Helper;
-using proxyServer.model;
 using proxyServer.models;
-using proxyServer.models.Response;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,12 +8,9 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using VideoOS.Platform;
-using VideoOS.Platform.Client;
-using VideoOS.Platform.Config;
 using VideoOS.Platform.Data;
 using VideoOS.Platform.Live;
 using VideoOS.Platform.Messaging;
-using VideoOS.RemoteClient.Application.Data;
 
 namespace proxyServer
 {

@@ -1,4 +1,3 @@
-using MilestoneSensor;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using proxyServer.models;
@@ -10,21 +9,13 @@ using System.Collections;
 using System.Collections.Specialized;
 using System.Dynamic;
 using VideoOS.Platform;
-using VideoOS.Platform.Client;
 using VideoOS.Platform.Data;
-using VideoOS.Platform.Export;
 using VideoOS.Platform.Messaging;
 using VideoOS.Platform.Util;
-using VideoOS.Platform.ConfigurationItems;
 using System.Net.WebSockets;
-using VideoOS.Platform.SDK.UI.ExportElements.AVIOutputExport;
 using VideoOS.Platform.SDK.Platform;
-using VideoOS.Platform.Background;
-using VideoOS.Platform.Live.AudioDevice;
 using proxyServer;
 using System.Windows.Forms;
-using Microsoft.ApplicationInsights;
-using Microsoft.ApplicationInsights.Extensibility;
 
 namespace proxyServer
 {

@@ -8,15 +8,8 @@ using System.Net.Sockets;
 using System.Threading;
 using NAudio.Wave;
 using Newtonsoft.Json;
-using proxyServer.DataProvider.Data;
-using proxyServer.DataProvider.DataTypes;
 using proxyServer.models;
-using proxyServer.Natives;
-using proxyServer.Utilities;
-using proxyServer.VMSAPI;
 using Serilog.Context;
-using static Device;
-using static Device.RawRequestConfiguration;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using System.Timers;
@@ -25,15 +18,10 @@ using System.IO;
 using VideoOS.Platform;
 using VideoOS.Platform.SDK;
 using VideoOS.Platform.SDK.Media;
-using VideoOS.Platform.SDK.UI.LiveViewPlayback;
-using VideoOS.Platform.SDK.UI.ImageListBox;
 using VideoOS.Platform.SDK.Export;
-using VideoOS.Platform.SDK.UI.Controls;
 using VideoOS.Platform;
 using VideoOS.Platform.SDK.Platform;
-using proxyServer.models.milestone;
 using System.Drawing.Imaging;
-using Framework;
 
 namespace proxyServer
 {

@@ -12,10 +12,8 @@ using System.Web.UI.WebControls;
 using Newtonsoft.Json;
 using proxyServer.models;
 using VideoOS.Platform;
-using VideoOS.Platform.ConfigurationItems;
 using VideoOS.Platform.Data;
 using VideoOS.Platform.Live;
-using VideoOS.Platform.PTZ;
 using VideoOS.Platform.SDK.Media;
 using VideoOS.Platform.Util;
 

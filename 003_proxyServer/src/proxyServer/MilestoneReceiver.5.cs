@@ -1,5 +1,3 @@
-using OverlayProxy;
-using ProxyCommon;
 using System;
 using System.Collections;
 using System.Dynamic;
@@ -8,7 +6,6 @@ using System.Windows.Forms;
 using VideoOS.Platform;
 using VideoOS.Platform.Live;
 using VideoOS.Platform.Util;
-using VideoOS.Platform.Admin;
 using VideoOS.Platform.SDK.Media;
 using VideoOS.Platform.SDK.Export;
 using Newtonsoft.Json;

@@ -6,7 +6,6 @@ using System.Linq;
 using proxyServer.models;
 using VideoOS.Platform;
 using VideoOS.Platform.Live;
-using VideoOS.Platform.Login;
 using VideoOS.Platform.Messaging;
 using VideoOS.Platform.SDK.Platform;
 using Newtonsoft.Json;

@@ -7,10 +7,8 @@ using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using VideoOS.Platform;
-using VideoOS.Platform.Client;
 using VideoOS.Platform.Live;
 using VideoOS.Platform.Messaging;
-using VideoOS.Platform.UI;
 using Rectangle = System.Drawing.Rectangle;
 
 namespace proxyServer
@@ -43,7 +41,7 @@ namespace proxyServer
                     try
                     {
                         
-                        tcpHelper.SendFrameToClients(args.LiveContent.Content, 0, args.LiveContent.Content.Length, flag: false);
+                        tcpHelper.SendFrameToClients(args.LiveContent.Content, 0, args.LiveContent.Content.Length, false);
 
 
                     }

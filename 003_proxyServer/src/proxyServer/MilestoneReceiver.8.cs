@@ -1,8 +1,6 @@
-using Avigilon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using proxyServer.Milestone;
-using proxyServer.Properties;
 using System;
 using System.Collections.Specialized;
 using System.Linq;
@@ -10,12 +8,8 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security;
 using VideoOS.Platform;
-using VideoOS.Platform.Client;
 using VideoOS.Platform.Data;
-using VideoOS.Platform.SDK.Environment;
 using static VideoOS.Platform.FQID;
-using Avigilon.Control.Camera.Common.PTZ;
-using Avigilon.Control.Camera.Common;
 using Newtonsoft.Json.Serialization;
 using System.Dynamic;
 

@@ -1,6 +1,3 @@
-using Microsoft.ApplicationInsights;
-using Microsoft.ApplicationInsights.Channel;
-using Microsoft.ApplicationInsights.Extensibility;
 using NAudio.Mixer;
 using NAudio.Wave;
 using Newtonsoft.Json;
@@ -18,10 +15,7 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Runtime.Remoting.Messaging;
 using VideoOS.Platform;
-using VideoOS.Platform.Client;
-using VideoOS.Platform.Config;
 using VideoOS.Platform.Data;
-using VideoOS.Platform.Login;
 using VideoOS.Platform.Messaging;
 using VideoOS.Platform.Util;
 using WebSocketSharp;

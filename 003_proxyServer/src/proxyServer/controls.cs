@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using VideoOS.Platform;
 using VideoOS.Platform.Messaging;
-using AvigilonSdkDotNet;
-using static AvigilonSdkDotNet.Api;
 using VideoOS.Platform.Data;
 using static proxyServer.Logger;
 using System.Windows.Forms;
-using proxyServer.AMS;
 using System.Threading;
 namespace proxyServer
 {

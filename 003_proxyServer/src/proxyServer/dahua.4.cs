@@ -1,4 +1,3 @@
-using AvigilonSdkDotNet;
 using Serilog;
 using System;
 using System.Collections.Specialized;

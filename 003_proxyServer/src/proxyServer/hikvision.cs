@@ -13,7 +13,6 @@ using proxyServer.Common.DriverInterfaces;
 using proxyServer.HikvisionIntegration;
 using proxyServer.HikvisionIntegration.Driver;
 using proxyServer.HikvisionIntegration.Models;
-using proxyServer.HikvisionIntegration.Native;
 using proxyServer.models;
 
 namespace proxyServer

@@ -69,7 +69,7 @@ namespace proxyServer
 
         private string getQueryString(string query)
         {
-            string val = QueryString[query];
+            string val = Context.QueryString[query];
             return val.IsNullOrEmpty() ? null : val;
         }
 
@@ -86,7 +86,7 @@ namespace proxyServer
             Console.WriteLine(string.Format("WebSocket error:{0} Exception={1}, Message={2}",
                 DateTime.Now, e.Exception?.Message, e.Message));
             Dispose();
-            Close();
+            Context.WebSocket.Close();
         }
 
         protected override void OnMessage(WebSocketSharp.MessageEventArgs e)
@@ -118,7 +118,7 @@ namespace proxyServer
                         var err = SessionManager.ConstructJSON(true, $"{DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff")}: Unable to open the Socket.", -1);
                         Logger.Log(err, LogType.WebSocketProcessing);
                         Send(err);
-                        Close();
+                        Context.WebSocket.Close();
                     }
                 }
                 else
@@ -126,19 +126,19 @@ namespace proxyServer
                     var err = SessionManager.ConstructJSON(true, $"{DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff")}: Invalid connection requested!", -1);
                     Logger.Log(err, LogType.WebSocketProcessing);
                     Send(err);
-                    Close();
+                    Context.WebSocket.Close();
                 }
             }
             catch (Exception ex)
             {
                 LogAndHandleException("Error while establishing the connection", ex);
-                Close();
+                Context.WebSocket.Close();
             }
         }
 
         private void queuePull(object sender, System.Timers.ElapsedEventArgs e)
         {
-            if (this.ReadyState == WebSocketSharp.WebSocketState.Open)
+            if (this.State == WebSocketSharp.WebSocketState.Open)
             {
                 StatusContents status = null;
                 _device.DequeueStatus(_streamingId, ref status);
@@ -209,7 +209,7 @@ namespace proxyServer
 
         public WebSocketSharp.WebSocketState GetWebSocketState()
         {
-            return this.ReadyState;
+            return this.State;
         }
 
 

@@ -9,7 +9,6 @@ using proxyServer.AvigilonIntegration.Models;
 using proxyServer.AvigilonIntegration.Driver;
 using proxyServer.Common;
 using proxyServer.models;
-using proxyServer.core.Resilience.Models;
 
 namespace proxyServer.AvigilonIntegration
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using VideoOS.Platform;
-using VideoOS.Platform.Client;
 using VideoOS.Platform.Data;
 
 namespace proxyServer.Milestone

@@ -1,4 +1,3 @@
-using proxyServer.helpers;
 using System;
 using System.Collections.Generic;
 

@@ -68,7 +68,7 @@ namespace proxyServer.AvigilonIntegration.Driver
                 _deviceIdToCameraUuid.Clear();
                 // A null Devices or Entities collection is treated as empty, so a recorder with no
                 // cameras still connects but maps nothing.
-                foreach (var device in _nvr.Devices ?? new List<IDevice>())
+                foreach (var device in _nvr.Devices ?? new List<AvigilonDotNet.IDevice>())
                 {
                     foreach (var entity in device.Entities ?? new List<IEntity>())
                     {
@@ -600,7 +600,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             {
                 _deviceIdToCameraUuid.Clear();
 
-                foreach (var device in _nvr?.Devices ?? new List<IDevice>())
+                foreach (var device in _nvr?.Devices ?? new List<AvigilonDotNet.IDevice>())
                 {
                     foreach (var entity in device.Entities ?? new List<IEntity>())
                     {

@@ -453,7 +453,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             try
             {
                 // Try to get SDK manager from owner Avigilon driver
-                if (_owner is proxyServer.AvigilonIntegration.Avigilon avigilonDriver)
+                if (_owner is proxyServer.Avigilon avigilonDriver)
                 {
                     var sdkManager = avigilonDriver.GetSDKManager();
                     if (sdkManager != null)

@@ -282,6 +282,36 @@ namespace proxyServer.AvigilonIntegration.Driver
         }
 
         /// <summary>
+        /// Validates the driver and the camera, then runs the operation; any exception counts as failure.
+        /// </summary>
+        private bool ExecutePtzOperation(string cameraId, string operationName, Func<IEntityPtz, bool> operation)
+        {
+            return ExecutePtzOperation(cameraId, operationName, operation, ok => ok);
+        }
+
+        private bool ExecutePtzOperation<T>(string cameraId, string operationName, Func<IEntityPtz, T> operation, Func<T, bool> isSuccess)
+        {
+            try
+            {
+                if (!ValidateInitialization(operationName, out _))
+                    return false;
+                var cameraEntity = GetValidatedCameraEntity(cameraId, operationName, out _);
+                if (cameraEntity == null)
+                    return false;
+                var result = operation(cameraEntity);
+                if (isSuccess(result))
+                    return true;
+                Logger.Log($"PTZ {operationName} failed for camera {cameraId}: {result}", LogType.Warning);
+                return false;
+            }
+            catch (Exception ex)
+            {
+                Logger.Log($"PTZ {operationName} error for camera {cameraId}: {ex.Message}", LogType.Error);
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Move camera to a specified rectangle
         /// </summary>
         public bool MoveToRectangle(string cameraId, float x, float y, float width, float height)

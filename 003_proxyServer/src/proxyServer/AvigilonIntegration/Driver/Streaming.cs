@@ -54,7 +54,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             }
             catch (Exception ex)
             {
-                Common.Logger.Log("Error starting video stream: " + ex.Message, LogType.Error);
+                Logger.Log("Error starting video stream: " + ex.Message, LogType.Error);
                 return false;
             }
         }
@@ -80,7 +80,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             }
             catch (Exception ex)
             {
-                Common.Logger.Log("Error stopping video stream: " + ex.Message, LogType.Error);
+                Logger.Log("Error stopping video stream: " + ex.Message, LogType.Error);
             }
         }
 
@@ -102,7 +102,7 @@ namespace proxyServer.AvigilonIntegration.Driver
                     // nothing else.
                     if (_videoStreamMap.ContainsKey(streamIdentifier))
                     {
-                        Common.Logger.Log("Video stream already exists for identifier: " + streamIdentifier, LogType.Default);
+                        Logger.Log("Video stream already exists for identifier: " + streamIdentifier, LogType.Default);
                         return true;
                     }
 
@@ -128,14 +128,14 @@ namespace proxyServer.AvigilonIntegration.Driver
                     var avigilonSDK = avigilonReceiver.GetSDKManager();
                     if (avigilonSDK == null)
                     {
-                        Common.Logger.Log("SDK manager not available", LogType.Error);
+                        Logger.Log("SDK manager not available", LogType.Error);
                         return false;
                     }
 
                     var portDetails = SetupTCPStreaming(streamIdentifier, cameraUuid);
                     if (portDetails == null)
                     {
-                        Common.Logger.Log("Failed to setup TCP streaming for stream: " + streamIdentifier, LogType.Error);
+                        Logger.Log("Failed to setup TCP streaming for stream: " + streamIdentifier, LogType.Error);
                         return false;
                     }
 
@@ -185,7 +185,7 @@ namespace proxyServer.AvigilonIntegration.Driver
                 }
                 catch (Exception ex)
                 {
-                    Common.Logger.Log("Error starting live stream: " + ex.Message, LogType.Error);
+                    Logger.Log("Error starting live stream: " + ex.Message, LogType.Error);
                     return false;
                 }
             }
@@ -198,17 +198,17 @@ namespace proxyServer.AvigilonIntegration.Driver
                 int freePort = FindFreePort();
                 if (freePort == -1)
                 {
-                    Common.Logger.Log("No free ports available for TCP streaming", LogType.Error);
+                    Logger.Log("No free ports available for TCP streaming", LogType.Error);
                     return null;
                 }
 
-                var tcpHelper = new TCPHelper(isNamedPipe: false, isLoopback: true, 60000);
+                var tcpHelper = new TCPHelper(false, true, 60000);
 
                 // When the client of this stream disconnects, the whole session is stopped. Stop
                 // takes no lock, so it can run while StartLiveStream holds _lockObject.
                 tcpHelper.OnClientDisconnected += (disconnectedCamId) =>
                 {
-                    Common.Logger.Log("Client disconnected from TCP stream: " + disconnectedCamId, LogType.Default);
+                    Logger.Log("Client disconnected from TCP stream: " + disconnectedCamId, LogType.Default);
 
                     if (disconnectedCamId == streamIdentifier)
                     {
@@ -230,25 +230,25 @@ namespace proxyServer.AvigilonIntegration.Driver
                     try
                     {
                         tcpHelper.StartTcpServer(freePort);
-                        Common.Logger.Log($"TCP server started on port {freePort} for {streamIdentifier} as tcp://127.0.0.1:{freePort}", LogType.Default);
+                        Logger.Log($"TCP server started on port {freePort} for {streamIdentifier} as tcp://127.0.0.1:{freePort}", LogType.Default);
                         break;
                     }
                     catch (Exception exTcp)
                     {
-                        Common.Logger.Log($"Failed to start TCP server on port {freePort}: {exTcp.Message}", LogType.Warning);
+                        Logger.Log($"Failed to start TCP server on port {freePort}: {exTcp.Message}", LogType.Warning);
 
                         // move to next attempt
                         tcpAttempt++;
                         if (tcpAttempt >= maxTcpRetries)
                         {
-                            Common.Logger.Log("Exhausted TCP server start retries.", LogType.Error);
+                            Logger.Log("Exhausted TCP server start retries.", LogType.Error);
                             return null;
                         }
                         Thread.Sleep(100 + (tcpAttempt * 50));
                         freePort = FindFreePort();
                         if (freePort == -1)
                         {
-                            Common.Logger.Log("No free ports found during retry.", LogType.Error);
+                            Logger.Log("No free ports found during retry.", LogType.Error);
                             return null;
                         }
                     }
@@ -257,21 +257,21 @@ namespace proxyServer.AvigilonIntegration.Driver
                 // StreamingMediaType starts as RAW. TryCreateLiveStreamCallback later overwrites
                 // it with MJPEG or H264 once the coding is known.
                 var portDetails = new PortDetails(
-                    streamingRequested: true,
-                    socket: null,
-                    cameraUuid: cameraUuid,
-                    streamingMediaType: StreamingMediaType.RAW,
-                    streamUsingTCP: false,
-                    tCPHelper: tcpHelper,
-                    namedPipeHelper: null,
-                    lastRequestIFrame: null,
-                    tcpPort: freePort);
+                    true,
+                    null,
+                    cameraUuid,
+                    StreamingMediaType.RAW,
+                    false,
+                    tcpHelper,
+                    null,
+                    null,
+                    freePort);
 
                 return portDetails;
             }
             catch (Exception ex)
             {
-                Common.Logger.Log("Error setting up TCP streaming: " + ex.Message, LogType.Error);
+                Logger.Log("Error setting up TCP streaming: " + ex.Message, LogType.Error);
                 return null;
             }
         }
@@ -301,11 +301,11 @@ namespace proxyServer.AvigilonIntegration.Driver
             }
             catch (Exception ex)
             {
-                Common.Logger.Log("Frame loop error: " + ex.Message, LogType.Error);
+                Logger.Log("Frame loop error: " + ex.Message, LogType.Error);
             }
             finally
             {
-                Common.Logger.Log("Frame loop ended", LogType.Default);
+                Logger.Log("Frame loop ended", LogType.Default);
             }
         }
 
@@ -326,7 +326,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             }
             catch (Exception ex)
             {
-                Common.Logger.Log("Error finding free port: " + ex.Message, LogType.Error);
+                Logger.Log("Error finding free port: " + ex.Message, LogType.Error);
                 return -1;
             }
         }
@@ -341,7 +341,7 @@ namespace proxyServer.AvigilonIntegration.Driver
         /// </summary>
         public void RequestIFrame(string streamIdentifier)
         {
-            Common.Logger.Log("I-frame requested for stream: " + streamIdentifier, LogType.Default);
+            Logger.Log("I-frame requested for stream: " + streamIdentifier, LogType.Default);
         }
 
         /// <summary>
@@ -349,7 +349,7 @@ namespace proxyServer.AvigilonIntegration.Driver
         /// </summary>
         public int ChangeStreamType(string streamIdentifier, int newStreamType)
         {
-            Common.Logger.Log($"Stream type changed to {newStreamType} for stream: {streamIdentifier}", LogType.Default);
+            Logger.Log($"Stream type changed to {newStreamType} for stream: {streamIdentifier}", LogType.Default);
             return 0;
         }
 
@@ -382,7 +382,7 @@ namespace proxyServer.AvigilonIntegration.Driver
                 bool hasTcp = hasSession && _portDetailsMap.ContainsKey(existingStreamId);
                 if (hasSession && hasTcp)
                 {
-                    Common.Logger.Log("Stream already running; reusing for camera " + cameraUuid, LogType.Default);
+                    Logger.Log("Stream already running; reusing for camera " + cameraUuid, LogType.Default);
                     return true;
                 }
                 else
@@ -402,7 +402,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             avigilonReceiver = device as Avigilon;
             if (avigilonReceiver == null)
             {
-                Common.Logger.Log("Invalid device type for Avigilon streaming", LogType.Error);
+                Logger.Log("Invalid device type for Avigilon streaming", LogType.Error);
                 return false;
             }
             return true;
@@ -413,7 +413,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             connectedNVR = avigilonReceiver.GetConnectedNVR();
             if (connectedNVR == null)
             {
-                Common.Logger.Log("No connected NVR available", LogType.Error);
+                Logger.Log("No connected NVR available", LogType.Error);
                 return false;
             }
 
@@ -428,7 +428,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             }
             if (!connectedNVR.HasDevices)
             {
-                Common.Logger.Log("Connected NVR has no devices available", LogType.Error);
+                Logger.Log("Connected NVR has no devices available", LogType.Error);
                 return false;
             }
             return true;
@@ -440,7 +440,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             cameraEntity = sdkManager.GetCameraEntity(cameraUuid);
             if (controlCenter == null || cameraEntity == null)
             {
-                Common.Logger.Log("ControlCenter or CameraEntity not available", LogType.Error);
+                Logger.Log("ControlCenter or CameraEntity not available", LogType.Error);
                 return false;
             }
             return true;
@@ -466,7 +466,7 @@ namespace proxyServer.AvigilonIntegration.Driver
 
             if (ErrorHelper.IsError(error) || streamCallback == null)
             {
-                Common.Logger.Log("Stream callback creation failed", LogType.Error);
+                Logger.Log("Stream callback creation failed", LogType.Error);
                 sdk?.SetLastError(error);
                 portDetails.TCPHelper?.StopTcpServer();
                 return false;
@@ -495,7 +495,7 @@ namespace proxyServer.AvigilonIntegration.Driver
                 var windowError = controlCenter.CreateStreamWindow(cameraEntity, streamGroup, out streamWindow);
                 if (ErrorHelper.IsError(windowError) || streamWindow == null)
                 {
-                    Common.Logger.Log($"Failed to create stream window for audio control: {windowError}", LogType.Warning);
+                    Logger.Log($"Failed to create stream window for audio control: {windowError}", LogType.Warning);
                     sdk?.SetLastError(windowError);
                     return null;
                 }
@@ -506,17 +506,17 @@ namespace proxyServer.AvigilonIntegration.Driver
                 var stream = streamWindow;
                 if (stream == null)
                 {
-                    Common.Logger.Log("Could not cast IStreamWindow to IStream", LogType.Warning);
+                    Logger.Log("Could not cast IStreamWindow to IStream", LogType.Warning);
                     return streamWindow;
                 }
                 // A failure to set the audio volume is only logged, and the window is still
                 // enabled on the next line.
-                try { controlCenter.GlobalAudioVolume = 100f; } catch (Exception ex3) { Common.Logger.Log("Could not set global audio volume: " + ex3.Message, LogType.Warning); }
+                try { controlCenter.GlobalAudioVolume = 100f; } catch (Exception ex3) { Logger.Log("Could not set global audio volume: " + ex3.Message, LogType.Warning); }
                 stream.Enable = true;
             }
             catch (Exception ex)
             {
-                Common.Logger.Log("Could not create stream window for audio control: " + ex.Message, LogType.Warning);
+                Logger.Log("Could not create stream window for audio control: " + ex.Message, LogType.Warning);
             }
             return streamWindow;
         }
@@ -564,11 +564,11 @@ namespace proxyServer.AvigilonIntegration.Driver
             {
                 try
                 {
-                    session.TcpHelper?.SendFrameToClients(buffer, 0, buffer.Length, isTimestamped: false, cameraId: session.StreamIdentifier);
+                    session.TcpHelper?.SendFrameToClients(buffer, 0, buffer.Length, false, session.StreamIdentifier);
                 }
                 catch (Exception sendEx)
                 {
-                    Common.Logger.Log("TCP send error for " + session.StreamIdentifier + ": " + sendEx.Message, LogType.Warning);
+                    Logger.Log("TCP send error for " + session.StreamIdentifier + ": " + sendEx.Message, LogType.Warning);
                 }
             }
 
@@ -652,10 +652,10 @@ namespace proxyServer.AvigilonIntegration.Driver
                 }
                 // With no connected SDK, a new SDKManager is returned, and callers only use it to
                 // record the last error.
-                Common.Logger.Log("Warning: Creating new unconnected SDK instance for live", LogType.Warning);
+                Logger.Log("Warning: Creating new unconnected SDK instance for live", LogType.Warning);
                 return new SDKManager();
             }
-            catch (Exception ex) { Common.Logger.Log("Error getting Avigilon SDK instance: " + ex.Message, LogType.Error); return null; }
+            catch (Exception ex) { Logger.Log("Error getting Avigilon SDK instance: " + ex.Message, LogType.Error); return null; }
         }
         #endregion
     }

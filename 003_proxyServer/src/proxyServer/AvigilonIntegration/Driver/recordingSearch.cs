@@ -7,6 +7,7 @@ using proxyServer.models;
 
 namespace proxyServer.AvigilonIntegration.Driver
 {
+    using Clip = proxyServer.models.Clip;
     /// <summary>
     /// Lists motion and alarm clips for a camera by querying NVR timeline events.
     /// </summary>

@@ -5,6 +5,7 @@ using proxyServer.AvigilonIntegration.Models;
 
 namespace proxyServer.Common.DriverInterfaces
 {
+    using Clip = proxyServer.models.Clip;
     /// <summary>
     /// Streams are addressed by a caller-chosen streamId. Stop, IsActive and GetPortDetails must
     /// get the same id that was passed to Start.

@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using proxyServer.AvigilonIntegration.Models;
 using proxyServer.Common.DriverInterfaces;
-using proxyServer.Common.DriverModels;
 using proxyServer.models;
 
 namespace proxyServer.Common.Unsupported
 {
+    using Clip = proxyServer.models.Clip;
     /// <summary>
     /// Null-object factories for capability interfaces. Used by drivers that don't
     /// natively implement a capability so callers don't need to null-check. Every

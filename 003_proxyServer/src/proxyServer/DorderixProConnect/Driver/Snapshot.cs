@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using HTAPI;
 using Newtonsoft.Json;
 using proxyServer.Common.DriverInterfaces;
 using proxyServer.DorderixProConnect;

@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using HTAPI;
 using proxyServer.Common.DriverInterfaces;
 using proxyServer.DorderixProConnect;
 using proxyServer.DorderixProConnect.Models;
@@ -131,15 +130,15 @@ namespace proxyServer.DorderixProConnect.Driver
                 
                 // Create PortDetails for consistency with other parts of the system
                 PortDetails portDetails = new PortDetails(
-                    isDorderixProConnect: true,
-                    videoDriver: null,
-                    cameraId: cameraId,
-                    streamingMediaType: StreamingMediaType.RAW,
-                    isMedianetReceiver: false,
-                    tcpHelper: port,
-                    tcp_full_address: new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.1"), sendPort),
-                    streamStartTime: null,
-                    tcp_port: sendPort
+                    true,
+                    null,
+                    cameraId,
+                    StreamingMediaType.RAW,
+                    false,
+                    port,
+                    new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.1"), sendPort),
+                    null,
+                    sendPort
                 );
 
                 // Create stream session

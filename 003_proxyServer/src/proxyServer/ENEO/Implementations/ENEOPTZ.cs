@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using proxyServer.ENEO.Interfaces;
 using System;
-using static SDKWrapperJsonValue;
+using SDKWrapperJsonValue;
 
 namespace proxyServer.ENEO.Implementations
 {

@@ -7,6 +7,7 @@ using System.IO;
 
 namespace proxyServer.HikvisionIntegration.Driver
 {
+    using Clip = proxyServer.models.Clip;
     /// <summary>
     /// Hikvision recording search implementation.
     /// </summary>

@@ -56,7 +56,7 @@ namespace proxyServer.HikvisionIntegration.Driver
                 }
 
                 // acquire device wrapper and SDK manager
-                var dev = _owner as global::proxyServer.HikvisionIntegration.hikvision;
+                var dev = _owner as global::proxyServer.hikvision;
                 if (dev == null)
                 {
                     Logger.Log("Invalid device type for Hikvision streaming", LogType.Error);
@@ -121,15 +121,15 @@ namespace proxyServer.HikvisionIntegration.Driver
 
                 // Build PortDetails for this stream and store it
                 var portDetails = new PortDetails(
-                    connected: true,
-                    path: null,
-                    deviceId: cameraId,
-                    mediaType: StreamingMediaType.RAW,
-                    IsSlaveDevice: false,
-                    TCPHelper: tcpHelper,
-                    IP: new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.1"), port),
-                    timeStamp: null,
-                    PortNumber: port
+                    true,
+                    null,
+                    cameraId,
+                    StreamingMediaType.RAW,
+                    false,
+                    tcpHelper,
+                    new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.1"), port),
+                    null,
+                    port
                 );
 
                 // store session and metadata

@@ -1,4 +1,3 @@
-using Honeywells35_DotNet_PInvoke;
 using proxyServer.Honeywells35.Interfaces;
 using System;
 using System.Runtime.InteropServices;
