@@ -134,6 +134,7 @@ namespace Torrolor.ProxyManager
                         int iRelay = int.TryParse(req.QueryString["relay"], out iRelay) ? iRelay : 0;
                         string command = req.QueryString["action"] ?? "info";
                         int index = int.TryParse(req.QueryString["index"], out index) ? index : 0;
+                        GetChannelInfo.GetChannels(clientResponse, index);
 
                         response.data = ExecuteCommand.ExecuteGenericCommand(clientResponse, index, iRelay, command.ToLower());
                         response.message = "ExecuteCommand Status";

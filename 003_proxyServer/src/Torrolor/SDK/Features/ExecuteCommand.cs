@@ -61,7 +61,7 @@ namespace Torrolor.SDK.Features
             // The marshalled size of the struct goes with it, so the native call knows how many
             // bytes to read.
             int nRet = NETDEV_SetDevConfig(deviceInfo.m_lpDevHandle, channelId, (int)NETDEV_CONFIG_TYPE_E.NETDEV_CFG_TRIGGERALARMOUTCFG, ref trigger, Marshal.SizeOf(trigger));
-            if (1 != nRet)
+            if (1 == nRet)
             {
                 result.errorMessage = "ok";
                 result.errorCode = 0;

@@ -1,12 +1,10 @@
-using Logger;
 using Newtonsoft.Json.Linq;
 using NETSDKHelper;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using Torrolor.SDKLogin;
 using Torrolor.Utils;
-using static GeneralDef;
+using GeneralDef;
 using static NETSDKHelper.NETDEVSDK;
 
 namespace Torrolor.SDK.Features
