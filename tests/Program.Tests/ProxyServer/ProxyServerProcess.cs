@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+
+namespace Program.Tests.ProxyServer
+{
+    /// <summary>
+    /// Runs the built proxyServer.exe under mono on a free loopback port, as the README starts it
+    /// (port, callback URL, cutoff seconds), and collects what it posts to its callback URL.
+    /// </summary>
+    public sealed class ProxyServerProcess : IDisposable
+    {
+        public readonly Process Process;
+        public readonly int Port = FreePort();
+        public readonly CallbackListener Callback = new CallbackListener();
+
+        public ProxyServerProcess(int cutoffSeconds = 120)
+        {
+            var exe = ExePath();
+            Process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {Port} {Callback.Url} {cutoffSeconds}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = Path.GetDirectoryName(exe)
+            });
+            Process.OutputDataReceived += (s, e) => { };
+            Process.ErrorDataReceived += (s, e) => { };
+            Process.BeginOutputReadLine();
+            Process.BeginErrorReadLine();
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (DateTime.UtcNow < deadline && !Process.HasExited)
+            {
+                try { Get("/ping?"); return; } catch (WebException) { Thread.Sleep(200); }
+            }
+            Dispose();
+            throw new TimeoutException("proxyServer did not answer /ping");
+        }
+
+        /// <summary>The proxyServer output folder of the same configuration as the tests (the native stand-ins are built there).</summary>
+        public static string ExePath()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            var config = dir.FullName.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
+            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
+            return Path.Combine(dir.FullName, "003_proxyServer", "bin", config, "net48", "proxyServer.exe");
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public string BaseUrl => $"http://127.0.0.1:{Port}";
+
+        /// <summary>GET a route; the reply's JSON envelope {errorFlag, errorCode, response}.</summary>
+        public JObject Get(string pathAndQuery, int timeoutMs = 15000) => JObject.Parse(Send("GET", pathAndQuery, null, timeoutMs));
+
+        /// <summary>POST a JSON body to a route.</summary>
+        public JObject Post(string path, object body, int timeoutMs = 15000) =>
+            JObject.Parse(Send("POST", path, body is string s ? s : JObject.FromObject(body).ToString(), timeoutMs));
+
+        public string Send(string method, string pathAndQuery, string body = null, int timeoutMs = 15000)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(BaseUrl + pathAndQuery);
+            request.Method = method;
+            request.Timeout = request.ReadWriteTimeout = timeoutMs;
+            if (body != null)
+            {
+                var bytes = Encoding.UTF8.GetBytes(body);
+                request.ContentType = "application/json";
+                request.ContentLength = bytes.Length;
+                using (var s = request.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
+            }
+            else if (method == "POST") request.ContentLength = 0;
+            using (var response = request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream()))
+                return reader.ReadToEnd();
+        }
+
+        /// <summary>The "response" member of a reply, parsed when it holds JSON text.</summary>
+        public static JToken Response(JObject reply)
+        {
+            var r = reply["response"];
+            if (r != null && r.Type == JTokenType.String)
+            {
+                var text = (string)r;
+                if (text.StartsWith("{") || text.StartsWith("[")) return JToken.Parse(text);
+            }
+            return r;
+        }
+
+        public void Dispose()
+        {
+            try { if (!Process.HasExited) Process.Kill(); Process.WaitForExit(5000); } catch (InvalidOperationException) { }
+            Callback.Dispose();
+        }
+    }
+
+    /// <summary>A loopback HTTP listener that keeps the bodies POSTed to it.</summary>
+    public sealed class CallbackListener : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        readonly BlockingCollection<string> posts = new BlockingCollection<string>();
+        public readonly string Url;
+
+        public CallbackListener()
+        {
+            Url = $"http://127.0.0.1:{ProxyServerProcess.FreePort()}/";
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            listener.BeginGetContext(OnRequest, null);
+        }
+
+        void OnRequest(IAsyncResult ar)
+        {
+            try
+            {
+                var ctx = listener.EndGetContext(ar);
+                listener.BeginGetContext(OnRequest, null);
+                using (var reader = new StreamReader(ctx.Request.InputStream)) posts.Add(reader.ReadToEnd());
+                ctx.Response.Close();
+            }
+            catch (ObjectDisposedException) { }
+            catch (HttpListenerException) { }
+        }
+
+        /// <summary>The next posted body that contains the text, or null after the timeout.</summary>
+        public string WaitFor(string text, int timeoutMs = 10000)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (posts.TryTake(out var post, Math.Max(0, (int)(deadline - DateTime.UtcNow).TotalMilliseconds)))
+                if (post.Contains(text)) return post;
+            return null;
+        }
+
+        public void Dispose()
+        {
+            try { listener.Close(); } catch (ObjectDisposedException) { }
+        }
+    }
+}
