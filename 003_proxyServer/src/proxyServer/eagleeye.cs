@@ -179,6 +179,7 @@ namespace proxyServer
             // A non-empty audioChannelId takes precedence over cameraNumber; if both are empty the
             // request is rejected with -2.
             var channelId = !string.IsNullOrEmpty(audioChannelId) ? audioChannelId : cameraId;   
+            srNo = queryString["srNo"] ?? srNo;
             // Any action other than exactly "0" means start, including a missing action, since a
             // null string is not equal to "0".
             if (op != "0") state = true;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace Program.Tests.ProxyServer
@@ -21,9 +23,27 @@ namespace Program.Tests.ProxyServer
         public readonly int Port = FreePort();
         public readonly CallbackListener Callback = new CallbackListener();
 
-        public ProxyServerProcess(int cutoffSeconds = 120)
+        readonly string copyRoot;
+
+        /// <param name="appSettings">appSettings to set; the server then runs from a copy of its folder with that config.</param>
+        public ProxyServerProcess(int cutoffSeconds = 120, IDictionary<string, string> appSettings = null)
         {
             var exe = ExePath();
+            if (appSettings != null)
+            {
+                copyRoot = Path.Combine(Path.GetTempPath(), "proxyServer-" + Guid.NewGuid().ToString("N"));
+                var target = Path.Combine(copyRoot, "bin", "net48");
+                CopyFolder(Path.GetDirectoryName(exe), target);
+                exe = Path.Combine(target, Path.GetFileName(exe));
+                var config = XDocument.Load(exe + ".config");
+                var settings = config.Root.Element("appSettings");
+                foreach (var setting in appSettings)
+                {
+                    settings.Elements("add").Where(e => (string)e.Attribute("key") == setting.Key).Remove();
+                    settings.Add(new XElement("add", new XAttribute("key", setting.Key), new XAttribute("value", setting.Value)));
+                }
+                config.Save(exe + ".config");
+            }
             Process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {Port} {Callback.Url} {cutoffSeconds}")
             {
                 UseShellExecute = false,
@@ -51,6 +71,13 @@ namespace Program.Tests.ProxyServer
             var config = dir.FullName.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
             while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
             return Path.Combine(dir.FullName, "003_proxyServer", "bin", config, "net48", "proxyServer.exe");
+        }
+
+        static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (var dir in Directory.GetDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
         }
 
         public static int FreePort()
@@ -105,6 +132,7 @@ namespace Program.Tests.ProxyServer
         {
             try { if (!Process.HasExited) Process.Kill(); Process.WaitForExit(5000); } catch (InvalidOperationException) { }
             Callback.Dispose();
+            if (copyRoot != null) try { Directory.Delete(copyRoot, true); } catch (IOException) { }
         }
     }
 

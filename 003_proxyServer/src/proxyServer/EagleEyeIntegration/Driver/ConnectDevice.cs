@@ -33,7 +33,7 @@ namespace proxyServer.EagleEyeIntegration.Driver
         /// DefaultRequestHeaders.
         /// </summary>
         private static readonly HttpClient _httpClient;
-        private const string TOKEN_ENDPOINT = "https://eagleeyeproxy.example/getEagleEyeToken";
+        private static readonly string TOKEN_ENDPOINT = System.Configuration.ConfigurationManager.AppSettings["EagleEyeTokenEndpoint"] ?? "https://eagleeyeproxy.example/getEagleEyeToken";
         
         static ConnectDevice()
         {

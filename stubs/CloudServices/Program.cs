@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace CloudServices
+{
+    /// <summary>
+    /// Starts the cloud stand-in by hand: CloudServices.exe &lt;port&gt; [eagleEyeSite=srNo ...]
+    /// </summary>
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            int port = args.Length > 0 ? int.Parse(args[0]) : 8090;
+            var sites = new Dictionary<string, string>();
+            for (int i = 1; i < args.Length; i++)
+            {
+                var pair = args[i].Split('=');
+                sites[pair[0]] = pair.Length > 1 ? pair[1] : pair[0];
+            }
+            using (new CloudServer(port, sites))
+            {
+                Console.WriteLine($"Cloud stand-in listening on http://127.0.0.1:{port}/");
+                Thread.Sleep(Timeout.Infinite);
+            }
+        }
+    }
+}
