@@ -417,7 +417,7 @@ namespace DalviMex
             this.log_info});
             this.listViewLogInfo.FullRowSelect = true;
             this.listViewLogInfo.GridLines = true;
-            this.listViewLogInfo.Location = new System.Drawing.Point(2, 288);
+            this.listViewLogInfo.Location = new System.Drawing.Point(2, 536);
             this.listViewLogInfo.Name = "listViewLogInfo";
             this.listViewLogInfo.Size = new System.Drawing.Size(1060, 344);
             this.listViewLogInfo.TabIndex = 2;
@@ -443,7 +443,7 @@ namespace DalviMex
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.ClientSize = new System.Drawing.Size(1246, 644);
+            this.ClientSize = new System.Drawing.Size(1246, 884);
             this.Controls.Add(this.listViewLogInfo);
             this.Controls.Add(this.groupBox2);
             this.Controls.Add(this.groupBox1);

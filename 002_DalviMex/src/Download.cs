@@ -79,6 +79,10 @@ namespace DalviMex
 
             btnDownLoadStart.Enabled = true;
             btnDownLoadStop.Enabled = false;
+            // The device list goes below the view, which grows to hold it.
+            deviceList.Top = Height;
+            Height += deviceList.Height;
+            Controls.Add(deviceList);
         }
 
         private void btnBrowse_Click(object sender, EventArgs e)

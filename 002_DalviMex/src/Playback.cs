@@ -28,6 +28,10 @@ namespace DalviMex
             streamConfig.showConfigParam();
             // Index 4 in the item list is "1X", so playback starts at normal speed.
             scale_cmb.SelectedIndex = 4;
+            // The device list goes below the view, which grows to hold it.
+            deviceList.Top = Height;
+            Height += deviceList.Height;
+            Controls.Add(deviceList);
         }
 
         /// <summary>

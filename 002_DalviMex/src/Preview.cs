@@ -119,6 +119,10 @@ namespace DalviMex
             this.groupBox_PreConfig.Controls.Add(deviceList.deviceCamera);
             // Set only after the camera control has been added and shown.
             deviceList.m_bChannel = true;
+            // The device list goes below the view, which grows to hold it.
+            deviceList.Top = Height;
+            Height += deviceList.Height;
+            Controls.Add(deviceList);
 
         }
 

@@ -42,6 +42,10 @@ namespace DalviMex
             groupBox_PreConfig.Controls.Clear();
             groupBox_PreConfig.Controls.Add(deviceList.deviceCamera);
             deviceList.m_bChannel = true;
+            // The device list goes below the view, which grows to hold it.
+            deviceList.Top = Height;
+            Height += deviceList.Height;
+            Controls.Add(deviceList);
             button_start_voicetalk.Enabled = true;
             button_stop_voicetalk.Enabled = false;
             button_send_stream.Enabled = false;

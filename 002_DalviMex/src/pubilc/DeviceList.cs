@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using static DalviMex.pubilc.DeviceMgr;
+using static DalviMex.DeviceMgr;
 
 namespace DalviMex.pubilc
 {
