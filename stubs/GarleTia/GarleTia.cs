@@ -44,6 +44,9 @@ namespace proxyServer.DorderixProConnect
             public Rectangle Zoom;
             public Action<int, int, byte[]> Send;
             public Thread Thread;
+#if DALVIMEX
+            public Control Target;
+#endif
             public readonly AutoResetEvent Wake = new AutoResetEvent(false);
         }
 
@@ -268,6 +271,10 @@ namespace proxyServer.DorderixProConnect
         // Registers a session and starts its thread, which waits briefly (the connection set-up) and then runs body.
         private static int Open(Session s, Action<Session> body)
         {
+#if DALVIMEX
+            // The window is kept as a control, since a control may change its handle while it is shown.
+            s.Target = s.Wnd == IntPtr.Zero ? null : Control.FromHandle(s.Wnd);
+#endif
             lock (sessions)
             {
                 s.Handle = nextHandle++;
@@ -354,7 +361,7 @@ namespace proxyServer.DorderixProConnect
         // Draws into the caller's window, the way the SDK's renderer would; null clears it.
         private static void Show(Session s, Bitmap picture)
         {
-            Control c = s.Wnd == IntPtr.Zero ? null : Control.FromHandle(s.Wnd);
+            Control c = s.Target;
             if (c == null || !c.IsHandleCreated || c.IsDisposed) { picture?.Dispose(); return; }
             try
             {
