@@ -123,7 +123,7 @@ namespace DemoApp
             // shows the device once.
             if (device != null && m_cameras.Nodes.Find(deviceId, false).Length == 0)
             {
-                TreeNodeDevice node = new TreeNodeDevice(device);
+                BackupNodeDevice node = new BackupNodeDevice(device);
                 m_cameras.Nodes.Add(node);
                 m_cameras.Refresh();
                 node.ExpandAll();

@@ -5,8 +5,6 @@ using AvigilonDotNet;
 
 namespace DemoApp
 {
-  // Delegate classes for bubbling events up the GUI tree
-  public delegate void EntityHandler(Object sender, IEntity entity);
 
   /// <summary>
   /// Base node for any data store. It builds device, text source and bookmark child nodes, keeps
