@@ -19,7 +19,8 @@ namespace Program.Tests.DalviMex
         {
             Exception error = null;
             Main result = null;
-            var thread = new Thread(() =>
+            // On the one WinForms thread that the DemoApp tests use too: Mono posts to the first thread that used WinForms.
+            DemoApp.Ui.Run(() =>
             {
                 ThreadExceptionEventHandler onError = (s, e) => error = error ?? e.Exception;
                 Application.ThreadException += onError;
@@ -43,10 +44,7 @@ namespace Program.Tests.DalviMex
                 }
                 catch (Exception ex) { error = error ?? ex; }
                 finally { Application.ThreadException -= onError; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(40000), "the form did not close");
+            }, 40000);
             if (error != null) throw new Exception("UI thread failed", error);
             return result;
         }
