@@ -151,7 +151,7 @@ namespace proxyServer
                     // enabled and 80 otherwise; a missing HTTPS setting counts as disabled.
                     port_no = httpsEnabled.GetValueOrDefault() ? 443 : 80;
                 }
-                var serverURI = new UriBuilder((deviceIP ?? string.Empty).Trim() + ":" + port_no.ToString()).Uri;
+                var serverURI = new UriBuilder("http://" + (deviceIP ?? string.Empty).Trim() + ":" + port_no.ToString()).Uri;
                 // Logout is attempted only for a server URI that is currently logged in.
                 if (serverURI != null && VideoOS.Platform.SDK.Environment.IsLoggedIn(serverURI))
                 {

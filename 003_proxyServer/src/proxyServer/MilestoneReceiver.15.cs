@@ -42,9 +42,9 @@ namespace proxyServer
                     return JsonConvert.SerializeObject(error);
                 }
             }
-            // Port keys start with the camera GUID before the first underscore; with no match the
-            // stream id is null.
-            string streamIdentifier = portList.Where(x => x.Key.Split('_')[0] == cameraId.ToString()).Select(x => x.Key).FirstOrDefault();
+            // The stream named by streamingid, else the first whose key starts with the camera GUID
+            // before the first underscore; with no match the stream id is null.
+            string streamIdentifier = streamingid != null && portList.ContainsKey(streamingid) ? streamingid : portList.Where(x => x.Key.Split('_')[0] == cameraId.ToString()).Select(x => x.Key).FirstOrDefault();
             
             // Throws on a null or non-numeric options string, even for pause or step commands.
             double speedvalue = Convert.ToDouble(options);

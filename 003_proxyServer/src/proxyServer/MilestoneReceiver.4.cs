@@ -50,7 +50,7 @@ namespace proxyServer
             if (!int.TryParse(deviceHttpPort, out port))
                 port = httpsEnabled == true ? 443 : 80;
 
-            Uri uri = new UriBuilder((deviceIP ?? string.Empty).Trim() + ":" + port).Uri;
+            Uri uri = new UriBuilder("http://" + (deviceIP ?? string.Empty).Trim() + ":" + port).Uri;
 
             Item milestoneServerItem;
             // The cast throws when windowsAuth is null.

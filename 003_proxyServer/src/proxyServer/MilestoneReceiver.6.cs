@@ -177,13 +177,13 @@ namespace proxyServer
             var statusEvent = e as LiveStatusEventArgs;
             var source = sender as JPEGLiveSource;
 
-            // Events from sources without CustomData are dropped, since that value is the key the
-            // status is queued under.
+            // Events from sources without CustomData are dropped, since its first entry, the
+            // streaming id, is the key the status is queued under.
             if (source != null && source.CustomData != null)
             {
                 // Both the flags and the whole serialized event are queued, so clients get the
                 // full status as well as its flags.
-                EnqueueStatus(source.CustomData.ToString(), new StatusContents(statusEvent.CurrentStatusFlags.ToString(), Newtonsoft.Json.JsonConvert.SerializeObject(statusEvent)));
+                EnqueueStatus(((object[])source.CustomData)[0].ToString(), new StatusContents(statusEvent.CurrentStatusFlags.ToString(), Newtonsoft.Json.JsonConvert.SerializeObject(statusEvent)));
             }
         }
     }

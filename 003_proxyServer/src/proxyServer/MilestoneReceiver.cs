@@ -168,10 +168,10 @@ namespace proxyServer
                     // example 443 with https enabled and 80 otherwise.
                     portNo = (httpsEnabled == true) ? 443 : 80;
                 }
-                // A null deviceIP becomes an empty host, and UriBuilder then supplies its default
-                // scheme, so the result is an http uri even when httpsEnabled is true; only the
-                // port reflects https.
-                string uriString = $"{(deviceIP ?? string.Empty).Trim()}:{portNo}" ;
+                // The scheme is written out, or a host name such as "localhost:80" would parse as
+                // scheme and path; the result is an http uri even when httpsEnabled is true, and
+                // only the port reflects https.
+                string uriString = $"http://{(deviceIP ?? string.Empty).Trim()}:{portNo}" ;
                 Uri uri = new UriBuilder(uriString).Uri;
                 // Windows authentication passes the credential directly, while basic
                 // authentication needs a CredentialCache keyed to the same uri with the "Basic"
