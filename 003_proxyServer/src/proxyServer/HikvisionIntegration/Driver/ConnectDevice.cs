@@ -165,21 +165,16 @@ namespace proxyServer.HikvisionIntegration.Driver
             {
                 if (_userId >= 0)
                 {
-                    // A failed logout is only logged; cleanup and the ID reset still run.
+                    // A failed logout is only logged; the ID reset still runs.
                     if (!CHCNetSDK.NET_DVR_Logout(_userId))
                     {
                         uint errorCode = CHCNetSDK.NET_DVR_GetLastError();
                         Logger.Log($"Hikvision logout warning. Error code: {errorCode}", LogType.Warning);
                     }
                     
-                    // Cleanup releases the whole SDK, not just this login, so other logins in the
-                    // process are affected; a later Connect would need Initialize first.
-                    CHCNetSDK.NET_DVR_Cleanup();
-                    Logger.Log("Hikvision SDK cleaned up", LogType.Default);
-                    
                     // Clear user ID in SDK manager
                     _sdkManager.ClearUserId();
-                    // Reset after cleanup so IsConnected turns false and repeated Logout or
+                    // Reset after logout so IsConnected turns false and repeated Logout or
                     // Disconnect calls do nothing.
                     _userId = -1;
                     Logger.Log("Hikvision device logged out successfully", LogType.Default);
