@@ -2,7 +2,8 @@
 // A small managed simulation of the cloud platform and two devices: "GT0000001" (an NVR with 4 channels) and "GT0000002"
 // (a camera with 1 channel), recording continuously in one file per hour over the last 24 hours. Live view, playback,
 // download and voice talk run on their own threads and raise the callbacks there (a header, then H.264 Annex-B frames);
-// a window handle given to live view or playback gets a picture drawn at run time. Only the members the callers use.
+// a window handle given to live view or playback gets a picture drawn at run time. The log (GarleTia.log, level 2 unless
+// set) goes to the configured log path, or beside the program when none is set. Only the members the callers use.
 // One source compiled into proxyServer (namespace proxyServer.DorderixProConnect) and into DalviMex (DALVIMEX defined,
 // namespace DalviMex), since the parameter structs it takes are internal to each program.
 using System;
@@ -64,8 +65,9 @@ namespace proxyServer.DorderixProConnect
 
         private static void Log(string text)
         {
-            if (logLevel <= 0 || string.IsNullOrEmpty(logPath)) return;
-            try { lock (buffers) File.AppendAllText(Path.Combine(logPath, "GarleTia.log"), DateTime.Now.ToString("s") + " " + text + Environment.NewLine); }
+            if (logLevel <= 0) return;
+            string dir = string.IsNullOrEmpty(logPath) ? AppDomain.CurrentDomain.BaseDirectory : logPath;
+            try { lock (buffers) File.AppendAllText(Path.Combine(dir, "GarleTia.log"), DateTime.Now.ToString("s") + " " + text + Environment.NewLine); }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
         }

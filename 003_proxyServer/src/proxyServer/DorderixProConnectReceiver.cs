@@ -344,7 +344,6 @@ namespace proxyServer
         {
             if (!int.TryParse(cameraId, out int camNumber) || camNumber <= 0)
                 return BuildResponse("Playback", cameraId, -4, "", true);
-            camNumber--; // 1-based to 0-based
 
             // Parse Unix timestamps (milliseconds)
             DateTime startDateTime = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(startTime)).LocalDateTime;
@@ -824,7 +823,7 @@ namespace proxyServer
             var content = new System.Net.Http.StringContent(JsonConvert.SerializeObject(requestBody), System.Text.Encoding.UTF8, "application/json");
 
             var httpClient = new System.Net.Http.HttpClient();
-            var response = httpClient.PostAsync("https://ieuapi.dorderix-partner.com/api/hpcgw/v1/token/get", content).Result;
+            var response = httpClient.PostAsync(System.Configuration.ConfigurationManager.AppSettings["DorderixProConnectTokenUrl"] ?? DorderixProConnectSDKConstants.DefaultTokenUrl, content).Result;
 
             if (response.IsSuccessStatusCode)
             {

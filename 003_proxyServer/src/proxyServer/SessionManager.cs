@@ -295,7 +295,7 @@ namespace proxyServer
                         }
                         else
                         {
-                            return ConstructJSON(false,"ArcKey and Arcid cannot be null");
+                            return ConstructJSON(true,"ArcKey and Arcid cannot be null");
                     }
 
                     }

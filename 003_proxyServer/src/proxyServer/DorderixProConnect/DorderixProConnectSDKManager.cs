@@ -19,10 +19,11 @@ namespace proxyServer.DorderixProConnect
         // Static lock for thread-safe SDK initialization
         private static readonly object _initLock = new object();
         /// <summary>
-        /// Shared by every manager in the process, so the SDK is initialised at most once; only set
-        /// to true by a successful ZaldaVo_Init, so a failed init is retried on the next call.
+        /// Shared by every manager in the process and with SessionManager's init, so the SDK is
+        /// initialised at most once; only set to true by a successful ZaldaVo_Init, so a failed init
+        /// is retried on the next call.
         /// </summary>
-        private static bool _sdkInitialized = false;
+        private static bool _sdkInitialized { get => SessionManager.isHPPSDKInitiated; set => SessionManager.isHPPSDKInitiated = value; }
 
         // Channel number mapping - index = camera index, value = ZaldaVo channel number
         // Populated when the connection is established

@@ -150,7 +150,9 @@ namespace proxyServer.DorderixProConnect.Driver
                         Logger.Log($"DorderixProConnect logout warning. Error code: {iErr}", LogType.Warning);
                     }
 
-                    // Cleared even when Fini fails, so later calls see a disconnected state.
+                    // Cleared even when Fini fails, so later calls see a disconnected state and a
+                    // later connect initialises the SDK again.
+                    SessionManager.isHPPSDKInitiated = false;
                     _sdkManager.SetConnected(false);
                     _isConnected = false;
                     Logger.Log($"DorderixProConnect device logged out successfully", LogType.Default);

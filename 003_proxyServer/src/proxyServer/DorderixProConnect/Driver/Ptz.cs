@@ -407,9 +407,9 @@ namespace proxyServer.DorderixProConnect.Driver
             };
             HttpContent body = new StringContent(JsonConvert.SerializeObject(appKey), Encoding.UTF8, "application/json");
             HttpClient client = new HttpClient();
-            // The token request always goes to this fixed host. Later camera commands go to the
+            // The token request goes to the configured token URL. Later camera commands go to the
             // areaDomain returned here.
-            HttpResponseMessage response = client.PostAsync($"https://ieuapi.dorderix-partner.com/api/hpcgw/v1/token/get", body).Result;
+            HttpResponseMessage response = client.PostAsync(System.Configuration.ConfigurationManager.AppSettings["DorderixProConnectTokenUrl"] ?? DorderixProConnectSDKConstants.DefaultTokenUrl, body).Result;
 
             if (response.IsSuccessStatusCode)
             {

@@ -113,9 +113,9 @@ namespace proxyServer.DorderixProConnect.Driver
 
             try
             {
-                // Resolve the zero-based camera index to an SDK channel
+                // Resolve the one-based camera id to an SDK channel
                 int sdkChannel = -1;
-                string virtualIndexStr = (int.Parse(cameraId) - 1).ToString();
+                string virtualIndexStr = int.Parse(cameraId).ToString();
                 
                 var error = _sdkManager?.ValidateAndResolveChannel("RecordingSearch", virtualIndexStr, out sdkChannel);
                 if (error != null)
@@ -275,7 +275,7 @@ namespace proxyServer.DorderixProConnect.Driver
             var content = new StringContent(json, Encoding.UTF8, "application/json");
             var client = new HttpClient();
 
-            var response = client.PostAsync("https://ieuapi.dorderix-partner.com/api/hpcgw/v1/token/get", content).Result;
+            var response = client.PostAsync(System.Configuration.ConfigurationManager.AppSettings["DorderixProConnectTokenUrl"] ?? DorderixProConnectSDKConstants.DefaultTokenUrl, content).Result;
             if (response.IsSuccessStatusCode)
             {
                 var responseString = await response.Content.ReadAsStringAsync();
@@ -322,7 +322,7 @@ namespace proxyServer.DorderixProConnect.Driver
         /// 3. Collects the files gathered by the search callback
         /// 4. Stops the search
         /// </summary>
-        /// <param name="camid">Zero-based camera index</param>
+        /// <param name="camid">One-based camera id</param>
         /// <param name="identifier">Device identifier</param>
         /// <param name="deviceSerialNo">Device serial number</param>
         /// <param name="_startTime">Start time for the search</param>
@@ -331,6 +331,7 @@ namespace proxyServer.DorderixProConnect.Driver
         private List<ClipInfoResponse> SetShowTime(string camid, string identifier, string deviceSerialNo, DateTime _startTime, DateTime _endTime)
         {
             _clipInfoResponse = new List<ClipInfoResponse>();
+            m_searchFileList.Clear();
 
             // save camid
             _camid = camid;
@@ -435,7 +436,7 @@ namespace proxyServer.DorderixProConnect.Driver
                 var clip = new ClipInfoResponse();
                 clip.starttime = m_searchFileList[i].StartTime;
                 clip.endtime = m_searchFileList[i].EndTime;
-                clip.camid = (int.Parse(_camid) + 1).ToString();
+                clip.camid = _camid;
                 clip.identifier = _identifier;
                 clip.recordtype = "continuous";
                 _clipInfoResponse.Add(clip);
