@@ -750,6 +750,13 @@ namespace proxyServer
                 return ErrorResponse($"Failed to send voice data: {ex.Message}", -1);
             }
         }
+        /// <summary>
+        /// Voice data from the /audioStream websocket.
+        /// </summary>
+        public override bool SendVoiceTalkStreamData(string streamingId, string devSerial, byte[] data)
+        {
+            return (int)Newtonsoft.Json.Linq.JObject.Parse(SendVoiceTalkStreamData(streamingId, data))["errorCode"] == 0;
+        }
         public override string AudioAnnoucementControl(string cameraId, bool state, string connectionType)
         {
             return AudioAnnoucementControl(cameraId, state);

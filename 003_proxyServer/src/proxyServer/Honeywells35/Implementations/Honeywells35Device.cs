@@ -94,12 +94,11 @@ namespace proxyServer.Honeywells35.Implementations
         }
 
         /// <summary>
-        /// The handle is ignored; this quits the whole SDK without resetting _isInitialized, so a
-        /// later Initialize returns true without reinitializing.
+        /// The handle is ignored; this quits the whole SDK, so a later Initialize starts it again.
         /// </summary>
         public void DisconnectDevice(IntPtr deviceHandle)
         {
-            Honeywells35SDKImports.sdks_dev_quit();
+            Cleanup();
         }
 
         public string GetDeviceInfo(IntPtr deviceHandle)

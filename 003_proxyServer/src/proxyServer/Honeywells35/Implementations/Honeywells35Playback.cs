@@ -14,6 +14,7 @@ namespace proxyServer.Honeywells35.Implementations
     public class Honeywells35Playback : IHoneywells35Playback, IDisposable
     {
         private static readonly ConcurrentDictionary<string, PortDetails> _portDetailsMap = new ConcurrentDictionary<string, PortDetails>();
+        private static readonly ConcurrentDictionary<string, string> _streamingIds = new ConcurrentDictionary<string, string>();
         private static readonly ConcurrentDictionary<IntPtr, Honeywells35SDKImports.SDK_STREAM_CB> _deviceCallbacks = new ConcurrentDictionary<IntPtr, Honeywells35SDKImports.SDK_STREAM_CB>();
         private Honeywells35SDKImports.SDK_STREAM_CB _streamCallback;
         private static readonly object _lockObject = new object();
@@ -24,15 +25,15 @@ namespace proxyServer.Honeywells35.Implementations
         }
 
         /// <summary>
-        /// Runs on an SDK thread. Like the live callback, it routes every frame to the first
-        /// registered streaming ID, whatever handle or p_obj it receives.
+        /// Runs on an SDK thread. Like the live callback, it routes each frame by the device handle
+        /// and stream handle it receives.
         /// </summary>
         private unsafe void OnPlaybackStreamData(uint handle, int stream_id, IntPtr p_data, IntPtr p_obj)
         {
             try
             {
-                // Retrieve streaming ID from port details map
-                var streamingId = _portDetailsMap.Keys.FirstOrDefault();
+                // Retrieve streaming ID of this stream
+                _streamingIds.TryGetValue($"{handle}:{stream_id}", out var streamingId);
                 if (string.IsNullOrEmpty(streamingId))
                 {
                     Logger.Log("No streaming ID found in playback callback", LogType.Error);
@@ -224,6 +225,7 @@ namespace proxyServer.Honeywells35.Implementations
                     {
                         throw new Exception($"Failed to start playback. Error code: {streamHandle}");
                     }
+                    _streamingIds[$"{(uint)deviceHandle}:{streamHandle}"] = streamingId;
 
                     return streamHandle;
                 }
@@ -235,8 +237,7 @@ namespace proxyServer.Honeywells35.Implementations
         }
 
         /// <summary>
-        /// Never throws, so it can be called during cleanup. Removing the map entry also nulls this
-        /// instance's delegate, so later StartPlayback calls on the instance pass null.
+        /// Never throws, so it can be called during cleanup.
         /// </summary>
         public void StopPlayback(IntPtr deviceHandle, int streamId)
         {
@@ -249,11 +250,8 @@ namespace proxyServer.Honeywells35.Implementations
             {
                 Honeywells35SDKImports.sdks_dev_pb_stop((uint)deviceHandle, streamId);
                 
-                // Remove callback from dictionary
-                if (_deviceCallbacks.TryRemove(deviceHandle, out _))
-                {
-                    _streamCallback = null;
-                }
+                // Remove callback from dictionary; this instance keeps its delegate for later starts
+                _deviceCallbacks.TryRemove(deviceHandle, out _);
             }
             catch (Exception ex)
             {

@@ -20,6 +20,10 @@ namespace proxyServer.Honeywells35.Implementations
         /// </summary>
         private static readonly ConcurrentDictionary<string, PortDetails> _portDetailsMap = new ConcurrentDictionary<string, PortDetails>();
         /// <summary>
+        /// Streaming ID of each SDK stream, keyed by "device handle:stream handle".
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, string> _streamingIds = new ConcurrentDictionary<string, string>();
+        /// <summary>
         /// Holds the delegate handed to native code so that it stays reachable for as long as that
         /// device's stream may call back.
         /// </summary>
@@ -30,8 +34,7 @@ namespace proxyServer.Honeywells35.Implementations
         public Honeywells35Streaming()
         {
             // A single delegate per instance serves every stream started through it. The callback
-            // identifies the target only through the port map, not through the arguments it
-            // receives.
+            // finds the target stream by the handle and stream id it receives.
             _streamCallback = (handle, stream_id, p_data, p_obj) => OnStreamData(handle, stream_id, p_data, p_obj);
         }
 
@@ -72,6 +75,7 @@ namespace proxyServer.Honeywells35.Implementations
                         throw new Exception($"Failed to start live stream. Error code: {streamHandle}");
                     }
 
+                    _streamingIds[$"{(uint)deviceHandle}:{streamHandle}"] = streamingId;
                     Logger.Log($"Started live stream - Streaming ID: {streamingId}, Stream Handle: {streamHandle}");
                     return streamHandle;
                 }
@@ -99,14 +103,8 @@ namespace proxyServer.Honeywells35.Implementations
             {
                 Honeywells35SDKImports.sdks_dev_live_stop((uint)deviceHandle, streamId);
                 
-                // Remove callback from dictionary
-                if (_deviceCallbacks.TryRemove(deviceHandle, out _))
-                {
-                    // Clears this instance's delegate even when the removed entry came from
-                    // another instance. After that, StartLiveStream on this instance passes null
-                    // to the SDK.
-                    _streamCallback = null;
-                }
+                // Remove callback from dictionary; this instance keeps its delegate for later starts
+                _deviceCallbacks.TryRemove(deviceHandle, out _);
                 
                 Logger.Log($"Stopped live stream - Stream Handle: {streamId}");
             }
@@ -293,11 +291,9 @@ namespace proxyServer.Honeywells35.Implementations
         {
             try
             {
-                // Takes whichever streaming ID the dictionary enumerates first, ignoring handle,
-                // stream_id and p_obj. With several registered streams, frames may go to an
-                // arbitrary one.
-                var streamingId = _portDetailsMap.Keys.FirstOrDefault();
-                // An empty map yields null here, and the frame is dropped.
+                // The stream this frame belongs to, found by device handle and stream handle.
+                _streamingIds.TryGetValue($"{handle}:{stream_id}", out var streamingId);
+                // An unknown stream yields null here, and the frame is dropped.
                 if (string.IsNullOrEmpty(streamingId))
                 {
                     Logger.Log($"No streaming ID found for handle: {handle}", LogType.Error);
