@@ -865,7 +865,7 @@ bool flag, string streamingid, int startPort, int endPort, StreamingMediaType st
                         Logger.Log($"Playback snapshot - RequestedTime: {timestp}", LogType.Default);
                         
                         // Use Snapshort interface for playback snapshots
-                        string snapshotResult = _snapshort.GetSnapshot(_deviceHandle, eneoChannel, 0, timestamp);
+                        string snapshotResult = _snapshort.GetSnapshot(_deviceHandle, eneoChannel, 0, time: timestamp);
                         
                         // A result starting with "{" is a JSON error object. Anything else is
                         // taken as the snapshot payload.

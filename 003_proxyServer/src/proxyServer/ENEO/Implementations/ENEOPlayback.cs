@@ -188,7 +188,7 @@ namespace proxyServer.ENEO.Implementations
         }
 
         /// <summary>
-        /// Returns 0 on success and throws on any failure. The streamingId must be unique among the
+        /// Returns the native session handle on success and throws on any failure. The streamingId must be unique among the
         /// live sessions of this instance.
         /// </summary>
         public int StartPlayback(IntPtr deviceHandle, int channel, int streamType, string startTime, string endTime, string streamingId)
@@ -273,7 +273,7 @@ namespace proxyServer.ENEO.Implementations
                     _streamingIdToSessionId[streamingId] = sessionHandle;
                     _playbackActive[streamingId] = true;
                     Logger.Log($"[PLAYBACK][OK] Started playback streamingId:{streamingId} sessionId:{sessionHandle}", LogType.Default);
-                    return 0; //made playbacek StartPlayback int 0 for sucess
+                    return (int)sessionHandle;
                 }
                 catch (Exception ex)
                 {

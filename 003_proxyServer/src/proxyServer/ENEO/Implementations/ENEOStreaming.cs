@@ -37,7 +37,7 @@ namespace proxyServer.ENEO.Implementations
 
         /// <summary>
         /// Throws on a zero device handle, a blank ID or an ID that is already in the map. Returns
-        /// 0 on success and throws when the native start fails.
+        /// the native session handle on success and throws when the native start fails.
         /// </summary>
         public int StartLiveStream(IntPtr deviceHandle, int channel, int streamType, string streamingId)
         {
@@ -95,7 +95,7 @@ namespace proxyServer.ENEO.Implementations
                     _sessionMap[streamingId] = handle;
                     _sessionIdToStreamingId[handle] = streamingId;
                     Logger.Log($"Started live stream - Streaming ID: {streamingId}, Session ID: {handle}", LogType.Default);
-                    return 0;
+                    return (int)handle;
                 }
                 catch (Exception ex)
                 {
