@@ -51,7 +51,7 @@ namespace proxyServer
         var playIdsToStop = playIdsMap.Keys.Where(key => key.Contains(cameraIdentifier)).ToList();
         foreach (var playId in playIdsToStop)
         {
-          StopRealPlay(streamingid);
+          StopRealPlay(playId);
         }
 
         // Underscores around the identifier restrict the match to the camera segment of keys built
@@ -113,7 +113,7 @@ namespace proxyServer
       }
     }
     /// <summary>
-    /// Runs when the last viewer of a live stream disconnects: stops the real play and drops the stream's port entry.
+    /// Runs when the TCP helper finds a viewer of the live stream gone: stops the real play, drops the stream's port entry and stops its TCP server.
     /// </summary>
     private System.Threading.Tasks.Task ReleaseDeviceResources(string streamId)
     {

@@ -157,6 +157,7 @@ namespace proxyServer
 
             dynamic response = new JObject();
 
+            snapComplete = snapError = false;
             // A failed request returns an empty JSON array rather than an error object.
             if (!NETClient.SnapPictureEx(_LoginID, pstuSnapParams, IntPtr.Zero))
             {
@@ -164,8 +165,8 @@ namespace proxyServer
             }
             else
             {
-                // buf holds whatever the receive callback last stored; this method does not wait
-                // on snapComplete before reading it.
+                // The picture arrives on SnapRevCallBack; wait up to m_WaitTime for it.
+                for (int i = 0; i < m_WaitTime / 100 && !snapComplete && !snapError; i++) System.Threading.Thread.Sleep(100);
                 response.buffer = buf;
                 Console.WriteLine("Buffer: " + buf);
 

@@ -107,12 +107,15 @@ namespace proxyServer
             m_RealDataCallBackEx2 = new fRealDataCallBackEx2(RealDataCallBackEx);
             m_fDataCallBack = PlaybackDataCallBack;
             m_fOriDataCallBack = PlaybackDataCallBack;
+            _SnapRevCallBack = SnapRevCallBack;
+            cbTimeDownLoadPos = DownLoadPosCallBack;
             try
             {
-                // Registers the disconnect and auto-reconnect handlers once per instance; failures
+                // Registers the disconnect, auto-reconnect and snapshot handlers once per instance; failures
                 // here are swallowed, so a missing SDK does not stop construction.
                 NETClient.Init(m_DisConnectCallBack, IntPtr.Zero, null);
                 NETClient.SetAutoReconnect(m_ReConnectCallBack, IntPtr.Zero);
+                NETClient.SetSnapRevCallBack(_SnapRevCallBack, IntPtr.Zero);
             }
             catch (Exception)
             { }
@@ -133,8 +136,6 @@ namespace proxyServer
             // must fit in UInt16 or Convert throws.
             _LoginID = NETClient.LoginWithHighLevelSecurity(deviceIP.Trim(), Convert.ToUInt16(deviceSDKPort), deviceUser.Trim(), devicePassword.Trim(), EM_LOGIN_SPAC_CAP_TYPE.TCP, IntPtr.Zero, ref m_DeviceInfo);
             Console.WriteLine("_LoginID :: " + _LoginID.ToString());
-            // Runs before the login check, so it executes even when login failed.
-            syncNTP();
             if (IntPtr.Zero == _LoginID)
             {
                 status = false;
@@ -146,6 +147,7 @@ namespace proxyServer
                 deviceConnectionState = false;
                 return resp;
             }
+            syncNTP();
             // Channels are reported 1-based: a device with nChanNum of 4 adds 1, 2, 3, 4. The list
             // is never cleared, so repeated connects append duplicates.
             for (int nIndex = 0; nIndex < m_DeviceInfo.nChanNum; nIndex++)
