@@ -30,7 +30,7 @@ namespace Program.Tests.Torrolor
                 args = new[] { "dev1", Port.ToString(), $"http://127.0.0.1:{callbackPort}/", "127.0.0.1", "8000", User, password, events ? "true" : "false" };
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Torrolor.exe");
             Process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" " + string.Join(" ", args))
-            { UseShellExecute = false, RedirectStandardOutput = true });
+            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
         }
 
         static int FreePort()
