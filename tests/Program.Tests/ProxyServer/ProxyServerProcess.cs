@@ -130,7 +130,7 @@ namespace Program.Tests.ProxyServer
 
         public void Dispose()
         {
-            try { if (!Process.HasExited) Process.Kill(); Process.WaitForExit(5000); } catch (InvalidOperationException) { }
+            try { if (!Process.HasExited) Process.Kill(); Process.WaitForExit(5000); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
             Callback.Dispose();
             if (copyRoot != null) try { Directory.Delete(copyRoot, true); } catch (IOException) { }
         }

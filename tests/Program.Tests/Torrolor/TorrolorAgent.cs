@@ -86,7 +86,7 @@ namespace Program.Tests.Torrolor
 
         public void Dispose()
         {
-            try { if (!Process.HasExited) Process.Kill(); } catch (InvalidOperationException) { }
+            try { if (!Process.HasExited) Process.Kill(); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
             Process.Dispose();
             callback.Close();
         }
