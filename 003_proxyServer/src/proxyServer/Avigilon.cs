@@ -200,9 +200,7 @@ namespace proxyServer
                     _connectedNVR = nvr;
                 }
 
-                // The login result is not checked; the second connected test repeats the first and
-                // cannot fail at this point.
-                _connect.Login(deviceUser.Trim(), devicePassword.Trim());
+                connected = _connect.Login(deviceUser.Trim(), devicePassword.Trim());
 
                 if (!connected)
                 {
@@ -1081,7 +1079,7 @@ namespace proxyServer
                 switch (action)
                 {
                     case "L":
-                        // Direction codes passed to Move: up 0, down 1, left 2, right 3.
+                        // Direction codes passed to Move: up 0, down 4, left 2, right 3.
                         success = _ptz?.Move(cameraIdentifier, 2, (int)momemtSpeed) is true;
                         break;
                     case "R":
@@ -1091,7 +1089,7 @@ namespace proxyServer
                         success = _ptz?.Move(cameraIdentifier, 0, (int)momemtSpeed) is true;
                         break;
                     case "D":
-                        success = _ptz?.Move(cameraIdentifier, 1, (int)momemtSpeed) is true;
+                        success = _ptz?.Move(cameraIdentifier, 4, (int)momemtSpeed) is true;
                         break;
                     case "Z+":
                     case "Z%2B":
@@ -1716,10 +1714,9 @@ namespace proxyServer
                     return preconditionCheck.ErrorResponse;
                 }
 
-                // A body that is not a JSON object returns null rather than an error response.
                 if (!IsJsonRequest(requestBody))
                 {
-                    return null;
+                    return BuildResponse("EventSubscribe", null, -2, "A JSON body is required", true, null, null, true);
                 }
 
                 return ProcessEnhancedSubscription(requestBody);
