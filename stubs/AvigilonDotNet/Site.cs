@@ -1,9 +1,20 @@
-// Stand-in behaviour for the AvigilonDotNet SDK (types in AvigilonDotNet.cs): a simulated site instead of the real network video recorder.
-// One NVR with a camera (microphone, speaker), a PTZ camera and a relay; a fourth camera connects after LateDeviceDelay; a text source,
-// bookmarks, an alarm, licence info and an event log over the last six hours; one backup archive. Events are raised on the
-// SynchronizationContext that created the control center (the UI thread of a WinForms caller), else on the stand-in's own thread.
+// Stand-in for the AvigilonDotNet SDK's site (types in AvigilonDotNet.cs, streams in Streams.cs): the control center, one simulated NVR
+// and one backup archive instead of the real network video recorder; not the vendor's code.
+// The NVR answers on a loopback address, port 38880: auto-discovered when SdkInitParams.AutoDiscoverNvrs is set, else found 200 ms after
+// AddNvr. Login admin / avigilon (anything else: LoginResult.Failed); browsing, streams and queries need no login, commanding a device
+// (PTZ, relay, speaker) does. Devices, entities in this order: "1001" Entrance: camera Cam1 (JPEG and H.264), "Cam1 PTZ", relay output
+// "Cam1 Relay", "Cam1 Microphone", "Cam1 Speaker"; "1002" Yard: camera Cam2 (H.264 only); "1003" Loading Dock: camera Cam3 (H.264 only),
+// which connects LateDeviceDelay after the NVR is found. A camera's entity id is its device's id, the others' "<device id>-<n>".
+// The record of the last 24 hours (UTC): motion on the k-th camera at every full 10 minutes + 2k minutes for 30 s, recording in hourly
+// segments, alarm "Cam1 Alarm" triggered at every full hour. Text source "pos1" (POS 1) with a transaction every 30 minutes over the
+// last 6 hours, bookmarks "bm1" Shift change and "bm2" Delivery, licence info, and the archive, which holds devices 1001 and 1002.
+// Queries run on their own thread; each Execute delivers the next page. Events are raised on the SynchronizationContext that created
+// the control center (the UI thread of a WinForms caller), else on the thread that causes them (the stand-in's own, or the caller's). What the devices do (PTZ moves, relay triggers, audio
+// played on a speaker) is appended to <temp>/AvigilonDotNet-<process id>.log. Dispose and Shutdown log out and forget the NVRs; the
+// control center stays usable, so a later AddNvr and Login work again.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -12,6 +23,28 @@ using System.Threading;
 
 namespace AvigilonDotNet
 {
+    internal static class Sim
+    {
+        internal static readonly string JournalPath = Path.Combine(Path.GetTempPath(), "AvigilonDotNet-" + Process.GetCurrentProcess().Id + ".log");
+        static readonly object s_lock = new object();
+
+        internal static void Journal(string line)
+        {
+            lock (s_lock) File.AppendAllText(JournalPath, DateTime.UtcNow.ToString("o") + " " + line + "\n");
+        }
+
+        /// <summary>Runs an SDK callback on its own thread, as the SDK raises its events.</summary>
+        internal static void Background(Action action, int delayMs = 0)
+        {
+            new Thread(() => { Thread.Sleep(delayMs); try { action(); } catch (Exception) { } }) { IsBackground = true }.Start();
+        }
+
+        internal static DateTime Utc(DateTime t) => t.Kind == DateTimeKind.Utc ? t : t.ToUniversalTime();
+        internal static DateTime Floor(DateTime t, TimeSpan step) => new DateTime(t.Ticks - t.Ticks % step.Ticks, DateTimeKind.Utc);
+        internal static DateTime RecordedFrom => DateTime.UtcNow.AddHours(-24);
+        internal static bool IsRecorded(DateTime t) => t >= RecordedFrom && t <= DateTime.UtcNow.AddSeconds(1);
+    }
+
     public class SiteControlCenter : IAvigilonControlCenter
     {
         static readonly List<SiteControlCenter> s_instances = new List<SiteControlCenter>();
@@ -37,21 +70,25 @@ namespace AvigilonDotNet
         SiteControlCenter(SdkInitParams p)
         {
             if (p.AutoDiscoverNvrs)
-                m_nvrs.Add(new SiteNvr(this, IPAddress.Loopback, "Site NVR"));
+                m_nvrs.Add(new SiteNvr(this, IPAddress.Loopback));
             m_archives.Add(new SiteFileArchive(this, Path.Combine(Path.GetTempPath(), "site-backup")));
         }
 
-        public bool Disposed { get; private set; }
         public int DefaultNvrPortNumber => 38880;
-        public float GlobalAudioVolume { get; set; } = 1f;
+        public float GlobalAudioVolume { get; set; } = 50f;
         public List<INvr> Nvrs { get { lock (m_nvrs) return new List<INvr>(m_nvrs); } }
         public List<IFileArchive> FileArchives => new List<IFileArchive>(m_archives);
 
         public AvgError AddNvr(IPEndPoint endPoint)
         {
-            lock (m_nvrs)
-                if (GetNvr(endPoint.Address) == null)
-                    m_nvrs.Add(new SiteNvr(this, endPoint.Address, "NVR " + endPoint.Address));
+            if (endPoint == null) return AvgError.Failure;
+            // Only the loopback NVR answers; another address is never found, as an unreachable one.
+            if (IPAddress.IsLoopback(endPoint.Address) && endPoint.Port == DefaultNvrPortNumber)
+                Sim.Background(() =>
+                {
+                    lock (m_nvrs)
+                        if (GetNvr(endPoint.Address) == null) m_nvrs.Add(new SiteNvr(this, endPoint.Address));
+                }, 200);
             return AvgError.Success;
         }
 
@@ -70,16 +107,17 @@ namespace AvigilonDotNet
         public AvgError CreateStreamCallback(IEntity entity, IStreamGroup group, MediaCoding coding, out IStreamCallback callback)
         {
             callback = null;
-            if (!(entity is SiteCamera) || !(group is SiteStreamGroup g) || g.Disposed) return AvgError.NotSupported;
-            callback = new SiteStreamCallback((SiteCamera)entity, g, coding);
+            if (!(entity is SiteCamera camera) || !(group is SiteStreamGroup g) || g.Disposed) return AvgError.NotFound;
+            if ((coding & MediaCoding.Jpeg) != 0 && !camera.Jpeg) return AvgError.NotSupported;
+            callback = new SiteStreamCallback(camera, g, coding);
             return AvgError.Success;
         }
 
         public AvgError CreateStreamWindow(IEntity entity, IStreamGroup group, out IStreamWindow window)
         {
             window = null;
-            if (!(entity is SiteCamera) || !(group is SiteStreamGroup g) || g.Disposed) return AvgError.NotSupported;
-            window = new SiteStreamWindow((SiteCamera)entity, g);
+            if (!(entity is SiteCamera camera) || !(group is SiteStreamGroup g) || g.Disposed) return AvgError.NotFound;
+            window = new SiteStreamWindow(camera, g);
             return AvgError.Success;
         }
 
@@ -96,16 +134,15 @@ namespace AvigilonDotNet
 
         public void Dispose()
         {
-            Disposed = true;
-            foreach (INvr nvr in Nvrs) ((SiteNvr)nvr).Stop();
+            List<INvr> nvrs;
+            lock (m_nvrs) { nvrs = new List<INvr>(m_nvrs); m_nvrs.Clear(); }
+            foreach (SiteNvr nvr in nvrs) { nvr.Logout(); nvr.Stop(); }
         }
 
         internal void Raise(Action raise)
         {
-            if (Disposed) return;
-            if (m_context == null) { raise(); return; }
-            try { m_context.Post(_ => { if (!Disposed) raise(); }, null); }
-            catch (Exception) { }
+            if (m_context == null) raise();
+            else try { m_context.Post(_ => raise(), null); } catch (Exception) { }
         }
     }
 
@@ -115,18 +152,17 @@ namespace AvigilonDotNet
         readonly List<SiteDevice> m_devices = new List<SiteDevice>();
         readonly List<ITextSource> m_textSources = new List<ITextSource>();
         readonly List<IBookmark> m_bookmarks = new List<IBookmark>();
-        readonly List<SiteEvent> m_events = new List<SiteEvent>();
         internal readonly List<ITransaction> Transactions = new List<ITransaction>();
-        protected readonly DateTime Now = new DateTime(DateTime.UtcNow.Ticks / TimeSpan.TicksPerMinute * TimeSpan.TicksPerMinute, DateTimeKind.Utc);
+        protected readonly DateTime Now = Sim.Floor(DateTime.UtcNow, TimeSpan.FromMinutes(1));
+        volatile bool m_stopped;
 
         protected SiteDataStore(SiteControlCenter site, string uuidSeed)
         {
             Site = site;
             using (var md5 = System.Security.Cryptography.MD5.Create())
                 DataStoreUuid = new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(uuidSeed))).ToString();
-            AddDevice(new SiteDevice(this, "1", "Lobby Camera", EntityType.Camera, EntityType.Microphone, EntityType.Speaker));
-            AddDevice(new SiteDevice(this, "2", "Parking PTZ", EntityType.Camera, EntityType.PTZ));
-            AddDevice(new SiteDevice(this, "3", "Door Relay", EntityType.DigitalInput, EntityType.DigitalOutput));
+            AddDevice(new SiteDevice(this, "1001", "Entrance", "Cam1", true, EntityType.PTZ, EntityType.DigitalOutput, EntityType.Microphone, EntityType.Speaker));
+            AddDevice(new SiteDevice(this, "1002", "Yard", "Cam2", false));
             m_textSources.Add(new SiteTextSource("pos1", "POS 1"));
             for (int i = 0; i < 12; ++i)
             {
@@ -143,6 +179,7 @@ namespace AvigilonDotNet
         public List<ITextSource> TextSources => new List<ITextSource>(m_textSources);
         public List<IBookmark> Bookmarks => new List<IBookmark>(m_bookmarks);
         public IDevice GetDeviceById(string id) { lock (m_devices) return m_devices.Find(d => d.DeviceId == id); }
+        public IEntity GetEntityById(string id) => Devices.SelectMany(d => d.Entities).FirstOrDefault(e => e.DeviceId == id);
         public ITextSource GetTextSourceById(string id) => m_textSources.Find(t => t.TextSourceId == id);
         public IBookmark GetBookmarkById(string id) => m_bookmarks.Find(b => b.BookmarkId == id);
         public event UuidHandler DeviceListAdd;
@@ -152,29 +189,35 @@ namespace AvigilonDotNet
         public event UuidHandler BookmarkRemove;
         public event VoidHandler InfoChanged;
 
-        internal List<SiteEvent> Events { get { lock (m_events) return new List<SiteEvent>(m_events); } }
-
-        /// <summary>Connects a device: its entities and their motion and recording history join the store.</summary>
         protected void AddDevice(SiteDevice device)
         {
             lock (m_devices) m_devices.Add(device);
-            lock (m_events)
-            {
-                foreach (IEntity e in device.Entities)
-                    if (e.Type == EntityType.Camera)
-                        for (int k = 0; k < 36; ++k)
-                        {
-                            DateTime t = Now.AddHours(-6).AddMinutes(10 * k + int.Parse(device.DeviceId));
-                            m_events.AddRange(SiteEvent.Pair(e, EventCategory.Recording, EventType.RecordEvent, EventType.StopRecordingEvent, t.AddSeconds(-5), t.AddSeconds(60)));
-                            m_events.AddRange(SiteEvent.Pair(e, EventCategory.Motion, EventType.MotionStart, EventType.MotionEnd, t, t.AddSeconds(45)));
-                        }
-                m_events.Sort((a, b) => a.TimeStamp.CompareTo(b.TimeStamp));
-            }
-            Site.Raise(() => { DeviceListAdd?.Invoke(device.DeviceId); InfoChanged?.Invoke(); });
+            Raise(() => { DeviceListAdd?.Invoke(device.DeviceId); InfoChanged?.Invoke(); });
         }
 
-        protected void AddEvent(SiteEvent e) { lock (m_events) m_events.Add(e); }
-        protected void RaiseInfoChanged() => Site.Raise(() => InfoChanged?.Invoke());
+        /// <summary>Raises an event of this store's objects, unless the store has been forgotten by its control center.</summary>
+        internal void Raise(Action raise) => Site.Raise(() => { if (!m_stopped) raise(); });
+        protected void RaiseInfoChanged() => Raise(() => InfoChanged?.Invoke());
+        internal virtual void Stop() => m_stopped = true;
+
+        /// <summary>The recorded events of the last 24 hours, made from the clock and the cameras connected now, in time order.</summary>
+        internal List<SiteEvent> Events(DateTime from, DateTime to)
+        {
+            DateTime now = DateTime.UtcNow, first = from > Sim.RecordedFrom ? from : Sim.RecordedFrom, last = to < now ? to : now;
+            DateTime hour0 = Sim.Floor(first.AddHours(-1), TimeSpan.FromHours(1));
+            List<SiteEvent> events = new List<SiteEvent>();
+            List<SiteCamera> cameras = Devices.SelectMany(d => d.Entities).OfType<SiteCamera>().ToList();
+            for (int k = 0; k < cameras.Count; ++k)
+            {
+                for (DateTime t = hour0.AddMinutes(2 * k); t <= last; t = t.AddMinutes(10))
+                    events.AddRange(SiteEvent.Pair(cameras[k], EventCategory.Motion, EventType.MotionStart, EventType.MotionEnd, t, t.AddSeconds(30)));
+                for (DateTime t = hour0; t <= last; t = t.AddHours(1))
+                    events.AddRange(SiteEvent.Pair(cameras[k], EventCategory.Recording, EventType.RecordContinuous, EventType.StopRecordingContinuous, t, t.AddHours(1)));
+            }
+            for (DateTime t = hour0; t <= last; t = t.AddHours(1))
+                events.Add(new SiteEvent(null, EventCategory.Alarm, EventType.AlarmTriggered, t, "Alarm " + SiteNvr.AlarmName + " triggered", true) { AlarmName = SiteNvr.AlarmName });
+            return events.Where(e => e.TimeStamp >= first && e.TimeStamp <= last).OrderBy(e => e.TimeStamp).ToList();
+        }
 
         public IQuery QueryEventsAll(EventLinkMode linkMode, bool inclLinked) =>
             new SiteQuery(this, QuerySearch.EventsAll) { LinkMode = linkMode, InclLinked = inclLinked };
@@ -197,35 +240,32 @@ namespace AvigilonDotNet
 
     public class SiteNvr : SiteDataStore, INvr
     {
+        internal const string User = "admin", Password = "avigilon", AlarmName = "Cam1 Alarm";
         public static TimeSpan LateDeviceDelay = TimeSpan.FromSeconds(2);
         readonly SiteLicense m_license = new SiteLicense();
         readonly List<IAlarm> m_alarms;
-        Timer m_lateDevice;
+        readonly Timer m_lateDevice;
 
-        internal SiteNvr(SiteControlCenter site, IPAddress address, string name) : base(site, name + " " + address)
+        internal SiteNvr(SiteControlCenter site, IPAddress address) : base(site, "Site NVR " + address)
         {
-            Name = name;
             Address = address;
-            SiteAlarm alarm = new SiteAlarm(site, "Door forced", Now.AddMinutes(-20));
-            m_alarms = new List<IAlarm> { alarm };
-            AddEvent(new SiteEvent(null, EventCategory.Alarm, EventType.AlarmTriggered, alarm.TriggerTime, alarm.Name, true));
-            m_license.CamerasInUse = Devices.Count(d => d.Entities.Any(e => e.Type == EntityType.Camera));
+            m_alarms = new List<IAlarm> { new SiteAlarm(this, AlarmName, Sim.Floor(DateTime.UtcNow, TimeSpan.FromHours(1))) };
+            m_license.CamerasInUse = Devices.Count;
             m_lateDevice = new Timer(_ => ConnectLateDevice_(), null, LateDeviceDelay, Timeout.InfiniteTimeSpan);
         }
 
         void ConnectLateDevice_()
         {
-            if (Site.Disposed) return;
-            AddDevice(new SiteDevice(this, "4", "Loading Dock Camera", EntityType.Camera));
+            AddDevice(new SiteDevice(this, "1003", "Loading Dock", "Cam3", false));
             m_license.CamerasInUse++;
-            m_license.Raise(Site);
+            Raise(m_license.RaiseInfoChanged);
         }
 
-        internal void Stop() => m_lateDevice.Dispose();
+        internal override void Stop() { base.Stop(); m_lateDevice.Dispose(); }
 
-        public string Name { get; }
+        public string Name => "Site NVR";
         public IPAddress Address { get; }
-        public Version NvrSoftwareVersion => new Version(6, 14, 0, 0);
+        public Version NvrSoftwareVersion => new Version(7, 14, 0, 0);
         public bool Authenticated { get; private set; }
         public string LastBackup { get; private set; } = "none";
         public List<IAlarm> Alarms => new List<IAlarm>(m_alarms);
@@ -234,24 +274,25 @@ namespace AvigilonDotNet
 
         public LoginResult Login(string userName, string password)
         {
-            if (string.IsNullOrEmpty(userName)) return LoginResult.Failed;
-            Authenticated = true;
-            Site.Raise(() => AuthenticatedChanged?.Invoke(true));
+            if (userName != User || password != Password) return LoginResult.Failed;
+            if (!Authenticated)
+            {
+                Authenticated = true;
+                Raise(() => AuthenticatedChanged?.Invoke(true));
+            }
             return LoginResult.Success;
         }
 
         public AvgError Logout()
         {
+            if (!Authenticated) return AvgError.NotConnected;
             Authenticated = false;
-            Site.Raise(() => AuthenticatedChanged?.Invoke(false));
+            Raise(() => AuthenticatedChanged?.Invoke(false));
             return AvgError.Success;
         }
 
-        public IEntity GetEntityById(string id) =>
-            Devices.SelectMany(d => d.Entities).FirstOrDefault(e => e.DeviceId == id);
-
         public IAudioInStream CreateAudioInStream(IEntityCamera camera, FormatParams format) =>
-            camera is SiteCamera c && c.Device.Entities.Any(e => e.Type == EntityType.Speaker) ? new SiteAudioIn() : null;
+            Authenticated && camera is SiteCamera c && c.Device.Store == this && c.Device.Has(EntityType.Speaker) ? new SiteAudioIn(c) : null;
 
         /// <summary>Checks the range and the camera ids; the simulated recorder records the job in LastBackup.</summary>
         public AvgError Backup(DateTime start, DateTime end, List<string> deviceIds, bool deleteOldestIfRequired)
@@ -286,27 +327,30 @@ namespace AvigilonDotNet
     {
         readonly List<IEntity> m_entities = new List<IEntity>();
 
-        internal SiteDevice(SiteDataStore store, string id, string name, params EntityType[] types)
+        /// <summary>A device with its camera first (the camera's entity id is the device id), then the other entities of the camera.</summary>
+        internal SiteDevice(SiteDataStore store, string id, string name, string camera, bool jpeg, params EntityType[] others)
         {
+            Store = store;
             DeviceId = id;
             Name = name;
-            for (int i = 0; i < types.Length; ++i)
+            m_entities.Add(new SiteCamera(this, id, camera, jpeg));
+            for (int i = 0; i < others.Length; ++i)
             {
-                string entityId = id + "-" + i;
-                string entityName = types[i] == EntityType.Camera ? name : name + " " + types[i];
-                m_entities.Add(types[i] == EntityType.Camera ? new SiteCamera(this, entityId, entityName)
-                    : types[i] == EntityType.PTZ ? new SitePtz(this, entityId, entityName)
-                    : types[i] == EntityType.DigitalOutput ? new SiteOutput(this, entityId, entityName)
-                    : new SiteEntity(this, types[i], entityId, entityName));
+                string entityId = id + "-" + (i + 1), entityName = camera + " " + (others[i] == EntityType.DigitalOutput ? "Relay" : others[i].ToString());
+                m_entities.Add(others[i] == EntityType.PTZ ? new SitePtz(this, entityId, entityName)
+                    : others[i] == EntityType.DigitalOutput ? new SiteOutput(this, entityId, entityName)
+                    : new SiteEntity(this, others[i], entityId, entityName));
             }
         }
 
+        internal SiteDataStore Store { get; }
         public string DeviceId { get; }
         public string Name { get; }
         public bool Valid => true;
         public bool Connected => true;
         public List<IEntity> Entities => new List<IEntity>(m_entities);
         public IEntity GetEntityById(string id) => m_entities.Find(e => e.DeviceId == id);
+        internal bool Has(EntityType type) => m_entities.Any(e => e.Type == type);
         public event VoidHandler InfoChanged;
         public event UuidHandler EntityListAdd;
     }
@@ -321,35 +365,58 @@ namespace AvigilonDotNet
         public string Owner => Device.Name;
         public bool Enabled => true;
         public event VoidHandler InfoChanged;
+
+        /// <summary>Logs what the device does; fails unless its NVR is logged in.</summary>
+        protected AvgError Act(string action)
+        {
+            if (!(Device.Store is SiteNvr nvr) || !nvr.Authenticated) return AvgError.NotConnected;
+            Sim.Journal(Name + " " + action);
+            return AvgError.Success;
+        }
     }
 
     public class SiteCamera : SiteEntity, IEntityCamera
     {
-        internal SiteCamera(SiteDevice device, string id, string name) : base(device, EntityType.Camera, id, name) { }
+        internal SiteCamera(SiteDevice device, string id, string name, bool jpeg) : base(device, EntityType.Camera, id, name) { Jpeg = jpeg; }
+        internal bool Jpeg { get; }
         public string DisplayName => Name;
         public IEntityPtz GetControllingPtz() => Device.Entities.OfType<IEntityPtz>().FirstOrDefault();
     }
 
     public class SitePtz : SiteEntity, IEntityPtz
     {
+        readonly HashSet<byte> m_presets = new HashSet<byte> { 1, 2, 3, 4 };
+
         internal SitePtz(SiteDevice device, string id, string name) : base(device, EntityType.PTZ, id, name) { }
+
         public PtzEntityCapabilities Capabilities => PtzEntityCapabilities.SupportContinuousPtz | PtzEntityCapabilities.SupportContinuousZoom;
-        public string LastCommand { get; private set; } = "";
-        AvgError Do_(string command) { LastCommand = command; return AvgError.Success; }
-        public AvgError MovePanTilt(PanTiltDirection d, float speed) => Do_("move " + d + " " + speed);
-        public AvgError StopPanTilt() => Do_("stop pan/tilt");
-        public AvgError StopZoom() => Do_("stop zoom");
-        public AvgError MoveZoom(bool zoomIn) => Do_(zoomIn ? "zoom in" : "zoom out");
-        public AvgError DoPtzPresetAction(PtzPresetAction action, byte preset) => Do_(action + " preset " + preset);
-        public AvgError PtzRelativeFov(RectangleF rect) => rect.Width > 0 && rect.Height > 0 ? Do_("fov " + rect) : AvgError.Failure;
-        public AvgError PtzContinuous(PtzMovement m, float pan, float tilt, float zoom) => Do_("continuous " + m);
+        public AvgError MovePanTilt(PanTiltDirection d, float speed) => speed > 0 && speed <= 1 ? Act($"MovePanTilt {d} {speed:0.##}") : AvgError.Failure;
+        public AvgError StopPanTilt() => Act("StopPanTilt");
+        public AvgError StopZoom() => Act("StopZoom");
+        public AvgError MoveZoom(bool zoomIn) => Act(zoomIn ? "MoveZoom in" : "MoveZoom out");
+        public AvgError PtzContinuous(PtzMovement m, float pan, float tilt, float zoom) => Act($"PtzContinuous {m} {pan:0.##} {tilt:0.##} {zoom:0.##}");
+
+        public AvgError DoPtzPresetAction(PtzPresetAction action, byte preset)
+        {
+            lock (m_presets)
+            {
+                if (action == PtzPresetAction.eCreate) m_presets.Add(preset);
+                else if (!m_presets.Contains(preset)) return AvgError.NotFound;
+            }
+            return Act($"Preset {action} {preset}");
+        }
+
+        public AvgError PtzRelativeFov(RectangleF rect)
+        {
+            if (rect.Width <= 0 || rect.Height <= 0 || rect.Left < 0 || rect.Top < 0 || rect.Right > 1 || rect.Bottom > 1) return AvgError.Failure;
+            return Act($"PtzRelativeFov {rect.X:0.##} {rect.Y:0.##} {rect.Width:0.##} {rect.Height:0.##}");
+        }
     }
 
     public class SiteOutput : SiteEntity, IEntityDigitalOutput
     {
         internal SiteOutput(SiteDevice device, string id, string name) : base(device, EntityType.DigitalOutput, id, name) { }
-        public int TriggerCount { get; private set; }
-        public AvgError Trigger() { TriggerCount++; return AvgError.Success; }
+        public AvgError Trigger() => Act("Trigger");
     }
 
     public class SiteTextSource : ITextSource
@@ -371,8 +438,8 @@ namespace AvigilonDotNet
 
     public class SiteAlarm : IAlarm
     {
-        readonly SiteControlCenter m_site;
-        internal SiteAlarm(SiteControlCenter site, string name, DateTime triggerTime) { m_site = site; Name = name; TriggerTime = triggerTime; }
+        readonly SiteNvr m_nvr;
+        internal SiteAlarm(SiteNvr nvr, string name, DateTime triggerTime) { m_nvr = nvr; Name = name; TriggerTime = triggerTime; }
         public string Name { get; }
         public DateTime TriggerTime { get; }
         public string State { get; private set; } = "Active";
@@ -387,7 +454,7 @@ namespace AvigilonDotNet
             State = "Acknowledged";
             AcknowledgeNote = note;
             AcknowledgePermission = permission;
-            m_site.Raise(() => InfoChanged?.Invoke());
+            m_nvr.Raise(() => InfoChanged?.Invoke());
             return AvgError.Success;
         }
 
@@ -395,7 +462,7 @@ namespace AvigilonDotNet
         {
             if (string.IsNullOrEmpty(note)) return AvgError.Failure;
             Notes = Notes.Length == 0 ? note : Notes + "; " + note;
-            m_site.Raise(() => InfoChanged?.Invoke());
+            m_nvr.Raise(() => InfoChanged?.Invoke());
             return AvgError.Success;
         }
     }
@@ -405,19 +472,18 @@ namespace AvigilonDotNet
         public int CameraChannels => 8;
         public int CamerasInUse { get; internal set; }
         public event VoidHandler InfoChanged;
-        internal void Raise(SiteControlCenter site) => site.Raise(() => InfoChanged?.Invoke());
+        internal void RaiseInfoChanged() => InfoChanged?.Invoke();
     }
 
     public class SiteEvent : IEvent
     {
-        internal SiteEvent(IEntity source, EventCategory category, EventType type, DateTime time, string message, bool isStart)
+        internal SiteEvent(SiteEntity source, EventCategory category, EventType type, DateTime time, string message, bool isStart)
         {
             Source = source; Category = category; Type = type; TimeStamp = time; IsStart = isStart;
-            Name = source != null ? source.Name : "";
             Message = message;
         }
 
-        internal static SiteEvent[] Pair(IEntity source, EventCategory category, EventType startType, EventType endType, DateTime start, DateTime end)
+        internal static SiteEvent[] Pair(SiteEntity source, EventCategory category, EventType startType, EventType endType, DateTime start, DateTime end)
         {
             SiteEvent s = new SiteEvent(source, category, startType, start, startType + " on " + source.Name, true) { LinkMode = EventLinkMode.After };
             SiteEvent e = new SiteEvent(source, category, endType, end, endType + " on " + source.Name, false) { LinkMode = EventLinkMode.Before, Linked = s };
@@ -425,17 +491,19 @@ namespace AvigilonDotNet
             return new[] { s, e };
         }
 
-        internal IEntity Source { get; }
+        internal SiteEntity Source { get; }
         internal SiteEvent Linked { get; private set; }
         internal bool IsStart { get; }
         public DateTime TimeStamp { get; }
         public EventType Type { get; }
         public EventCategory Category { get; }
         public EventLinkMode LinkMode { get; private set; }
-        public string Name { get; }
+        public string Name => Source?.Name ?? AlarmName ?? "";
         public string Message { get; }
+        public string DeviceId => Source?.DeviceId;
+        public string AlarmName { get; internal set; }
         internal bool IsFrom(List<string> ids) =>
-            ids == null || !ids.Any(id => id != "") || (Source is SiteEntity e && (ids.Contains(e.DeviceId) || ids.Contains(e.Device.DeviceId)));
+            ids == null || !ids.Any(id => id != "") || (Source != null && (ids.Contains(Source.DeviceId) || ids.Contains(Source.Device.DeviceId)));
     }
 
     class SiteEventsResult : IQueryResultEvents
@@ -548,11 +616,10 @@ namespace AvigilonDotNet
                 m_delivered.Add(result);
                 m_idle.Set();
             }
-            m_store.Site.Raise(() => ResultReceived?.Invoke(result, state));
+            m_store.Raise(() => ResultReceived?.Invoke(result, state));
         }
 
-        static DateTime Utc_(DateTime t) => t.Kind == DateTimeKind.Utc ? t : t.ToUniversalTime();
-        bool InRange_(DateTime t) => t >= Utc_(Start) && t <= Utc_(End);
+        bool InRange_(DateTime t) => t >= Sim.Utc(Start) && t <= Sim.Utc(End);
 
         List<object> MatchTransactions_() =>
             m_store.Transactions.Where(t => InRange_(t.TransactionStart) && (!Ids.Any(id => id != "") || Ids.Contains(t.TextSourceId))).Cast<object>().ToList();
@@ -569,12 +636,13 @@ namespace AvigilonDotNet
                 // Filtered event types are left out of the chosen categories.
                 case QuerySearch.EventsCategory: match = e => InRange_(e.TimeStamp) && (Categories.Count == 0 || Categories.Contains(e.Category)) && !FilteredTypes.Contains(e.Type); break;
                 case QuerySearch.EventsDeviceId: match = e => InRange_(e.TimeStamp) && e.IsFrom(Ids); break;
-                case QuerySearch.EventsActive: match = e => e.IsStart && (e.Linked == null || e.Linked.TimeStamp > now) && e.TimeStamp <= now; break;
+                // An alarm, which has no end, stays active until the next one an hour later.
+                case QuerySearch.EventsActive: match = e => e.IsStart && (e.Linked?.TimeStamp ?? e.TimeStamp.AddHours(1)) > now; break;
                 case QuerySearch.Recordings: match = e => InRange_(e.TimeStamp) && e.Category == EventCategory.Recording && e.IsFrom(Ids); break;
                 default: return Timeline_();
             }
             List<object> results = new List<object>();
-            foreach (SiteEvent e in m_store.Events.Where(match))
+            foreach (SiteEvent e in Events_().Where(match))
             {
                 if (e.LinkMode != EventLinkMode.None && (e.LinkMode & LinkMode) == 0) continue;
                 if (!InclLinked || e.Linked == null)
@@ -585,7 +653,10 @@ namespace AvigilonDotNet
             return results;
         }
 
-        /// <summary>Motion and recording spans of the chosen devices, their starts rounded down to the bucket size.</summary>
+        List<SiteEvent> Events_() => Search == QuerySearch.EventsAll || Search == QuerySearch.EventsActive
+            ? m_store.Events(DateTime.MinValue, DateTime.MaxValue) : m_store.Events(Sim.Utc(Start), Sim.Utc(End));
+
+        /// <summary>Motion and recording spans of the chosen devices that have ended, their starts rounded down to the bucket size.</summary>
         List<object> Timeline_()
         {
             long bucket;
@@ -595,8 +666,9 @@ namespace AvigilonDotNet
                 case TimelineEventPrecision.TimelineBucketSizeTenths: bucket = TimeSpan.TicksPerSecond / 10; break;
                 default: bucket = TimeSpan.TicksPerSecond * (long)Math.Pow(10, Precision - TimelineEventPrecision.TimelineBucketSize1); break;
             }
-            return m_store.Events
-                .Where(e => e.IsStart && e.Linked != null && (e.Category == EventCategory.Motion || e.Category == EventCategory.Recording) && InRange_(e.TimeStamp) && e.IsFrom(Ids))
+            DateTime now = DateTime.UtcNow;
+            return Events_()
+                .Where(e => e.IsStart && e.Linked != null && e.Linked.TimeStamp <= now && (e.Category == EventCategory.Motion || e.Category == EventCategory.Recording) && InRange_(e.TimeStamp) && e.IsFrom(Ids))
                 .Select(e => (object)new IQueryResultEvents.Result
                 {
                     originalEvent = new SiteEvent(e.Source, e.Category, e.Type, new DateTime(e.TimeStamp.Ticks / bucket * bucket, DateTimeKind.Utc), e.Message, true),
@@ -622,7 +694,7 @@ namespace AvigilonDotNet
             serialized = null;
             if (State == QueryState.Canceled) return AvgError.Failure;
             Func<IEnumerable<object>, string> list = l => string.Join(",", l.Select(o => Uri.EscapeDataString(o.ToString())));
-            serialized = string.Join("|", m_store.DataStoreUuid, Search, Utc_(Start).Ticks, Utc_(End).Ticks, (int)LinkMode, InclLinked,
+            serialized = string.Join("|", m_store.DataStoreUuid, Search, Sim.Utc(Start).Ticks, Sim.Utc(End).Ticks, (int)LinkMode, InclLinked,
                 list(Types.Cast<object>()), list(Categories.Cast<object>()), list(FilteredTypes.Cast<object>()), list(Ids), Precision, m_position);
             return AvgError.Success;
         }
@@ -645,161 +717,6 @@ namespace AvigilonDotNet
                 };
             }
             catch (Exception) { return null; }
-        }
-    }
-
-    /// <summary>A simulated picture: colour gradients with a bar that moves with the timestamp, and the camera name.</summary>
-    public class SiteFrame : IFrameImageRaw
-    {
-        readonly MediaCoding m_coding;
-        readonly string m_label;
-
-        public SiteFrame(Size size, PixelFormat defaultFormat, DateTime timestamp, MediaCoding coding = MediaCoding.Raw, string label = "")
-        {
-            Size = size; DefaultPixelFormat = defaultFormat; Timestamp = timestamp; m_coding = coding; m_label = label;
-        }
-
-        public Size Size { get; }
-        public DateTime Timestamp { get; }
-        public PixelFormat DefaultPixelFormat { get; }
-        public bool Disposed { get; private set; }
-
-        public byte[] GetAsArray(PixelFormat format, ushort stride)
-        {
-            int bpp = format == PixelFormat.PixelFormatGray8 ? 1 : format == PixelFormat.PixelFormatBgr24 ? 3 : 4;
-            int rowBytes = Math.Max(stride, Size.Width * bpp);
-            byte[] data = new byte[rowBytes * Size.Height];
-            int bar = (int)(Timestamp.Ticks / TimeSpan.TicksPerSecond % 10) * Size.Width / 10;
-            for (int y = 0; y < Size.Height; ++y)
-                for (int x = 0; x < Size.Width; ++x)
-                {
-                    byte b = (byte)(x * 255 / Math.Max(1, Size.Width - 1)), g = (byte)(y * 255 / Math.Max(1, Size.Height - 1));
-                    byte r = (byte)(Math.Abs(x - bar) < Size.Width / 20 ? 255 : 64);
-                    int o = y * rowBytes + x * bpp;
-                    if (bpp == 1) { data[o] = (byte)((r * 77 + g * 150 + b * 29) >> 8); continue; }
-                    data[o] = b; data[o + 1] = g; data[o + 2] = r;
-                    if (bpp == 4) data[o + 3] = 255;
-                }
-            return data;
-        }
-
-        public Bitmap ToBitmap()
-        {
-            Bitmap bmp = new Bitmap(Size.Width, Size.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-            var data = bmp.LockBits(new Rectangle(Point.Empty, Size), System.Drawing.Imaging.ImageLockMode.WriteOnly, bmp.PixelFormat);
-            byte[] pixels = GetAsArray(PixelFormat.PixelFormatBgr24, (ushort)data.Stride);
-            System.Runtime.InteropServices.Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
-            bmp.UnlockBits(data);
-            using (Graphics gr = Graphics.FromImage(bmp))
-                gr.DrawString(m_label + " " + Timestamp.ToString("u"), SystemFonts.DefaultFont, Brushes.White, 4, 4);
-            return bmp;
-        }
-
-        /// <summary>JPEG bytes for a JPEG stream, a small H.264 Annex-B access unit for an H.264 stream, else the raw pixels.</summary>
-        public byte[] GetAsArray()
-        {
-            if ((m_coding & MediaCoding.Jpeg) != 0)
-                using (Bitmap bmp = ToBitmap())
-                using (MemoryStream ms = new MemoryStream())
-                {
-                    bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                    return ms.ToArray();
-                }
-            if ((m_coding & MediaCoding.H264EmbeddedIFrame) != 0)
-                return new byte[] { 0, 0, 0, 1, 0x67, 0x42, 0xC0, 0x1E, 0, 0, 0, 1, 0x68, 0xCE, 0x3C, 0x80, 0, 0, 0, 1, 0x65, 0x88, 0x84, (byte)Timestamp.Second };
-            return GetAsArray(DefaultPixelFormat, 0);
-        }
-
-        public void Dispose() => Disposed = true;
-    }
-
-    public class SiteStreamGroup : IStreamGroup
-    {
-        readonly DateTime m_created = DateTime.UtcNow;
-        DateTime? m_position, m_start, m_end;
-        internal SiteStreamGroup(PlaybackMode mode) { Mode = mode; }
-        public PlaybackMode Mode { get; }
-        public bool Playing { get; private set; }
-        public bool Disposed { get; private set; }
-        public AvgError Play() { if (Disposed) return AvgError.Failure; Playing = true; return AvgError.Success; }
-        public AvgError SetCurrentPosition(DateTime position) { m_position = position; return AvgError.Success; }
-        public AvgError SetCurrentPositionWithBounds(DateTime start, DateTime end, DateTime position)
-        {
-            if (start > end || position < start || position > end) return AvgError.Failure;
-            m_start = start; m_end = end; m_position = position;
-            return AvgError.Success;
-        }
-        /// <summary>Live groups show the present; playback groups advance from the position set.</summary>
-        internal DateTime Now()
-        {
-            if (Mode == PlaybackMode.Live || m_position == null) return DateTime.UtcNow;
-            DateTime t = m_position.Value + (DateTime.UtcNow - m_created);
-            return m_end != null && t > m_end ? m_end.Value : t;
-        }
-        public void Dispose() { Disposed = true; Playing = false; }
-    }
-
-    public class SiteStreamCallback : IStreamCallback
-    {
-        readonly SiteCamera m_camera;
-        readonly SiteStreamGroup m_group;
-        internal SiteStreamCallback(SiteCamera camera, SiteStreamGroup group, MediaCoding coding) { m_camera = camera; m_group = group; StreamFrameType = coding; }
-        public bool Enable { get; set; }
-        public bool StreamPassThroughModeEnabled { get; set; }
-        public MediaCoding StreamFrameType { get; set; }
-        public Size OutputSize => new Size(320, 180);
-
-        /// <summary>About ten frames a second while enabled; null after the timeout otherwise.</summary>
-        public IFrame GetFrame(TimeSpan timeout)
-        {
-            if (!Enable || m_group.Disposed) { Thread.Sleep(timeout); return null; }
-            Thread.Sleep(TimeSpan.FromMilliseconds(Math.Min(100, timeout.TotalMilliseconds)));
-            return new SiteFrame(OutputSize, PixelFormat.PixelFormatBgr24, m_group.Now(), StreamFrameType, m_camera.Name);
-        }
-        public void Dispose() => Enable = false;
-    }
-
-    public class SiteStreamWindow : IStreamWindow
-    {
-        bool m_audio, m_audioOut;
-        internal SiteStreamWindow(SiteCamera camera, SiteStreamGroup group) { Camera = camera; Group = group; }
-        internal SiteCamera Camera { get; }
-        internal SiteStreamGroup Group { get; }
-        public bool Enable { get; set; } = true;
-        public bool AudioPresent => Camera.Device.Entities.Any(e => e.Type == EntityType.Microphone);
-        public bool AudioOutPresent => Camera.Device.Entities.Any(e => e.Type == EntityType.Speaker);
-        public bool EnableAudio { get => m_audio; set => m_audio = value && AudioPresent; }
-        public bool EnableAudioOut { get => m_audioOut; set => m_audioOut = value && AudioOutPresent; }
-        public bool Disposed { get; private set; }
-        public event VoidHandler AudioAvailable;
-        public event VoidHandler AudioOutAvailable;
-        internal SiteFrame Frame() => new SiteFrame(new Size(320, 180), PixelFormat.PixelFormatBgr24, Group.Now(), MediaCoding.Raw, Camera.Name);
-        public void Dispose() { Disposed = true; m_audio = m_audioOut = false; }
-    }
-
-    public class SiteAudioIn : IAudioInStream
-    {
-        public long BytesReceived { get; private set; }
-        public bool Disposed { get; private set; }
-        public AvgError SendData(byte[] data)
-        {
-            if (Disposed) return AvgError.Failure;
-            BytesReceived += data.Length;
-            return AvgError.Success;
-        }
-        public void Dispose() => Disposed = true;
-    }
-
-    /// <summary>Paints the stream window's current simulated picture; there is no video decoder.</summary>
-    public partial class ImagePanel
-    {
-        protected override void OnPaint(System.Windows.Forms.PaintEventArgs e)
-        {
-            e.Graphics.Clear(Color.Black);
-            if (StreamWindow is SiteStreamWindow w && !w.Disposed)
-                using (Bitmap bmp = w.Frame().ToBitmap())
-                    e.Graphics.DrawImage(bmp, ClientRectangle);
-            base.OnPaint(e);
         }
     }
 }

@@ -39,16 +39,17 @@ namespace Program.Tests.DemoApp
                 DemoAppForm[] mains = init.OwnedForms.OfType<DemoAppForm>().ToArray();
                 Assert.Equal(3, mains.Length);
                 Assert.All(mains, m => Assert.Equal("Site NVR", NvrNode(m).Text));
-                var accs = mains.Select(m => (SiteControlCenter)typeof(DemoAppForm).GetField("m_acc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(m)).ToArray();
+                var accs = mains.Select(m => (IAvigilonControlCenter)typeof(DemoAppForm).GetField("m_acc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(m)).ToArray();
                 Assert.Same(accs[0], accs[1]);
                 Assert.NotSame(accs[0], accs[2]);
 
+                // A disposed control center has forgotten its NVRs.
                 mains[2].Close();
-                Assert.True(accs[2].Disposed);
-                Assert.False(accs[0].Disposed);
+                Assert.Empty(accs[2].Nvrs);
+                Assert.NotEmpty(accs[0].Nvrs);
                 Button("Exit").PerformClick();
                 Assert.True(init.IsDisposed);
-                Assert.True(accs[0].Disposed);
+                Assert.Empty(accs[0].Nvrs);
             });
         }
 
@@ -60,15 +61,15 @@ namespace Program.Tests.DemoApp
                 IAvigilonControlCenter acc = NewAcc();
                 DemoAppForm main = ShowMain(acc);
                 TreeNodeNvr nvr = NvrNode(main);
-                Assert.Equal(3, nvr.Nodes.OfType<TreeNodeDevice>().Count());
-                Assert.Equal(new[] { "Lobby Camera (Camera)", "Lobby Camera Microphone (Microphone)", "Lobby Camera Speaker (Speaker)" },
-                    Node(nvr, "Device1").Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(2, nvr.Nodes.OfType<TreeNodeDevice>().Count());
+                Assert.Equal(new[] { "Cam1 (Camera)", "Cam1 PTZ (PTZ)", "Cam1 Relay (DigitalOutput)", "Cam1 Microphone (Microphone)", "Cam1 Speaker (Speaker)" },
+                    Node(nvr, "Device1001").Nodes.Cast<TreeNode>().Select(n => n.Text));
                 Assert.IsType<TreeNodeTextSource>(Node(nvr, "TextSourcepos1"));
                 Assert.Equal("Delivery", Node(nvr, "Bookmarkbm2").Text);
                 Assert.StartsWith("Backup [", Ui.Find<TreeView>(main).Nodes.OfType<TreeNodeArchive>().Single().Text);
 
-                Assert.True(Ui.Pump(() => nvr.Nodes.OfType<TreeNodeDevice>().Count() == 4));
-                Assert.Equal("Loading Dock Camera (Camera)", Node(nvr, "Entity4-0").Text);
+                Assert.True(Ui.Pump(() => nvr.Nodes.OfType<TreeNodeDevice>().Count() == 3));
+                Assert.Equal("Cam3 (Camera)", Node(nvr, "Entity1003").Text);
                 main.Close();
             });
         }
@@ -103,7 +104,7 @@ namespace Program.Tests.DemoApp
                         if (tab is QueryEventCategoriesTab)
                             ((EnumListSelector<EventCategory>)Ui.All(tab).OfType<CheckedListBox>().First()).Selection = new List<EventCategory> { EventCategory.Recording };
                         if (tab is QueryEventDeviceIdTab || tab is QueryTimelineTab)
-                            Ui.All(tab).OfType<TextBox>().Single().Text = "2";
+                            Ui.All(tab).OfType<TextBox>().Single().Text = "1002";
                         tabs.SelectedTab = tab;
                         messages.Clear();
                         execute.PerformClick();
@@ -116,9 +117,9 @@ namespace Program.Tests.DemoApp
                         if (tab is QueryEventCategoriesTab || tab is QueryRecordingsTab)
                             Assert.All(rows, r => Assert.Contains(" Recording ", r));
                         if (tab is QueryEventDeviceIdTab)
-                            Assert.All(rows, r => Assert.Contains("Parking PTZ", r));
+                            Assert.All(rows, r => Assert.Contains("Cam2", r));
                         if (tab is QueryEventActiveTab)
-                            Assert.Contains(rows, r => r.Contains("AlarmTriggered") && r.Contains("Door forced"));
+                            Assert.Contains(rows, r => r.Contains("AlarmTriggered") && r.Contains("Cam1 Alarm"));
                         if (tab is QueryTextTransactionsTab)
                             Assert.Contains(rows, r => r.StartsWith("pos1 POS 1") && r.Contains("Sale "));
                         Assert.Equal(paged ? new string[0] : new[] { "Query is complete" }, messages);
@@ -190,16 +191,16 @@ namespace Program.Tests.DemoApp
                 Click(archive, "Info");
                 Assert.Equal("False", Info(Ui.Open<ArchiveInfoForm>(), "IsOpen"));
 
-                Click(Node(nvr, "Device2"), "Info");
-                Assert.Equal("Parking PTZ", Ui.Open<DeviceInfoForm>().Text);
-                Click(Node(nvr, "Entity2-1"), "Info");
+                Click(Node(nvr, "Device1001"), "Info");
+                Assert.Equal("Entrance", Ui.Open<DeviceInfoForm>().Text);
+                Click(Node(nvr, "Entity1001-1"), "Info");
                 Assert.Equal("PTZ", Info(Ui.Open<EntityInfoForm>(), "Type"));
                 Click(nvr, "Info");
-                Assert.Equal("3 items", Info(Ui.Open<NvrInfoForm>(), "Devices"));
+                Assert.Equal("2 items", Info(Ui.Open<NvrInfoForm>(), "Devices"));
                 Click(nvr, "License");
                 LicenseInfoForm license = Ui.Open<LicenseInfoForm>();
                 Assert.Equal("2", Info(license, "CamerasInUse"));
-                Click(nvr, "Alarms", "Door forced", "Info");
+                Click(nvr, "Alarms", "Cam1 Alarm", "Info");
                 Assert.Equal("Active", Info(Ui.Open<AlarmInfoForm>(), "State"));
                 Click(Node(nvr, "TextSourcepos1"), "Info");
                 Assert.Equal("POS 1", Ui.Open<TextSourceInfoForm>().Text);
@@ -219,7 +220,7 @@ namespace Program.Tests.DemoApp
             {
                 IAvigilonControlCenter acc = NewAcc();
                 DemoAppForm main = ShowMain(acc);
-                Click(Node(NvrNode(main), "Entity1-0"), "Display");
+                Click(Node(NvrNode(main), "Entity1001"), "Display");
                 ImagePanelAndToolbar panel = Ui.Find<ImagePanelAndToolbar>(main);
                 ImagePanel image = Ui.Find<ImagePanel>(panel);
                 ImagePanelToolbar toolbar = Ui.Find<ImagePanelToolbar>(panel);
@@ -244,8 +245,8 @@ namespace Program.Tests.DemoApp
                 Assert.True(Ui.Pump(() => panel.IsDisposed));
                 Assert.True(((SiteStreamWindow)stream).Disposed);
 
-                // The PTZ camera's device has no microphone or speaker.
-                Click(Node(NvrNode(main), "Entity2-0"), "Display");
+                // The yard camera's device has no microphone or speaker.
+                Click(Node(NvrNode(main), "Entity1002"), "Display");
                 ImagePanelToolbar ptzToolbar = Ui.Find<ImagePanelToolbar>(main);
                 Assert.False(ptzToolbar.Items[4].Enabled);
                 Assert.Equal("No Mic", ptzToolbar.Items[5].Text);
@@ -259,7 +260,7 @@ namespace Program.Tests.DemoApp
             Ui.Run(() =>
             {
                 DemoAppForm main = ShowMain(NewAcc());
-                Click(Node(NvrNode(main), "Entity1-0"), "Image Query");
+                Click(Node(NvrNode(main), "Entity1001"), "Image Query");
                 ImageDisplayForm queried = Ui.Open<ImageDisplayForm>();
                 Assert.Contains(Ui.All(queried).OfType<Label>(), l => l.Text == "Width: 320");
 
@@ -308,11 +309,11 @@ namespace Program.Tests.DemoApp
                     TreeView cameras = Ui.Find<TreeView>(f);
                     if (devicesWhenOpened == 0) devicesWhenOpened = cameras.Nodes.Count;
                     // Wait for the camera that connects while the dialog is open.
-                    if (cameras.Nodes.Count < 4) return false;
-                    TreeNode late = cameras.Nodes["4"];
+                    if (cameras.Nodes.Count < 3) return false;
+                    TreeNode late = cameras.Nodes["1003"];
                     Assert.IsType<BackupNodeDevice>(late);
-                    late.Nodes["4-0"].Checked = true;
-                    cameras.Nodes["1"].Nodes["1-0"].Checked = true;
+                    late.Nodes["1003"].Checked = true;
+                    cameras.Nodes["1001"].Nodes["1001"].Checked = true;
                     DateTimePicker[] pickers = Ui.All(f).OfType<DateTimePicker>().ToArray();
                     pickers[0].Value = start;
                     pickers[1].Value = end;
@@ -321,8 +322,8 @@ namespace Program.Tests.DemoApp
                     return true;
                 }))
                     Click(nvr, "Backup");
-                Assert.Equal(3, devicesWhenOpened);
-                Assert.Equal(start + " - " + end + ": 1-0 4-0 (delete oldest)", site.LastBackup);
+                Assert.Equal(2, devicesWhenOpened);
+                Assert.Equal(start + " - " + end + ": 1001 1003 (delete oldest)", site.LastBackup);
                 Assert.Empty(messages);
 
                 SiteAlarm alarm = (SiteAlarm)site.Alarms[0];
@@ -333,7 +334,7 @@ namespace Program.Tests.DemoApp
                     Ui.All(f).OfType<Button>().First(b => b.Text == "Ok").PerformClick();
                     return true;
                 }))
-                    Click(nvr, "Alarms", "Door forced", "Acknowledge");
+                    Click(nvr, "Alarms", "Cam1 Alarm", "Acknowledge");
                 Assert.Equal("Acknowledged checked on site SelfOnly", alarm.State + " " + alarm.AcknowledgeNote + " " + alarm.AcknowledgePermission);
 
                 using (Ui.Answer<AlarmNoteForm>(messages, f =>
@@ -342,14 +343,14 @@ namespace Program.Tests.DemoApp
                     Ui.All(f).OfType<Button>().First(b => b.Text == "Cancel").PerformClick();
                     return true;
                 }))
-                    Click(nvr, "Alarms", "Door forced", "Note");
+                    Click(nvr, "Alarms", "Cam1 Alarm", "Note");
                 using (Ui.Answer<AlarmNoteForm>(messages, f =>
                 {
                     Ui.All(f).OfType<TextBox>().Single().Text = "door closed";
                     Ui.All(f).OfType<Button>().First(b => b.Text == "Ok").PerformClick();
                     return true;
                 }))
-                    Click(nvr, "Alarms", "Door forced", "Note");
+                    Click(nvr, "Alarms", "Cam1 Alarm", "Note");
                 Assert.Equal("door closed", alarm.Notes);
                 Assert.Empty(messages);
                 main.Close();
