@@ -103,6 +103,7 @@ namespace Program.Tests.ProxyServer
             var request = (HttpWebRequest)WebRequest.Create(BaseUrl + pathAndQuery);
             request.Method = method;
             request.Timeout = request.ReadWriteTimeout = timeoutMs;
+            request.KeepAlive = false;
             if (body != null)
             {
                 var bytes = Encoding.UTF8.GetBytes(body);
