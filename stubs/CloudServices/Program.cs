@@ -1,3 +1,4 @@
+// Part of the cloud services stand-in (see CloudServer.cs): starts it by hand.
 using System;
 using System.Collections.Generic;
 using System.Threading;
