@@ -823,7 +823,7 @@ namespace proxyServer
             var content = new System.Net.Http.StringContent(JsonConvert.SerializeObject(requestBody), System.Text.Encoding.UTF8, "application/json");
 
             var httpClient = new System.Net.Http.HttpClient();
-            var response = httpClient.PostAsync(System.Configuration.ConfigurationManager.AppSettings["DorderixProConnectTokenUrl"] ?? DorderixProConnectSDKConstants.DefaultTokenUrl, content).Result;
+            var response = httpClient.PostAsync(DorderixProConnectSDKConstants.TokenUrl, content).Result;
 
             if (response.IsSuccessStatusCode)
             {

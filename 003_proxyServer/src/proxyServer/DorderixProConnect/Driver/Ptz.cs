@@ -409,7 +409,7 @@ namespace proxyServer.DorderixProConnect.Driver
             HttpClient client = new HttpClient();
             // The token request goes to the configured token URL. Later camera commands go to the
             // areaDomain returned here.
-            HttpResponseMessage response = client.PostAsync(System.Configuration.ConfigurationManager.AppSettings["DorderixProConnectTokenUrl"] ?? DorderixProConnectSDKConstants.DefaultTokenUrl, body).Result;
+            HttpResponseMessage response = client.PostAsync(DorderixProConnectSDKConstants.TokenUrl, body).Result;
 
             if (response.IsSuccessStatusCode)
             {

@@ -275,7 +275,7 @@ namespace proxyServer.DorderixProConnect.Driver
             var content = new StringContent(json, Encoding.UTF8, "application/json");
             var client = new HttpClient();
 
-            var response = client.PostAsync(System.Configuration.ConfigurationManager.AppSettings["DorderixProConnectTokenUrl"] ?? DorderixProConnectSDKConstants.DefaultTokenUrl, content).Result;
+            var response = client.PostAsync(DorderixProConnectSDKConstants.TokenUrl, content).Result;
             if (response.IsSuccessStatusCode)
             {
                 var responseString = await response.Content.ReadAsStringAsync();

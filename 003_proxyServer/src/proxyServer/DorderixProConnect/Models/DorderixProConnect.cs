@@ -73,6 +73,10 @@ namespace proxyServer.DorderixProConnect.Models
         /// </summary>
         public const string DefaultPlatformAddress = "https://api.dorderix-proconnect.com";
         public const string DefaultTokenUrl = "https://ieuapi.dorderix-partner.com/api/hpcgw/v1/token/get";
+        /// <summary>
+        /// The partner token URL: appSettings DorderixProConnectTokenUrl, else DefaultTokenUrl.
+        /// </summary>
+        public static string TokenUrl => System.Configuration.ConfigurationManager.AppSettings["DorderixProConnectTokenUrl"] ?? DefaultTokenUrl;
         public const int DefaultTimeout = 30000;
         public const int MaxRetryAttempts = 3;
         /// <summary>
