@@ -38,24 +38,7 @@ namespace Program.Tests.Avigilon
         /// <summary>The bytes a stream's TCP port gives within the time, or null when nothing listens there.</summary>
         public static byte[] ReadTcp(int port, int ms = 1500)
         {
-            try
-            {
-                using (var client = new TcpClient("127.0.0.1", port))
-                using (var data = new MemoryStream())
-                {
-                    var stream = client.GetStream();
-                    stream.ReadTimeout = ms;
-                    var buffer = new byte[65536];
-                    var deadline = DateTime.UtcNow.AddMilliseconds(ms);
-                    try
-                    {
-                        int n;
-                        while (DateTime.UtcNow < deadline && (n = stream.Read(buffer, 0, buffer.Length)) > 0) data.Write(buffer, 0, n);
-                    }
-                    catch (IOException) { }
-                    return data.ToArray();
-                }
-            }
+            try { return ProxyServerProcess.ReadTcp(port, ms); }
             catch (SocketException) { return null; }
         }
 

@@ -33,7 +33,7 @@ namespace Program.Tests.DorderixProConnect
         {
             var reply = server.Get("/livestream?identifier=hp1&cameraid=2");
             int port = (int)reply["tcpPort"];
-            var text = System.Text.Encoding.GetEncoding(28591).GetString(HikProServer.Read(port, 700));
+            var text = System.Text.Encoding.GetEncoding(28591).GetString(ProxyServerProcess.ReadTcp(port, 700));
             Assert.True(text.Contains("\0\0\0\u0001A") || text.Contains("\0\0\0\u0001e"), "H.264 slices arrive");
 
             var stop = server.Get("/livestream?identifier=hp1&cameraid=2&control=false");
@@ -47,7 +47,7 @@ namespace Program.Tests.DorderixProConnect
             var now = DateTime.Now;
             var reply = server.Get($"/playback?identifier=hp1&cameraid=1&starttime={HikProServer.Ms(now.AddHours(-1))}&endtime={HikProServer.Ms(now.AddMinutes(-50))}");
             Assert.Equal(0, (int)reply["errorCode"]);
-            var data = HikProServer.Read((int)reply["tcpPort"], 2500);
+            var data = ProxyServerProcess.ReadTcp((int)reply["tcpPort"], 2500);
             Assert.StartsWith("GTSH H264 352x288 GT0000001 ch1", System.Text.Encoding.ASCII.GetString(data));
         }
 

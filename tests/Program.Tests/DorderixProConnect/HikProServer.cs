@@ -42,26 +42,6 @@ namespace Program.Tests.DorderixProConnect
             return File.Exists(log) ? File.ReadAllText(log) : "";
         }
 
-        /// <summary>The bytes a client of the stream's TCP port receives within the time.</summary>
-        public static byte[] Read(int port, int ms)
-        {
-            using (var client = new TcpClient("127.0.0.1", port))
-            using (var data = new MemoryStream())
-            {
-                var stream = client.GetStream();
-                stream.ReadTimeout = ms;
-                var buffer = new byte[65536];
-                var end = DateTime.UtcNow.AddMilliseconds(ms);
-                try
-                {
-                    int n;
-                    while (DateTime.UtcNow < end && (n = stream.Read(buffer, 0, buffer.Length)) > 0) data.Write(buffer, 0, n);
-                }
-                catch (IOException) { }
-                return data.ToArray();
-            }
-        }
-
         public static long Ms(DateTime time) => new DateTimeOffset(time).ToUnixTimeMilliseconds();
 
         public void Dispose()

@@ -117,6 +117,26 @@ namespace Program.Tests.ProxyServer
                 return reader.ReadToEnd();
         }
 
+        /// <summary>The bytes a client of a stream's local TCP port receives within the time.</summary>
+        public static byte[] ReadTcp(int port, int ms)
+        {
+            using (var client = new TcpClient("127.0.0.1", port))
+            using (var data = new MemoryStream())
+            {
+                var stream = client.GetStream();
+                stream.ReadTimeout = ms;
+                var buffer = new byte[65536];
+                var end = DateTime.UtcNow.AddMilliseconds(ms);
+                try
+                {
+                    int n;
+                    while (DateTime.UtcNow < end && (n = stream.Read(buffer, 0, buffer.Length)) > 0) data.Write(buffer, 0, n);
+                }
+                catch (IOException) { }
+                return data.ToArray();
+            }
+        }
+
         /// <summary>The "response" member of a reply, parsed when it holds JSON text.</summary>
         public static JToken Response(JObject reply)
         {
