@@ -47,8 +47,7 @@ namespace proxyServer
           return JsonConvert.SerializeObject(response);
         }
 
-        // Matching is by substring, so a camera "1" also matches keys that contain "11" or "21".
-        var playIdsToStop = playIdsMap.Keys.Where(key => key.Contains(cameraIdentifier)).ToList();
+        var playIdsToStop = playIdsMap.Keys.Where(key => key.Contains("_" + cameraIdentifier + "_")).ToList();
         foreach (var playId in playIdsToStop)
         {
           StopRealPlay(playId);

@@ -113,13 +113,11 @@ namespace proxyServer
                     state = NetSDKCS.NETClient.PTZControl(_LoginID, phyCameraID, EM_EXTPTZ_ControlType.APERTURE_DEC_CONTROL, param1, iSpeed, param3, m_IsPause, IntPtr.Zero);
                     proxyBack.errorCode = NetSDKCS.NETClient.GetLastError();
                     break;                
-                // The action string arrives still URL-encoded, so "%2B" stands for "+". A raw "Z+"
-                // matches no case and falls to the reset in default.
-                case "Z%2B":
+                case "Z+":
                     state = NetSDKCS.NETClient.PTZControl(_LoginID, phyCameraID, EM_EXTPTZ_ControlType.ZOOM_ADD_CONTROL, param1, iSpeed, param3, m_IsPause, IntPtr.Zero);
                     proxyBack.errorCode = NetSDKCS.NETClient.GetLastError();
                     break;
-                case "Z%2B_STOP":
+                case "Z+_STOP":
                     m_IsPause = true;
                     state = NetSDKCS.NETClient.PTZControl(_LoginID, phyCameraID, EM_EXTPTZ_ControlType.ZOOM_ADD_CONTROL, param1, iSpeed, param3, m_IsPause, IntPtr.Zero);
                     proxyBack.errorCode = NetSDKCS.NETClient.GetLastError();

@@ -393,7 +393,7 @@ namespace proxyServer
             string preset = queryString["preset"];
             int momentSpeed = 1;
             var tempString = queryString["momentSpeed"];
-            int.TryParse(tempString, out momentSpeed);
+            if (!int.TryParse(tempString, out momentSpeed)) momentSpeed = 1;
             if (cameraId != null)
             {
                 return ptzControl(cameraId, action, preset, momentSpeed);

@@ -92,6 +92,7 @@ namespace proxyServer
 
                 status = true;
                 deviceConnectionState = true;
+                if (string.IsNullOrEmpty(srNo)) srNo = _connect.GetSrNo();
                 // The control socket address always points at this local host and carries the
                 // device id, so callers reach the gateway rather than the cloud service.
                 string msgUrl = $"ws://localhost:{BaseServer.port}/controls?id={this.deviceId}";
@@ -179,7 +180,6 @@ namespace proxyServer
             // A non-empty audioChannelId takes precedence over cameraNumber; if both are empty the
             // request is rejected with -2.
             var channelId = !string.IsNullOrEmpty(audioChannelId) ? audioChannelId : cameraId;   
-            srNo = queryString["srNo"] ?? srNo;
             // Any action other than exactly "0" means start, including a missing action, since a
             // null string is not equal to "0".
             if (op != "0") state = true;

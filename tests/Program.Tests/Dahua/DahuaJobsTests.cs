@@ -105,6 +105,20 @@ namespace Program.Tests.Dahua
         }
 
         [Fact]
+        public void LiveStreamsOfTwoCamerasRunAtOnce()
+        {
+            Connect();
+            var second = server.Get("/livestream?identifier=d1&camid=2");
+            var first = server.Get("/livestream?identifier=d1&camid=1");
+            using (var client1 = Media(first))
+            using (var client2 = Media(second))
+            {
+                AssertAnnexB(Read(client1, 200, 5000));
+                AssertAnnexB(Read(client2, 200, 5000));
+            }
+        }
+
+        [Fact]
         public void PlaybackFromAStartTimeSendsFrames()
         {
             Connect();
@@ -149,9 +163,14 @@ namespace Program.Tests.Dahua
         [Fact]
         public void PtzActionsAndPresetAreAccepted()
         {
+            var commands = new BlockingCollection<string>();
+            server.Process.ErrorDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("stand-in: ptz")) commands.Add(e.Data); };
             Connect();
-            foreach (var query in new[] { "action=L", "action=L_STOP", "action=Z-", "preset=3" })
+            foreach (var query in new[] { "action=L", "action=L_STOP", "action=Z-", "action=Z%2B", "preset=3" })
                 Assert.Equal(0, (int)server.Get($"/ptzcontrol?identifier=d1&camid=1&{query}")["errorCode"]);
+            string line = "";
+            while (!line.Contains("ZOOM_ADD_CONTROL stop=False") && commands.TryTake(out line, 3000)) { }
+            Assert.Contains("ZOOM_ADD_CONTROL stop=False", line ?? "");
         }
 
         [Fact]

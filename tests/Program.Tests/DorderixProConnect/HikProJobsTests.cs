@@ -92,8 +92,10 @@ namespace Program.Tests.DorderixProConnect
         public void PtzMoveAndPresetReachThePartnerApi()
         {
             Assert.False((bool)server.Get("/ptzcontrol?identifier=hp1&camid=1&action=L&momentSpeed=5")["errorFlag"]);
+            Assert.False((bool)server.Get("/ptzcontrol?identifier=hp1&camid=1&action=U")["errorFlag"]);
             Assert.False((bool)server.Get("/ptzcontrol?identifier=hp1&camid=1&preset=3")["errorFlag"]);
             Assert.Contains(hp.Cloud.Requests, r => r.Path.EndsWith("/ISAPI/PTZCtrl/channels/1/continuous") && r.Text == "<PTZData><pan>-50</pan><tilt>0</tilt></PTZData>");
+            Assert.Contains(hp.Cloud.Requests, r => r.Path.EndsWith("/ISAPI/PTZCtrl/channels/1/continuous") && r.Text == "<PTZData><pan>0</pan><tilt>10</tilt></PTZData>");
             Assert.Contains(hp.Cloud.Requests, r => r.Path.EndsWith("/ISAPI/PTZCtrl/channels/1/presets/3/goto") && r.Text.Contains("<id>3</id>"));
         }
 

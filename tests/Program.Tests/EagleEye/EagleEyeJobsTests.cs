@@ -46,7 +46,7 @@ namespace Program.Tests.EagleEye
         public void AudioTalkPushesStreamedAudioAndStops()
         {
             Connect("site1");
-            var start = server.Get("/audiotalk?identifier=site1&action=1&cameraNumber=7&srNo=100abc");
+            var start = server.Get("/audiotalk?identifier=site1&action=1&cameraNumber=7");
             Assert.Contains("Audio started", start.ToString());
 
             using (var ws = new WebSocket($"ws://127.0.0.1:{server.Port}/audioStream"))
