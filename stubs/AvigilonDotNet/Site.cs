@@ -544,8 +544,9 @@ namespace AvigilonDotNet
     }
 
     /// <summary>
-    /// A query over a data store's event log or transactions. Each Execute delivers the next page of PageSize results on the
-    /// stand-in's thread; the state stays InProgress while more pages remain, so the caller continues with another Execute.
+    /// A query over a data store's event log or transactions. Each Execute delivers the next page on the stand-in's thread: a
+    /// query over a span all of it (at most the day on record), one over the whole record (all or active events) PageSize
+    /// results; the state stays InProgress while more pages remain, so the caller continues with another Execute.
     /// </summary>
     public class SiteQuery : IQueryContinuable
     {
@@ -598,7 +599,7 @@ namespace AvigilonDotNet
             {
                 if (State == QueryState.Canceled) { m_idle.Set(); return; }
                 List<object> all = Search == QuerySearch.TextTransactions ? MatchTransactions_() : MatchEvents_();
-                List<object> page = all.Skip(m_position).Take(PageSize).ToList();
+                List<object> page = all.Skip(m_position).Take(Start == default ? PageSize : all.Count).ToList();
                 m_position += page.Count;
                 if (Search == QuerySearch.TextTransactions)
                 {

@@ -33,10 +33,10 @@ namespace Program.Tests.Avigilon
         public void ClipInfoListsTheMotionClipsOfTheSpan()
         {
             // Clip search looks up channel camid - 1: camid 2 is Cam1, with motion at every full 10 minutes for 30 s.
-            var start = DateTime.UtcNow.AddHours(-2);
-            var reply = site.Get("/clipinfo", ("camid", "2"), ("starttime", AvigilonSite.EpochMs(start).ToString()), ("endtime", AvigilonSite.EpochMs(start.AddHours(1)).ToString()));
+            var start = DateTime.UtcNow.AddHours(-24);
+            var reply = site.Get("/clipinfo", ("camid", "2"), ("starttime", AvigilonSite.EpochMs(start).ToString()), ("endtime", AvigilonSite.EpochMs(start.AddHours(24)).ToString()));
             var clips = (JArray)ProxyServerProcess.Response(reply);
-            Assert.Equal(6, clips.Count);
+            Assert.InRange(clips.Count, 143, 144);
             Assert.All(clips, c => Assert.Equal(30000, (long)c["endtime"] - (long)c["starttime"]));
             Assert.All(clips, c => Assert.Equal(0, (long)c["starttime"] % 600000));
         }
@@ -110,17 +110,19 @@ namespace Program.Tests.Avigilon
             Assert.True((bool)site.Get("/eventSubscribe")["errorFlag"]);
 
             var now = DateTime.UtcNow;
-            var subscribe = site.Server.Post("/eventSubscribe", new JObject
+            JObject Subscribe(bool continuous, int interval) => site.Server.Post("/eventSubscribe", new JObject
             {
-                ["identifier"] = AvigilonSite.Id, ["continuousPolling"] = true, ["pollingInterval"] = 5,
+                ["identifier"] = AvigilonSite.Id, ["continuousPolling"] = continuous, ["pollingInterval"] = interval,
                 ["eventfilters"] = new JObject { ["EventTypes"] = new JArray("AlarmTriggered") },
-                ["eventIntervals"] = new JObject { ["StartEpochMs"] = AvigilonSite.EpochMs(now.AddHours(-2)).ToString(), ["EndEpochMs"] = AvigilonSite.EpochMs(now).ToString() }
+                ["eventIntervals"] = new JObject { ["StartEpochMs"] = AvigilonSite.EpochMs(now.AddHours(-6)).ToString(), ["EndEpochMs"] = AvigilonSite.EpochMs(now).ToString() }
             });
-            Assert.False((bool)subscribe["errorFlag"]);
-            var alarm = site.Server.Callback.WaitFor("\"msgType\":\"AlarmTriggered\"");
-            Assert.NotNull(alarm);
-            Assert.Contains("\"deviceId\":\"1001\"", alarm);
+            // One fixed window of 6 hours is one query over more than 50 of the site's events: the six hourly alarms arrive.
+            Assert.False((bool)Subscribe(false, 6 * 3600)["errorFlag"]);
+            var alarms = Enumerable.Range(0, 6).Select(_ => site.Server.Callback.WaitFor("\"msgType\":\"AlarmTriggered\"")).TakeWhile(alarm => alarm != null).ToList();
+            Assert.All(alarms, alarm => Assert.Contains("\"deviceId\":\"1001\"", alarm));
+            Assert.Equal(6, alarms.Distinct().Count());
 
+            Assert.False((bool)Subscribe(true, 5)["errorFlag"]);
             Assert.Equal("Event subscription stopped successfully", (string)site.Server.Post("/eventUnsubscribe", new { identifier = AvigilonSite.Id })["response"]);
             Assert.Equal("No active event subscription found", (string)site.Server.Post("/eventUnsubscribe", new { identifier = AvigilonSite.Id })["errorMessage"]);
         }
