@@ -67,7 +67,8 @@ namespace proxyServer
                 // Marks the device session as recently used.
                 _device.SetLastAccess();
 
-                micTimers.Remove(identifier); // Remove the timer for this identifier after execution.
+                micTimers[identifier + "_" + sensorId].Dispose();
+                micTimers.Remove(identifier + "_" + sensorId); // Remove the timer for this microphone after execution.
 
                 // Once the socket has closed the result cannot reach the client, so it is only
                 // logged.
@@ -86,6 +87,73 @@ namespace proxyServer
                 response.responseData = "An error occurred while processing the request.";
                 response.response = responseData;
 
+                SendFinalResponse(response);
+            }
+        }
+
+        /// <summary>
+        /// Runs a live or microphone command sent as JSON text, e.g. {"command":"LIVE_PAUSE","identifier":"m1","streamingid":"..."};
+        /// its fields are read under the names the HTTP routes read. Each command is answered in the shape AutoMicOff uses.
+        /// </summary>
+        protected override void OnMessage(WebSocketSharp.MessageEventArgs e)
+        {
+            dynamic responseData = new System.Dynamic.ExpandoObject();
+            dynamic response = new System.Dynamic.ExpandoObject();
+            response.response = responseData;
+            try
+            {
+                NameValueCollection fields = new NameValueCollection();
+                foreach (var field in Newtonsoft.Json.Linq.JObject.Parse(e.Data).Properties())
+                    fields[field.Name] = field.Value.ToString();
+                string identifier = fields["identifier"], streamingId = fields["streamingid"], sensorId = fields["sensorId"];
+                responseData.command = fields["command"];
+
+                if (identifier == null || !SessionManager.instances.TryGetValue(identifier, out _device))
+                {
+                    response.responseData = "Device not found in the session manager.";
+                    SendFinalResponse(response);
+                    return;
+                }
+                _identifier = identifier;
+
+                switch (fields["command"])
+                {
+                    case "LIVE_PAUSE":
+                    case "LIVE_PLAY":
+                        response.responseData = _device.LivePlayPause(streamingId, fields["command"] == "LIVE_PAUSE");
+                        break;
+                    case "LIVE_PROFILE_CHANGE":
+                        response.responseData = _device.ProfileChange(fields);
+                        break;
+                    case "AUDIO_MIC_ON":
+                        string cameraNumber = null;
+                        if (!_device.GetCamIdFromStreamingID(streamingId, ref cameraNumber))
+                        {
+                            response.responseData = "Failed to find camera ID from streaming ID.";
+                            break;
+                        }
+                        fields["cameraNumber"] = cameraNumber;
+                        fields["action"] = "1";
+                        response.responseData = _device.AudioAnnoucementControl(fields);
+                        if (micTimers.TryGetValue(identifier + "_" + sensorId, out System.Threading.Timer running))
+                            running.Dispose();
+                        micTimers[identifier + "_" + sensorId] = new System.Threading.Timer(_ => AutoMicOff(identifier, streamingId, sensorId), null, micOffIn, System.Threading.Timeout.Infinite);
+                        break;
+                    case "AUDIO_MIC_OFF":
+                        // AutoMicOff stops the timer and answers.
+                        AutoMicOff(identifier, streamingId, sensorId);
+                        return;
+                    default:
+                        response.responseData = "Command not supported.";
+                        break;
+                }
+                _device.SetLastAccess();
+                SendFinalResponse(response);
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Error($"Error in controls OnMessage: {ex.Message}", ex);
+                response.responseData = "An error occurred while processing the request.";
                 SendFinalResponse(response);
             }
         }

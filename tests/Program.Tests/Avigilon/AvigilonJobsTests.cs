@@ -105,6 +105,26 @@ namespace Program.Tests.Avigilon
         }
 
         [Fact]
+        public void ControlsMicrophoneOnAndOffAnswerAndOffStopsTheTimer()
+        {
+            var live = site.Get("/livestream", ("camid", "1"));
+            using (var controls = new ControlsClient(site.Server.Port))
+            {
+                JObject Command(string command) =>
+                    controls.Send(new JObject { ["command"] = command, ["identifier"] = AvigilonSite.Id, ["streamingid"] = live["streamingid"], ["sensorId"] = "1" }, 3000);
+                var on = Command("AUDIO_MIC_ON");
+                Assert.Equal("AUDIO_MIC_ON", (string)on["response"]["command"]);
+                Assert.False((bool)JObject.Parse((string)on["responseData"])["errorFlag"]);
+                var off = Command("AUDIO_MIC_OFF");
+                Assert.Equal("AUDIO_MIC_OFF", (string)off["response"]["command"]);
+                Assert.False((bool)JObject.Parse((string)off["responseData"])["errorFlag"]);
+                // The timer went with the first off, so the microphone counts as off and nothing answers.
+                Assert.Null(Command("AUDIO_MIC_OFF"));
+            }
+            site.Get("/livestream", ("camid", "1"), ("control", "false"), ("streamingid", (string)live["streamingid"]));
+        }
+
+        [Fact]
         public void EventSubscribePushesFilteredEventsAndUnsubscribeStopsThem()
         {
             Assert.True((bool)site.Get("/eventSubscribe")["errorFlag"]);

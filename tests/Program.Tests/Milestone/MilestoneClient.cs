@@ -31,7 +31,7 @@ namespace Program.Tests.Milestone
     /// <summary>One /streaming message as streaming.cs packs it; Comment is the JPEG comment segment the stand-in writes.</summary>
     sealed class Frame
     {
-        public int Mode;
+        public int Mode, Length;
         public JObject Diagnosis;
         public DateTime Time;
         public string Comment;
@@ -68,6 +68,7 @@ namespace Program.Tests.Milestone
             return new Frame
             {
                 Mode = BitConverter.ToInt32(d, 4),
+                Length = d.Length,
                 Diagnosis = diagLength > 0 ? JObject.Parse(Encoding.UTF8.GetString(d, 12, diagLength)) : null,
                 Time = DateTimeOffset.FromUnixTimeMilliseconds(BitConverter.ToInt64(d, 12 + diagLength)).UtcDateTime,
                 Comment = comment

@@ -54,6 +54,27 @@ namespace Program.Tests.Milestone
         }
 
         [Fact]
+        public void ControlsPausesPlaysAndChangesTheProfileOfALiveStream()
+        {
+            Connect();
+            using (var frames = StartLive(server, "m1", PtzCamera, out var sid))
+            using (var controls = new ControlsClient(server.Port))
+            {
+                JObject Command(string command, string profile = null) =>
+                    controls.Send(new JObject { ["command"] = command, ["identifier"] = "m1", ["streamingid"] = sid, ["camid"] = PtzCamera, ["profile"] = profile });
+                var before = frames.Next();
+                Assert.True((bool)Command("LIVE_PAUSE")["responseData"]);
+                Assert.True(frames.Quiet(1500));
+                Assert.Equal("LIVE_PLAY", (string)Command("LIVE_PLAY")["response"]["command"]);
+                Assert.NotNull(frames.Next());
+
+                Assert.Contains("Profile change applied for Live", (string)Command("LIVE_PROFILE_CHANGE", "95")["responseData"]);
+                Assert.NotNull(frames.Next(f => f.Length < before.Length / 2));
+                Assert.Equal("Command not supported.", (string)Command("LIVE_ZOOM")["responseData"]);
+            }
+        }
+
+        [Fact]
         public void PlaybackPlaysPausesStepsAndGoesToATimeOfTheNamedStream()
         {
             Connect();
