@@ -302,7 +302,7 @@ namespace proxyServer.DorderixProConnect
             s.Wake.Set();
             if (Thread.CurrentThread != s.Thread) s.Thread.Join(5000);
 #if DALVIMEX
-            Show(s, null);
+            Show(s, false);
 #endif
             Log("stop " + s.Kind + " handle " + h + (s.Kind == "voicetalkstream" ? ", " + s.BytesIn + " bytes received" : ""));
             return true;
@@ -360,22 +360,24 @@ namespace proxyServer.DorderixProConnect
         }
 
 #if DALVIMEX
-        // Draws into the caller's window, the way the SDK's renderer would; null clears it.
-        private static void Show(Session s, Bitmap picture)
+        // Draws into the caller's window, the way the SDK's renderer would, else clears it. The picture is drawn on the
+        // window's thread: libgdiplus text drawing on several threads at once can crash the process.
+        private static void Show(Session s, bool draw)
         {
             Control c = s.Target;
-            if (c == null || !c.IsHandleCreated || c.IsDisposed) { picture?.Dispose(); return; }
+            if (c == null || !c.IsHandleCreated || c.IsDisposed) return;
             try
             {
                 c.BeginInvoke((MethodInvoker)(() =>
                 {
+                    Bitmap picture = draw ? Picture(s) : null;
                     Image old = c.BackgroundImage;
                     c.BackgroundImageLayout = ImageLayout.Stretch;
                     c.BackgroundImage = picture;
                     old?.Dispose();
                 }));
             }
-            catch (InvalidOperationException) { picture?.Dispose(); }
+            catch (InvalidOperationException) { }
         }
 #endif
 
@@ -395,7 +397,7 @@ namespace proxyServer.DorderixProConnect
                     else s.Time = DateTime.Now;
                     Raise(s, 0, 2, Frame(s));
 #if DALVIMEX
-                    if (s.Wnd != IntPtr.Zero) Show(s, Picture(s));
+                    if (s.Wnd != IntPtr.Zero) Show(s, true);
 #endif
                 }
                 s.Wake.WaitOne(FrameMs);
