@@ -135,9 +135,10 @@ namespace proxyServer
                         fields["cameraNumber"] = cameraNumber;
                         fields["action"] = "1";
                         response.responseData = _device.AudioAnnoucementControl(fields);
-                        if (micTimers.TryGetValue(identifier + "_" + sensorId, out System.Threading.Timer running))
+                        string micKey = identifier + "_" + sensorId;
+                        if (micTimers.TryGetValue(micKey, out System.Threading.Timer running))
                             running.Dispose();
-                        micTimers[identifier + "_" + sensorId] = new System.Threading.Timer(_ => AutoMicOff(identifier, streamingId, sensorId), null, micOffIn, System.Threading.Timeout.Infinite);
+                        micTimers[micKey] = new System.Threading.Timer(_ => AutoMicOff(identifier, streamingId, sensorId), null, micOffIn, System.Threading.Timeout.Infinite);
                         break;
                     case "AUDIO_MIC_OFF":
                         // AutoMicOff stops the timer and answers.
