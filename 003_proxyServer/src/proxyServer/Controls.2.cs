@@ -18,6 +18,7 @@ namespace proxyServer
         {
             string res = string.Empty;
             string cameraNumber = null;
+            string micKey = identifier + "_" + sensorId;
             // Failure paths attach this object empty; only success sets its command member.
             dynamic responseData = new System.Dynamic.ExpandoObject();
             dynamic response = new System.Dynamic.ExpandoObject();
@@ -26,7 +27,7 @@ namespace proxyServer
             {
                 // Timers are keyed by identifier and sensorId joined with "_". With no entry, the
                 // microphone counts as already off, so nothing is sent to the client.
-                if (!micTimers.ContainsKey(identifier + "_" + sensorId))
+                if (!micTimers.ContainsKey(micKey))
                 {
                     Serilog.Log.Information($"Audio already closed for sensorId: {sensorId}");
                     return;
@@ -67,8 +68,8 @@ namespace proxyServer
                 // Marks the device session as recently used.
                 _device.SetLastAccess();
 
-                micTimers[identifier + "_" + sensorId].Dispose();
-                micTimers.Remove(identifier + "_" + sensorId); // Remove the timer for this microphone after execution.
+                micTimers[micKey].Dispose();
+                micTimers.Remove(micKey); // Remove the timer for this microphone after execution.
 
                 // Once the socket has closed the result cannot reach the client, so it is only
                 // logged.
