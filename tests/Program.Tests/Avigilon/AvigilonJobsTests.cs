@@ -125,6 +125,29 @@ namespace Program.Tests.Avigilon
         }
 
         [Fact]
+        public void EventSubscriptionsAfterTheMicrophoneEachPostTheirAlarm()
+        {
+            var live = site.Get("/livestream", ("camid", "1"));
+            using (var controls = new ControlsClient(site.Server.Port))
+                foreach (var command in new[] { "AUDIO_MIC_ON", "AUDIO_MIC_OFF" })
+                    Assert.NotNull(controls.Send(new JObject { ["command"] = command, ["identifier"] = AvigilonSite.Id, ["streamingid"] = live["streamingid"], ["sensorId"] = "1" }, 3000));
+            site.Get("/livestream", ("camid", "1"), ("control", "false"), ("streamingid", (string)live["streamingid"]));
+
+            // The microphone's panel leaves no WinForms context on the server's threads to hold a later poll: each hour's window posts its alarm.
+            var now = DateTime.UtcNow;
+            for (var hour = 0; hour < 10; hour++)
+            {
+                Assert.False((bool)site.Server.Post("/eventSubscribe", new JObject
+                {
+                    ["identifier"] = AvigilonSite.Id, ["continuousPolling"] = false, ["pollingInterval"] = 3600,
+                    ["eventfilters"] = new JObject { ["EventTypes"] = new JArray("AlarmTriggered") },
+                    ["eventIntervals"] = new JObject { ["StartEpochMs"] = AvigilonSite.EpochMs(now.AddHours(-hour - 1)).ToString(), ["EndEpochMs"] = AvigilonSite.EpochMs(now.AddHours(-hour)).ToString() }
+                })["errorFlag"]);
+                Assert.NotNull(site.Server.Callback.WaitFor("\"TimeStamp\":\"" + now.AddHours(-hour).ToString("yyyy-MM-dd'T'HH':00:00'"), 5000));
+            }
+        }
+
+        [Fact]
         public void EventSubscribePushesFilteredEventsAndUnsubscribeStopsThem()
         {
             Assert.True((bool)site.Get("/eventSubscribe")["errorFlag"]);
