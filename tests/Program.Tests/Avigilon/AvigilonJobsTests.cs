@@ -110,8 +110,7 @@ namespace Program.Tests.Avigilon
             var live = site.Get("/livestream", ("camid", "1"));
             using (var controls = new ControlsClient(site.Server.Port))
             {
-                JObject Command(string command) =>
-                    controls.Send(new JObject { ["command"] = command, ["identifier"] = AvigilonSite.Id, ["streamingid"] = live["streamingid"], ["sensorId"] = "1" }, 3000);
+                JObject Command(string command) => controls.Send(AvigilonSite.MicCommand(command, live), 3000);
                 var on = Command("AUDIO_MIC_ON");
                 Assert.Equal("AUDIO_MIC_ON", (string)on["response"]["command"]);
                 Assert.False((bool)JObject.Parse((string)on["responseData"])["errorFlag"]);
@@ -130,19 +129,14 @@ namespace Program.Tests.Avigilon
             var live = site.Get("/livestream", ("camid", "1"));
             using (var controls = new ControlsClient(site.Server.Port))
                 foreach (var command in new[] { "AUDIO_MIC_ON", "AUDIO_MIC_OFF" })
-                    Assert.NotNull(controls.Send(new JObject { ["command"] = command, ["identifier"] = AvigilonSite.Id, ["streamingid"] = live["streamingid"], ["sensorId"] = "1" }, 3000));
+                    Assert.NotNull(controls.Send(AvigilonSite.MicCommand(command, live), 3000));
             site.Get("/livestream", ("camid", "1"), ("control", "false"), ("streamingid", (string)live["streamingid"]));
 
             // The microphone's panel leaves no WinForms context on the server's threads to hold a later poll: each hour's window posts its alarm.
             var now = DateTime.UtcNow;
             for (var hour = 0; hour < 10; hour++)
             {
-                Assert.False((bool)site.Server.Post("/eventSubscribe", new JObject
-                {
-                    ["identifier"] = AvigilonSite.Id, ["continuousPolling"] = false, ["pollingInterval"] = 3600,
-                    ["eventfilters"] = new JObject { ["EventTypes"] = new JArray("AlarmTriggered") },
-                    ["eventIntervals"] = new JObject { ["StartEpochMs"] = AvigilonSite.EpochMs(now.AddHours(-hour - 1)).ToString(), ["EndEpochMs"] = AvigilonSite.EpochMs(now.AddHours(-hour)).ToString() }
-                })["errorFlag"]);
+                Assert.False((bool)site.SubscribeAlarms(false, 3600, now.AddHours(-hour - 1), now.AddHours(-hour))["errorFlag"]);
                 Assert.NotNull(site.Server.Callback.WaitFor("\"TimeStamp\":\"" + now.AddHours(-hour).ToString("yyyy-MM-dd'T'HH':00:00'"), 5000));
             }
         }
@@ -153,12 +147,7 @@ namespace Program.Tests.Avigilon
             Assert.True((bool)site.Get("/eventSubscribe")["errorFlag"]);
 
             var now = DateTime.UtcNow;
-            JObject Subscribe(bool continuous, int interval) => site.Server.Post("/eventSubscribe", new JObject
-            {
-                ["identifier"] = AvigilonSite.Id, ["continuousPolling"] = continuous, ["pollingInterval"] = interval,
-                ["eventfilters"] = new JObject { ["EventTypes"] = new JArray("AlarmTriggered") },
-                ["eventIntervals"] = new JObject { ["StartEpochMs"] = AvigilonSite.EpochMs(now.AddHours(-6)).ToString(), ["EndEpochMs"] = AvigilonSite.EpochMs(now).ToString() }
-            });
+            JObject Subscribe(bool continuous, int interval) => site.SubscribeAlarms(continuous, interval, now.AddHours(-6), now);
             // One fixed window of 6 hours is one query over more than 50 of the site's events: the six hourly alarms arrive.
             Assert.False((bool)Subscribe(false, 6 * 3600)["errorFlag"]);
             var alarms = Enumerable.Range(0, 6).Select(_ => site.Server.Callback.WaitFor("\"msgType\":\"AlarmTriggered\"")).TakeWhile(alarm => alarm != null).ToList();

@@ -30,6 +30,18 @@ namespace Program.Tests.Avigilon
 
         public JObject Get(string route, params (string key, string value)[] query) => Server.Get(route + "?" + Join(query.Prepend(("identifier", Id)).ToArray()));
 
+        /// <summary>POSTs /eventSubscribe for the AlarmTriggered events of the span.</summary>
+        public JObject SubscribeAlarms(bool continuous, int interval, DateTime start, DateTime end) => Server.Post("/eventSubscribe", new JObject
+        {
+            ["identifier"] = Id, ["continuousPolling"] = continuous, ["pollingInterval"] = interval,
+            ["eventfilters"] = new JObject { ["EventTypes"] = new JArray("AlarmTriggered") },
+            ["eventIntervals"] = new JObject { ["StartEpochMs"] = EpochMs(start).ToString(), ["EndEpochMs"] = EpochMs(end).ToString() }
+        });
+
+        /// <summary>A /controls microphone command for Cam1 (sensor 1) of the live stream.</summary>
+        public static JObject MicCommand(string command, JObject live) =>
+            new JObject { ["command"] = command, ["identifier"] = Id, ["streamingid"] = live["streamingid"], ["sensorId"] = "1" };
+
         static string Join(params (string key, string value)[] query) => string.Join("&", query.Select(q => q.key + "=" + Uri.EscapeDataString(q.value)));
 
         string JournalPath => Path.Combine(Path.GetTempPath(), "AvigilonDotNet-" + Server.Process.Id + ".log");
