@@ -53,8 +53,6 @@ namespace proxyServer
 
         public static void Main(string[] args)
         {
-            // No thread here runs a message loop: a WinForms panel made for a request must not leave its context on the thread.
-            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
 
             if (args.Length < 2)
             {

@@ -129,6 +129,7 @@ namespace proxyServer
         public bool StartAudio(bool state)
         {
             // Always create the display panel
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
             m_imagePanel = new ImagePanel();
             _controlCenter.CreateStreamWindow(_entityCamera, _streamGroup, out stream);
             m_imagePanel.StreamWindow = stream;

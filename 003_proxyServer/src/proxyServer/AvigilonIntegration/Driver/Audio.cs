@@ -186,6 +186,8 @@ namespace proxyServer.AvigilonIntegration.Driver
                 var audioStreamKey = BuildStreamAudioKey(cameraUuid);
                 _audioEnabledStreams[audioStreamKey] = activeStream;
 
+                // No thread here runs a message loop: a WinForms panel made for a request must not leave its context on the thread.
+                System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
                 var imagePanel = new ImagePanel();
                 imagePanel.StreamWindow = activeStream;
 
