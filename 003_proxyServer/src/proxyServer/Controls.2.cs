@@ -10,6 +10,9 @@ namespace proxyServer
 {
     public partial class controls : WebSocketBehavior
     {
+        /// <summary>The key of a microphone's timer: identifier and sensorId joined with "_".</summary>
+        private static string MicKey(string identifier, string sensorId) => identifier + "_" + sensorId;
+
         /// <summary>
         /// Stops the announcement microphone for one camera. Every path that gets past the timer
         /// check answers the client, success or failure.
@@ -18,7 +21,7 @@ namespace proxyServer
         {
             string res = string.Empty;
             string cameraNumber = null;
-            string micKey = identifier + "_" + sensorId;
+            string micKey = MicKey(identifier, sensorId);
             // Failure paths attach this object empty; only success sets its command member.
             dynamic responseData = new System.Dynamic.ExpandoObject();
             dynamic response = new System.Dynamic.ExpandoObject();
@@ -136,7 +139,7 @@ namespace proxyServer
                         fields["cameraNumber"] = cameraNumber;
                         fields["action"] = "1";
                         response.responseData = _device.AudioAnnoucementControl(fields);
-                        string micKey = identifier + "_" + sensorId;
+                        string micKey = MicKey(identifier, sensorId);
                         if (micTimers.TryGetValue(micKey, out System.Threading.Timer running))
                             running.Dispose();
                         micTimers[micKey] = new System.Threading.Timer(_ => AutoMicOff(identifier, streamingId, sensorId), null, micOffIn, System.Threading.Timeout.Infinite);
