@@ -360,7 +360,14 @@ namespace DemoApp
             // ListView on the UI thread through BeginInvoke; touching Items directly from this
             // thread would be a cross-thread control access. Runs even when the result is null or
             // of another type, posting an empty list.
-            m_queryResultsList.BeginInvoke(new AddToListViewDelegate(AddToLiveView_), lviList);
+            // The form may already be closed by the time a batch is posted; the items are then dropped.
+            try
+            {
+                m_queryResultsList.BeginInvoke(new AddToListViewDelegate(AddToLiveView_), lviList);
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         private void AddToLiveView_(List<ListViewItem> lviList)
