@@ -38,7 +38,7 @@ namespace DemoApp
     public static String ExtractNodeName(IFileArchive archive)
     {
       // Name key is the class followed by the data store uuid, e.g. "<class> <uuid>".
-      return archive.Class.ToString() + " " + archive.DataStoreUuid.ToString();
+      return archive.Class.ToString() + " " + archive.DataStoreUuid;
     }
 
     //----------------------------------------------------------------------------

@@ -186,7 +186,8 @@ namespace DemoApp
     private void OnCopyUuidItemClick_(Object sender, EventArgs e)
     {
       // Copy the selected datastore uuid to the clipboard
-      Clipboard.SetText(m_dataStore.DataStoreUuid.ToString());
+      if (null != m_dataStore.DataStoreUuid)
+        Clipboard.SetText(m_dataStore.DataStoreUuid.ToString());
     }
 
 
