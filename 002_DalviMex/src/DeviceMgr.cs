@@ -59,8 +59,8 @@ namespace DalviMex
                 
                 Marshal.Copy(pszRetV4, psBufV4, 0, iRetLenV4);
                 
-                // The reply is decoded as ASCII, so bytes outside that range come through as '?'.
-                DeviceRootObject deviceListData = JsonConvert.DeserializeObject<DeviceRootObject>(Encoding.ASCII.GetString(psBufV4));
+                // The reply is decoded as UTF-8.
+                DeviceRootObject deviceListData = JsonConvert.DeserializeObject<DeviceRootObject>(Encoding.UTF8.GetString(psBufV4));
                
                 // A missing errorCode counts as success. Only a present value other than "0"
                 // aborts.
@@ -87,8 +87,8 @@ namespace DalviMex
                     }
                 }
 
-                // If data is absent, matchNum does not move and the loop sends the same request
-                // again. It ends only once matchNum equals totalNum exactly.
+                // If data is absent or the page is empty, matchNum does not move and the loop stops.
+                // Otherwise it ends once matchNum equals totalNum exactly.
                 if((null != deviceListData) && (null != deviceListData.data))
                 {
                     totalNum = deviceListData.data.totalNum;
@@ -96,6 +96,11 @@ namespace DalviMex
                 }
 
                 GarleTia.ZaldaVo_FreeBuf(pszRetV4);
+
+                if ((null == deviceListData) || (null == deviceListData.data) || (0 >= deviceListData.data.matchNum))
+                {
+                    break;
+                }
             } 
             while (matchNum != totalNum);
 
@@ -194,7 +199,7 @@ namespace DalviMex
 
             Marshal.Copy(pszRetV4, psBufV4, 0, iRetLenV4);
 
-            DeviceCameraRootObject deviceChannelData = JsonConvert.DeserializeObject<DeviceCameraRootObject>(Encoding.ASCII.GetString(psBufV4));
+            DeviceCameraRootObject deviceChannelData = JsonConvert.DeserializeObject<DeviceCameraRootObject>(Encoding.UTF8.GetString(psBufV4));
            
             // No errorCode is checked here. An error reply just adds no channels and still returns
             // true.
