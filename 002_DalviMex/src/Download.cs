@@ -156,7 +156,15 @@ namespace DalviMex
                 // The name is computed again here, so it can differ from the one given to the SDK
                 // if the second has changed.
                 string szFileName = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Second.ToString() + ".mp4";
-                download.m_file = new FileStream(download.m_SvaePath + "\\" + szFileName, FileMode.Create);
+                try
+                {
+                    download.m_file = new FileStream(download.m_SvaePath + "\\" + szFileName, FileMode.Create);
+                }
+                catch (Exception)
+                {
+                    // The file cannot be created, so this chunk is not written.
+                    return;
+                }
                 download.m_bw = new BinaryWriter(download.m_file);
             }
             //返回设备数据   

@@ -170,6 +170,31 @@ namespace Program.Tests.DalviMex
         }
 
         [Fact]
+        public void Download_ToAFolderMissingAtFirst_KeepsGoingAndWritesOnceItExists()
+        {
+            // A file that cannot be created must not end the SDK's download thread: the program would end with it
+            // (the test host only loses the thread), and the data that follows could never be written.
+            string missing = Path.Combine(dir, "missing", "sub");
+            bool written = false;
+            Ui.Run(form =>
+            {
+                Ui.Click(form, "download_button");
+                var view = form.downloadWin;
+                TypeSerial(view.deviceList, "GT0000002");
+                Ui.Click(view.deviceList.searchVideo, "btnSearch");
+                Ui.List(view.deviceList.searchVideo, "listRecord").Items[0].Checked = true;
+                Ui.Click(view.deviceList.searchVideo, "btnDownloadTime");
+                Ui.Find<TextBox>(view, "textSavePath").Text = missing;
+                Ui.Click(view, "btnDownLoadStart");
+                Ui.Wait(() => false, 500);
+                Directory.CreateDirectory(missing);
+                written = Ui.Wait(() => Written(missing).Any());
+                Ui.Click(view, "btnDownLoadStop");
+            });
+            Assert.True(written, "nothing written once the folder existed");
+        }
+
+        [Fact]
         public void VoiceTalkStreamTransport_StartsSendsTheFileAndStops()
         {
             string log = null;
