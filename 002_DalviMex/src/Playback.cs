@@ -252,6 +252,10 @@ namespace DalviMex
                         m_PlaybackInstanceList.Add(instance);
                     }
                 }
+                if (0 == m_PlaybackInstanceList.Count)
+                {
+                    m_playbackNum = 0;
+                }
                 // This is set even when no instance started. The button then reads "Stop Playback"
                 // either way.
                 m_playbackIsStarted = true;
