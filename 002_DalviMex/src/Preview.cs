@@ -690,7 +690,7 @@ namespace DalviMex
             }
 
             // With one view, index 0 is the only started instance, if any started.
-            if (1 == m_previewNum)
+            if (1 == m_previewNum && m_listPreviewInstance.Count > 0)
             {
                 if (!m_bopenSound)
                 {
