@@ -393,9 +393,11 @@ namespace DalviMex
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    return true;
+                    strLogInfo = "Send stream failed to read audio file: " + ex.Message;
+                    sdkdemo.printLogInfo(strLogInfo);
+                    return false;
                 }
               
                 return true;
