@@ -91,6 +91,18 @@ namespace Program.Tests.Torrolor
         }
 
         [Fact]
+        public void RequestThatFailsIsAnsweredWithAnError()
+        {
+            using (var agent = new TorrolorAgent().Connected())
+            {
+                var e = Assert.Throws<WebException>(() => agent.Send("GET", "/getHealth?index=5"));
+                Assert.Equal(WebExceptionStatus.ProtocolError, e.Status);
+                Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)e.Response).StatusCode);
+                Assert.NotNull(agent.WaitPost(p => ((string)p["message"] ?? "").StartsWith("unhandled exception:")));
+            }
+        }
+
+        [Fact]
         public void GetVersionGivesTheAssemblyVersion()
         {
             using (var agent = new TorrolorAgent().Connected())

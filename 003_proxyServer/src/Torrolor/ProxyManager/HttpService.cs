@@ -76,11 +76,12 @@ namespace Torrolor.ProxyManager
 
             while (runServer)
             {
+                HttpListenerResponse resp = null;
                 try
                 {
                     HttpListenerContext ctx = await listener.GetContextAsync();
                     var req = ctx.Request;
-                    var resp = ctx.Response;
+                    resp = ctx.Response;
 
                     var routing = new Routing(req, clientParameters);
                     var iResult = routing.FeatureCall(clientResponse);
@@ -97,6 +98,10 @@ namespace Torrolor.ProxyManager
                 }
                 catch (Exception iEx)
                 {
+                    if (resp != null)
+                    {
+                        try { resp.StatusCode = 500; resp.Close(); } catch (Exception) { resp.Abort(); }
+                    }
                     ProxyServer.Post(clientParameters.callbackUrl, "{\"error\" : true, \"message\": \"unhandled exception:" + iEx.Message + "\", \"DeviceID\": \"" + clientParameters.deviceId + "\"}");
                 }
             }
