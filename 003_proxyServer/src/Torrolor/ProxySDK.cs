@@ -85,11 +85,12 @@ namespace Torrolor
         }
 
         /// <summary>
-        /// Requires a prior InitializeClient call, because deviceInfoTemp stays null until then.
+        /// Logs out only when InitializeClient created deviceInfoTemp, which stays null until then.
         /// Logout runs before Cleanup releases the SDK.
         /// </summary>
         public static void Logout() {
-            NETDEVSDK.NETDEV_Logout(deviceInfoTemp.m_lpDevHandle);
+            if (deviceInfoTemp != null)
+                NETDEVSDK.NETDEV_Logout(deviceInfoTemp.m_lpDevHandle);
             NETDEVSDK.NETDEV_Cleanup();
         }
 
