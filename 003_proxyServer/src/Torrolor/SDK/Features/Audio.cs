@@ -29,6 +29,11 @@ namespace Torrolor.SDK.Features
             {
                 if (true == state)
                 {
+                    if (IntPtr.Zero != m_talkHandle)
+                    {
+                        NETDEVSDK.NETDEV_StopVoiceCom(m_talkHandle);
+                        m_talkHandle = IntPtr.Zero;
+                    }
                     m_talkHandle = NETDEVSDK.NETDEV_StartVoiceCom(m_DevInfo.m_lpDevHandle, cameraIndex, IntPtr.Zero, IntPtr.Zero);
                     if (IntPtr.Zero == m_talkHandle)
                     {
@@ -58,6 +63,7 @@ namespace Torrolor.SDK.Features
                     }
                     else
                     {
+                        m_talkHandle = IntPtr.Zero;
                         responseObj.errorMessage = "Ok";
                         responseObj.errorCode = 0;
                     }
@@ -79,7 +85,7 @@ namespace Torrolor.SDK.Features
 
         /// <summary>
         /// One handle shared by every Audio caller and device, so only one talk session is tracked
-        /// at a time; a second start overwrites it without stopping the first.
+        /// at a time; a second start stops the first before replacing it.
         /// </summary>
         private static IntPtr m_talkHandle = IntPtr.Zero;
     }
