@@ -224,12 +224,10 @@ namespace Torrolor.SDK.Features
         /// <returns></returns>
         private string getStrTime(Int64 time)
         {
-            // The epoch is converted to local time before adding the seconds, so the result is in
-            // the machine's current offset; a timestamp of 0 prints as local midnight-offset time
-            // of 1970/01/01, and daylight-saving differences between then and the event date are
-            // not applied.
-            var startTime = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
-            return startTime.AddSeconds(time).ToString("yyyy/MM/dd HH:mm:ss");
+            // The seconds are added to the UTC epoch and the result is converted to local time, so
+            // the offset in effect at the event date, including daylight saving, is applied.
+            var startTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            return startTime.AddSeconds(time).ToLocalTime().ToString("yyyy/MM/dd HH:mm:ss");
         }
         /// <summary>
         /// get Alram Event Info
