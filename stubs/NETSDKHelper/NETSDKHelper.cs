@@ -231,16 +231,22 @@ namespace NETSDKHelper
             return h;
         }
 
-        /// <summary>Gives the next clip and 1, or 0 once the list is done (the search handle is then closed).</summary>
+        /// <summary>Gives the next clip and 1, or 0 once the list is done.</summary>
         public static int NETDEV_FindNextFile(IntPtr lpFindHandle, ref NETDEV_FINDDATA_S pstFindData)
         {
             lock (sync)
             {
                 if (!finds.TryGetValue(lpFindHandle, out var queue)) return Fail(E_BAD_HANDLE);
-                if (queue.Count == 0) { finds.Remove(lpFindHandle); return Fail(E_NO_FILE); }
+                if (queue.Count == 0) return Fail(E_NO_FILE);
                 pstFindData = queue.Dequeue();
                 return 1;
             }
+        }
+
+        /// <summary>Closes the search handle: 1, or 0 for a handle that is not open.</summary>
+        public static int NETDEV_FindClose(IntPtr lpFindHandle)
+        {
+            lock (sync) return finds.Remove(lpFindHandle) ? 1 : Fail(E_BAD_HANDLE);
         }
 
         /// <summary>Keeps the callback for the login and starts its simulated motion alarms.</summary>

@@ -81,6 +81,7 @@ namespace Torrolor.SDK.Features
             {
                 returnObj.m_findPlayBackDataList.Add(playBackData);
             }
+            NETSDKHelper.NETDEVSDK.NETDEV_FindClose(devHandle);
             response.errorMessage = "Ok";
             response.errorCode = 0;
 
