@@ -140,7 +140,16 @@ namespace proxyServer
 
                         byte[] chunk;
                         while ((chunk = _buffer.TryTake(stepSize)) != null)
-                            device.SendVoiceTalkStreamData(packet.StreamingId, packet.Identifier, chunk);
+                        {
+                            try
+                            {
+                                device.SendVoiceTalkStreamData(packet.StreamingId, packet.Identifier, chunk);
+                            }
+                            catch (Exception ex) when (!(ex is OperationCanceledException))
+                            {
+                                Logger.Log($"Audio processor '{_key}' send error: {ex.Message}", LogType.Error);
+                            }
+                        }
                     }
                 }
                 catch (OperationCanceledException) { }
