@@ -26,8 +26,7 @@ namespace proxyServer.AvigilonIntegration.Driver
         private Streaming? _streamingDriver;
         /// <summary>
         /// Only one panel is held for the whole instance, so opening the microphone on a second
-        /// camera replaces the panel of the first, and CloseMicrophone acts on whichever panel was
-        /// opened last.
+        /// camera replaces the panel of the first.
         /// </summary>
         private DisplayPanel? _panel;
         
@@ -245,14 +244,13 @@ namespace proxyServer.AvigilonIntegration.Driver
                     }
                 }
 
-                // Acts on the last opened panel, which may belong to a different camera than
-                // cameraUuid.
-                if (_panel?.Stream != null)
+                // Acts on the stream found for cameraUuid.
+                if (activeStream != null)
                 {
-                    if (_panel.Stream.EnableAudio)
+                    if (activeStream.EnableAudio)
                     {
-                        _panel.Stream.EnableAudio = false;
-                        _panel.Stream.EnableAudioOut = false;
+                        activeStream.EnableAudio = false;
+                        activeStream.EnableAudioOut = false;
                     }
                     else
                     {
