@@ -184,7 +184,7 @@ namespace proxyServer.AvigilonIntegration.Driver
         }
 
         /// <summary>
-        /// Returns true on success and on TwoPhaseAuthentication. It throws only when this instance
+        /// Returns true on success and false on TwoPhaseAuthentication. It throws only when this instance
         /// is disposed and returns false on every other failure.
         /// </summary>
         public bool LoginToNVR(INvr nvr, string userName, string password)
@@ -223,8 +223,8 @@ namespace proxyServer.AvigilonIntegration.Driver
                 }
                 else if (loginResult == LoginResult.TwoPhaseAuthentication)
                 {
-                    Logger.Log("Already logged in to NVR");
-                    return true;
+                    Logger.Log("Login requires two-phase authentication, which is not supported", LogType.Error);
+                    return false;
                 }
                 else
                 {
