@@ -732,8 +732,11 @@ namespace proxyServer.AvigilonIntegration.Driver
                 return (candidate > now) ? now : candidate;
             }
 
-            // Fixed mode always queries from the last position up to the fixed end.
-            return state.FixedEndTime ?? DateTime.UtcNow;
+            // Fixed mode queries from the last position up to the fixed end, or up to now if
+            // that is earlier.
+            var fixedEnd = state.FixedEndTime ?? DateTime.UtcNow;
+            var nowUtc = DateTime.UtcNow;
+            return (fixedEnd > nowUtc) ? nowUtc : fixedEnd;
         }
 
         private static bool IsValidTimeRange(DateTime startTime, DateTime endTime)
@@ -801,13 +804,18 @@ namespace proxyServer.AvigilonIntegration.Driver
                             if (ErrorHelper.IsError(execError))
                             {
                                 Logger.Log($"EventSubscription: Query execute failed: {execError}", LogType.Error);
-                                return null;
+                                // Keeps the next window starting at startTime so it is queried again.
+                                await Task.Delay(1000, cancellationToken);
+                                return startTime.AddMilliseconds(-1);
                             }
 
-                            // Waits until the query finishes or the token is cancelled. WhenAny
-                            // does not throw on cancellation, so partial results are processed and
+                            // Waits until the query finishes or the token is cancelled. Cancellation
+                            // ends the wait without throwing, so partial results are processed and
                             // the loop then exits on the token check.
-                            await Task.WhenAny(queryDone.Task, Task.Delay(Timeout.Infinite, cancellationToken));
+                            using (cancellationToken.Register(() => queryDone.TrySetResult(true)))
+                            {
+                                await queryDone.Task;
+                            }
                         }
                         finally
                         {
