@@ -614,6 +614,16 @@ namespace proxyServer.AvigilonIntegration.Driver
             }
             catch { }
 
+            try
+            {
+                if (session.Stream != null)
+                {
+                    session.Stream.Enable = false;
+                    (session.Stream as IDisposable)?.Dispose();
+                }
+            }
+            catch { }
+
             try { session.StreamGroup?.Dispose(); } catch { }
         }
 
