@@ -168,8 +168,8 @@ namespace proxyServer.AvigilonIntegration.Driver
         }
 
         /// <summary>
-        /// Sets the bounds and position, then moves to the window start, so playback begins 30 s
-        /// before the requested time rather than at it. Errors are ignored and the stream plays
+        /// Sets the bounds and position, then moves to the requested position, so playback begins
+        /// at the requested time rather than at the window start. Errors are ignored and the stream plays
         /// from its default position.
         /// </summary>
         private void TrySetCurrentPositionWithBounds(IStreamGroup group, DateTime start, DateTime end, DateTime position)
@@ -177,7 +177,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             try
             {
                 group.SetCurrentPositionWithBounds(start, end, position);
-                group.SetCurrentPosition(start);
+                group.SetCurrentPosition(position);
             }
             catch
             {
