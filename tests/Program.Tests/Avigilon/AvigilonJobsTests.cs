@@ -158,5 +158,18 @@ namespace Program.Tests.Avigilon
             Assert.Equal("Event subscription stopped successfully", (string)site.Server.Post("/eventUnsubscribe", new { identifier = AvigilonSite.Id })["response"]);
             Assert.Equal("No active event subscription found", (string)site.Server.Post("/eventUnsubscribe", new { identifier = AvigilonSite.Id })["errorMessage"]);
         }
+
+        [Fact]
+        public void EventSubscribeFiltersMatchTypeAndCategoryNamesInAnyCase()
+        {
+            var now = DateTime.UtcNow;
+            Assert.False((bool)site.Server.Post("/eventSubscribe", new JObject
+            {
+                ["identifier"] = AvigilonSite.Id, ["continuousPolling"] = false, ["pollingInterval"] = 3600,
+                ["eventfilters"] = new JObject { ["EventTypes"] = new JArray("alarmtriggered"), ["EventCategories"] = new JArray("alarm") },
+                ["eventIntervals"] = new JObject { ["StartEpochMs"] = AvigilonSite.EpochMs(now.AddHours(-13)).ToString(), ["EndEpochMs"] = AvigilonSite.EpochMs(now.AddHours(-12)).ToString() }
+            })["errorFlag"]);
+            Assert.NotNull(site.Server.Callback.WaitFor("\"TimeStamp\":\"" + now.AddHours(-12).ToString("yyyy-MM-dd'T'HH':00:00'"), 5000));
+        }
     }
 }

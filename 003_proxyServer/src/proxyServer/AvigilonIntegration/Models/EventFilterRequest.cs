@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 
 namespace proxyServer.AvigilonIntegration.Models
@@ -43,8 +44,8 @@ namespace proxyServer.AvigilonIntegration.Models
                 var validEventTypes = GetValidEventTypes();
                 foreach (var eventType in EventTypes)
                 {
-                    // Matching ignores case, so "devicemotionstart" passes, but the original
-                    // casing is what ToEventTypeDictionary later sends on.
+                    // Matching ignores case, so "devicemotionstart" passes; ToEventTypeDictionary
+                    // later sends on the canonical casing.
                     if (!validEventTypes.Contains(eventType))
                     {
                         // Stops at the first unknown entry, so only one bad value is reported per
@@ -143,16 +144,18 @@ namespace proxyServer.AvigilonIntegration.Models
         /// <returns>Dictionary where keys are event type names and values are true</returns>
         public Dictionary<string, bool> ToEventTypeDictionary()
         {
-            // The default comparer is case-sensitive, so "UserLogin" and "userlogin" become two
-            // keys while a repeated identical entry collapses to one.
+            // Known names are mapped to their canonical casing, so "UserLogin" and "userlogin"
+            // collapse to one key, as does a repeated identical entry.
             var dictionary = new Dictionary<string, bool>();
             if (EventTypes != null)
             {
+                var validEventTypes = GetValidEventTypes();
                 foreach (var eventType in EventTypes)
                 {
                     // Runs no validation itself; call Validate first or unknown names are passed
                     // through unchanged.
-                    dictionary[eventType] = true;
+                    var canonicalType = validEventTypes.FirstOrDefault(t => string.Equals(t, eventType, System.StringComparison.OrdinalIgnoreCase)) ?? eventType;
+                    dictionary[canonicalType] = true;
                 }
             }
             return dictionary;
@@ -167,9 +170,11 @@ namespace proxyServer.AvigilonIntegration.Models
             var dictionary = new Dictionary<string, bool>();
             if (EventCategories != null)
             {
+                var validCategories = GetValidEventCategories();
                 foreach (var category in EventCategories)
                 {
-                    dictionary[category] = true;
+                    var canonicalCategory = validCategories.FirstOrDefault(c => string.Equals(c, category, System.StringComparison.OrdinalIgnoreCase)) ?? category;
+                    dictionary[canonicalCategory] = true;
                 }
             }
             return dictionary;
