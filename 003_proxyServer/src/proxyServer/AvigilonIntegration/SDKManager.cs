@@ -241,6 +241,9 @@ namespace proxyServer.AvigilonIntegration
                     throw new Exception("Failed to logout from NVR. " + avgError.ToString());
                 }
                 _cameraMap.Clear();
+                _deviceIdCameraEntityMap.Clear();
+                _deviceIdOutputEntityMap.Clear();
+                _ptzEntityMap.Clear();
 
                 // The shared NVR is cleared only when it is this instance's NVR, so a login made
                 // by another instance stays in place.
@@ -248,6 +251,7 @@ namespace proxyServer.AvigilonIntegration
                 {
                     _sharedNvr = null;
                 }
+                _nvr = null;
             }
         }
 
@@ -274,9 +278,18 @@ namespace proxyServer.AvigilonIntegration
             _nvr = null;
             _sharedNvr = null;
             // The control center is disposed before the SDK shuts down. Both are shared, so other
-            // SDKManager instances lose their connection. The static _sdkInitialized flag is not
-            // reset, so a later constructor still reuses the disposed shared objects.
+            // SDKManager instances lose their connection. The shared references and the
+            // _sdkInitialized flag are reset, so a later constructor creates new shared objects.
             _controlCenter?.Dispose();
+            lock (_initLock)
+            {
+                if (_controlCenter != null && _sharedControlCenter == _controlCenter)
+                {
+                    _sharedControlCenter = null;
+                    _sharedSdk = null;
+                    _sdkInitialized = false;
+                }
+            }
 
             if (_sdk != null)
             {
