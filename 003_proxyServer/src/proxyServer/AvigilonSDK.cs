@@ -288,8 +288,8 @@ namespace proxyServer
                         break;
                 }
 
-                // The movement mask names only Pan and Tilt, but the zoom speed is still passed.
-                var result = ptz.PtzContinuous(PtzMovement.Pan | PtzMovement.Tilt, panSpeed, tiltSpeed, zoomSpeed);
+                // The movement mask names Pan, Tilt and Zoom, so all three speeds take effect.
+                var result = ptz.PtzContinuous(PtzMovement.Pan | PtzMovement.Tilt | PtzMovement.Zoom, panSpeed, tiltSpeed, zoomSpeed);
                 if (result.IsError())
                 {
                     throw new Exception("Ptz control action failed. " + result.ToString());
