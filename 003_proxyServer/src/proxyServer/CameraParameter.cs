@@ -30,8 +30,8 @@ namespace proxyServer
 
         public void Dispose()
         {
-            M_Bw.Close();
-            M_File.Close();
+            M_Bw?.Close();
+            M_File?.Close();
             M_Bw = null;
             M_File = null;
             HandleId = -1;
