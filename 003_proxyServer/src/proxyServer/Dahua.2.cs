@@ -84,11 +84,11 @@ namespace proxyServer {
                     return "{\"errorCode\" : -1, \"errorMessage\": \"" + NETClient.GetLastError() + "\", \"DeviceID\": \"" + deviceId + "\"}";
                 }
                 // If recording cannot start, the talk session is closed and the handle cleared so
-                // a later start request can retry. The method still reaches the success response
-                // below.
+                // a later start request can retry. The method then returns an error response.
                 if (!NETClient.RecordStart(_LoginID)) {
                     NETClient.StopTalk(m_TalkID);
                     m_TalkID = IntPtr.Zero;
+                    return "{\"errorCode\" : -1, \"errorMessage\": \"" + NETClient.GetLastError() + "\", \"DeviceID\": \"" + deviceId + "\"}";
                 }
             } else if (!state) {
                 // Recording is stopped before the talk handle is released, the reverse of the
@@ -99,7 +99,7 @@ namespace proxyServer {
             }
 
             Console.WriteLine("Camera: " + cameraIdentifier + " ,action: " + state.ToString());
-            // Every path except a failed StartTalk ends here with errorCode 0.
+            // Every path except a failed StartTalk or RecordStart ends here with errorCode 0.
             dynamic response = new ExpandoObject();
             response.errorCode = 0;
             response.message = "ok";
@@ -240,6 +240,8 @@ namespace proxyServer {
                 return false;
             } catch (Exception) {
                 return false;
+            } finally {
+                Marshal.FreeHGlobal(tempPtr);
             }
         }
 
@@ -293,6 +295,7 @@ namespace proxyServer {
             // The preset index is passed both as the second command parameter and inside the
             // GOTOPRESET structure at STUSPEED.
             result = NETClient.PTZControl(_LoginID,camera_id , EM_EXTPTZ_ControlType.POINT_MOVE_CONTROL, 0, iPresetIndex , 0, false, STUSPEED );
+            Marshal.FreeHGlobal(STUSPEED);
             // response is filled here but is not part of the returned JSON, which is built only
             // from json.
             response.errorCode = NETClient.GetLastError();

@@ -50,6 +50,7 @@ namespace proxyServer
             IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(int)));
             Marshal.StructureToPtr(type, ptr, true);
             NETClient.SetDeviceMode(_LoginID, EM_USEDEV_MODE.RECORD_STREAM_TYPE, ptr);
+            Marshal.FreeHGlobal(ptr);
 
             // create directory if it doesn't exist
             string videoFilepath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dahuaClip");
