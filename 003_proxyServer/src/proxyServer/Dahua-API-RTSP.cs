@@ -47,15 +47,15 @@ namespace proxyServer
           return JsonConvert.SerializeObject(response);
         }
 
-        var playIdsToStop = playIdsMap.Keys.Where(key => key.Contains("_" + cameraIdentifier + "_")).ToList();
+        var playIdsToStop = playIdsMap.Keys.Where(key => key.StartsWith(deviceId + "_" + cameraIdentifier + "_")).ToList();
         foreach (var playId in playIdsToStop)
         {
           StopRealPlay(playId);
         }
 
-        // Underscores around the identifier restrict the match to the camera segment of keys built
-        // as "device_camera_time".
-        var existingStreamId = playIdsMap.Keys.FirstOrDefault(key => key.Contains("_" + cameraIdentifier + "_"));
+        // The device and camera prefix restricts the match to this camera's live keys, built as
+        // "device_camera_time"; playback keys start with "PlyBck_".
+        var existingStreamId = playIdsMap.Keys.FirstOrDefault(key => key.StartsWith(deviceId + "_" + cameraIdentifier + "_"));
 
         // A stream is reused only when it also has port details; otherwise a new preview is
         // started.

@@ -181,7 +181,7 @@ namespace proxyServer
 
             // Stop any existing playback session for the camera
             var existingPlaybackKeys = playIdsMap.Keys
-                .Where(key => key.StartsWith("PlyBck_") && key.Contains($"{deviceId}_{cameraIdentifier}"))
+                .Where(key => key.StartsWith($"PlyBck_{deviceId}_{cameraIdentifier}_"))
                 .ToList();
 
             if (existingPlaybackKeys.Any())
@@ -361,8 +361,8 @@ namespace proxyServer
         /// <summary>
         /// Keeps each handle under exactly one key, because the callbacks find the key by scanning
         /// for the handle value. If the SDK hands back a handle value still held by an older key,
-        /// that session is stopped and its TCP clients are closed before the new key takes the
-        /// handle.
+        /// that key is dropped without a stop call, since the value now belongs to the new session,
+        /// and its TCP clients are closed before the new key takes the handle.
         /// </summary>
         public void UpdatePlayIdWithUniqueValue(string streamingId, IntPtr newRealHandle)
         {
@@ -373,17 +373,8 @@ namespace proxyServer
                 var existingKey = playIdsMap.FirstOrDefault(kv => kv.Value == newRealHandle).Key;
                 if (existingKey != null)
                 {
-                    if (existingKey.StartsWith("PlyBck_"))
-                    {
-                        StopRealPlayBck(existingKey);
-                        
-                    }
-                    else
-                    {
-                        StopRealPlay(existingKey);                        
-                    }
-                    // The stop methods remove the key only when the SDK stop succeeds, so this
-                    // removal ensures the old key is gone either way.
+                    // The handle value now belongs to the new session, so the old key is only
+                    // removed; a stop call here would end the session just opened.
                     playIdsMap.TryRemove(existingKey, out _);
 
                     portDetailsMap[existingKey].TCPHelper._clients.ForEach(client =>
