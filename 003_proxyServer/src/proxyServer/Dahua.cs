@@ -288,7 +288,7 @@ namespace proxyServer
             // turns it off.
             if (queryString["state"] == "true")
                 state = true;
-            return AudioAnnoucementControl("-1", state);
+            return AudioAnnoucementControl(cameraNumber, state);
         }
     }
 }
