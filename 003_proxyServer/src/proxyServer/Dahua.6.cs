@@ -95,9 +95,11 @@ namespace proxyServer
 
             for (int i = 0; i < stuChannelName.Length; i++)
             {
-                // The config call may replace the boxed objects, so each name is read back from
-                // objChannelNames, not from the original array.
-                stuChannelName[i] = (AV_CFG_ChannelName)objChannelNames[i];
+                // The config call may replace the boxed objects with as many as the device
+                // returned, so each name is read back from objChannelNames while it has one; a
+                // channel past its end keeps no name.
+                if (i < objChannelNames.Length)
+                    stuChannelName[i] = (AV_CFG_ChannelName)objChannelNames[i];
                 dynamic camera = new JObject();
                 if (stuChannelName[i].szName != null)
                 {

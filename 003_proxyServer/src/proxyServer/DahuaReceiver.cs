@@ -206,8 +206,8 @@ namespace proxyServer
             var jsonArray = new JArray();
             Console.WriteLine("enter");
 
-			// A shot counts toward snapCount only once it completes. If the SDK call fails, or
-			// acceptance times out, the same shot is requested again with no retry limit.
+			// Every attempt counts toward snapCount. If the SDK call fails, or acceptance times
+			// out, that attempt adds no image.
 			while (snapCount > 0)
 			{
                 i = 0;
@@ -237,7 +237,7 @@ namespace proxyServer
                     {
                         i = 0;
                         // A second wait of up to 10 s for the image data. In the worst case one
-                        // shot takes about 20 s before it is retried.
+                        // shot takes about 20 s before the next attempt.
                         while (!snapComplete && i < 20 && !snapError)
                         {
                             Thread.Sleep(500);
@@ -255,10 +255,11 @@ namespace proxyServer
                                 jsonArray.Add(jsonObject);
                             }
 
-                            snapCount--;
                         }
                     }
                 }
+
+                snapCount--;
 			}
 
             return jsonArray.ToString();
@@ -308,11 +309,17 @@ namespace proxyServer
                     }
                 }
 
+                Marshal.FreeHGlobal(pStuOut.pCameraStateInfo);
+                Marshal.FreeHGlobal(pIn);
+                Marshal.FreeHGlobal(pOut);
             }
             else
             {
                 Console.WriteLine(NETClient.GetLastError());
-                return "{\"errorCode\" : -1, \"message\": \"Application error: \""+ NETClient.GetLastError() + ", \"DeviceID\": \"" + deviceId + "\"}";
+                Marshal.FreeHGlobal(pStuOut.pCameraStateInfo);
+                Marshal.FreeHGlobal(pIn);
+                Marshal.FreeHGlobal(pOut);
+                return "{\"errorCode\" : -1, \"message\": \"Application error: "+ NETClient.GetLastError() + "\", \"DeviceID\": \"" + deviceId + "\"}";
             }
 
 
@@ -330,7 +337,7 @@ namespace proxyServer
             // Channel -1 asks for the title of every channel in one call.
             if (!GetNewDevConfig(m_LoginID, -1, "ChannelTitle", ref objNameArr, typeof(AV_CFG_ChannelName), 5000))
             {
-                return "{\"errorCode\" : -1, \"message\": \"Application error: \"" + NetSDKCS.DHNetSDK.CLIENT_GetLastError().ToString("X") + ", \"DeviceID\": \"" + deviceId + "\"}";
+                return "{\"errorCode\" : -1, \"message\": \"Application error: " + NetSDKCS.DHNetSDK.CLIENT_GetLastError().ToString("X") + "\", \"DeviceID\": \"" + deviceId + "\"}";
             }
 
 
@@ -345,10 +352,10 @@ namespace proxyServer
 
             jsonObject.Health.cameraList = new JArray();
             
-            for (int i = 0; i < channelName.Length; i++)
+            for (int i = 0; i < Math.Min(channelName.Length, objNameArr.Length); i++)
             {
                 // objNameArr may have been replaced by GetNewDevConfig with as many entries as the
-                // device returned. The loop still runs over the original channel count.
+                // device returned. The loop runs only over the entries present in both arrays.
                 channelName[i] = (AV_CFG_ChannelName)objNameArr[i];
 
                 dynamic jsonCameraObject = new JObject();
@@ -513,6 +520,7 @@ namespace proxyServer
                 {
                     NETClient.StopTalk(m_TalkID);
                     m_TalkID = IntPtr.Zero;
+                    return "{\"errorCode\" : -1, \"errorMessage\": \"" + NETClient.GetLastError() + "\", \"DeviceID\": \"" + deviceId + "\"}";
                 }
             }
             else
