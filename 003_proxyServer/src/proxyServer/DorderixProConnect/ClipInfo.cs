@@ -25,6 +25,7 @@ namespace proxyServer.DorderixProConnect
                                         Int64 startTime, Int64 endTime)
         {
             _clipInfoResponse = new List<ClipInfoResponse>();
+            m_searchFileList.Clear();
             _camid = camid;
             m_channelNo = Convert.ToInt32(camid);
             _identifier = identifier;
