@@ -45,14 +45,17 @@ namespace proxyServer.DorderixProConnect
                     return false;
                 }
 
-                iDownloadHandle = GarleTia.ZaldaVo_StartDownloadFile(deviceSerial, ref Info, IntPtr.Zero);
-                if (iDownloadHandle == -1)
+                lock (dictDownloadHandle)
                 {
-                    Console.WriteLine(string.Format("ZaldaVo_StartDownloadFile failed! Error code = {0}", GarleTia.ZaldaVo_GetLastError()));
-                    return false;
-                }
+                    iDownloadHandle = GarleTia.ZaldaVo_StartDownloadFile(deviceSerial, ref Info, IntPtr.Zero);
+                    if (iDownloadHandle == -1)
+                    {
+                        Console.WriteLine(string.Format("ZaldaVo_StartDownloadFile failed! Error code = {0}", GarleTia.ZaldaVo_GetLastError()));
+                        return false;
+                    }
 
-                dictDownloadHandle.Add(iDownloadHandle, this);
+                    dictDownloadHandle.Add(iDownloadHandle, this);
+                }
                 // Start download successfully, wait for DOWNLOAD_STOP in download data callback function.
 
                 Console.WriteLine(DateTime.Now.ToString() + " Download started successfully.");
@@ -80,7 +83,12 @@ namespace proxyServer.DorderixProConnect
                     return;
                 }
 
-                if (dictDownloadHandle.TryGetValue(iDownloadHandle, out m_download))
+                bool found;
+                lock (dictDownloadHandle)
+                {
+                    found = dictDownloadHandle.TryGetValue(iDownloadHandle, out m_download);
+                }
+                if (found)
                 {
                     if ((iType == 0) && (m_download.m_file == null) && (m_download.m_bw == null))
                     {
@@ -119,7 +127,10 @@ namespace proxyServer.DorderixProConnect
                         Console.WriteLine(string.Format("{0} DOWNLOAD_STOP", DateTime.Now));
                         Console.WriteLine(string.Format("dictDownloadHandle.Remove ==> {0}", iDownloadHandle));
                         m_download.Dispose();
-                        dictDownloadHandle.Remove(iDownloadHandle);
+                        lock (dictDownloadHandle)
+                        {
+                            dictDownloadHandle.Remove(iDownloadHandle);
+                        }
                         Task.Run(() => NotifyApiAsync(m_download.m_callBackURL, m_download.m_eventId, m_download.m_SavePath)).Wait();
                         
                     }

@@ -470,21 +470,24 @@ namespace proxyServer.DorderixProConnect.Driver
                     return false;
                 }
 
-                int downLoadHandle = GarleTia.ZaldaVo_StartDownloadFile(deviceSerial, ref downloadparam, IntPtr.Zero);
-
-                if (downLoadHandle == -1)
+                lock (dictDownloadHandle)
                 {
-                    Console.WriteLine($"ZaldaVo_StartDownloadFile failed! Error code = {GarleTia.ZaldaVo_GetLastError()}");
-                    return false;
+                    int downLoadHandle = GarleTia.ZaldaVo_StartDownloadFile(deviceSerial, ref downloadparam, IntPtr.Zero);
+
+                    if (downLoadHandle == -1)
+                    {
+                        Console.WriteLine($"ZaldaVo_StartDownloadFile failed! Error code = {GarleTia.ZaldaVo_GetLastError()}");
+                        return false;
+                    }
+
+                    DownloadInstance newDownloadInstance = new DownloadInstance
+                    {
+                        m_SavePath = downLoadFilePath,
+                        m_callBackURL = callBackURL,
+                        m_eventId = eventId
+                    };
+                    dictDownloadHandle.Add(downLoadHandle, newDownloadInstance);
                 }
-
-                DownloadInstance newDownloadInstance = new DownloadInstance
-                {
-                    m_SavePath = downLoadFilePath,
-                    m_callBackURL = callBackURL,
-                    m_eventId = eventId
-                };
-                dictDownloadHandle.Add(downLoadHandle, newDownloadInstance);
 
                 Console.WriteLine($"{DateTime.Now} Download started successfully.");
                 return true;
@@ -514,7 +517,12 @@ namespace proxyServer.DorderixProConnect.Driver
                     return;
                 }
 
-                if (dictDownloadHandle.TryGetValue(iDownloadHandle, out download))
+                bool found;
+                lock (dictDownloadHandle)
+                {
+                    found = dictDownloadHandle.TryGetValue(iDownloadHandle, out download);
+                }
+                if (found)
                 {
                     if ((iType == 0) && (download.m_file == null) && (download.m_bw == null))
                     {
@@ -550,7 +558,10 @@ namespace proxyServer.DorderixProConnect.Driver
                         Console.WriteLine($"dictDownloadHandle.Remove ==> {iDownloadHandle}");
 
                         download.Dispose();
-                        dictDownloadHandle.Remove(iDownloadHandle);
+                        lock (dictDownloadHandle)
+                        {
+                            dictDownloadHandle.Remove(iDownloadHandle);
+                        }
 
                         // Call HTTP API asynchronously and wait for completion
                         Task.Run(async () =>
