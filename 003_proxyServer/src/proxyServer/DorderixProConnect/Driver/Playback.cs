@@ -22,10 +22,10 @@ namespace proxyServer.DorderixProConnect.Driver
         public static ConcurrentDictionary<Int32, Int32> plyBckPlayIdsMap;
 
         /// <summary>
-        /// Held in a static field so the delegate stays referenced while native code keeps a
+        /// Held in an instance field so the delegate stays referenced while native code keeps a
         /// pointer to it; a collected delegate would crash the SDK's next callback.
         /// </summary>
-        private static PlayBackCallBack _playbackCallback;
+        private PlayBackCallBack _playbackCallback;
         private readonly DorderixProConnectReceiver _owner;
         private bool _disposed;
 
@@ -35,9 +35,9 @@ namespace proxyServer.DorderixProConnect.Driver
             _activePlaybacks = new ConcurrentDictionary<string, PlaybackSession>();
             _portDetailsMap = new ConcurrentDictionary<string, PortDetails>();
             _playbackHandleMap = new ConcurrentDictionary<string, int>();
-            // This map is static and shared, so constructing another Playback replaces it for
-            // every instance.
-            plyBckPlayIdsMap = new ConcurrentDictionary<Int32, Int32>();
+            // This map is static and shared, so it is created only once for every instance.
+            if (plyBckPlayIdsMap == null)
+                plyBckPlayIdsMap = new ConcurrentDictionary<Int32, Int32>();
 
             _playbackCallback = PlaybackCallBackEx;
         }
@@ -196,13 +196,13 @@ namespace proxyServer.DorderixProConnect.Driver
 
                     foreach (var key in _playbackHandleMap.Keys.Where(k => k == streamId).ToList())
                     {
-                        if (_playbackHandleMap.TryGetValue(key, out var playHandle))
+                        if (_playbackHandleMap.TryGetValue(key, out var playHandle) && plyBckPlayIdsMap.TryGetValue(playHandle, out var playPort))
                         {
-                            PlayCtrl.PlayM4_Stop(playHandle);
-                            PlayCtrl.PlayM4_CloseStream(playHandle);
-                            PlayCtrl.PlayM4_CloseFile(playHandle);
-                            PlayCtrl.PlayM4_FreePort(playHandle);
-                            PlayCtrl.PlayM4_ResetBuffer(playHandle, 0x000001);
+                            PlayCtrl.PlayM4_Stop(playPort);
+                            PlayCtrl.PlayM4_CloseStream(playPort);
+                            PlayCtrl.PlayM4_CloseFile(playPort);
+                            PlayCtrl.PlayM4_FreePort(playPort);
+                            PlayCtrl.PlayM4_ResetBuffer(playPort, 0x000001);
                         }
                     }
 
@@ -409,14 +409,12 @@ namespace proxyServer.DorderixProConnect.Driver
             }
         }
         /// <summary>
-        /// Sets the flag first so that Start rejects new work once disposal has begun.
+        /// Stops active playbacks first, then sets the flag so that Start rejects new work.
         /// </summary>
         public void Dispose()
         {
             if (_disposed)
                 return;
-
-            _disposed = true;
 
             try
             {
@@ -430,10 +428,13 @@ namespace proxyServer.DorderixProConnect.Driver
                     Stop(key);
                 }
 
+                _disposed = true;
+
+                foreach (var handle in _playbackHandleMap.Values)
+                    plyBckPlayIdsMap.TryRemove(handle, out _);
                 _activePlaybacks.Clear();
                 _portDetailsMap.Clear();
                 _playbackHandleMap.Clear();
-                plyBckPlayIdsMap.Clear();
             }
             catch (Exception ex)
             {
