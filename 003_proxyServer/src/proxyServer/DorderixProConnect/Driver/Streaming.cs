@@ -21,7 +21,7 @@ namespace proxyServer.DorderixProConnect.Driver
         private readonly ConcurrentDictionary<string, PortDetails> _portDetailsMap;
         private readonly ConcurrentDictionary<string, int> _liveHandleMap; // streamId -> mapped live handle
         public static ConcurrentDictionary<int, int> livePlayIdsMap = new ConcurrentDictionary<int, int>();
-        private static PreviewCallBack _previewCallback;
+        private readonly PreviewCallBack _previewCallback;
         private readonly DorderixProConnectReceiver _owner;
         private bool _disposed = false;
 
@@ -31,10 +31,7 @@ namespace proxyServer.DorderixProConnect.Driver
             _activeStreams = new ConcurrentDictionary<string, StreamSession>();
             _portDetailsMap = new ConcurrentDictionary<string, PortDetails>();
             _liveHandleMap = new ConcurrentDictionary<string, int>();
-            // Constructing a new instance replaces the static map, so mappings made by earlier
-            // instances are lost.
-            livePlayIdsMap = new ConcurrentDictionary<int, int>();
-            // The callback is stored in a static field so the delegate stays reachable while the
+            // The callback is stored in an instance field so the delegate stays reachable while the
             // SDK holds it.
             _previewCallback = PreviewCallBackEx;
         }
@@ -191,7 +188,7 @@ namespace proxyServer.DorderixProConnect.Driver
                     var keysToStop = _liveHandleMap.Keys.Where(k => k == streamId).ToList();
                     foreach (var key in keysToStop)
                     {
-                        if (_liveHandleMap.TryGetValue(key, out int access))
+                        if (livePlayIdsMap.TryGetValue(session.RealHandle, out int access))
                         {
                             // Stop the local port used for displaying decoded streams
                             PlayCtrl.PlayM4_Stop(access);
@@ -363,8 +360,6 @@ namespace proxyServer.DorderixProConnect.Driver
             if (_disposed)
                 return;
 
-            _disposed = true;
-
             try
             {
                 // Stop all active streams
@@ -376,11 +371,12 @@ namespace proxyServer.DorderixProConnect.Driver
                     Stop(streamId);
                 }
 
+                _disposed = true;
+
                 // Clear collections
                 _activeStreams.Clear();
                 _portDetailsMap.Clear();
                 _liveHandleMap.Clear();
-                livePlayIdsMap.Clear();
             }
             catch (Exception ex)
             {
