@@ -57,6 +57,7 @@ namespace proxyServer.DorderixProConnect
             public int hikproValue { get; set; }
             public string Image { get; set; }
             public bool IsResult { get; set; }
+            public bool HasPort { get; set; }
 
             public PortListDetails(int dorderixProValue, string image, bool isResult)
             {
@@ -96,7 +97,10 @@ namespace proxyServer.DorderixProConnect
                 {
                     // Add throws if camIdentifier is already present, so two calls for the same
                     // camera must not overlap.
-                    portList.Add(camIdentifier, new PortListDetails(iPreviewHandle, null, false));
+                    lock (mapLock)
+                    {
+                        portList.Add(camIdentifier, new PortListDetails(iPreviewHandle, null, false));
+                    }
                 }
                 else
                 {
@@ -105,7 +109,10 @@ namespace proxyServer.DorderixProConnect
             }
             else
             {
-                portList.Add(camIdentifier, new PortListDetails(iPreviewHandle, null, false));
+                lock (mapLock)
+                {
+                    portList.Add(camIdentifier, new PortListDetails(iPreviewHandle, null, false));
+                }
             }
 
             int count;
@@ -113,13 +120,20 @@ namespace proxyServer.DorderixProConnect
             // callback to set IsResult.
             for (count = 20; count >= 0; count--)
             {
-                if (portList[camIdentifier].IsResult)
+                lock (mapLock)
                 {
-                    break;
+                    if (portList[camIdentifier].IsResult)
+                    {
+                        break;
+                    }
                 }
                 Thread.Sleep(500);
             }
-            string base64Image = portList[camIdentifier].Image!=null ? portList[camIdentifier].Image : "No Image Available";
+            string base64Image;
+            lock (mapLock)
+            {
+                base64Image = portList[camIdentifier].Image!=null ? portList[camIdentifier].Image : "No Image Available";
+            }
             // Runs before parsing, so the preview and decoder port are released even when no image
             // arrived.
             StopStreaming(camIdentifier);
@@ -160,7 +174,7 @@ namespace proxyServer.DorderixProConnect
                     // Replaces any old mapping for this handle. The entry in portList is then
                     // switched from the preview handle to the port, so the decode callback can
                     // find it by port.
-                    lock (m_handleMap)
+                    lock (mapLock)
                     {
                         if (m_handleMap.Keys.Contains(iRealPlayHandle))
                         {
@@ -172,6 +186,7 @@ namespace proxyServer.DorderixProConnect
                         if (streamKey != null)
                         {
                             portList[streamKey].hikproValue = port;
+                            portList[streamKey].HasPort = true;
                         }
                        
                     }
@@ -210,7 +225,15 @@ namespace proxyServer.DorderixProConnect
                 {
 
                     // Data is fed only after the header has mapped this handle to a port.
-                    if (iLen > 0 && m_handleMap.Keys.Contains(iRealPlayHandle) && (m_handleMap[iRealPlayHandle] != -1))
+                    int dataPort = -1;
+                    lock (mapLock)
+                    {
+                        if (m_handleMap.ContainsKey(iRealPlayHandle))
+                        {
+                            dataPort = m_handleMap[iRealPlayHandle];
+                        }
+                    }
+                    if (iLen > 0 && dataPort != -1)
                     {
                         if (m_fileHandleMap.Keys.Contains(iRealPlayHandle))
                         {
@@ -220,7 +243,7 @@ namespace proxyServer.DorderixProConnect
                         }
 
                         // input source buffer
-                        if (!PlayCtrl.PlayM4_InputData(m_handleMap[iRealPlayHandle], pData, (uint)iLen))
+                        if (!PlayCtrl.PlayM4_InputData(dataPort, pData, (uint)iLen))
                         {
                             return;
                         }
@@ -264,13 +287,16 @@ namespace proxyServer.DorderixProConnect
 
 
                     //Matching the nport to our dictionary to return our objectgroup
-                    var key = portList.Where(x => x.Value.hikproValue == nPort).Select(x => x.Key).FirstOrDefault();
-                    // An empty result from a failed conversion still counts as non-null here, so
-                    // IsResult is set even without a usable image.
-                    if (key != null && stdto.base64Image != null)
+                    lock (mapLock)
                     {
-                        portList[key].Image = stdto.base64Image;
-                        portList[key].IsResult = true;
+                        var key = portList.Where(x => x.Value.hikproValue == nPort).Select(x => x.Key).FirstOrDefault();
+                        // An empty result from a failed conversion still counts as non-null here, so
+                        // IsResult is set even without a usable image.
+                        if (key != null && stdto.base64Image != null)
+                        {
+                            portList[key].Image = stdto.base64Image;
+                            portList[key].IsResult = true;
+                        }
                     }
                 }
 
@@ -299,14 +325,13 @@ namespace proxyServer.DorderixProConnect
                 byNV21 = StreamingUtils.YV12toNV21(fc.pBuf, byNV21, fc.nWidth, fc.nHeight);
 
 
-                Bitmap bitmap = StreamingUtils.ConvertYUV2RGB(byNV21, fc.nWidth, fc.nHeight);
-
-
-                System.IO.MemoryStream ms = new System.IO.MemoryStream();
-
-
-                bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                string base64t = System.Convert.ToBase64String(ms.ToArray());
+                string base64t;
+                using (Bitmap bitmap = StreamingUtils.ConvertYUV2RGB(byNV21, fc.nWidth, fc.nHeight))
+                using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+                {
+                    bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    base64t = System.Convert.ToBase64String(ms.ToArray());
+                }
 
                 dynamic expandoObj = new System.Dynamic.ExpandoObject();
                 expandoObj.buffer = base64t;
@@ -326,11 +351,15 @@ namespace proxyServer.DorderixProConnect
         private static void StopStreaming(string camIdentifier)
         {
 
-            // Find m_iPort that corresponds to the iPreviewHandle
-            var port1 = portList[camIdentifier].hikproValue;
-            // Looks up the preview handle from the port stored in portList. If nothing matches,
-            // the default key 0 is used.
-            int iPreviewHandle = m_handleMap.FirstOrDefault(x => x.Value == port1).Key;
+            int iPreviewHandle;
+            lock (mapLock)
+            {
+                // Find m_iPort that corresponds to the iPreviewHandle
+                var port1 = portList[camIdentifier].hikproValue;
+                // Looks up the preview handle from the port stored in portList. Before a header
+                // has arrived the stored value is still the preview handle itself.
+                iPreviewHandle = portList[camIdentifier].HasPort ? m_handleMap.FirstOrDefault(x => x.Value == port1).Key : port1;
+            }
 
 
             if (!GarleTia.ZaldaVo_StopRealPlay(iPreviewHandle))
@@ -343,19 +372,25 @@ namespace proxyServer.DorderixProConnect
 
             // The decoder port is stopped, closed and freed in that order, but only if a header
             // ever mapped this handle.
-            if (m_handleMap.ContainsKey(iPreviewHandle))
+            int mappedPort;
+            bool hasMappedPort;
+            lock (mapLock)
+            {
+                hasMappedPort = m_handleMap.TryGetValue(iPreviewHandle, out mappedPort);
+                m_handleMap.Remove(iPreviewHandle);
+                portList.Remove(camIdentifier);
+            }
+            if (hasMappedPort)
             {
                 // stop playback
-                PlayCtrl.PlayM4_Stop(m_handleMap[iPreviewHandle]);
+                PlayCtrl.PlayM4_Stop(mappedPort);
 
                 // close stream
-                PlayCtrl.PlayM4_CloseStream(m_handleMap[iPreviewHandle]);
+                PlayCtrl.PlayM4_CloseStream(mappedPort);
 
                 // release
-                PlayCtrl.PlayM4_FreePort(m_handleMap[iPreviewHandle]);
-                m_handleMap.Remove(iPreviewHandle);
+                PlayCtrl.PlayM4_FreePort(mappedPort);
             }
-            portList.Remove(camIdentifier);
         }
         }
 }

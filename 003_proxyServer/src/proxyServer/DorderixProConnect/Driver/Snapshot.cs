@@ -169,26 +169,45 @@ namespace proxyServer.DorderixProConnect.Driver
             {
                 // The entry is keyed by identifier and holds the real-play handle until the header
                 // callback swaps it for the PlayCtrl port.
-                portList.Add(camIdentifier, new PortListDetails(hppreview, null, false));
+                lock (mapLock)
+                {
+                    portList.Add(camIdentifier, new PortListDetails(hppreview, null, false));
+                }
             }
             else
             {
                 struPreview.iStreamType = 0;                  
                 hppreview = GarleTia.ZaldaVo_StartRealPlay(szDevSerial, iChannelNo, ref struPreview, IntPtr.Zero);
                 if (hppreview != -1)
-                    portList.Add(camIdentifier, new PortListDetails(hppreview, null, false));
+                {
+                    lock (mapLock)
+                    {
+                        portList.Add(camIdentifier, new PortListDetails(hppreview, null, false));
+                    }
+                }
                 else return null;
                 
             }
 
             // 21 polls at 500 ms give about 10.5 seconds for a decoded frame before giving up.
             int retry = 20;
-            while (retry >= 0 && !portList[camIdentifier].IsResult)
+            while (retry >= 0)
             {
+                lock (mapLock)
+                {
+                    if (portList[camIdentifier].IsResult)
+                    {
+                        break;
+                    }
+                }
                 Thread.Sleep(500);
                 retry--;
             }
-            string snapShot = portList[camIdentifier].Image != null ? portList[camIdentifier].Image : "No Image Available";
+            string snapShot;
+            lock (mapLock)
+            {
+                snapShot = portList[camIdentifier].Image != null ? portList[camIdentifier].Image : "No Image Available";
+            }
             // 停止预览
             StopStreaming(camIdentifier);
             if (snapShot.Length > 100)
@@ -223,7 +242,7 @@ namespace proxyServer.DorderixProConnect.Driver
 
                     else
                     {
-                        lock (m_handleMap)
+                        lock (mapLock)
                         {
                             // A handle seen again replaces its old port mapping instead of making
                             // Add throw on a duplicate key.
@@ -238,6 +257,7 @@ namespace proxyServer.DorderixProConnect.Driver
                                 // From here the entry holds the PlayCtrl port, which the decode
                                 // callback matches on.
                                 portList[key].hikproValue = nPort;
+                                portList[key].HasPort = true;
                             }
                         }
                     }
@@ -277,7 +297,15 @@ namespace proxyServer.DorderixProConnect.Driver
                 {
                     // Data is fed only after the header mapped this handle to a port; data
                     // arriving earlier is dropped.
-                    if (iLen > 0 && m_handleMap.Keys.Contains(iRealPlayHandle) && m_handleMap[iRealPlayHandle] != -1)
+                    int dataPort = -1;
+                    lock (mapLock)
+                    {
+                        if (m_handleMap.ContainsKey(iRealPlayHandle))
+                        {
+                            dataPort = m_handleMap[iRealPlayHandle];
+                        }
+                    }
+                    if (iLen > 0 && dataPort != -1)
                     {
                         if (m_fileHandleMap.Keys.Contains(iRealPlayHandle))
                         {
@@ -288,7 +316,7 @@ namespace proxyServer.DorderixProConnect.Driver
                             currentWriter.Write(pByte, 0, iLen);
                         }
                         // 输入码流数据
-                        if (false == PlayCtrl.PlayM4_InputData(m_handleMap[iRealPlayHandle], pData, (uint)iLen))
+                        if (false == PlayCtrl.PlayM4_InputData(dataPort, pData, (uint)iLen))
                         {
                             return;
                         }
@@ -324,16 +352,19 @@ namespace proxyServer.DorderixProConnect.Driver
                     DateTime now = DateTime.Now;
                     FrameContents frameInfo = new FrameContents(buff, nSize, pFrameInfo.nHeight, pFrameInfo.nWidth, pFrameInfo.nFrameRate, pFrameInfo.dwFrameNum, now, null, null, null, StreamingMode.LIVE);
                     frameInfo.base64Image = GetBase64FromDorderixRawBuffer(frameInfo);
-                    var key = portList.Where(x => x.Value.hikproValue == nPort)
+                    lock (mapLock)
+                    {
+                        var key = portList.Where(x => x.Value.hikproValue == nPort)
     .Select(x => x.Key)
     .FirstOrDefault();
 
-                    // The first converted frame marks the entry done, which ends the polling loop
-                    // in InitLive.
-                    if (key != null && frameInfo.base64Image != null)
-                    {
-                        portList[key].Image = frameInfo.base64Image;
-                        portList[key].IsResult = true;
+                        // The first converted frame marks the entry done, which ends the polling loop
+                        // in InitLive.
+                        if (key != null && frameInfo.base64Image != null)
+                        {
+                            portList[key].Image = frameInfo.base64Image;
+                            portList[key].IsResult = true;
+                        }
                     }
                 }
                 catch (Exception e)
@@ -371,24 +402,32 @@ namespace proxyServer.DorderixProConnect.Driver
         }
         private static void StopStreaming(string camIdentifier)
         {
-            int portHandle = portList[camIdentifier].hikproValue;
-            // Finds the real-play handle whose mapped port matches; if none matches,
-            // FirstOrDefault yields key 0.
-            int hikproHandle = m_handleMap.Where(x => x.Value == portHandle).FirstOrDefault().Key;
+            int hikproHandle;
+            lock (mapLock)
+            {
+                int portHandle = portList[camIdentifier].hikproValue;
+                // Finds the real-play handle whose mapped port matches. Before a header has
+                // arrived the stored value is still the real-play handle itself.
+                hikproHandle = portList[camIdentifier].HasPort ? m_handleMap.Where(x => x.Value == portHandle).FirstOrDefault().Key : portHandle;
+            }
             if (!GarleTia.ZaldaVo_StopRealPlay(hikproHandle))
             {
                 Logger.Log($"ZaldaVo_StopRealPlay failed! Error code = {GarleTia.ZaldaVo_GetLastError()}", LogType.Default);
             }
-            if (m_handleMap.ContainsKey(hikproHandle))
+            int mappedPort;
+            bool hasMappedPort;
+            lock (mapLock)
             {
-                PlayCtrl.PlayM4_Stop(m_handleMap[hikproHandle]);
-                PlayCtrl.PlayM4_CloseStream(m_handleMap[hikproHandle]);
-                PlayCtrl.PlayM4_FreePort(m_handleMap[hikproHandle]);
+                hasMappedPort = m_handleMap.TryGetValue(hikproHandle, out mappedPort);
                 m_handleMap.Remove(hikproHandle);
+                portList.Remove(camIdentifier);
             }
-
-            // The entry is removed last, since the lookups above still read it.
-            portList.Remove(camIdentifier);
+            if (hasMappedPort)
+            {
+                PlayCtrl.PlayM4_Stop(mappedPort);
+                PlayCtrl.PlayM4_CloseStream(mappedPort);
+                PlayCtrl.PlayM4_FreePort(mappedPort);
+            }
 
         }
         public void Dispose()
@@ -411,6 +450,7 @@ namespace proxyServer.DorderixProConnect.Driver
             public int hikproValue { get; set; }
             public string Image { get; set; }
             public bool IsResult { get; set; }
+            public bool HasPort { get; set; }
 
             public PortListDetails(int dorderixProValue, string image, bool isResult)
             {
