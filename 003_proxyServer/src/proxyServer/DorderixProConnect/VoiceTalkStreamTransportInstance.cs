@@ -153,8 +153,8 @@ namespace proxyServer.DorderixProConnect
             }
             catch (Exception)
             {
-                // A missing or unreadable file also returns true.
-                return true;
+                // A missing or unreadable file returns false.
+                return false;
             }
             return true;
         }
