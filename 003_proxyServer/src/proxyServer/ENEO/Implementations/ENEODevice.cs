@@ -306,6 +306,7 @@ namespace proxyServer.ENEO.Implementations
                         // destroy.
                         var destroyResult = NativeMethods.se_destroy_device(_deviceId);
                         Logger.Log($"Destroy device result: {destroyResult}", LogType.Default);
+                        _deviceId = IntPtr.Zero;
                     }
 
                     // Uninit is process-wide for the SDK and affects every device that shares it.
@@ -355,6 +356,13 @@ namespace proxyServer.ENEO.Implementations
             // Static, so the latest connect decides alarm forwarding for every device.
             _eventSubscriptions = eventSubscriptions;
             Logger.Log($"ConnectDevice parameters: IP={ip}, Port={devicePort}, Username={username}", LogType.Default);
+
+            if (_deviceId != IntPtr.Zero)
+            {
+                NativeMethods.se_device_logout(_deviceId);
+                NativeMethods.se_destroy_device(_deviceId);
+                _deviceId = IntPtr.Zero;
+            }
 
             // Reset connection state for this attempt
             lock (_connectionLock)
@@ -556,9 +564,11 @@ namespace proxyServer.ENEO.Implementations
 
                     var destroyResult = NativeMethods.se_destroy_device(_deviceId);
                     Logger.Log($"Destroy device result: {destroyResult}", LogType.Default);
+                    _deviceId = IntPtr.Zero;
                 }
 
                 var uninitResult = NativeMethods.se_sdk_wrapper_uninit("{}");
+                _isInitialized = false;
                 Logger.Log($"SDK uninit result: {uninitResult}", LogType.Default);
             }
             catch (Exception ex)
