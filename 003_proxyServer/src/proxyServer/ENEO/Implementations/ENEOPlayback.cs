@@ -31,10 +31,12 @@ namespace proxyServer.ENEO.Implementations
         private static readonly object _lockObject = new object();
         private readonly ENEOSDKImports.playback_callback _playbackCallback = PlaybackCallbackFun;
         /// <summary>
-        /// Shared by every search. Two searches running at the same time would clear and fill the
-        /// same list and wait on the same handle.
+        /// Shared by every search. Searches run one at a time under _searchLock, since they clear
+        /// and fill the same list and wait on the same handle.
         /// </summary>
         private static readonly List<string> _searchResults = new List<string>();
+        private static readonly object _searchLock = new object();
+        private readonly ConcurrentDictionary<IntPtr, GCHandle> _sessionUserHandles = new ConcurrentDictionary<IntPtr, GCHandle>(); // native playback handle -> pinned user param
         /// <summary>
         /// Set by the search callback when it gets an empty param, which marks the end of the
         /// results.
@@ -57,8 +59,13 @@ namespace proxyServer.ENEO.Implementations
 
             // Reset before the native call so a Set left over from an earlier search cannot end
             // this wait at once.
+            lock (_searchLock)
+            {
             _callbackWaitHandle.Reset();
-            _searchResults.Clear();
+            lock (_searchResults)
+            {
+                _searchResults.Clear();
+            }
 
             // Both branches give 1, so the record type sent is always 1 whatever the device type.
             uint type = (uint)(ENEOSDKImports.NativeMethods.se_get_device_type(deviceHandle) == 4 ? 1 : 1);
@@ -103,18 +110,24 @@ namespace proxyServer.ENEO.Implementations
                 throw new TimeoutException("Timed out Failed to get Timeline");
             }
 
+            List<string> searchResults;
+            lock (_searchResults)
+            {
+                searchResults = _searchResults.ToList();
+            }
+
             Logger.Log("_searchResults Contents:", LogType.Default);
-            foreach (var item in _searchResults)
+            foreach (var item in searchResults)
             {
                 Logger.Log("Item: " + item, LogType.Default);
             }
 
             var finalList = new List<object>();
-            Logger.Log($"Processing {_searchResults.Count} search results", LogType.Default);
+            Logger.Log($"Processing {searchResults.Count} search results", LogType.Default);
 
             // Entries with no "time" string, no " - " separator or a date that will not parse are
             // dropped without error.
-            foreach (var item in _searchResults)
+            foreach (var item in searchResults)
             {
                 var resultDict = JsonConvert.DeserializeObject<Dictionary<string, object>>(item);
                 if (resultDict.TryGetValue("time", out var timeRangeObj) && timeRangeObj is string timeRange)
@@ -158,6 +171,7 @@ namespace proxyServer.ENEO.Implementations
 
             Logger.Log($"Final list count: {finalList.Count}", LogType.Default);
             return JsonConvert.SerializeObject(finalList);
+            }
         }
 
         /// <summary>
@@ -271,6 +285,7 @@ namespace proxyServer.ENEO.Implementations
                     _sessionMap[streamingId] = sessionHandle;
                     _sessionIdToStreamingId[sessionHandle] = streamingId;
                     _streamingIdToSessionId[streamingId] = sessionHandle;
+                    _sessionUserHandles[sessionHandle] = gchandle;
                     _playbackActive[streamingId] = true;
                     Logger.Log($"[PLAYBACK][OK] Started playback streamingId:{streamingId} sessionId:{sessionHandle}", LogType.Default);
                     return (int)sessionHandle;
@@ -293,6 +308,8 @@ namespace proxyServer.ENEO.Implementations
                     // running returns 0 instead of asking for more frames.
                     _playbackActive[streamingId] = false;
                     ENEOSDKImports.NativeMethods.se_stop_playback(sessionHandle);
+                    if (_sessionUserHandles.TryRemove(sessionHandle, out var userHandle))
+                        userHandle.Free();
                     _sessionIdToStreamingId.TryRemove(sessionHandle, out _);
                     _streamingIdToSessionId.TryRemove(streamingId, out _);
                     _playbackActive.TryRemove(streamingId, out _);
@@ -313,6 +330,8 @@ namespace proxyServer.ENEO.Implementations
             try
             {
                 ENEOSDKImports.NativeMethods.se_stop_playback(sessId);
+                if (_sessionUserHandles.TryRemove(sessId, out var userHandle))
+                    userHandle.Free();
                 // This overload does not remove the entry from _streamingIdToSessionId.
                 if (_sessionIdToStreamingId.TryRemove(sessId, out var streamingId))
                 {
@@ -492,6 +511,8 @@ namespace proxyServer.ENEO.Implementations
                 try
                 {
                     ENEOSDKImports.NativeMethods.se_stop_playback(sessionHandle);
+                    if (_sessionUserHandles.TryRemove(sessionHandle, out var userHandle))
+                        userHandle.Free();
                 }
                 catch { }
             }
