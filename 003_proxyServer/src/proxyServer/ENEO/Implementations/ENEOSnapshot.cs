@@ -462,6 +462,8 @@ namespace proxyServer.ENEO.Implementations {
                 };
 
                 proc.Start();
+                proc.BeginOutputReadLine();
+                proc.BeginErrorReadLine();
 
                 // ffmpeg gets five seconds to finish; on timeout it is killed and the conversion
                 // counts as failed.
