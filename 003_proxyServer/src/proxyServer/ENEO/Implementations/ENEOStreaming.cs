@@ -19,6 +19,7 @@ namespace proxyServer.ENEO.Implementations
     {
         private readonly ConcurrentDictionary<string, IntPtr> _sessionMap = new();
         private readonly ConcurrentDictionary<IntPtr, string> _sessionIdToStreamingId = new();
+        private readonly ConcurrentDictionary<IntPtr, GCHandle> _pinnedIdHandles = new();
         /// <summary>
         /// The delegates are held in instance fields so the garbage collector does not collect them
         /// while native code still holds the function pointers passed in preview_param.
@@ -65,7 +66,7 @@ namespace proxyServer.ENEO.Implementations
                     string jsonParam = JsonConvert.SerializeObject(previewJson);
                     // The pinned handle keeps the ID string at a fixed address, because native
                     // code hands the pointer back as user_param on every frame. It is freed here
-                    // only when the start fails.
+                    // when the start fails, and otherwise when the stream is stopped.
                     var gcHandle = GCHandle.Alloc(streamingId, GCHandleType.Pinned);
 
                     var previewParam = new ENEOSDKImports.preview_param
@@ -94,6 +95,7 @@ namespace proxyServer.ENEO.Implementations
                     // by ID or by handle never sees a session that failed to start.
                     _sessionMap[streamingId] = handle;
                     _sessionIdToStreamingId[handle] = streamingId;
+                    _pinnedIdHandles[handle] = gcHandle;
                     Logger.Log($"Started live stream - Streaming ID: {streamingId}, Session ID: {handle}", LogType.Default);
                     return (int)handle;
                 }
@@ -125,9 +127,9 @@ namespace proxyServer.ENEO.Implementations
                 if (_sessionIdToStreamingId.TryRemove(sessionId, out var streamingId))
                 {
                     _sessionMap.TryRemove(streamingId, out _);
-                    if (_sessionMap.TryGetValue(streamingId, out var gcHandlePtr))
+                    if (_pinnedIdHandles.TryRemove(sessionId, out var gcHandle))
                     {
-                        GCHandle.FromIntPtr(gcHandlePtr).Free();
+                        gcHandle.Free();
                     }
                 }
 
@@ -150,6 +152,8 @@ namespace proxyServer.ENEO.Implementations
                 try
                 {
                     ENEOSDKImports.NativeMethods.se_stop_preview(streamSessionId);
+                    if (_pinnedIdHandles.TryRemove(streamSessionId, out var gcHandle))
+                        gcHandle.Free();
                     Logger.Log($"Stopped live stream - Streaming ID: {streamingId}, Session ID: {streamSessionId}", LogType.Default);
                 }
                 catch (Exception ex)
@@ -161,15 +165,15 @@ namespace proxyServer.ENEO.Implementations
         }
 
         /// <summary>
-        /// Waits 10 seconds before capturing. Removing the ID from the map means this stream can no
-        /// longer be stopped by ID afterwards.
+        /// Waits 10 seconds before capturing. The ID stays in the map, so this stream can still be
+        /// stopped by ID afterwards.
         /// </summary>
         public void ImageCapture(string streamingId)
         {
             try
             {
                 Thread.Sleep(10000);
-                if (_sessionMap.TryRemove(streamingId, out var streamSessionId))
+                if (_sessionMap.TryGetValue(streamingId, out var streamSessionId))
                 {
                     Logger.Log($"imageCaptur -- sessionId:{streamSessionId}", LogType.Default);
                     var capturePictureBufParam = new ENEOSDKImports.capture_picture_buf_param();
@@ -275,7 +279,7 @@ namespace proxyServer.ENEO.Implementations
 
         /// <summary>
         /// Stops every tracked preview and ignores failures so one bad session does not block the
-        /// others. Port details and pinned handles are left untouched.
+        /// others. Port details are left untouched.
         /// </summary>
         public void Dispose()
         {
@@ -284,6 +288,8 @@ namespace proxyServer.ENEO.Implementations
                 try
                 {
                     ENEOSDKImports.NativeMethods.se_stop_preview(sessionId);
+                    if (_pinnedIdHandles.TryRemove(sessionId, out var gcHandle))
+                        gcHandle.Free();
                 }
                 catch { }
             }
