@@ -177,6 +177,7 @@ namespace proxyServer
                 catch (Exception ex)
                 {
                     Logger.Log($"Connection failed: {ex.Message}", LogType.Error);
+                    _device.DisconnectDevice(_deviceHandle);
                     _deviceHandle = IntPtr.Zero;
                     _isConnected = false;
                     return ErrorResponse("Connection failed", -1, "");
@@ -220,6 +221,7 @@ namespace proxyServer
         {
             try
             {
+                CleanupStreamsOnDisconnection();
                 _device.DisconnectDevice(_deviceHandle);
                 status = true;
                 return ErrorResponse("Disconnected successfully", 0, deviceId);
@@ -332,7 +334,16 @@ bool flag, string streamingid, int startPort, int endPort, StreamingMediaType st
                 tcpUtils.StartTcpServer(tcpPort);
 
                 // Start live stream
-                int newHandle = _streaming.StartLiveStream(_deviceHandle, channel, streamType, newStreamingId);
+                int newHandle;
+                try
+                {
+                    newHandle = _streaming.StartLiveStream(_deviceHandle, channel, streamType, newStreamingId);
+                }
+                catch
+                {
+                    tcpUtils.StopTcpServer();
+                    throw;
+                }
                 // The handle is stored under the new id. SocketStatus and the stop paths look it
                 // up here.
                 _streamIds[newStreamingId] = newHandle;
@@ -565,6 +576,7 @@ bool flag, string streamingid, int startPort, int endPort, StreamingMediaType st
                             _playback.StopPlayback(_deviceHandle, existingHandle);
                         }
                         _portDetails.TryRemove(sameChannelPlayback.Key, out _);
+                        _playbackTimeRanges.TryRemove(sameChannelPlayback.Key, out _);
                         _playback.UnregisterPortDetails(sameChannelPlayback.Key);
                     }
 
@@ -617,7 +629,18 @@ bool flag, string streamingid, int startPort, int endPort, StreamingMediaType st
                     _playback.RegisterPortDetails(newPlaybackId, pDetails);
 
                     // Start playback
-                    int handle = _playback.StartPlayback(_deviceHandle, channel, 0, startTime, endTime, newPlaybackId);
+                    int handle;
+                    try
+                    {
+                        handle = _playback.StartPlayback(_deviceHandle, channel, 0, startTime, endTime, newPlaybackId);
+                    }
+                    catch
+                    {
+                        _portDetails.TryRemove(newPlaybackId, out _);
+                        _playbackTimeRanges.TryRemove(newPlaybackId, out _);
+                        _playback.UnregisterPortDetails(newPlaybackId);
+                        throw;
+                    }
                     _streamIds[newPlaybackId] = handle;
 
                     var successResponse = new
@@ -1075,7 +1098,18 @@ bool flag, string streamingid, int startPort, int endPort, StreamingMediaType st
                         _playback.RegisterPortDetails(playbackId, pDetails);
 
                         // Start playback
-                        int newHandle = _playback.StartPlayback(_deviceHandle, channel, streamType, startTime, endTime, playbackId);
+                        int newHandle;
+                        try
+                        {
+                            newHandle = _playback.StartPlayback(_deviceHandle, channel, streamType, startTime, endTime, playbackId);
+                        }
+                        catch
+                        {
+                            _portDetails.TryRemove(playbackId, out _);
+                            _playbackTimeRanges.TryRemove(playbackId, out _);
+                            _playback.UnregisterPortDetails(playbackId);
+                            throw;
+                        }
                         _streamIds[playbackId] = newHandle;
 
                         var successResponse = new
