@@ -271,9 +271,10 @@ namespace proxyServer.HikvisionIntegration.Driver
         /// </summary>
         public void CloseMic(string channelId)
         {
-            // Passes a channel ID where StopTalk matches camera IDs; it only hits sessions whose
-            // camera ID equals that string, such as those from the channel fallback.
-            StopTalk(channelId);
+            // StopTalk matches camera IDs, so the camera IDs of the sessions on this channel are
+            // looked up first and each is stopped.
+            foreach (var cameraId in _audioSessions.Values.Where(s => s.ChannelId == channelId).Select(s => s.CameraId).Distinct().ToList())
+                StopTalk(cameraId);
         }
 
         /// <summary>
