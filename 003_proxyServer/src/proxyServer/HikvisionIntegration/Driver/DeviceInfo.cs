@@ -101,9 +101,9 @@ namespace proxyServer.HikvisionIntegration.Driver
                     // IP channel ids continue after the analog ids, so ids stay unique across the
                     // whole list, running from 0 to totalChannelCount minus 1.
                     channel.channelId = analogChannelCount + i;
-                    // The analog count is added on top of byStartDChan here, so the reported
-                    // number is offset from the device's own start digital channel by that count.
-                    channel.channelNumber = analogChannelCount + i + deviceInfo.byStartDChan;
+                    // IP channel numbers are offset from zero-based indexes by the device's first
+                    // digital channel number.
+                    channel.channelNumber = i + deviceInfo.byStartDChan;
                     channel.channelType = "IP";
                     channel.enabled = true;
                     channels.Add(channel);
