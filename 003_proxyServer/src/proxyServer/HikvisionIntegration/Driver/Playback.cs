@@ -25,11 +25,10 @@ namespace proxyServer.HikvisionIntegration.Driver
         private readonly ConcurrentDictionary<string, PortDetails> _portDetailsMap;
         private readonly ConcurrentDictionary<string, int> _playbackHandleMap;
         /// <summary>
-        /// Static so the delegate handed to the native SDK stays reachable and is not collected
-        /// while the SDK still calls it; every new Playback overwrites it with its own instance
-        /// method.
+        /// Held per instance so the delegate handed to the native SDK stays reachable and is not
+        /// collected while the SDK still calls it for this instance's sessions.
         /// </summary>
-        private static PLAYDATACALLBACK _playbackDataCallback;
+        private PLAYDATACALLBACK _playbackDataCallback;
         private readonly Device _owner;
         private bool _disposed = false;
 
@@ -353,10 +352,8 @@ namespace proxyServer.HikvisionIntegration.Driver
         public void Dispose()
         {
             if (_disposed) return;
-            // The flag is set before the sessions are stopped, yet Stop returns at once when it is
-            // set, so these Stop calls do nothing; the Clear calls below only drop the entries
-            // without stopping the device streams or TCP servers.
-            _disposed = true;
+            // The flag is set only after the sessions are stopped, because Stop returns at once
+            // when it is set.
 
             try
             {
@@ -376,6 +373,7 @@ namespace proxyServer.HikvisionIntegration.Driver
             {
                 Logger.Log($"Error during Playback disposal: {ex.Message}", LogType.Error);
             }
+            _disposed = true;
         }
     }
 }
