@@ -313,10 +313,10 @@ namespace proxyServer
             channel--;
 
             string playbackId = $"PlyBck_{deviceId}_{channel}_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
-            DateTime start = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(startTime)).LocalDateTime;
+            DateTime start = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(startTime)).UtcDateTime;
             DateTime end = string.IsNullOrEmpty(endTime)
                 ? start.AddMinutes(5)
-                : DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(endTime)).LocalDateTime;
+                : DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(endTime)).UtcDateTime;
 
             if (!(_playback?.Start(channel.ToString(), start, end, playbackId) ?? false))
             {

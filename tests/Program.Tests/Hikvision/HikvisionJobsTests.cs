@@ -22,14 +22,17 @@ namespace Program.Tests.Hikvision
         /// <summary>The first bytes that arrive on a stream's local TCP port.</summary>
         public static byte[] Read(int port, int count = 64)
         {
-            using (var client = new TcpClient("127.0.0.1", port))
-            {
-                client.ReceiveTimeout = 5000;
-                var buffer = new byte[count];
-                int got = 0, n;
-                while (got < count && (n = client.GetStream().Read(buffer, got, count - got)) > 0) got += n;
-                return buffer.Take(got).ToArray();
-            }
+            using (var client = new TcpClient("127.0.0.1", port)) return Read(client, count);
+        }
+
+        /// <summary>The next bytes that arrive on a client already connected to a stream's port.</summary>
+        public static byte[] Read(TcpClient client, int count = 64)
+        {
+            client.ReceiveTimeout = 5000;
+            var buffer = new byte[count];
+            int got = 0, n;
+            while (got < count && (n = client.GetStream().Read(buffer, got, count - got)) > 0) got += n;
+            return buffer.Take(got).ToArray();
         }
 
         public static bool Refused(int port)
@@ -82,6 +85,28 @@ namespace Program.Tests.Hikvision
             Assert.True(HasStartCode(RecorderServer.Read(port)));
             var stop = Server.Get($"/livestream?identifier=hik-live&cameraid=0&streamingid={reply["streamingid"]}");
             Assert.False((bool)stop["errorFlag"]);
+            Assert.True(RecorderServer.Refused(port));
+        }
+
+        [Fact]
+        public void TwoClientsShareALiveStreamUntilTheLastOneStopsIt()
+        {
+            recorder.Connect("hik-share");
+            var first = Server.Get("/livestream?identifier=hik-share&cameraid=1");
+            var second = Server.Get("/livestream?identifier=hik-share&cameraid=1");
+            Assert.Equal((string)first["streamingid"], (string)second["streamingid"]);
+            int port = (int)second["tcpPort"];
+            using (var viewer1 = new TcpClient("127.0.0.1", port))
+            using (var viewer2 = new TcpClient("127.0.0.1", port))
+            {
+                Assert.False((bool)Server.Get($"/livestream?identifier=hik-share&cameraid=1&streamingid={first["streamingid"]}")["errorFlag"]);
+                foreach (var viewer in new[] { viewer1, viewer2 })
+                {
+                    RecorderServer.Read(viewer, viewer.Available);
+                    Assert.True(HasStartCode(RecorderServer.Read(viewer)));
+                }
+            }
+            Server.Get($"/livestream?identifier=hik-share&cameraid=1&streamingid={second["streamingid"]}");
             Assert.True(RecorderServer.Refused(port));
         }
 

@@ -180,10 +180,10 @@ namespace proxyServer.HikvisionIntegration.Driver
                     return ErrorResponse("Invalid camera index", -1, deviceId);
                 }
 
-                // Unlike the search, non-UTC input is converted to local time here, and these
+                // As in the search, non-UTC input is converted to UTC here, and these
                 // values are also the range handed to the download.
-                DateTime utcStart = startTime.Kind == DateTimeKind.Utc ? startTime : startTime.ToLocalTime();
-                DateTime utcEnd = endTime.Kind == DateTimeKind.Utc ? endTime : endTime.ToLocalTime();
+                DateTime utcStart = startTime.Kind == DateTimeKind.Utc ? startTime : startTime.ToUniversalTime();
+                DateTime utcEnd = endTime.Kind == DateTimeKind.Utc ? endTime : endTime.ToUniversalTime();
 
                 var findFileCond = new CHCNetSDK.NET_DVR_FILECOND_V40
                 {
