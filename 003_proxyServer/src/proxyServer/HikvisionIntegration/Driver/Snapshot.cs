@@ -56,9 +56,9 @@ namespace proxyServer.HikvisionIntegration.Driver
 
                 // 0xff is passed as the picture size and 2 as the quality.
                 var jpegPara = new CHCNetSDK.NET_DVR_JPEGPARA { wPicSize = 0xff, wPicQuality = 2 };
-                // GetTempFileName creates an empty file, and the .jpg path is a different name, so
-                // that empty file stays behind.
-                string sJpegPicFileName = Path.GetTempFileName() + ".jpg";
+                // A unique .jpg path in the temp folder; no file exists there until the capture
+                // writes it.
+                string sJpegPicFileName = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".jpg");
 
                 if (!CHCNetSDK.NET_DVR_CaptureJPEGPicture(
                         _sdkManager.GetUserId(),
