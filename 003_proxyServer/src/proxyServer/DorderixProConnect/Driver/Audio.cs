@@ -25,17 +25,16 @@ namespace proxyServer.DorderixProConnect.Driver
         /// </summary>
         private readonly ConcurrentDictionary<string, AudioSession> _audioSessions;
         /// <summary>
-        /// Static so the delegate stays rooted while native code may call it; each new Audio
-        /// overwrites it with the same static method.
+        /// Static so the delegate stays rooted while native code may call it; it is created once,
+        /// so every Audio instance hands the SDK the same delegate.
         /// </summary>
-        private static VoiceTalkStreamTransportCallBack _voiceDataCallback;
+        private static readonly VoiceTalkStreamTransportCallBack _voiceDataCallback = VoiceTalkMsgCallBack;
         private readonly DorderixProConnectReceiver _owner;
 
         public Audio()
         {
             _voiceTalkHandles = new ConcurrentDictionary<string, int>();
             _audioSessions = new ConcurrentDictionary<string, AudioSession>();
-            _voiceDataCallback = VoiceTalkMsgCallBack;
         }
 
         /// <summary>

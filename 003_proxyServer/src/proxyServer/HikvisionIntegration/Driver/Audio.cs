@@ -15,10 +15,10 @@ namespace proxyServer.HikvisionIntegration.Driver
         private readonly ConcurrentDictionary<string, int> _voiceTalkHandles;
         /// <summary>
         /// Static so the delegate passed to the native SDK stays reachable for as long as any talk
-        /// session may call back; a collected delegate would crash the native caller. Each new
-        /// Audio instance overwrites it with the same static method.
+        /// session may call back; a collected delegate would crash the native caller. It is
+        /// created once, so every Audio instance hands the SDK the same delegate.
         /// </summary>
-        private static CHCNetSDK.VOICEDATACALLBACKV30 _voiceDataCallback;
+        private static readonly CHCNetSDK.VOICEDATACALLBACKV30 _voiceDataCallback = VoiceTalkMsgCallBack;
 
         // Reference to parent device
         private readonly Device _owner;
@@ -35,9 +35,6 @@ namespace proxyServer.HikvisionIntegration.Driver
         {
             _voiceTalkHandles = new ConcurrentDictionary<string, int>();
             _audioSessions = new ConcurrentDictionary<string, AudioSession>();
-            // Assigned once here and reused for every start call, so the SDK always receives the
-            // same rooted delegate rather than a temporary one built per call.
-            _voiceDataCallback = VoiceTalkMsgCallBack;
         }
 
         /// <summary>

@@ -18,11 +18,10 @@ namespace proxyServer.HikvisionIntegration.Driver
         private readonly Device _owner;
         private bool _disposed = false;
         /// <summary>
-        /// The delegate is static so the GC does not collect it while native code still calls it.
-        /// Each new instance replaces it, and streams already started keep the delegate they were
-        /// given.
+        /// The delegate is held by this instance so the GC does not collect it while native code
+        /// still calls it for the streams this instance started.
         /// </summary>
-        private static CHCNetSDK.REALDATACALLBACK _realDataCallback = null;
+        private CHCNetSDK.REALDATACALLBACK _realDataCallback = null;
 
         public Streaming(Device owner)
         {
@@ -31,7 +30,7 @@ namespace proxyServer.HikvisionIntegration.Driver
             _portDetailsMap = new ConcurrentDictionary<string, PortDetails>();
             _liveHandleMap = new ConcurrentDictionary<string, int>();
 
-            // Shared static callback (avoid GC collection issues)
+            // Per-instance callback kept in a field (avoid GC collection issues)
             _realDataCallback = new CHCNetSDK.REALDATACALLBACK(RealDataCallBackEx);
         }
 
@@ -268,7 +267,6 @@ namespace proxyServer.HikvisionIntegration.Driver
         public void Dispose()
         {
             if (_disposed) return;
-            _disposed = true;
 
             try
             {
@@ -278,9 +276,8 @@ namespace proxyServer.HikvisionIntegration.Driver
 
                 foreach (var streamId in streamIds)
                 {
-                    // Stop returns at once when _disposed is set, and it is already set above, so
-                    // these calls release nothing. The maps are simply cleared, leaving SDK
-                    // handles and TCP servers open.
+                    // Stop releases the SDK handle and TCP server of each stream; _disposed is
+                    // set only after these calls.
                     Stop(streamId);
                 }
 
@@ -292,6 +289,7 @@ namespace proxyServer.HikvisionIntegration.Driver
             {
                 Logger.Log("Error during Streaming disposal: " + ex.Message, LogType.Error);
             }
+            _disposed = true;
         }
     }
 }
