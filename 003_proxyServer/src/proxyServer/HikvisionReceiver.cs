@@ -28,6 +28,7 @@ namespace proxyServer
         private string str;
         private IntPtr realLoadPicturHandle = IntPtr.Zero;
         private Queue queue;
+        private readonly object queueLock = new object();
         private CHCNetSDK.REALDATACALLBACK RealData;
         private PlayCtrl.DECCBFUN m_fDisplayFun;
         private long m_ID = (long)1;
@@ -116,8 +117,11 @@ namespace proxyServer
 
         public void liveStop()
         {
-            queue.Clear();
-            queue = null;
+            lock (queueLock)
+            {
+                queue.Clear();
+                queue = null;
+            }
             if (!CHCNetSDK.NET_DVR_StopRealPlay(m_lRealHandle))
             {
                 iLastErr = CHCNetSDK.NET_DVR_GetLastError();
@@ -430,7 +434,14 @@ namespace proxyServer
 
                     lpPreviewInfo.dwDisplayBufNum = 15; //播放库显示缓冲区最大帧数
 
-                    queue.Clear();
+                    lock (queueLock)
+                    {
+                        if (queue == null)
+                        {
+                            queue = new Queue();
+                        }
+                        queue.Clear();
+                    }
 
                     RealData = new CHCNetSDK.REALDATACALLBACK(RealDataCallBack);//预览实时流回调函数 
                     m_lRealHandle = CHCNetSDK.NET_DVR_RealPlay_V40(m_lUserID, ref lpPreviewInfo, RealData, IntPtr.Zero);
@@ -455,53 +466,65 @@ namespace proxyServer
         }
         public string getFrame()
         {
-            if (queue != null)
+            lock (queueLock)
             {
-                if (queue.Count > 0)
+                if (queue != null)
                 {
-                    return (string)queue.Dequeue();
+                    if (queue.Count > 0)
+                    {
+                        return (string)queue.Dequeue();
+                    }
+                    else
+                    {
+                        return null;
+                    }
                 }
                 else
                 {
                     return null;
                 }
-            }
-            else
-            {
-                return null;
             }
         }
 
         public FrameContents getByteFrame()
         {
-            if (queue != null)
+            lock (queueLock)
             {
-                int count = queue.Count;
-                if (count > 0)
+                if (queue != null)
                 {
-                    FrameContents retVal = (FrameContents)queue.Dequeue();
-                    retVal.queueSize = count;
-                    return retVal;
+                    int count = queue.Count;
+                    if (count > 0)
+                    {
+                        FrameContents retVal = (FrameContents)queue.Dequeue();
+                        retVal.queueSize = count;
+                        return retVal;
+                    }
+                    else
+                    {
+                        return null;
+                    }
                 }
                 else
                 {
                     return null;
                 }
             }
-            else
-            {
-                return null;
-            }
         }
 
         public int getQueueCount()
         {
-            return queue.Count;
+            lock (queueLock)
+            {
+                return queue.Count;
+            }
         }
 
         public void clearQueue()
         {
-            queue.Clear();
+            lock (queueLock)
+            {
+                queue.Clear();
+            }
         }
 
         private Bitmap ConvertYUV2RGB(byte[] YUVFrame, int width, int height)
@@ -585,10 +608,13 @@ namespace proxyServer
                 {
                     byte[] managedBuf = new byte[nSize];
                     Marshal.Copy(pBuf, managedBuf, 0, nSize);
-                    if (queue != null)
+                    lock (queueLock)
                     {
-                        FrameContents fc = new FrameContents(managedBuf, nSize, pFrameInfo.nHeight, pFrameInfo.nWidth);
-                        queue.Enqueue(fc);
+                        if (queue != null)
+                        {
+                            FrameContents fc = new FrameContents(managedBuf, nSize, pFrameInfo.nHeight, pFrameInfo.nWidth);
+                            queue.Enqueue(fc);
+                        }
                     }
                 }
                 catch (Exception)
@@ -783,11 +809,11 @@ namespace proxyServer
 
         internal string GetDeviceDetails(bool pullHealth)
         {
-            string deviceDetails = "[\"" +
-                this.genericXMLRequest("GET", "/ISAPI/System/deviceInfo", "", "DeviceInfo") + "\"," +
-                this.genericXMLRequest("GET", "/ISAPI/ContentMgmt/InputProxy/channels", "", "Channels") + "\"," +
-                this.genericXMLRequest("GET", "/ISAPI/ContentMgmt/InputProxy/channels/status", "", "Status") + "\"," +
-                this.genericXMLRequest("GET", "/ISAPI/System/Video/inputs/channels", "", "Input") + "\"]";
+            string deviceDetails = JsonConvert.SerializeObject(new string[] {
+                this.genericXMLRequest("GET", "/ISAPI/System/deviceInfo", "", "DeviceInfo"),
+                this.genericXMLRequest("GET", "/ISAPI/ContentMgmt/InputProxy/channels", "", "Channels"),
+                this.genericXMLRequest("GET", "/ISAPI/ContentMgmt/InputProxy/channels/status", "", "Status"),
+                this.genericXMLRequest("GET", "/ISAPI/System/Video/inputs/channels", "", "Input") });
             return deviceDetails;
         }
 
@@ -901,6 +927,7 @@ namespace proxyServer
                     }
                 }
                 
+                CHCNetSDK.NET_DVR_FindClose_V30(lFindHandle);
                 if(count > 0)
                 {
                     string clipFolder = Path.GetFullPath(@"C:\melraro\clips\");
@@ -936,7 +963,8 @@ namespace proxyServer
                     }
 
                     bool downloadRes = false;
-                    while (true)
+                    // Gives up after about ten minutes, so a position that stalls cannot hang the request.
+                    for (int wait = 0; wait < 600; wait++)
                     {
                         System.Threading.Thread.Sleep(1000);
                         pos = CHCNetSDK.NET_DVR_GetDownloadPos(lGetFile);
@@ -947,7 +975,7 @@ namespace proxyServer
 
                             break;
                         }
-                        else if (pos == 200)
+                        else if (pos == 200 || pos < 0)
                         {
                             break;
                         }
@@ -958,6 +986,7 @@ namespace proxyServer
                     }
                     else
                     { //* the network was not good at this time and the downloading was failed
+                        CHCNetSDK.NET_DVR_StopGetFile(lGetFile);
                         return "{\"errorCode\" : -3, \"errorMessage\": \"Download failed due to network abnormal\", \"EventID\": \"" + eventId + "\"}";
                     }
                     
@@ -980,6 +1009,13 @@ namespace proxyServer
             CHCNetSDK.NET_DVR_StopPlayBack(m_lPlayHandle);
             playbackData = null;
             m_lPlayHandle = -1;
+            if (m_lPort >= 0)
+            {
+                PlayCtrl.PlayM4_Stop(m_lPort);
+                PlayCtrl.PlayM4_CloseStream(m_lPort);
+                PlayCtrl.PlayM4_FreePort(m_lPort);
+                m_lPort = -1;
+            }
         }
 
         internal string playbackControl(int cameraIndex, string strCommand, string value)
@@ -1070,6 +1106,7 @@ namespace proxyServer
                         break;
                     }
                 }
+                CHCNetSDK.NET_DVR_FindClose_V30(lFindHandle);
                 if(count > 0)
                 {
                     dynamic ret = new System.Dynamic.ExpandoObject();
