@@ -136,14 +136,14 @@ namespace Program.Tests.Honeywells35
                     Expect("Audio announcement started successfully", s35.Get("/audiotalk?cameraid=1&state=true"));
                     File.WriteAllBytes(file, Enumerable.Repeat((byte)1, 640).ToArray());
                     Expect("Audio playback started successfully", s35.Get("/audioplay?cameraid=1&state=true&filepath=" + Uri.EscapeDataString(file)));
-                    Assert.NotNull(s35.DeviceLine("speaker played 640 bytes on channel 0 (sum 640)"));
+                    Assert.NotNull(s35.DeviceLine("speaker played 640 bytes on channel 1 (sum 640)"));
 
                     using (var ws = new WebSocket($"ws://127.0.0.1:{s35.Server.Port}/audioStream"))
                     {
                         ws.Connect();
                         var data = new JObject { ["identifier"] = Id, ["streamingId"] = live["streamingid"], ["sensorId"] = "1" };
                         ws.Send(new JObject { ["data"] = data, ["rawdata"] = new JArray(Enumerable.Repeat(3, 320)) }.ToString());
-                        Assert.NotNull(s35.DeviceLine("speaker played 320 bytes on channel 0 (sum 960)"));
+                        Assert.NotNull(s35.DeviceLine("speaker played 320 bytes on channel 1 (sum 960)"));
                     }
                     Expect("Audio announcement stopped successfully", s35.Get("/audiotalk?cameraid=1&state=false"));
                 }

@@ -1,5 +1,6 @@
 using proxyServer.Honeywells35.Interfaces;
 using System;
+using System.Collections.Concurrent;
 
 namespace proxyServer.Honeywells35.Implementations
 {
@@ -8,6 +9,8 @@ namespace proxyServer.Honeywells35.Implementations
     /// </summary>
     public class Honeywells35Audio : IHoneywells35Audio
     {
+        private readonly ConcurrentDictionary<IntPtr, int> _micChannels = new ConcurrentDictionary<IntPtr, int>();
+
         public void StartTalk(IntPtr deviceHandle, int channel, string streamingId)
         {
             if (deviceHandle == IntPtr.Zero)
@@ -19,6 +22,8 @@ namespace proxyServer.Honeywells35.Implementations
             
             if (result != 0)
                 throw new Exception($"Failed to start talk: {result}");
+
+            _micChannels[deviceHandle] = channel;
         }
 
         /// <summary>
@@ -30,6 +35,7 @@ namespace proxyServer.Honeywells35.Implementations
                 throw new ArgumentException("Invalid device handle");
 
             Honeywells35SDKImports.sdks_dev_talk_stop((uint)deviceHandle, channel);
+            _micChannels.TryRemove(deviceHandle, out _);
         }
 
         public void OpenMicrophone(IntPtr deviceHandle, int channel, string streamingId)
@@ -42,6 +48,8 @@ namespace proxyServer.Honeywells35.Implementations
             
             if (result != 0)
                 throw new Exception($"Failed to open microphone: {result}");
+
+            _micChannels[deviceHandle] = channel;
         }
 
         public void CloseMicrophone(IntPtr deviceHandle, int channel)
@@ -50,6 +58,7 @@ namespace proxyServer.Honeywells35.Implementations
                 throw new ArgumentException("Invalid device handle");
 
             Honeywells35SDKImports.sdks_dev_mic_close((uint)deviceHandle, channel);
+            _micChannels.TryRemove(deviceHandle, out _);
         }
 
         public void SendAudioData(IntPtr deviceHandle, byte[] data)
@@ -61,8 +70,9 @@ namespace proxyServer.Honeywells35.Implementations
             if (data == null || data.Length == 0)
                 throw new ArgumentException("Invalid audio data");
 
+            int micChannel = _micChannels.TryGetValue(deviceHandle, out int opened) ? opened : 0;
             int result = Honeywells35SDKImports.sdks_dev_mic_send_data(
-                (uint)deviceHandle, 0, data, data.Length);
+                (uint)deviceHandle, micChannel, data, data.Length);
 
             if (result != 0)
                 throw new Exception($"Failed to send audio data: {result}");
