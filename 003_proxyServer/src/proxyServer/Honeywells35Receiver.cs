@@ -136,6 +136,17 @@ namespace proxyServer
         {
             try
             {
+                // The SDK quit in DisconnectDevice ends the device streams; their TCP servers are
+                // stopped here.
+                foreach (var entry in _portDetails)
+                {
+                    if (entry.Value.IsLive)
+                        _streaming.UnregisterPortDetails(entry.Key);
+                    else
+                        _playback.UnregisterPortDetails(entry.Key);
+                }
+                _portDetails.Clear();
+                _streamIds.Clear();
                 _device.DisconnectDevice(_deviceHandle);
                 status = true;
                 return ErrorResponse("Disconnected successfully", 0, deviceId);
@@ -233,7 +244,16 @@ namespace proxyServer
                 newTcpHelper.StartTcpServer(port);
 
                 // Start live stream
-                int newStreamId = _streaming.StartLiveStream(_deviceHandle, channelNo, streamType, newStreamingId);
+                int newStreamId;
+                try
+                {
+                    newStreamId = _streaming.StartLiveStream(_deviceHandle, channelNo, streamType, newStreamingId);
+                }
+                catch
+                {
+                    newTcpHelper.StopTcpServer();
+                    throw;
+                }
                 _streamIds[newStreamingId] = newStreamId;
 
                 // Request I-Frame for faster image display
@@ -429,7 +449,17 @@ namespace proxyServer
                 int streamType = STREAM_TYPE_SD; // Use SD stream
 
                 // Start playback
-                int newStreamId = _playback.StartPlayback(_deviceHandle, channelNo, streamType, startTime, endTime, playbackId);
+                int newStreamId;
+                try
+                {
+                    newStreamId = _playback.StartPlayback(_deviceHandle, channelNo, streamType, startTime, endTime, playbackId);
+                }
+                catch
+                {
+                    _portDetails.TryRemove(playbackId, out _);
+                    _playback.UnregisterPortDetails(playbackId);
+                    throw;
+                }
                 _streamIds[playbackId] = newStreamId;
 
                 dynamic finalResponse = new ExpandoObject();
@@ -544,7 +574,17 @@ namespace proxyServer
                         _portDetails[playbackId] = newPortDetails;
                         _playback.RegisterPortDetails(playbackId, newPortDetails);
 
-                        int newStreamId = _playback.StartPlayback(_deviceHandle, channelNo, streamType, startTime, endTime, playbackId);
+                        int newStreamId;
+                        try
+                        {
+                            newStreamId = _playback.StartPlayback(_deviceHandle, channelNo, streamType, startTime, endTime, playbackId);
+                        }
+                        catch
+                        {
+                            _portDetails.TryRemove(playbackId, out _);
+                            _playback.UnregisterPortDetails(playbackId);
+                            throw;
+                        }
                         _streamIds[playbackId] = newStreamId;
                         return ErrorResponse("Playback started successfully", 0, deviceId);
 
