@@ -55,8 +55,14 @@ namespace proxyServer.Milestone
                     }
                 }
 
+                if (recorderItem == null)
+                {
+                    deviceInfo = null;
+                    return deviceInfo;
+                }
+
                 dynamic _jObject = new JObject();
-                // This throws if no recorder was found, because recorderItem is still null here.
+                // A recorder was found, so recorderItem is set here.
                 List<KeyValuePair<string, string>> hardwareProperties = recorderItem.Properties.ToList();
                 // Find returns a default pair when a key is missing, so the missing property
                 // becomes null instead of throwing.
@@ -197,14 +203,19 @@ namespace proxyServer.Milestone
         }
 
         /// <summary>
-        /// Builds a fresh DeviceInfo in local lists, but FindAllCameras still adds to the static
-        /// cameraList left over from the last CameraInfo call.
+        /// Builds a fresh DeviceInfo in local lists and resets the static lists that FindAllCameras
+        /// and FindAllUserDefinedTriggers add to.
         /// </summary>
         internal static dynamic GetCameraList(Item serverItem)
         {
             DeviceInfo reslt = new DeviceInfo();
             List<CameraList> cameraList = new List<CameraList>();
             List<Item> allRecorderList = new List<Item>();
+            channelId = 0;
+            GetCameraInfo.cameraList = new List<CameraList>();
+            allCameraList = new List<Item>();
+            allTriggerList = new List<Item>();
+            triggerList = new List<UserDefinedTriggers.Trigger>();
             if (serverItem != null)
             {
                 List<Item> serverItems = serverItem.GetChildren();
@@ -222,6 +233,11 @@ namespace proxyServer.Milestone
                     {
                         triggerItem = item;
                     }
+                }
+
+                if (recorderItem == null)
+                {
+                    return null;
                 }
 
                 dynamic _jObject = new JObject();
@@ -245,8 +261,9 @@ namespace proxyServer.Milestone
                 foreach (Item recorderItem1 in allRecorderList)
                 {
                     List<CameraList> camerasList = new List<CameraList>();
-                    // The returned list is the static cameraList, which may also hold cameras from
-                    // earlier recorders or earlier calls.
+                    // The returned list is the static cameraList, which is cleared before each
+                    // recorder so it holds only this recorder's cameras.
+                    GetCameraInfo.cameraList = new List<CameraList>();
                     List<CameraList> cameras = FindAllCameras(recorderItem1.GetChildren(), recorderItem1.FQID.ServerId.Id, triggers);
                     foreach (CameraList camera in cameras)
                     {
