@@ -104,7 +104,6 @@ namespace proxyServer
             }
             // The source is closed after the finally block, on both normal end and error.
             rawVideoSource.Close();
-            Console.ReadKey();
         }
 
         /// <summary>
