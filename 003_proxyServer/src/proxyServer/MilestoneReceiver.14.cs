@@ -32,11 +32,19 @@ namespace proxyServer
             }
             else
             {
-                int camId = Convert.ToInt32(cameraIdentifier);
-                // The incoming camera number is 1-based, so it is shifted down by one to index the
-                // sensor list; "1" selects the first entry.
-                camId -= 1;
-                cameraIdentifier = sensorDetails[identifier][camId].ToString();
+                try
+                {
+                    int camId = Convert.ToInt32(cameraIdentifier);
+                    // The incoming camera number is 1-based, so it is shifted down by one to index the
+                    // sensor list; "1" selects the first entry.
+                    camId -= 1;
+                    cameraIdentifier = sensorDetails[identifier][camId].ToString();
+                }
+                catch (Exception)
+                {
+                    response.errorMessage = "Invalid Command";
+                    return JsonConvert.SerializeObject(response);
+                }
             }
 
             Guid cameraId;

@@ -119,6 +119,15 @@ namespace Program.Tests.Milestone
         }
 
         [Fact]
+        public void ClipInfoOfACameraNumberNotInTheSensorListAnswersInvalidCommand()
+        {
+            Connect();
+            var end = DateTime.UtcNow;
+            var reply = server.Get($"/clipinfo?identifier=m1&camid=9&starttime={UnixMs(end.AddMinutes(-30))}&endtime={UnixMs(end)}");
+            Assert.Equal("Invalid Command", (string)reply["errorMessage"]);
+        }
+
+        [Fact]
         public void PtzMovesTheCameraAndRecallsPresetsAndAFixedCameraRefuses()
         {
             Connect();
