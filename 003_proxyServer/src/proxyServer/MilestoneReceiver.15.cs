@@ -30,9 +30,17 @@ namespace proxyServer
             Guid cameraId;
             if(!Guid.TryParse(cameraIdentifier, out cameraId))
             {
-                // A non-GUID camera id is read as an index into this device's sensor list, so "2"
-                // picks its third entry; a non-numeric value makes Convert.ToInt32 throw.
-                cameraIdentifier = sensorDetails[this.deviceId][Convert.ToInt32(cameraIdentifier)].ToString();
+                // A non-GUID camera id is read as a channel number of this device's sensor list, so
+                // "2" picks the sensor of channel 2; a non-numeric value or a number not in the list
+                // gives the error below.
+                try
+                {
+                    cameraIdentifier = sensorDetails[this.deviceId][Convert.ToInt32(cameraIdentifier)].ToString();
+                }
+                catch (Exception)
+                {
+                    cameraIdentifier = null;
+                }
                 if(!Guid.TryParse(cameraIdentifier, out cameraId))
                 {
                     dynamic error = new ExpandoObject();
@@ -77,13 +85,13 @@ namespace proxyServer
             // action for it.
             if (actionexists != null && actionexists.StreamID != null)
             {
-                actionList.FirstOrDefault(x => x.StreamID.Equals(streamIdentifier)).isForward = isForward;
-                actionList.FirstOrDefault(x => x.StreamID.Equals(streamIdentifier)).isOneTimeCallComplete = false;
-                actionList.FirstOrDefault(x => x.StreamID.Equals(streamIdentifier)).isPlay = isPlay;
-                // Speed is set only when the action is first created; later commands keep the
-                // first speed.
-                actionList.FirstOrDefault(x => x.StreamID.Equals(streamIdentifier)).StartSwitchTime = starttime;
-                var action = actionList.FirstOrDefault(x => x.StreamID.Equals(streamIdentifier));
+                actionexists.isForward = isForward;
+                actionexists.isOneTimeCallComplete = false;
+                actionexists.isPlay = isPlay;
+                // Speed is taken from each command, so later commands can change it.
+                actionexists.Speed = speedvalue;
+                actionexists.StartSwitchTime = starttime;
+                var action = actionexists;
                 // Each step command adds one entry, true for forward and false for reverse, so
                 // repeated steps queue up in order.
                 if (isStepForward || isStepReverse)
@@ -99,7 +107,9 @@ namespace proxyServer
 
                 Console.WriteLine(string.Format("Step Queue:{0}", action.StepList.Count));
             }
-            else
+            // With no stream for the camera there is nothing to control, and an action with a null
+            // stream id would break the lookups in JPEGFetchThread.
+            else if (streamIdentifier != null)
             {
                 var stepQueue = new Queue<bool>();
                 if (isStepForward || isStepReverse)

@@ -105,6 +105,24 @@ namespace Program.Tests.Milestone
         }
 
         [Fact]
+        public void AControlSentBeforeAnyPlaybackLeavesALaterPlaybackControllable()
+        {
+            Connect();
+            server.Get($"/playbackcontrol?identifier=m1&camid={FixedCamera}&speed=1&action=PLAYBACK_PAUSE");
+            var reply = server.Get($"/playback?identifier=m1&camid={PtzCamera}&starttime={UnixMs(DateTime.UtcNow.AddMinutes(-30))}&width=160&height=90");
+            string sid = (string)reply["streamingId"];
+            using (var frames = new FrameReader(server.Port, "m1", sid))
+            {
+                Assert.NotNull(frames.Next());
+                string control = $"/playbackcontrol?identifier=m1&camid={PtzCamera}&streamingid={sid}&speed=1&action=";
+                server.Get(control + "PLAYBACK_PAUSE");
+                Assert.True(frames.Quiet(1500));
+                Assert.Equal(0, (int)server.Get(control + "PLAYBACK_FORWARD")["errorCode"]);
+                Assert.NotNull(frames.Next());
+            }
+        }
+
+        [Fact]
         public void ClipInfoListsMotionAndContinuousClipsOfTheSpan()
         {
             Connect();
