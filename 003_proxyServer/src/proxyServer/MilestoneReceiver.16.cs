@@ -191,6 +191,7 @@ namespace proxyServer
             }
             return Li;
         }
+        private System.Threading.Timer stopMicTimer;
         public bool PlayAudioFromMic(bool useNAudio, int milliSecondsToStopMic)
         {
             bool retVal = false;
@@ -206,6 +207,12 @@ namespace proxyServer
                 {
                     _outgoingSpeakerController.Close(100);
                 }
+                if (waveInEvent != null)
+                {
+                    waveInEvent.DataAvailable -= WaveInEvent_DataAvailable;
+                    waveInEvent.StopRecording();
+                    waveInEvent.Dispose();
+                }
                 waveInEvent = new WaveInEvent();
                 waveInEvent.DeviceNumber = 0;
                 // Capture format is 8 kHz, 16-bit, 2 channels; the outgoing format set in
@@ -213,11 +220,10 @@ namespace proxyServer
                 waveInEvent.WaveFormat = new WaveFormat(8000, 16, 2);
                 waveInEvent.DataAvailable += WaveInEvent_DataAvailable;
                 waveInEvent.StartRecording();
-                // The timer's due time is 0, so the callback fires at once and then every
-                // milliSecondsToStopMic; the callback itself sleeps for that period before
-                // stopping, so the stop lands about one period after the start, and later ticks
-                // call StopPlay again.
-                System.Threading.Timer stopped = new System.Threading.Timer(timer_Elapsed, new StopPlayTimerObject() { State = this, Timer = milliSecondsToStopMic }, 0, milliSecondsToStopMic);
+                // The timer fires once after milliSecondsToStopMic and stops playback; a new
+                // request disposes the previous timer so it cannot stop the later session.
+                stopMicTimer?.Dispose();
+                stopMicTimer = new System.Threading.Timer(timer_Elapsed, new StopPlayTimerObject() { State = this, Timer = 0 }, milliSecondsToStopMic, Timeout.Infinite);
                 retVal = true;
             }
             catch (Exception ex)
@@ -265,8 +271,8 @@ namespace proxyServer
         private static void timer_Elapsed(object state)
         {
             var stopPlayTimerObject = state as StopPlayTimerObject;
-            // Blocking sleep holds the pool thread for the whole open-mic time; this delay, not
-            // the timer's due time, is what sets when the audio stops.
+            // Blocking sleep holds the pool thread for the given time; the timer's due time is
+            // what sets when the audio stops.
             Thread.Sleep(stopPlayTimerObject.Timer);
             (stopPlayTimerObject.State as MilestoneReceiver).StopPlay();
         }
