@@ -168,11 +168,15 @@ namespace proxyServer
                         {
                             // Creating Streaming ID
                             TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1);
-                            // Seconds since the Unix epoch make the id unique per camera only to
-                            // one-second resolution; two starts for the same camera in the same
-                            // second produce the same key, and portList.Add then throws.
+                            // Seconds since the Unix epoch; if the id is already in portList, the
+                            // number is moved forward until it is free.
                             int secondsSinceEpoch = (int)t.TotalSeconds;
                             streamingid = cameraIdentifier + "_" + secondsSinceEpoch;
+                            while (portList.ContainsKey(streamingid))
+                            {
+                                secondsSinceEpoch++;
+                                streamingid = cameraIdentifier + "_" + secondsSinceEpoch;
+                            }
                             // The queue and portList entry are registered before Init, so content
                             // events raised once Init runs can already find the session by
                             // streamingid.

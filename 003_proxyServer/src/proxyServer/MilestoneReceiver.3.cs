@@ -85,13 +85,13 @@ namespace proxyServer
                             if (streamingDetails.StreamingMediaType == StreamingMediaType.uncompressed)
                             {
                                 (streamingDetails.JPEGSource as RawLiveSource).Close();
-                                // Only uncompressed streams stop the TCP server here, so the JPEG
-                                // branches leave the per-stream TCPHelper running.
+                                // Live streams stop the per-stream TCP server on close.
                                 streamingDetails.TCPHelper.StopTcpServer();
                             }
                             else
                             {
                                 (streamingDetails.JPEGSource as JPEGLiveSource).Close();
+                                streamingDetails.TCPHelper.StopTcpServer();
                             }
                         }
                         else if (streamingDetails.JPEGSource != null)
@@ -105,6 +105,10 @@ namespace proxyServer
                             {
                                 (streamingDetails.JPEGSource as VideoOS.Platform.Data.JPEGVideoSource).Close();
                             }
+                        }
+                        else
+                        {
+                            streamingDetails.TCPHelper.StopTcpServer();
                         }
 
                         // Clears only the local reference. The entry stays in portList until the
@@ -166,11 +170,15 @@ namespace proxyServer
                 {
                     if (string.IsNullOrEmpty(streamingid))
                     {
-                        // Whole seconds since the Unix epoch, for example 1700000000. Two requests
-                        // for the same camera in the same second produce the same id, and
-                        // portList.Add then throws on the duplicate key.
+                        // Whole seconds since the Unix epoch, for example 1700000000. If the id is
+                        // already in portList, the timestamp is moved forward until it is free.
                         int timestamp = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
                         streamingid = cameraIdentifier + "_" + timestamp;
+                        while (portList.Any(x => x.Key == streamingid))
+                        {
+                            timestamp++;
+                            streamingid = cameraIdentifier + "_" + timestamp;
+                        }
                         AddQueue(streamingid);
                         int port = 0;
                         // The TCP server opens at registration, before any video source exists.
@@ -218,6 +226,7 @@ namespace proxyServer
                         if (streamingDetails.StreamingMediaType == StreamingMediaType.uncompressed)
                         {
                             RawLiveSource raw_source;
+                            bool isNewRawSource = streamingDetails.JPEGSource == null;
                             // The null checks on streamingDetails always hold here because it was
                             // tested above. Only whether JPEGSource is set matters.
                             if (streamingDetails != null && streamingDetails.JPEGSource == null)
@@ -242,9 +251,12 @@ namespace proxyServer
                                 raw_source.LiveModeStart = true;
                                 raw_source.IsRawSource = true;
                                 // The lambda captures streamingid so that frames are routed to
-                                // this stream. The handler is added on every call, so reusing a
-                                // source adds another subscription.
-                                raw_source.LiveContentEvent += new EventHandler((sender, e) => { RawLiveSource_LiveContentEvent(sender, e, streamingid, "127"); });
+                                // this stream. The handler is added only when the source is
+                                // first created.
+                                if (isNewRawSource)
+                                {
+                                    raw_source.LiveContentEvent += new EventHandler((sender, e) => { RawLiveSource_LiveContentEvent(sender, e, streamingid, "127"); });
+                                }
                                 raw_source.Init();//update livesource connection and live mode.
 
                                 dynamic responseObj2 = new ExpandoObject();
@@ -268,6 +280,7 @@ namespace proxyServer
                         else
                         {
                             JPEGLiveSource jpeg_source;
+                            bool isNewJpegSource = streamingDetails.JPEGSource == null;
                             if (streamingDetails != null && streamingDetails.JPEGSource == null)
                             {
                                 jpeg_source = new JPEGLiveSource(itemData);
@@ -382,9 +395,8 @@ namespace proxyServer
                                     else
                                     {
                                         jpeg_source.SetWidthHeight();
-                                        // Width is passed for both arguments, so the height given
-                                        // in the request does not reach this call.
-                                        jpeg_source.StreamSelectionParams.SetStreamAdaptiveResolution(width, width);
+                                        // The requested width and height select the stream.
+                                        jpeg_source.StreamSelectionParams.SetStreamAdaptiveResolution(width, height);
                                         jpeg_source.StreamSelectionParams.StreamSelectionType = StreamSelectionType.LowestStreamWithResolutionAtLeast;
                                     }
                                 }
@@ -392,11 +404,12 @@ namespace proxyServer
                                 {
                                     jpeg_source.Init();//update livesource connection and live mode.
                                 }
-                                // Both handlers are added on every call with this streamingid,
-                                // including property-only changes, so repeated calls stack up more
-                                // subscriptions on the same source.
-                                jpeg_source.LiveContentEvent += new EventHandler(JpegLiveSourceLiveNotificationEvent_DirectWebsocket);
-                                jpeg_source.LiveStatusEvent += new EventHandler(JpegLiveEventSourceNotification);
+                                // Both handlers are added only when the source is first created.
+                                if (isNewJpegSource)
+                                {
+                                    jpeg_source.LiveContentEvent += new EventHandler(JpegLiveSourceLiveNotificationEvent_DirectWebsocket);
+                                    jpeg_source.LiveStatusEvent += new EventHandler(JpegLiveEventSourceNotification);
+                                }
 
 
                                 dynamic responseObj2 = new ExpandoObject();
