@@ -36,6 +36,7 @@ namespace proxyServer
 
                     if (sendExiFile.HasValue && sendExiFile.Value)
                     {
+                        args.LiveContent.Dispose();
                         return ;
                     }
                     try
@@ -52,7 +53,7 @@ namespace proxyServer
                     }
 
                     // Dispose runs after the send, even if SendFrameToClients threw. The early
-                    // return above for a true flag skips it.
+                    // return above for a true flag disposes before returning.
                     args.LiveContent.Dispose();
                 }
                 else if (args.Exception != null)
@@ -83,12 +84,13 @@ namespace proxyServer
                         // camera id, TCP helper, then a nullable bool. A different shape throws
                         // here, and the outer catch logs it.
                         object cameraID = customData[0];
-                        // When this flag is true, the frame is dropped without Dispose being
-                        // called.
+                        // When this flag is true, the frame is dropped and its content is
+                        // disposed.
                         bool? sendExiFile = (bool?)customData[2];
 
                         if (sendExiFile.HasValue && sendExiFile.Value)
                         {
+                            args.LiveContent.Dispose();
                             return;
                         }
                         try
