@@ -129,12 +129,12 @@ namespace proxyServer
                 
                     lock (_clientLock)
                     {
-                        // Remove any existing client with the same local endpoint
-                        _clients.RemoveAll(c => c.Client.LocalEndPoint.ToString() == client.Client.LocalEndPoint.ToString());
+                        // Remove any existing client with the same remote endpoint
+                        _clients.RemoveAll(c => c.Client.RemoteEndPoint.ToString() == client.Client.RemoteEndPoint.ToString());
                         _lastClientActive.Remove(client);
                         _clients.Add(client);
-                        // The null stream id means a client that never receives a frame is never
-                        // removed by CheckClientDisconnects.
+                        // The null stream id means a client that never receives a frame is removed
+                        // by CheckClientDisconnects without notifying subscribers.
                         _lastClientActive[client] = new LastClientActivity(DateTime.UtcNow.Ticks, null);
 
                     }
@@ -154,7 +154,7 @@ namespace proxyServer
                 catch (SocketException ex)
                 {
                     Console.WriteLine($"Socket error: {ex.Message}");
-                    return;
+                    continue;
                 }
             }
         }
@@ -221,7 +221,10 @@ namespace proxyServer
             // skipped.
             if (_isQueuedOutput && !isIgnoreQueue)
             {
-                _currentQueue.Enqueue(new QueueObject(frame, start, length));
+                lock (_currentQueue)
+                {
+                    _currentQueue.Enqueue(new QueueObject(frame, start, length));
+                }
                 return;
             }
 
@@ -345,8 +348,8 @@ namespace proxyServer
 
         private void QueueSendFrames(object state)
         {
-            // Unlike the direct path, Dequeue below runs under _clientLock while Enqueue does not,
-            // so the queue itself is read and written without a shared lock.
+            // Enqueue and Dequeue both lock the queue itself; the Count checks read it without
+            // that lock.
             if (_currentQueue == null || _currentQueue.Count == 0)
                 return;
                 
@@ -359,7 +362,10 @@ namespace proxyServer
                     QueueObject frameObj;
                     try
                     {
-                        frameObj = _currentQueue.Dequeue();
+                        lock (_currentQueue)
+                        {
+                            frameObj = _currentQueue.Dequeue();
+                        }
                         if (frameObj == null || frameObj.Frame == null)
                             continue;
                     }
@@ -378,10 +384,10 @@ namespace proxyServer
                                 var stream = client.GetStream();
                                 if (stream != null && stream.CanWrite)
                                 {
-                                    // The write is started but not awaited, so errors in the write
-                                    // do not reach the catch below.
-                                    stream.WriteAsync(frameObj.Frame, frameObj.Start, frameObj.Length).ConfigureAwait(false);
-                                    stream.FlushAsync().ConfigureAwait(false);
+                                    // The write completes before the next one starts, so errors in
+                                    // the write reach the catch below.
+                                    stream.Write(frameObj.Frame, frameObj.Start, frameObj.Length);
+                                    stream.Flush();
                                     // Update last active time
                                     _lastClientActive[client] = new LastClientActivity(DateTime.UtcNow.Ticks, null);
                                 }
@@ -422,23 +428,29 @@ namespace proxyServer
                     {
                         try
                         {
-                            // Notify subscribers about which client is disconnecting
-                            if (_lastClientActive.TryGetValue(client, out var activity) && activity.StreamId != null)
+                            // Subscribers stop the whole stream, so they are notified only when no
+                            // other client is still connected to it.
+                            bool lastClient;
+                            lock (_clientLock)
+                            {
+                                lastClient = _clients.All(c => c == client || !c.Connected);
+                            }
+                            if (lastClient && _lastClientActive.TryGetValue(client, out var activity) && activity.StreamId != null)
                             {
                                 // Subscribers are notified before the client is closed and
                                 // removed.
                                 OnClientDisconnected?.Invoke(activity.StreamId);
+                            }
 
-                                // Actually disconnect the client
-                                client.Close();
-                                client.Dispose();
+                            // Actually disconnect the client
+                            client.Close();
+                            client.Dispose();
 
-                                // Remove from tracking
-                                lock (_clientLock)
-                                {
-                                    _clients.Remove(client);
-                                    _lastClientActive.Remove(client);
-                                }
+                            // Remove from tracking
+                            lock (_clientLock)
+                            {
+                                _clients.Remove(client);
+                                _lastClientActive.Remove(client);
                             }
                         }
                         catch (Exception ex)
