@@ -26,6 +26,7 @@ namespace proxyServer.VivotekIntegration.Driver
             };
 
             var cameraRefNames = new List<object>();
+            string listError = null;
 
             try
             {
@@ -83,16 +84,18 @@ namespace proxyServer.VivotekIntegration.Driver
                 }
                 else
                 {
-                    response.deviceListError = $"GetDeviceList failed with code {rc}";
+                    listError = $"GetDeviceList failed with code {rc}";
+                    response.deviceListError = listError;
                 }
             }
             catch (Exception ex)
             {
-                response.deviceListError = "GetDeviceList exception: " + ex.Message;
+                listError = "GetDeviceList exception: " + ex.Message;
+                response.deviceListError = listError;
             }
 
             // Runs even when the device list call failed or threw, so the reply then carries an
-            // empty camera list rather than an error.
+            // empty camera list alongside the error flag.
             var cameras = new List<CameraEntry>();
             foreach (var obj in cameraRefNames)
             {
@@ -111,10 +114,11 @@ namespace proxyServer.VivotekIntegration.Driver
             response.data = cameras; // re-use same list from dynamic above
 
             dynamic result = new System.Dynamic.ExpandoObject();
-            // The flag and code stay false and 0 regardless of deviceListError, which appears only
-            // on the unreturned response object.
-            result.errorFlag = false;
-            result.errorCode = 0;
+            // The flag, code and message reflect a failed or throwing device list call.
+            result.errorFlag = listError != null;
+            result.errorCode = listError != null ? -1 : 0;
+            if (listError != null)
+                result.errorMessage = listError;
             // The camera list is embedded as an already serialized JSON string, so the outer reply
             // double-encodes it.
             result.response = camerasData;
