@@ -15,7 +15,7 @@ namespace proxyServer
             string cameraIndex  = queryString["camid"];
             string startTime = queryString["startTime"];
             string endTime = queryString["endTime"];
-            if (cameraIndex != null && startTime != null)
+            if (cameraIndex != null && startTime != null && endTime != null)
             {
                 return ClipList(identifier, cameraIndex, startTime, endTime);
             }
@@ -74,7 +74,7 @@ namespace proxyServer
             {
                 path = "C:\\melraro\\clips\\";
             }
-            if (cameraid != null && starttime != null)
+            if (cameraid != null && starttime != null && endtime != null)
             {
                 return ClipDownload(cameraid, starttime, endtime, eventid, path);
             }

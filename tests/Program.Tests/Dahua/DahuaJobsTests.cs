@@ -152,6 +152,14 @@ namespace Program.Tests.Dahua
         }
 
         [Fact]
+        public void ClipInfoAndClipDownloadWithoutAnEndTimeAreRefused()
+        {
+            Connect();
+            Assert.Equal("Invalid arguments", (string)server.Get($"/clipinfo?identifier=d1&camid=1&startTime={NowMs - 3600000}")["response"]);
+            Assert.Equal("Invalid arguments", (string)server.Get($"/clipdownload?identifier=d1&cameraid=1&starttime={NowMs / 1000 - 600}&eventid=x")["response"]);
+        }
+
+        [Fact]
         public void SnapshotReturnsTheJpegAsBase64()
         {
             Connect();
