@@ -21,6 +21,7 @@ namespace proxyServer
     {
         private readonly HikvisionSDKManager _sdkManager;
         private readonly IDictionary<string, StreamInfo> _activeStreams;
+        private readonly Dictionary<string, int> _liveStreamRefs = new Dictionary<string, int>();
 
         // Driver instances
         private IConnectDevice _connect;
@@ -125,6 +126,7 @@ namespace proxyServer
                     }
                 }
                 _activeStreams.Clear();
+                _liveStreamRefs.Clear();
 
                 (_streaming as Streaming)?.Dispose();
                 (_playback as Playback)?.Dispose();
@@ -190,6 +192,7 @@ namespace proxyServer
                 if (existingStream != null)
                 {
                     Logger.Log($"Sharing existing live stream {existingStream.StreamId}", LogType.Default);
+                    _liveStreamRefs[existingStream.StreamId] = (_liveStreamRefs.TryGetValue(existingStream.StreamId, out int refs) ? refs : 1) + 1;
                     return CreateLiveStreamResponse(existingStream.StreamId, cameraId, streamingMediaType, true);
                 }
 
@@ -204,6 +207,7 @@ namespace proxyServer
                 {
                     AddQueue(streamId);
                 }
+                _liveStreamRefs[streamId] = 1;
 
                 _activeStreams[streamId] = new StreamInfo
                 {
@@ -240,6 +244,12 @@ namespace proxyServer
 
                 if (!string.IsNullOrEmpty(streamId))
                 {
+                    if (_liveStreamRefs.TryGetValue(streamId, out int refs) && refs > 1)
+                    {
+                        _liveStreamRefs[streamId] = refs - 1;
+                        return BuildResponse("LiveStream", cameraId, 0, $"Live stream stopped for camera {cameraId}", false);
+                    }
+                    _liveStreamRefs.Remove(streamId);
                     if (IsLiveStream(streamId))
                     {
                         _streaming?.Stop(streamId);
