@@ -23,6 +23,8 @@ namespace proxyServer
 
         System.Timers.Timer timer;
 
+        private readonly object _pullLock = new object();
+
         public streaming()
         {
         }
@@ -110,7 +112,7 @@ namespace proxyServer
                         WebSockets.Add(_streamingId, this);
                         timer = new System.Timers.Timer();
                         timer.Interval = 10;
-                        timer.Elapsed += queuePull;
+                        timer.Elapsed += queuePullGuarded;
                         timer.Enabled = true;
                     }
                     else
@@ -133,6 +135,20 @@ namespace proxyServer
             {
                 LogAndHandleException("Error while establishing the connection", ex);
                 Context.WebSocket.Close();
+            }
+        }
+
+        private void queuePullGuarded(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            if (!System.Threading.Monitor.TryEnter(_pullLock))
+                return;
+            try
+            {
+                queuePull(sender, e);
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(_pullLock);
             }
         }
 
