@@ -59,7 +59,7 @@ namespace proxyServer
                         res.ContentType = "application/json";
                         // ContentLength64 is taken from this byte array, so the declared length
                         // matches what is written.
-                        byte[] buffer = System.Text.Encoding.ASCII.GetBytes(SessionManager.GetRoute(path, req.QueryString));
+                        byte[] buffer = System.Text.Encoding.UTF8.GetBytes(SessionManager.GetRoute(path, req.QueryString));
 
                         res.ContentEncoding = System.Text.Encoding.UTF8;
                         res.ContentLength64 = buffer.Length;
@@ -83,7 +83,7 @@ namespace proxyServer
                             responseString = reader.ReadToEnd();
                         }
 
-                        byte[] buffer = System.Text.Encoding.ASCII.GetBytes(SessionManager.PostRoute(path, req.QueryString, responseString));
+                        byte[] buffer = System.Text.Encoding.UTF8.GetBytes(SessionManager.PostRoute(path, req.QueryString, responseString));
 
                         
                         res.ContentEncoding = System.Text.Encoding.UTF8;
