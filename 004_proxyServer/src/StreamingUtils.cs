@@ -81,8 +81,11 @@ namespace proxyServer
                 {
                     try
                     {
-                        Image returnImage = Image.FromStream(ms);
-                        returnImage = ResizeImage(returnImage, new Size(640, 360), true);
+                        Image returnImage;
+                        using (Image sourceImage = Image.FromStream(ms))
+                        {
+                            returnImage = ResizeImage(sourceImage, new Size(640, 360), true);
+                        }
                         using (MemoryStream output = new MemoryStream())
                         {
                             returnImage.Save(output, ImageFormat.Jpeg);

@@ -93,8 +93,11 @@ namespace proxyServer
                 {
                     try
                     {
-                        Image images = Image.FromStream(ms);
-                        images = ResizeImage(images, new Size(640, 360), true);
+                        Image images;
+                        using (Image source = Image.FromStream(ms))
+                        {
+                            images = ResizeImage(source, new Size(640, 360), true);
+                        }
                         images.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
 
                         var b = ms.ToArray();
