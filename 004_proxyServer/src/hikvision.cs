@@ -67,10 +67,12 @@ namespace proxyServer {
             try {
                 byte[] newBuff = new byte[fc.nSize];
                 newBuff = StreamingUtils.YV12toNV21(fc.pBuf, newBuff, fc.nWidth, fc.nHeight);
-                Bitmap bmp = StreamingUtils.ConvertYUV2RGB(newBuff, fc.nWidth, fc.nHeight);
-                MemoryStream ms = new MemoryStream();
-                bmp.Save(ms, ImageFormat.Jpeg);
-                string bufferString = Convert.ToBase64String(ms.ToArray());
+                string bufferString;
+                using (Bitmap bmp = StreamingUtils.ConvertYUV2RGB(newBuff, fc.nWidth, fc.nHeight))
+                using (MemoryStream ms = new MemoryStream()) {
+                    bmp.Save(ms, ImageFormat.Jpeg);
+                    bufferString = Convert.ToBase64String(ms.ToArray());
+                }
                 dynamic retObj = new System.Dynamic.ExpandoObject();
                 retObj.buffer = bufferString;
                 retObj.timestamp = 0;
@@ -171,9 +173,11 @@ namespace proxyServer {
                     iLastErr = PlayCtrl.PlayM4_GetLastError(p);
                     str = "PlayM4_FreePort failed, error code= " + iLastErr;
                 }
-                portList[h] = -1;
+                if (h >= 0) {
+                    portList[h] = -1;
+                }
                 handleList[c] = -1;
-                ((Queue)streamingQueues[cameraIdentifier]).Clear();
+                ((Queue)streamingQueues[cameraIdentifier])?.Clear();
                 streamingQueues.Remove(cameraIdentifier);
                 dynamic retObj = new System.Dynamic.ExpandoObject();
                 retObj.errorCode = 0;
@@ -182,9 +186,9 @@ namespace proxyServer {
             }
 
             if (c > -1) {
-                // If the camera is already playing with a live decoder port, the existing
-                // connection details are returned and no new stream is opened.
-                if (h != -1 && p != -1) {
+                // If the camera already has a stream handle, the existing connection details are
+                // returned and no new stream is opened.
+                if (h != -1) {
                     dynamic retObj = new System.Dynamic.ExpandoObject();
                     retObj.port = cameraIdentifier;
                     retObj.pid = currentProcess.Id;
@@ -268,6 +272,17 @@ namespace proxyServer {
             return "";
         }
 
+        private static CHCNetSDK.NET_DVR_TIME ToSdkTime(DateTime t) {
+            CHCNetSDK.NET_DVR_TIME sdkTime = new CHCNetSDK.NET_DVR_TIME();
+            sdkTime.dwYear = (uint)t.Year;
+            sdkTime.dwMonth = (uint)t.Month;
+            sdkTime.dwDay = (uint)t.Day;
+            sdkTime.dwHour = (uint)t.Hour;
+            sdkTime.dwMinute = (uint)t.Minute;
+            sdkTime.dwSecond = (uint)t.Second;
+            return sdkTime;
+        }
+
         public override string Playback(string cameraIdentifier, string startTime, string endTime, ref bool status) {
             int c = int.Parse(cameraIdentifier);
             int h = handleList[c];
@@ -286,6 +301,11 @@ namespace proxyServer {
             struVodPara.dwSize = (uint)Marshal.SizeOf(struVodPara);
             struVodPara.struIDInfo.dwChannel = (uint)c;
             struVodPara.hWnd = IntPtr.Zero;
+            // starttime and endtime are Unix milliseconds; without an endtime five minutes are played.
+            DateTime start = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(startTime)).LocalDateTime;
+            DateTime end = string.IsNullOrEmpty(endTime) ? start.AddMinutes(5) : DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(endTime)).LocalDateTime;
+            struVodPara.struBeginTime = ToSdkTime(start);
+            struVodPara.struEndTime = ToSdkTime(end);
             m_lRealHandle = CHCNetSDK.NET_DVR_PlayBackByTime_V40(m_lUserID, ref struVodPara);
             if (m_lRealHandle < 0) {
                 iLastErr = CHCNetSDK.NET_DVR_GetLastError();
@@ -320,7 +340,7 @@ namespace proxyServer {
                     return JsonConvert.SerializeObject(retError);
                 }
 
-                streamingQueues.Add(cameraIdentifier, new Queue { });
+                streamingQueues[cameraIdentifier] = new Queue { };
 
                 // The handle is stored in the same table as live streams, so live and playback for
                 // one camera share a slot.
@@ -583,9 +603,10 @@ namespace proxyServer {
                             str = "PlayM4_SetOverlayMode failed, error code= " + iLastErr;
                         }
 
-                        // The delegate is recreated on every header, which replaces the one that
-                        // other ports rely on through the shared field.
-                        m_fDisplayFun = new PlayCtrl.DECCBFUN(DecCallbackFUN);
+                        // A single decode delegate is shared by every port and created only once.
+                        if (m_fDisplayFun == null) {
+                            m_fDisplayFun = new PlayCtrl.DECCBFUN(DecCallbackFUN);
+                        }
                         PlayCtrl.PlayM4_SetDecCallBackEx(realPort, m_fDisplayFun, IntPtr.Zero, 0);
 
 

@@ -383,10 +383,13 @@ namespace proxyServer.DorderixProConnect.Driver
             {
                 byte[] nv21 = new byte[fc.nSize];
                 nv21 = StreamingUtils.YV12toNV21(fc.pBuf, nv21, fc.nWidth, fc.nHeight);
-                Bitmap bmp = StreamingUtils.ConvertYUV2RGB(nv21, fc.nWidth, fc.nHeight);
-                MemoryStream ms = new MemoryStream();
-                bmp.Save(ms, ImageFormat.Jpeg);
-                string base64 = Convert.ToBase64String(ms.ToArray());
+                string base64;
+                using (Bitmap bmp = StreamingUtils.ConvertYUV2RGB(nv21, fc.nWidth, fc.nHeight))
+                using (MemoryStream ms = new MemoryStream())
+                {
+                    bmp.Save(ms, ImageFormat.Jpeg);
+                    base64 = Convert.ToBase64String(ms.ToArray());
+                }
                 dynamic BufferObject = new System.Dynamic.ExpandoObject();
 
                 BufferObject.buffer = base64;
