@@ -1,8 +1,0 @@
-namespace proxyServer
-{
-
-    public partial class MilestoneReceiver : VideoOS.Platform.Data.Device
-    {
-
-    }
-}
