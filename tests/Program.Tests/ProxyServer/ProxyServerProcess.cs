@@ -70,7 +70,7 @@ namespace Program.Tests.ProxyServer
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             var config = dir.FullName.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
             while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
-            return Path.Combine(dir.FullName, "003_proxyServer", "bin", config, "net48", "proxyServer.exe");
+            return Path.Combine(dir.FullName, "proxyServer", "bin", config, "net48", "proxyServer.exe");
         }
 
         static void CopyFolder(string from, string to)
