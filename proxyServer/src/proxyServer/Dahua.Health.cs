@@ -182,10 +182,10 @@ namespace proxyServer
                     returnData.Health.IO.input = new JArray();
                     for (int iport = 0; iport < iportCount; iport++)
                     {
-                        dynamic List = new JObject();
-                        List.name = "Input" + iport.ToString();
-                        List.id = iport;
-                        returnData.Health.IO.input.Add(List);
+                        dynamic ioEntry = new JObject();
+                        ioEntry.name = "Input" + iport.ToString();
+                        ioEntry.id = iport;
+                        returnData.Health.IO.input.Add(ioEntry);
                     }
                 }
             }
@@ -198,10 +198,10 @@ namespace proxyServer
                     returnData.Health.IO.output = new JArray();
                     for (int oport = 0; oport < iportCount; oport++)
                     {
-                        dynamic List = new JObject();
-                        List.name = "Output" + oport.ToString();
-                        List.id = oport;
-                        returnData.Health.IO.output.Add(List);
+                        dynamic ioEntry = new JObject();
+                        ioEntry.name = "Output" + oport.ToString();
+                        ioEntry.id = oport;
+                        returnData.Health.IO.output.Add(ioEntry);
                     }
                 }
             }
