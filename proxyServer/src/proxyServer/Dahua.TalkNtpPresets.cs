@@ -289,13 +289,13 @@ namespace proxyServer {
             NET_PTZ_CONTROL_GOTOPRESET stuPreSet = new NET_PTZ_CONTROL_GOTOPRESET();
             stuPreSet.nPresetIndex = iPresetIndex;
             stuPreSet.stuSpeed = stuSpeed;
-            IntPtr STUSPEED = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NET_PTZ_CONTROL_GOTOPRESET)));
-            Marshal.StructureToPtr(stuPreSet, STUSPEED, false);
+            IntPtr pGotoPreset = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NET_PTZ_CONTROL_GOTOPRESET)));
+            Marshal.StructureToPtr(stuPreSet, pGotoPreset, false);
 
             // The preset index is passed both as the second command parameter and inside the
-            // GOTOPRESET structure at STUSPEED.
-            result = NETClient.PTZControl(_LoginID,camera_id , EM_EXTPTZ_ControlType.POINT_MOVE_CONTROL, 0, iPresetIndex , 0, false, STUSPEED );
-            Marshal.FreeHGlobal(STUSPEED);
+            // GOTOPRESET structure at pGotoPreset.
+            result = NETClient.PTZControl(_LoginID,camera_id , EM_EXTPTZ_ControlType.POINT_MOVE_CONTROL, 0, iPresetIndex , 0, false, pGotoPreset );
+            Marshal.FreeHGlobal(pGotoPreset);
             // response is filled here but is not part of the returned JSON, which is built only
             // from json.
             response.errorCode = NETClient.GetLastError();
