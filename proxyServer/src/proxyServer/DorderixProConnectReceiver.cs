@@ -957,8 +957,8 @@ namespace proxyServer
                     return BuildResponse("GetDeviceInfo", null, -3, "", true);
                 }
 
-                var creds = _deviceInfo.Discover(null);
-                string infoJson = JsonConvert.SerializeObject(creds);
+                var info = _deviceInfo.Discover(null);
+                string infoJson = JsonConvert.SerializeObject(info);
                 return infoJson;
             }
             catch (Exception ex)
