@@ -150,17 +150,17 @@ namespace proxyServer
                     case "milestonenvr":
                     {
                         Console.WriteLine("milestonenvr before connected: connect " + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz"));
-                        var mile = instances.GetOrAdd(identifier, _ => new MilestoneReceiver(queryString));
+                        var milestone = instances.GetOrAdd(identifier, _ => new MilestoneReceiver(queryString));
                         Console.WriteLine("milestonenvr after connected get instance: connect " + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz"));
                         isConnected = false;
-                        var result = mile.Connect(false, ref isConnected, "");
+                        var result = milestone.Connect(false, ref isConnected, "");
                         Console.WriteLine("milestonenvr mile.Connect: connect " + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz"));
                         
                         // Set audio stream size from configuration
-                        mile.audioStreamSize = DeviceConfiguration.GetAudioStreamSize(type);
+                        milestone.audioStreamSize = DeviceConfiguration.GetAudioStreamSize(type);
                         
                         if (isConnected)
-                            mile.SetLastAccess();
+                            milestone.SetLastAccess();
                         else
                             instances.TryRemove(identifier, out _);
                         Logger.Log("Session Manager: Connect: Milestone case return :: " + DateTime.Now.ToString(), LogType.Default);
@@ -187,17 +187,17 @@ namespace proxyServer
                     }
                     case "avigilon":
                     {
-                        var avg = new Avigilon(queryString);
+                        var avigilon = new Avigilon(queryString);
                         isConnected = false;
-                        var result = avg.Connect(false, ref isConnected, "");
+                        var result = avigilon.Connect(false, ref isConnected, "");
                         
                         // Set audio stream size from configuration
-                        avg.audioStreamSize = DeviceConfiguration.GetAudioStreamSize(type);
+                        avigilon.audioStreamSize = DeviceConfiguration.GetAudioStreamSize(type);
                         
                         if (isConnected)
                         {
-                            instances.GetOrAdd(identifier, _ => avg);
-                            avg.SetLastAccess();
+                            instances.GetOrAdd(identifier, _ => avigilon);
+                            avigilon.SetLastAccess();
                         }
 
                         return result;
@@ -222,18 +222,18 @@ namespace proxyServer
                     }
                     case "dahua":
                     {
-                        var dah = new Dahua(queryString);
+                        var dahua = new Dahua(queryString);
                         isConnected = false;
-                        var result = dah.Connect(false, ref isConnected, "");
+                        var result = dahua.Connect(false, ref isConnected, "");
                         
                         // Set audio stream size from configuration
-                        dah.audioStreamSize = DeviceConfiguration.GetAudioStreamSize(type);
+                        dahua.audioStreamSize = DeviceConfiguration.GetAudioStreamSize(type);
                         
                         if (isConnected)
                         {
-                            instances.GetOrAdd(identifier, _ => dah);
-                            dah.SetLastAccess();
-                            dah.deviceConnectionState = true;
+                            instances.GetOrAdd(identifier, _ => dahua);
+                            dahua.SetLastAccess();
+                            dahua.deviceConnectionState = true;
                         }
 
                         return result;
