@@ -278,15 +278,14 @@ namespace proxyServer
                         {
                             //Debounce change
                             Logger.Log("Debouncing change - no value " + DateTime.Now, LogType.WebSocketProcessing);
-                            dynamic debouced = new System.Dynamic.ExpandoObject();
-                            debouced.errorCode = 0;
-                            debouced.port = deviceId + "_" + cameraId;
-                            debouced.pid = currentProcess.Id;
-                            debouced.streamingid = streamingid;
-                            debouced.controlPort = "ws://localhost:" + BaseServer.port + "/controls";
-                            debouced.socketUrl = "ws://localhost:" + BaseServer.port + "/streaming?id=" + deviceId + "&camera=" + cameraIdentifier + "&streamingid=" + streamingid;
-                            string debres = JsonConvert.SerializeObject(debouced);
-                            return debres;
+                            dynamic unchangedReply = new System.Dynamic.ExpandoObject();
+                            unchangedReply.errorCode = 0;
+                            unchangedReply.port = deviceId + "_" + cameraId;
+                            unchangedReply.pid = currentProcess.Id;
+                            unchangedReply.streamingid = streamingid;
+                            unchangedReply.controlPort = "ws://localhost:" + BaseServer.port + "/controls";
+                            unchangedReply.socketUrl = "ws://localhost:" + BaseServer.port + "/streaming?id=" + deviceId + "&camera=" + cameraIdentifier + "&streamingid=" + streamingid;
+                            return JsonConvert.SerializeObject(unchangedReply);
                         }
 
                         // Identical width, height and FPS also count as no change, so compression,
@@ -297,15 +296,14 @@ namespace proxyServer
                             //Debounce change
                             Logger.Log("Debouncing change - no change " + DateTime.Now, LogType.WebSocketProcessing);
                             Console.WriteLine("socketUrl2");
-                            dynamic debouced = new System.Dynamic.ExpandoObject();
-                            debouced.errorCode = 0;
-                            debouced.port = deviceId + "_" + cameraId;
-                            debouced.pid = currentProcess.Id;
-                            debouced.streamingid = streamingid;
-                            debouced.controlPort = "ws://localhost:" + BaseServer.port + "/controls";
-                            debouced.socketUrl = "ws://localhost:" + BaseServer.port + "/streaming?id=" + deviceId + "&camera=" + cameraIdentifier + "&streamingid=" + streamingid;
-                            string debres = JsonConvert.SerializeObject(debouced);
-                            return debres;
+                            dynamic unchangedReply = new System.Dynamic.ExpandoObject();
+                            unchangedReply.errorCode = 0;
+                            unchangedReply.port = deviceId + "_" + cameraId;
+                            unchangedReply.pid = currentProcess.Id;
+                            unchangedReply.streamingid = streamingid;
+                            unchangedReply.controlPort = "ws://localhost:" + BaseServer.port + "/controls";
+                            unchangedReply.socketUrl = "ws://localhost:" + BaseServer.port + "/streaming?id=" + deviceId + "&camera=" + cameraIdentifier + "&streamingid=" + streamingid;
+                            return JsonConvert.SerializeObject(unchangedReply);
                         }
                         
                         if (_port_detail != null)
