@@ -281,9 +281,9 @@ namespace proxyServer.DorderixProConnect
 
                     DateTime dtTime = DateTime.Now;
                     //setting up dto class and then getting the base64 by passing this dtoObj
-                    FrameContents stdto = new FrameContents(byImage, nSize, pFrameInfo.nHeight, pFrameInfo.nWidth, pFrameInfo.nFrameRate, pFrameInfo.dwFrameNum, dtTime);
+                    FrameContents frame = new FrameContents(byImage, nSize, pFrameInfo.nHeight, pFrameInfo.nWidth, pFrameInfo.nFrameRate, pFrameInfo.dwFrameNum, dtTime);
 
-                    stdto.base64Image = GetBase64FromDorderixRawBuffer(stdto);
+                    frame.base64Image = GetBase64FromDorderixRawBuffer(frame);
 
 
                     //Matching the nport to our dictionary to return our objectgroup
@@ -292,9 +292,9 @@ namespace proxyServer.DorderixProConnect
                         var key = portList.Where(x => x.Value.hikproValue == nPort).Select(x => x.Key).FirstOrDefault();
                         // An empty result from a failed conversion still counts as non-null here, so
                         // IsResult is set even without a usable image.
-                        if (key != null && stdto.base64Image != null)
+                        if (key != null && frame.base64Image != null)
                         {
-                            portList[key].Image = stdto.base64Image;
+                            portList[key].Image = frame.base64Image;
                             portList[key].IsResult = true;
                         }
                     }
