@@ -163,26 +163,26 @@ namespace proxyServer.DorderixProConnect.Driver
             struPreview.pDataCallBack = fnPREVIEW_CB_Func; // 码流数据回调函数             
             struPreview.szSafeKey = strVoideKey; // 开启 RTSP 加密预览的视频校验码
             //GarleTia发起实时预览
-            int hppreview = GarleTia.ZaldaVo_StartRealPlay(szDevSerial, iChannelNo, ref struPreview, IntPtr.Zero);
+            int previewHandle = GarleTia.ZaldaVo_StartRealPlay(szDevSerial, iChannelNo, ref struPreview, IntPtr.Zero);
 
-            if (hppreview != -1)
+            if (previewHandle != -1)
             {
                 // The entry is keyed by identifier and holds the real-play handle until the header
                 // callback swaps it for the PlayCtrl port.
                 lock (mapLock)
                 {
-                    portList.Add(camIdentifier, new PortListDetails(hppreview, null, false));
+                    portList.Add(camIdentifier, new PortListDetails(previewHandle, null, false));
                 }
             }
             else
             {
                 struPreview.iStreamType = 0;                  
-                hppreview = GarleTia.ZaldaVo_StartRealPlay(szDevSerial, iChannelNo, ref struPreview, IntPtr.Zero);
-                if (hppreview != -1)
+                previewHandle = GarleTia.ZaldaVo_StartRealPlay(szDevSerial, iChannelNo, ref struPreview, IntPtr.Zero);
+                if (previewHandle != -1)
                 {
                     lock (mapLock)
                     {
-                        portList.Add(camIdentifier, new PortListDetails(hppreview, null, false));
+                        portList.Add(camIdentifier, new PortListDetails(previewHandle, null, false));
                     }
                 }
                 else return null;
