@@ -88,13 +88,13 @@ namespace Torrolor.SDK.Features
             response.data = new JArray();
             for (int j = 0; j < returnObj.m_findPlayBackDataList.Count; j++)
             {
-                dynamic objoutput1 = new JObject();
-                objoutput1.camid = channelId; 
-                objoutput1.starttime = returnObj.m_findPlayBackDataList[j].tBeginTime;
-                objoutput1.endtime = returnObj.m_findPlayBackDataList[j].tEndTime;
+                dynamic clip = new JObject();
+                clip.camid = channelId; 
+                clip.starttime = returnObj.m_findPlayBackDataList[j].tBeginTime;
+                clip.endtime = returnObj.m_findPlayBackDataList[j].tEndTime;
                 // Only file type 0 is reported as continuous; every other code counts as event.
-                objoutput1.recordtype = (returnObj.m_findPlayBackDataList[j].byFileType == 0 ? "continuous" : "event");
-                response.data.Add(objoutput1);
+                clip.recordtype = (returnObj.m_findPlayBackDataList[j].byFileType == 0 ? "continuous" : "event");
+                response.data.Add(clip);
             }
 
             return response;
