@@ -259,7 +259,7 @@ namespace proxyServer
             }
         }
 
-        public void RawFetchThread2(string streamIdentifier, List<object> jpegVideoSourceList, JPEGVideoSource _jpegVideoSource, DateTime startTime)
+        public void JpegListFetchThread(string streamIdentifier, List<object> jpegVideoSourceList, JPEGVideoSource _jpegVideoSource, DateTime startTime)
         {
             try
             {
