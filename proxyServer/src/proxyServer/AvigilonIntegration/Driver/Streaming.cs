@@ -619,7 +619,7 @@ namespace proxyServer.AvigilonIntegration.Driver
                 if (session.Stream != null)
                 {
                     session.Stream.Enable = false;
-                    (session.Stream as IDisposable)?.Dispose();
+                    session.Stream?.Dispose();
                 }
             }
             catch { }
