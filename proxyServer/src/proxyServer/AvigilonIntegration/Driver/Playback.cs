@@ -134,7 +134,7 @@ namespace proxyServer.AvigilonIntegration.Driver
                     {
                         // The stream group was created before the callback; on failure it must be
                         // released here because no session will ever hold it.
-                        try { (streamGroup as IDisposable)?.Dispose(); } catch { }
+                        try { streamGroup?.Dispose(); } catch { }
                         CleanupFailedSetup(playbackId);
                         return false;
                     }
@@ -375,8 +375,8 @@ namespace proxyServer.AvigilonIntegration.Driver
                                     try { ft.Interrupt(); } catch { } 
                                 } 
                             } catch { }
-                            try { (session.StreamCallback as IDisposable)?.Dispose(); } catch { }
-                            try { (session.StreamGroup as IDisposable)?.Dispose(); } catch { }
+                            try { session.StreamCallback?.Dispose(); } catch { }
+                            try { session.StreamGroup?.Dispose(); } catch { }
                         }
 
                         // Clean up TCP streaming for playback
