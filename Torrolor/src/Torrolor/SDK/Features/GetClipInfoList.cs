@@ -108,8 +108,7 @@ namespace Torrolor.SDK.Features
         {
             DateTime time = Convert.ToDateTime(strTime);
             DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
-            long t = (long)(time - startTime).TotalSeconds;
-            return (long)t;
+            return (long)(time - startTime).TotalSeconds;
         }
     }
 }
