@@ -354,7 +354,7 @@ namespace proxyServer
                 // With no control parameter and no streaming id the call starts a stream; an
                 // explicit control value overrides that and must parse as a boolean or bool.Parse
                 // throws.
-                bool flag = streamingid == (string) null;
+                bool flag = streamingid == null;
                 if (!string.IsNullOrEmpty(control))
                     flag = bool.Parse(control);
                 if (!TryParseCameraId(cameraNumber, out int camid))
