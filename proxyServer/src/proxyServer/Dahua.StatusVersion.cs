@@ -68,7 +68,7 @@ namespace proxyServer
                             // dividing by the struct size gives the element count; objs is
                             // replaced with an array of exactly that length, which may be shorter
                             // than the one passed in.
-                            int nRet = (int)Marshal.ReadInt32(pErrCode) / Marshal.SizeOf(typeName);
+                            int nRet = Marshal.ReadInt32(pErrCode) / Marshal.SizeOf(typeName);
                             objs = new Object[nRet];
                             for (int i = 0; i < nRet; i++)
                             {
