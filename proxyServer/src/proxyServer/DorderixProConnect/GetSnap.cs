@@ -157,7 +157,6 @@ namespace proxyServer.DorderixProConnect
         {
             try
             {
-                IntPtr pfileuser = pUser;
                 if (iType == 0 && 1 == iSubType)
                 {
 
@@ -214,7 +213,7 @@ namespace proxyServer.DorderixProConnect
                         PlayCtrl.PlayM4_SetDecCallBackEx(port, m_fDisplayFun, IntPtr.Zero, 0);
 
                         // start play
-                        if (!PlayCtrl.PlayM4_Play(port, pfileuser))
+                        if (!PlayCtrl.PlayM4_Play(port, pUser))
                         {
                             return;
                         }

@@ -328,7 +328,6 @@ namespace proxyServer.DorderixProConnect.Driver
                 if (iLen <= 0)
                     return;
 
-                IntPtr ptClass = (IntPtr)pUser;
                 Int32 iPlayPort = -1;
 
                 // This packet is passed to PlayM4_OpenStream, so it is treated as the stream
@@ -373,7 +372,7 @@ namespace proxyServer.DorderixProConnect.Driver
                         return;
                     if (!PlayCtrl.PlayM4_OpenStream(iPlayPort, pData, (uint)iLen, 1024 * 1024))
                         return;
-                    if (!PlayCtrl.PlayM4_Play(iPlayPort, ptClass))
+                    if (!PlayCtrl.PlayM4_Play(iPlayPort, pUser))
                         return;
                 }
                 else
