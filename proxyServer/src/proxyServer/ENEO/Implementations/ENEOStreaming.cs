@@ -223,7 +223,7 @@ namespace proxyServer.ENEO.Implementations
                     char type = (char)head.FrameType;
                     uint frameSize = head.FrameSize;
                     long timeMilliSeconds = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                    if ((char)type == 'A')
+                    if (type == 'A')
                         return 1; // Skip audio
 
                     // Sanity check
