@@ -131,7 +131,7 @@ namespace proxyServer
                         // A non-GUID identifier is treated as an integer index into sensorDetails
                         // for this device; a non-numeric value throws in Convert.ToInt32 and ends
                         // in the catch.
-                        cameraIdentifier = sensorDetails[deviceId][(object)Convert.ToInt32(cameraIdentifier)].ToString();
+                        cameraIdentifier = sensorDetails[deviceId][Convert.ToInt32(cameraIdentifier)].ToString();
 
                         if (!Guid.TryParse(cameraIdentifier, out cameraId))
                         {
