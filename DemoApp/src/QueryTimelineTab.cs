@@ -126,8 +126,7 @@ namespace DemoApp
         {
             get
             {
-                object precision = m_precision.SelectedItem as object;
-                return ((PrecisionOption)precision).Precision;
+                return ((PrecisionOption)m_precision.SelectedItem).Precision;
             }
         }
 
