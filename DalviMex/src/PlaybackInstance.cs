@@ -39,9 +39,9 @@ namespace DalviMex
             // Maps panel coordinates to picture pixels. A 704-pixel picture shown in a 352-pixel
             // panel gives xRatio 2.0, so a selection starting at x=100 becomes 200. A zero-width
             // or zero-height originRect gives an infinite or NaN ratio.
-            double xRatio = (double)iPicWidth / (originRect.Width + (double)0.0);
+            double xRatio = (double)iPicWidth / (originRect.Width + 0.0);
 
-            double yRatio = (double)iPicHeight / (originRect.Height + (double)0.0);
+            double yRatio = (double)iPicHeight / (originRect.Height + 0.0);
 
             int iLeft = (int)(xRatio * targetRect.Left);
 
