@@ -118,8 +118,7 @@ namespace proxyServer
                         errorObj.errorCode = -1;
                         errorObj.errorMessage = "stream request Failed,Camera not in the list or Could not connect to camera, itemData empty";
                         errorObj.DeviceID = deviceId;
-                        string errorJsonObj = JsonConvert.SerializeObject(errorObj);
-                        return errorJsonObj;
+                        return JsonConvert.SerializeObject(errorObj);
                     }
                     // An external sensor id, when given, overrides the camera identifier for the
                     // lookup and for the streaming id and socket URL built below.
@@ -140,8 +139,7 @@ namespace proxyServer
                             errorObj.errorCode = -1;
                             errorObj.errorMessage = "Invalid Command";
                             errorObj.DeviceID = deviceId;
-                            string errorJsonObj = JsonConvert.SerializeObject(errorObj);
-                            return errorJsonObj;
+                            return JsonConvert.SerializeObject(errorObj);
                         }
                     }
                     VideoOS.Platform.Item itemData = null;
@@ -263,8 +261,7 @@ namespace proxyServer
                             errorObj.errorCode = -1;
                             errorObj.errorMessage = "stream request Failed,Camera not in the list or Could not connect to camera, itemData empty";
                             errorObj.DeviceID = deviceId;
-                            string errorJsonObj = JsonConvert.SerializeObject(errorObj);
-                            return errorJsonObj;
+                            return JsonConvert.SerializeObject(errorObj);
                         }
                     }
                     else
@@ -382,8 +379,7 @@ namespace proxyServer
                                 response1.streamingid = streamingid;
                                 response1.controlPort = "ws://localhost:" + BaseServer.port + "/controls";
                                 response1.socketUrl = "ws://localhost:" + BaseServer.port + "/streaming?id=" + deviceId + "&camera=" + cameraIdentifier + "&streamingid=" + streamingid;
-                                string res1 = JsonConvert.SerializeObject(response1);
-                                return res1;
+                                return JsonConvert.SerializeObject(response1);
                             }
                             else
                             {
@@ -393,8 +389,7 @@ namespace proxyServer
                                 errorObj.errorCode = -1;
                                 errorObj.errorMessage = "E1";
                                 errorObj.DeviceID = deviceId;
-                                string errorRes = JsonConvert.SerializeObject(errorObj);
-                                return errorRes;
+                                return JsonConvert.SerializeObject(errorObj);
                             }
                         }
                         else
@@ -403,8 +398,7 @@ namespace proxyServer
                             errorObj.errorCode = -1;
                             errorObj.errorMessage = "Streaming failed -not available";
                             errorObj.DeviceID = deviceId;
-                            string errorRes = JsonConvert.SerializeObject(errorObj);
-                            return errorRes;
+                            return JsonConvert.SerializeObject(errorObj);
                         }
                     }
                 }
