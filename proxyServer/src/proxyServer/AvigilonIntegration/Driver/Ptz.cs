@@ -54,8 +54,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             // previous state in place.
             var result = ExecutePtzOperationWithErrorCheck(cameraId, "Move", (cameraEntity) =>
             {
-                var moveResult = cameraEntity.MovePanTilt(directionEnum, normalizedSpeed);
-                return moveResult;
+                return cameraEntity.MovePanTilt(directionEnum, normalizedSpeed);
             });
 
             if (result)
@@ -96,8 +95,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             return ExecutePtzOperationWithErrorCheck(cameraId, "SetPreset", (cameraEntity) =>
             {
                 // The cast to byte wraps values outside 0 to 255, so preset 256 becomes 0.
-                var result = cameraEntity.DoPtzPresetAction(PtzPresetAction.eCreate, (byte)presetNumber);
-                return result;
+                return cameraEntity.DoPtzPresetAction(PtzPresetAction.eCreate, (byte)presetNumber);
             });
         }
 
@@ -108,8 +106,7 @@ namespace proxyServer.AvigilonIntegration.Driver
         {
             return ExecutePtzOperationWithErrorCheck(cameraId, "GoToPreset", (cameraEntity) =>
             {
-                var result = cameraEntity.DoPtzPresetAction(PtzPresetAction.eGoto, (byte)presetNumber);
-                return result;
+                return cameraEntity.DoPtzPresetAction(PtzPresetAction.eGoto, (byte)presetNumber);
             });
         }
 
@@ -122,8 +119,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             // and the same holds for ZoomOut.
             return ExecutePtzOperationWithErrorCheck(cameraId, "ZoomIn", (cameraEntity) =>
             {
-                var result = cameraEntity.MoveZoom(true);
-                return result;
+                return cameraEntity.MoveZoom(true);
             });
         }
 
@@ -134,8 +130,7 @@ namespace proxyServer.AvigilonIntegration.Driver
         {
             return ExecutePtzOperationWithErrorCheck(cameraId, "ZoomOut", (cameraEntity) =>
             {
-                var result = cameraEntity.MoveZoom(false);
-                return result;
+                return cameraEntity.MoveZoom(false);
             });
         }
         #endregion
@@ -319,8 +314,7 @@ namespace proxyServer.AvigilonIntegration.Driver
             return ExecutePtzOperationWithErrorCheck(cameraId, "MoveToRectangle", (cameraEntity) =>
             {
                 var rect = new RectangleF(x, y, width, height);
-                var relativeFovResult = cameraEntity.PtzRelativeFov(rect);
-                return relativeFovResult;
+                return cameraEntity.PtzRelativeFov(rect);
             });
         }
 
