@@ -181,8 +181,7 @@ namespace proxyServer.Milestone
             if (CameraInfo(serverItem) != null)
             {
                 // Returns null when no camera has this ObjectId.
-                Item item = allCameraList.Find(c => c.FQID.ObjectId == cameraNo);
-                return item;
+                return allCameraList.Find(c => c.FQID.ObjectId == cameraNo);
             }
             else
             {
