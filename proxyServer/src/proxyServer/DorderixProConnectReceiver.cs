@@ -958,8 +958,7 @@ namespace proxyServer
                 }
 
                 var info = _deviceInfo.Discover(null);
-                string infoJson = JsonConvert.SerializeObject(info);
-                return infoJson;
+                return JsonConvert.SerializeObject(info);
             }
             catch (Exception ex)
             {
