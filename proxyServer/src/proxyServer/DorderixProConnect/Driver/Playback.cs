@@ -320,7 +320,6 @@ namespace proxyServer.DorderixProConnect.Driver
                                          IntPtr pUser)
         {
 
-            Int32 iret = iPlayBackHandle;
             String key = null;
             try
             {
@@ -347,12 +346,12 @@ namespace proxyServer.DorderixProConnect.Driver
                     {
                         // Remove before add, so a repeated header for the same handle replaces the
                         // old port instead of being ignored by TryAdd.
-                        plyBckPlayIdsMap.TryRemove(iret, out _);
-                        plyBckPlayIdsMap.TryAdd(iret, iPlayPort);
+                        plyBckPlayIdsMap.TryRemove(iPlayBackHandle, out _);
+                        plyBckPlayIdsMap.TryAdd(iPlayBackHandle, iPlayPort);
 
-                        Logger.Log($"Playback m_handleMap added : iret: {iret}, iPlayPort: {iPlayPort}", LogType.Default);
+                        Logger.Log($"Playback m_handleMap added : iret: {iPlayBackHandle}, iPlayPort: {iPlayPort}", LogType.Default);
 
-                        foreach(var portKey in _playbackHandleMap.Where(x => x.Value == iret).Select(x => x.Key).ToList())
+                        foreach(var portKey in _playbackHandleMap.Where(x => x.Value == iPlayBackHandle).Select(x => x.Key).ToList())
                         {
                             if (_portDetailsMap.TryGetValue(portKey, out var portDetails))
                             {
@@ -381,12 +380,12 @@ namespace proxyServer.DorderixProConnect.Driver
                     {
                         // Data packets are dropped until a header for this handle has registered a
                         // decoder port.
-                        if (plyBckPlayIdsMap.TryGetValue(iret, out iPlayPort))
+                        if (plyBckPlayIdsMap.TryGetValue(iPlayBackHandle, out iPlayPort))
                         {
                             if (iPlayPort != -1)
                             {
 
-                                foreach (var portKey in _playbackHandleMap.Where(x => x.Value == iret).Select(x => x.Key).ToList())
+                                foreach (var portKey in _playbackHandleMap.Where(x => x.Value == iPlayBackHandle).Select(x => x.Key).ToList())
                                 {
                                     if (_portDetailsMap.TryGetValue(portKey, out var portDetails))
                                     {
