@@ -681,7 +681,7 @@ namespace proxyServer
                 }
 
                 // Stream type 1 is main stream, 2 is sub stream
-                int streamType = 1; // Use main stream for recordings
+                int streamType = STREAM_TYPE_HD; // Use main stream for recordings
 
                 // Get clip list
                 string recordDates = _playback.GetRecordingDateList(_deviceHandle, channelNo, streamType, startTime, endTime);
