@@ -180,7 +180,7 @@ namespace proxyServer
             {
                 // Fixed port passed to the SDK connect call; the device's own port settings are
                 // not used.
-                int? port = 38880; //The port on which the server is listening. This will typically be 38880
+                int? port = AvigilonSDKConstants.DefaultPort; //The port on which the server is listening. This will typically be 38880
                 // Empty credentials are only logged; the connect attempt still goes ahead with
                 // them.
                 if (string.IsNullOrEmpty(deviceIP.Trim()) || string.IsNullOrEmpty(deviceUser.Trim()) || string.IsNullOrEmpty(devicePassword.Trim()))
