@@ -79,7 +79,7 @@ namespace proxyServer
         private DateTime lastAccess;
         private System.Timers.Timer timer;
         public string stringType = "";
-        public int audioStreamSize { get; set; } = 320;
+        public int audioStreamSize { get; set; } = DeviceConfiguration.DEFAULT_AUDIO_STREAM_SIZE;
         public bool deviceConnectionState = false;
         public string timeZoneName = "";
         public string timeZoneOffsetHours = "";
