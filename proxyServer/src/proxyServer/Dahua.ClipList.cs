@@ -34,7 +34,7 @@ namespace proxyServer
             int nFindCount = 0;
             NetSDKCS.NET_RECORDFILE_INFO[] stuFileInfos = new NetSDKCS.NET_RECORDFILE_INFO[m_WaitTime];
             dynamic response = new Newtonsoft.Json.Linq.JObject();
-            if (!NetSDKCS.NETClient.QueryRecordFile(_LoginID, inChannelId, (NetSDKCS.EM_QUERY_RECORD_TYPE)0, DateTimeOffset.FromUnixTimeMilliseconds(starttime).DateTime, DateTimeOffset.FromUnixTimeMilliseconds(endtime).DateTime, null, ref stuFileInfos, ref nFindCount, m_WaitTime, false))
+            if (!NetSDKCS.NETClient.QueryRecordFile(_LoginID, inChannelId, NetSDKCS.EM_QUERY_RECORD_TYPE.ALL, DateTimeOffset.FromUnixTimeMilliseconds(starttime).DateTime, DateTimeOffset.FromUnixTimeMilliseconds(endtime).DateTime, null, ref stuFileInfos, ref nFindCount, m_WaitTime, false))
             {
                 response.errorMessage = NetSDKCS.DHNetSDK.CLIENT_GetLastError().ToString("X");
                 response.errorCode = -1;
