@@ -76,7 +76,7 @@ namespace proxyServer
         /// The disconnectTimeout argument is not stored; the timeout always comes from the
         /// DISCONNECT constants.
         /// </summary>
-        public TCPHelper(bool enableQueue = false, bool disconnectCheck = false, int disconnectTimeout = 60000)
+        public TCPHelper(bool enableQueue = false, bool disconnectCheck = false, int disconnectTimeout = DISCONNECT_TIMEOUT_MS)
         {
             _isQueuedOutput = enableQueue;
             _currentQueue = new Queue<QueueObject>();
