@@ -205,7 +205,7 @@ namespace proxyServer
 
                 if (!connected)
                 {
-                    return BuildResponse("Connect", null, -29, "Login Failed", true, null, null, true);
+                    return BuildResponse("Connect", null, CommonErrors.LoginFailed, "Login Failed", true, null, null, true);
                 }
                 
                 LogConnectedNVRStatus();
@@ -225,7 +225,7 @@ namespace proxyServer
             {
                 status = false;
                 deviceConnectionState = false;
-                return BuildResponse("Connect",null, -1, ex.Message, true, null, null, true);
+                return BuildResponse("Connect",null, CommonErrors.ConnectionFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -323,7 +323,7 @@ namespace proxyServer
             {
                 if (_connectedNVR == null)
                 {
-                    return BuildResponse("GetDeviceInfo", null, -3, "", true, null, null, true);
+                    return BuildResponse("GetDeviceInfo", null, CommonErrors.DeviceNotConnected, "", true, null, null, true);
                 }
                 
                 var info = _deviceInfo.Discover(_connectedNVR);
@@ -331,7 +331,7 @@ namespace proxyServer
             }
             catch (Exception ex)
             {
-                return BuildResponse("GetDeviceInfo", null, -13, ex.Message, true, null, null, true);
+                return BuildResponse("GetDeviceInfo", null, CommonErrors.GetDeviceInfoFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -359,7 +359,7 @@ namespace proxyServer
                     flag = bool.Parse(control);
                 if (!TryParseCameraId(cameraNumber, out int camid))
                 {
-                    return BuildResponse("LiveStream", cameraNumber, -4, "", true, null, null, true);
+                    return BuildResponse("LiveStream", cameraNumber, CommonErrors.InvalidCameraId, "", true, null, null, true);
                 }
                 if (!TryGetCameraUuid(camid.ToString(), out _))
                 {
@@ -367,17 +367,17 @@ namespace proxyServer
                     {
                         if(!TryAddCameraUuid(cameraNumber.ToString(), uniqueIdFromExternalSensor))
                         {
-                            return BuildResponse("LiveStream", cameraNumber, -14, "", true, null, null, true);
+                            return BuildResponse("LiveStream", cameraNumber, CommonErrors.CameraNotFound, "", true, null, null, true);
                         }
                     }
                     else
-                        return BuildResponse("LiveStream", cameraNumber, -23, "Invalid uniqueIdFromExternalSensor", true, null, null, true);
+                        return BuildResponse("LiveStream", cameraNumber, CommonErrors.CameraIdNotFound, "Invalid uniqueIdFromExternalSensor", true, null, null, true);
                 }
                 // When stopping, the port parameter is passed in place of the camera id, and
                 // StopLiveStream first tries it as a stream id.
                 return LiveStream(flag ? cameraNumber : port, flag, streamingid, 0, 0, StreamingMediaType.RAW, true);
             }
-            return BuildResponse("LiveStream", null, -2, "", true, null, null, true);
+            return BuildResponse("LiveStream", null, CommonErrors.InvalidArguments, "", true, null, null, true);
         }
 
         /// <summary>
@@ -388,11 +388,11 @@ namespace proxyServer
             try
             {
                 if (!deviceConnectionState)
-                    return BuildResponse("LiveStream", cameraId, -3, "", true, null, null, true);
+                    return BuildResponse("LiveStream", cameraId, CommonErrors.DeviceNotConnected, "", true, null, null, true);
 
                 if (_streaming == null)
                 {
-                    return BuildResponse("LiveStream", cameraId, -16, "Live stream driver is unavailable for this device", true, null, null, true);
+                    return BuildResponse("LiveStream", cameraId, CommonErrors.LiveStreamingNotSupported, "Live stream driver is unavailable for this device", true, null, null, true);
                 }
 
                 return play ? StartLiveStream(cameraId, streamingMediaType) : StopLiveStream(cameraId, streamingid);
@@ -404,7 +404,7 @@ namespace proxyServer
                 // disconnected, so later calls return -3 until Connect or the reconnect in
                 // GetCamIdFromStreamingID runs again.
                 deviceConnectionState = false;
-                return BuildResponse("LiveStream", cameraId, -7, ex.Message, true, null, null, true);
+                return BuildResponse("LiveStream", cameraId, CommonErrors.StreamOperationFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -412,12 +412,12 @@ namespace proxyServer
         {
             if (!TryParseCameraId(cameraId, out int camid))
             {
-                return BuildResponse("LiveStream", cameraId, -4, "", true, null, null, true);
+                return BuildResponse("LiveStream", cameraId, CommonErrors.InvalidCameraId, "", true, null, null, true);
             }
 
             if (!TryGetCameraUuid(cameraId, out string cameraUuid))
             {
-                return BuildResponse("LiveStream", cameraId, -14, $"IP camera '{cameraId}' is not ipc_co registered with this NVR and so unable to form streaming URL", true, null, null, true);
+                return BuildResponse("LiveStream", cameraId, CommonErrors.CameraNotFound, $"IP camera '{cameraId}' is not ipc_co registered with this NVR and so unable to form streaming URL", true, null, null, true);
             }
 
             // The map holds both live and playback entries; only a live entry keyed by this camera
@@ -492,7 +492,7 @@ namespace proxyServer
                 {
                     Logger.Log($"Error stopping stream {streamIdToStop}: {ex.Message}", LogType.Error);
                     RemoveStreamFromMap(streamIdToStop);
-                    return BuildResponse("LiveStream", cameraId, -19, ex.Message, true, null, null, true);
+                    return BuildResponse("LiveStream", cameraId, CommonErrors.StreamStopError, ex.Message, true, null, null, true);
                 }
             }
 
@@ -500,12 +500,12 @@ namespace proxyServer
             // stream id matched directly.
             if (!TryParseCameraId(cameraId, out int camid))
             {
-                return BuildResponse("LiveStream", cameraId, -4, "", true, null, null, true);
+                return BuildResponse("LiveStream", cameraId, CommonErrors.InvalidCameraId, "", true, null, null, true);
             }
 
             if (!TryGetCameraUuid(camid.ToString(), out string cameraUuid))
             {
-                return BuildResponse("LiveStream", cameraId, -14, "", true, null, null, true);
+                return BuildResponse("LiveStream", cameraId, CommonErrors.CameraNotFound, "", true, null, null, true);
             }
 
             if (_videoStreamMap.TryGetValue(cameraUuid, out string liveStreamingId))
@@ -531,11 +531,11 @@ namespace proxyServer
                 {
                     Logger.Log($"Error stopping stream {liveStreamingId}: {ex.Message}", LogType.Error);
                     _videoStreamMap.Remove(cameraUuid);
-                    return BuildResponse("LiveStream", cameraId, -19, ex.Message, true, null, null, true);
+                    return BuildResponse("LiveStream", cameraId, CommonErrors.StreamStopError, ex.Message, true, null, null, true);
                 }
             }
             else
-                return BuildResponse("LiveStream", cameraId, -18, "Streaming Id not found based on camera Id", true, null, null, true);
+                return BuildResponse("LiveStream", cameraId, CommonErrors.NoActiveStreamFound, "Streaming Id not found based on camera Id", true, null, null, true);
         }
 
         private string BuildStreamResponse(string streamId, int tcpPort, int cameraId, StreamingMediaType mediaType, bool isExistingStream)
@@ -574,14 +574,14 @@ namespace proxyServer
 
                 if (string.IsNullOrEmpty(cameraNumber) || string.IsNullOrEmpty(startTime))
                 {
-                    return BuildResponse("Playback", cameraNumber, -2, "", true, null, null, true);
+                    return BuildResponse("Playback", cameraNumber, CommonErrors.InvalidArguments, "", true, null, null, true);
                 }
                 return Playback(cameraNumber, startTime, endTime, uniqueIdFromExternalSensor, StreamingMediaType.RAW);
             }
             catch (Exception ex)
             {
                 Logger.Log($"Error starting playback: {ex.Message}", LogType.Error);
-                return BuildResponse("Playback", null, -21, ex.Message, true, null, null, true);
+                return BuildResponse("Playback", null, CommonErrors.FailedToStartPlayback, ex.Message, true, null, null, true);
             }
         }
 
@@ -589,7 +589,7 @@ namespace proxyServer
         {
             if (!int.TryParse(cameraId, out int cameraIndex) || cameraIndex <= 0)
             {
-                return BuildResponse("Playback", cameraId, -4, "", true, null, null, true);
+                return BuildResponse("Playback", cameraId, CommonErrors.InvalidCameraId, "", true, null, null, true);
             }
 
             // Callers send one-based camera numbers; the sensor map is looked up here with a
@@ -605,11 +605,11 @@ namespace proxyServer
                     // lookup.
                     if (!TryAddCameraUuid(cameraId.ToString(), externalSensorId))
                     {
-                        return BuildResponse("Playback", cameraId, -14, "", true, null, null, true);
+                        return BuildResponse("Playback", cameraId, CommonErrors.CameraNotFound, "", true, null, null, true);
                     }
                 }
                 else
-                    return BuildResponse("Playback", cameraId, -14, "", true, null, null, true);
+                    return BuildResponse("Playback", cameraId, CommonErrors.CameraNotFound, "", true, null, null, true);
             }
 
             // The playback key joins the camera UUID with the start time, so a second request for
@@ -696,12 +696,12 @@ namespace proxyServer
 
             if (string.IsNullOrEmpty(playbackid) || string.IsNullOrEmpty(cameraNumber) || string.IsNullOrEmpty(flag))
             {
-                return BuildResponse("PlaybackControl", cameraNumber, -2, "", true, null, null, true);
+                return BuildResponse("PlaybackControl", cameraNumber, CommonErrors.InvalidArguments, "", true, null, null, true);
             }
 
             if (!int.TryParse(cameraNumber, out int camid))
             {
-                return BuildResponse("PlaybackControl", cameraNumber, -4, "", true, null, null, true);
+                return BuildResponse("PlaybackControl", cameraNumber, CommonErrors.InvalidCameraId, "", true, null, null, true);
             }
 
             if (!TryGetCameraUuid(camid.ToString(), out string cameraUuid))
@@ -710,11 +710,11 @@ namespace proxyServer
                 {
                     if (!TryAddCameraUuid(cameraNumber.ToString(), uniqueIdFromExternalSensor))
                     {
-                        return BuildResponse("PlaybackControl", cameraNumber, -14, "", true, null, null, true);
+                        return BuildResponse("PlaybackControl", cameraNumber, CommonErrors.CameraNotFound, "", true, null, null, true);
                     }
                 }
                 else
-                    return BuildResponse("PlaybackControl", cameraNumber, -23, "Invalid external sensor ID", true, null, null, true);
+                    return BuildResponse("PlaybackControl", cameraNumber, CommonErrors.CameraIdNotFound, "Invalid external sensor ID", true, null, null, true);
             }
 
             // flag must be an integer; a non-numeric value throws here, outside any try block.
@@ -727,7 +727,7 @@ namespace proxyServer
             {
                 if (!deviceConnectionState)
                 {
-                    return BuildResponse("PlaybackControl", cameraIdentifier, -3, "", true, null, null, true);
+                    return BuildResponse("PlaybackControl", cameraIdentifier, CommonErrors.DeviceNotConnected, "", true, null, null, true);
                 }
 
                 // Unlike Playback and ClipList, the camera number is used as the sensor map key
@@ -736,7 +736,7 @@ namespace proxyServer
                     !_sensorsMap.ContainsKey(deviceId) ||
                     !_sensorsMap[deviceId].ContainsKey(cameraNumber))
                 {
-                    return BuildResponse("PlaybackControl", cameraIdentifier, -14, "", true, null, null, true);
+                    return BuildResponse("PlaybackControl", cameraIdentifier, CommonErrors.CameraNotFound, "", true, null, null, true);
                 }
 
                 string cameraUuid = _sensorsMap[deviceId][cameraNumber];
@@ -757,13 +757,13 @@ namespace proxyServer
                         return HandleUnsupportedPlaybackControl(flag, playbackId, parsedOptions);
 
                     default:
-                        return BuildResponse("PlaybackControl", cameraIdentifier, -15, "", true, null, null, true);
+                        return BuildResponse("PlaybackControl", cameraIdentifier, CommonErrors.InvalidPlaybackControlFlag, "", true, null, null, true);
                 }
             }
             catch (Exception ex)
             {
                 Logger.Log($"Playback control error: {ex.Message}", LogType.Error);
-                return BuildResponse("PlaybackControl", cameraIdentifier, -22, ex.Message, true, null, null, true);
+                return BuildResponse("PlaybackControl", cameraIdentifier, CommonErrors.PlaybackControlFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -772,7 +772,7 @@ namespace proxyServer
             string startTime = options["starttime"];
             if (string.IsNullOrEmpty(startTime))
             {
-                return BuildResponse("PlaybackControl", cameraIdentifier, -17, "", true, null, null, true);
+                return BuildResponse("PlaybackControl", cameraIdentifier, CommonErrors.StartTimeRequired, "", true, null, null, true);
             }
 
             // Restarting goes through the query-string Playback path, which starts a new stream
@@ -862,7 +862,7 @@ namespace proxyServer
                 {
                     if (!int.TryParse(cameraNumber, out int camIndex) || camIndex <= 0)
                     {
-                        return BuildResponse("ClipList", cameraNumber, -4, "", true, null, null, true);
+                        return BuildResponse("ClipList", cameraNumber, CommonErrors.InvalidCameraId, "", true, null, null, true);
                     }
 
                     // The sensor map lookup uses a zero-based index, while ClipList(identifier,
@@ -877,21 +877,21 @@ namespace proxyServer
                             // below reads key cameraIndex - 1, so the two may not line up.
                             if (!TryAddCameraUuid(cameraNumber.ToString(), uniqueIdFromExternalSensor))
                             {
-                                return BuildResponse("ClipList", cameraNumber, -14, "", true, null, null, true);
+                                return BuildResponse("ClipList", cameraNumber, CommonErrors.CameraNotFound, "", true, null, null, true);
                             }
                         }
                         else
-                            return BuildResponse("ClipList", cameraNumber, -23, "Invalid uniqueIdFromExternalSensor", true, null, null, true);
+                            return BuildResponse("ClipList", cameraNumber, CommonErrors.CameraIdNotFound, "Invalid uniqueIdFromExternalSensor", true, null, null, true);
                     }
 
                     return ClipList(identifier, cameraNumber, startTime, endTime);
                 }
-                return BuildResponse("ClipList", null, -2, "", true, null, null, true);
+                return BuildResponse("ClipList", null, CommonErrors.InvalidArguments, "", true, null, null, true);
             }
             catch (Exception ex)
             {
                 Logger.Log($"ClipList error: {ex.Message}", LogType.Error);
-                return BuildResponse("ClipList", null, -11, ex.Message, true, null, null, true);
+                return BuildResponse("ClipList", null, CommonErrors.ClipListFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -906,12 +906,12 @@ namespace proxyServer
                 // with this one-based number.
                 if (!int.TryParse(camid, out int cameraIndex) || cameraIndex < 1)
                 {
-                    return BuildResponse("ClipList", camid, -4, "", true, null, null, true);
+                    return BuildResponse("ClipList", camid, CommonErrors.InvalidCameraId, "", true, null, null, true);
                 }
 
                 if (!_sensorsMap.ContainsKey(deviceId) || !_sensorsMap[deviceId].ContainsKey(cameraIndex - 1))
                 {
-                    return BuildResponse("ClipList", camid, -14, "", true, null, null, true);
+                    return BuildResponse("ClipList", camid, CommonErrors.CameraNotFound, "", true, null, null, true);
                 }
 
                 string cameraUuid = _sensorsMap[deviceId][cameraIndex - 1];
@@ -940,7 +940,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"ClipList error: {ex.Message}", LogType.Error);
-                return BuildResponse("ClipList", null, -11, ex.Message, true, null, null, true);
+                return BuildResponse("ClipList", null, CommonErrors.ClipListFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -997,7 +997,7 @@ namespace proxyServer
                     return ptzControl(cameraName, action, speed);
                 }
             }
-            return BuildResponse("PTZ", null, -2, "", true, null, null, true);
+            return BuildResponse("PTZ", null, CommonErrors.InvalidArguments, "", true, null, null, true);
         }
         /// <summary>
         /// 11.2  ptzControl overload preset
@@ -1010,17 +1010,17 @@ namespace proxyServer
                 {
                     if (_ptz == null)
                     {
-                        return BuildResponse("PTZ", cameraId, -5, "PTZ not supported", true, null, null, true);
+                        return BuildResponse("PTZ", cameraId, CommonErrors.OperationNotSupported, "PTZ not supported", true, null, null, true);
                     }
 
                     bool success = _ptz?.GoToPreset(cameraId, presetIndex) is true;
                     return success ? BuildResponse("PTZ", cameraId, 0, "") : BuildResponse("PTZ", cameraId, 1, "", true);
                 }
-                return BuildResponse("PTZ", cameraId, -2, "Invalid preset", true, null, null, true);
+                return BuildResponse("PTZ", cameraId, CommonErrors.InvalidArguments, "Invalid preset", true, null, null, true);
             }
             catch (Exception ex)
             {
-                return BuildResponse("PTZ", cameraId, -9, ex.Message, true, null, null, true);
+                return BuildResponse("PTZ", cameraId, CommonErrors.PtzControlFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -1030,7 +1030,7 @@ namespace proxyServer
             {
                 if (_ptz == null)
                 {
-                    return BuildResponse("PTZ", cameraIdentifier, -5, "PTZ not supported", true, null, null, true);
+                    return BuildResponse("PTZ", cameraIdentifier, CommonErrors.OperationNotSupported, "PTZ not supported", true, null, null, true);
                 }
 
                 bool success = false;
@@ -1066,7 +1066,7 @@ namespace proxyServer
             }
             catch (Exception ex)
             {
-                return BuildResponse("PTZ", cameraIdentifier, -9, ex.Message, true, null, null, true);
+                return BuildResponse("PTZ", cameraIdentifier, CommonErrors.PtzControlFailed, ex.Message, true, null, null, true);
             }
         }
         /// <summary>
@@ -1129,7 +1129,7 @@ namespace proxyServer
             }
             catch (Exception ex)
             {
-                return BuildResponse("PTZ", cameraIdentifier, -9, ex.Message, true, null, null, true);
+                return BuildResponse("PTZ", cameraIdentifier, CommonErrors.PtzControlFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -1154,7 +1154,7 @@ namespace proxyServer
             {
                 if (!TryGetCameraUuid(cameraId, out string cameraUuid))
                 {
-                    return BuildResponse("Audio", cameraId, -14, "", true, null, null, true);
+                    return BuildResponse("Audio", cameraId, CommonErrors.CameraNotFound, "", true, null, null, true);
                 }
 
                 // The session key includes a millisecond timestamp, so a stop call builds a new
@@ -1171,7 +1171,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"Audio control error: {ex.Message}", LogType.Error);
-                return BuildResponse("Audio", cameraId, -10, "", true, null, null, true);
+                return BuildResponse("Audio", cameraId, CommonErrors.AudioControlFailed, "", true, null, null, true);
             }
         }
 
@@ -1184,7 +1184,7 @@ namespace proxyServer
         {
             if (_audio == null)
             {
-                return BuildResponse("Audio", cameraUuid, -24, "", true, null, null, true);
+                return BuildResponse("Audio", cameraUuid, CommonErrors.AudioNotSupported, "", true, null, null, true);
             }
 
             bool success = false;
@@ -1211,7 +1211,7 @@ namespace proxyServer
         {
             if (_audio == null)
             {
-                return BuildResponse("Audio", cameraUuid, -24, "", true, null, null, true);
+                return BuildResponse("Audio", cameraUuid, CommonErrors.AudioNotSupported, "", true, null, null, true);
             }
 
             bool success = false;
@@ -1271,11 +1271,11 @@ namespace proxyServer
                     return Snapshot(cameraNumber, time, uniqueIdFromExternalSensor);
                 }
                 else
-                    return BuildResponse("Snapshot", null, -2, "", true, null, null, true);
+                    return BuildResponse("Snapshot", null, CommonErrors.InvalidArguments, "", true, null, null, true);
             }
             catch (Exception ex)
             {
-                return BuildResponse("Snapshot", null, -12, ex.Message, true, null, null, true);
+                return BuildResponse("Snapshot", null, CommonErrors.SnapshotFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -1290,7 +1290,7 @@ namespace proxyServer
                 // snapshot itself is looked up by the external sensor id, not by this number.
                 if (!int.TryParse(cameraId, out _) || int.TryParse(cameraId, out int cameraIndex) && cameraIndex < 0)
                 {
-                    return BuildResponse("Snapshot", cameraId, -4, "", true, null, null, true);
+                    return BuildResponse("Snapshot", cameraId, CommonErrors.InvalidCameraId, "", true, null, null, true);
                 }
 
                 if (string.IsNullOrWhiteSpace(time))
@@ -1301,7 +1301,7 @@ namespace proxyServer
 
                 if (!TryParseToUnixMs(time, out var epochMs))
                 {
-                    return BuildResponse("Snapshot", cameraId, -28, "Invalid time format. Use epoch milliseconds or ISO 8601", true, null, null, true);
+                    return BuildResponse("Snapshot", cameraId, CommonErrors.InvalidTimeFormat, "Invalid time format. Use epoch milliseconds or ISO 8601", true, null, null, true);
                 }
 
                 var histBytes = _snapshot?.GetAtTime(uniqueIdFromExternalSensor, DateTimeOffset.FromUnixTimeMilliseconds(epochMs).UtcDateTime);
@@ -1324,7 +1324,7 @@ namespace proxyServer
             }
             catch (Exception ex)
             {
-                return BuildResponse("Snapshot", cameraId, -12, ex.Message, true, null, null, true);
+                return BuildResponse("Snapshot", cameraId, CommonErrors.SnapshotFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -1332,7 +1332,7 @@ namespace proxyServer
         {
             if (data == null || data.Length == 0)
             {
-                return BuildResponse("Snapshot", null, -12, timeBased ? "No image available at requested time" : "No image available", true, null, null, true);
+                return BuildResponse("Snapshot", null, CommonErrors.SnapshotFailed, timeBased ? "No image available at requested time" : "No image available", true, null, null, true);
             }
 
             var response = new
@@ -1732,7 +1732,7 @@ namespace proxyServer
 
                 if (!IsJsonRequest(requestBody))
                 {
-                    return BuildResponse("EventSubscribe", null, -2, "A JSON body is required", true, null, null, true);
+                    return BuildResponse("EventSubscribe", null, CommonErrors.InvalidArguments, "A JSON body is required", true, null, null, true);
                 }
 
                 return ProcessEnhancedSubscription(requestBody);
@@ -1740,7 +1740,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"EventSubscribe: Unexpected error - {ex.Message}", LogType.Error);
-                return BuildResponse("EventSubscribe", null, -25, ex.Message, true, null, null, true);
+                return BuildResponse("EventSubscribe", null, CommonErrors.EventSubscriptionFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -1758,7 +1758,7 @@ namespace proxyServer
                 var request = ParseSubscriptionRequest(requestBody);
                 if (request == null)
                 {
-                    return BuildResponse("EventSubscribe", null, -2, "", true, null, null, true);
+                    return BuildResponse("EventSubscribe", null, CommonErrors.InvalidArguments, "", true, null, null, true);
                 }
 
                 var validation = ValidateSubscriptionRequest(request);
@@ -1774,7 +1774,7 @@ namespace proxyServer
                 var subscriptionResult = StartEventSubscription(request);
                 if (!subscriptionResult.IsSuccess)
                 {
-                    return BuildResponse("EventSubscribe", null, -25, subscriptionResult.ErrorMessage, true, null, null, true);
+                    return BuildResponse("EventSubscribe", null, CommonErrors.EventSubscriptionFailed, subscriptionResult.ErrorMessage, true, null, null, true);
                 }
 
                 return BuildSubscriptionSuccessResponse(request, subscriptionResult.SubscriptionId);
@@ -1782,7 +1782,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"ProcessEnhancedSubscription: Error - {ex.Message}", LogType.Error);
-                return BuildResponse("EventSubscribe", null, -25, ex.Message, true, null, null, true);
+                return BuildResponse("EventSubscribe", null, CommonErrors.EventSubscriptionFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -1820,14 +1820,14 @@ namespace proxyServer
             if (!isValid)
             {
                 Logger.Log($"EventSubscription: Request validation failed - {errorMessage}", LogType.Error);
-                return ValidationResult.Failure(BuildResponse("EventSubscribe", null, -2, errorMessage, true, null, null, true));
+                return ValidationResult.Failure(BuildResponse("EventSubscribe", null, CommonErrors.InvalidArguments, errorMessage, true, null, null, true));
             }
 
             // Check identifier matches device
             if (!string.Equals(request.Identifier, deviceId, StringComparison.OrdinalIgnoreCase))
             {
                 Logger.Log($"EventSubscription: Identifier mismatch - expected {deviceId}, got {request.Identifier}", LogType.Error);
-                return ValidationResult.Failure(BuildResponse("EventSubscribe", null, -2, $"Identifier mismatch. Expected: {deviceId}", true, null, null, true));
+                return ValidationResult.Failure(BuildResponse("EventSubscribe", null, CommonErrors.InvalidArguments, $"Identifier mismatch. Expected: {deviceId}", true, null, null, true));
             }
 
             return ValidationResult.Success();
@@ -1901,7 +1901,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"EventSubscription: Error building success response - {ex.Message}", LogType.Error);
-                return BuildResponse("EventSubscription", null, -25, "Subscription started but response building failed", true, null, null, true);
+                return BuildResponse("EventSubscription", null, CommonErrors.EventSubscriptionFailed, "Subscription started but response building failed", true, null, null, true);
             }
         }
 
@@ -1913,13 +1913,13 @@ namespace proxyServer
                 if (!deviceConnectionState)
                 {
                     Logger.Log("EventUnsubscribe: Device not connected", LogType.Warning);
-                    return BuildResponse("EventUnsubscribe", null, -3, "", true, null, null, true);
+                    return BuildResponse("EventUnsubscribe", null, CommonErrors.DeviceNotConnected, "", true, null, null, true);
                 }
 
                 if (_events == null)
                 {
                     Logger.Log("EventUnsubscribe: Events capability not available", LogType.Warning);
-                    return BuildResponse("EventUnsubscribe", null, -27, "", true, null, null, true);
+                    return BuildResponse("EventUnsubscribe", null, CommonErrors.EventsNotSupported, "", true, null, null, true);
                 }
 
                 // Parse and validate request body if provided
@@ -1935,7 +1935,7 @@ namespace proxyServer
                     catch (Exception ex)
                     {
                         Logger.Log($"EventUnsubscribe: Failed to parse request: {ex.Message}", LogType.Error);
-                        return BuildResponse("EventUnsubscribe", null, -2, $"Invalid request format: {ex.Message}", true, null, null, true);
+                        return BuildResponse("EventUnsubscribe", null, CommonErrors.InvalidArguments, $"Invalid request format: {ex.Message}", true, null, null, true);
                     }
 
                     if (request != null)
@@ -1944,14 +1944,14 @@ namespace proxyServer
                         if (!isValid)
                         {
                             Logger.Log($"EventUnsubscribe: Validation failed - {errorMessage}", LogType.Error);
-                            return BuildResponse("EventUnsubscribe", null, -2, errorMessage, true, null, null, true);
+                            return BuildResponse("EventUnsubscribe", null, CommonErrors.InvalidArguments, errorMessage, true, null, null, true);
                         }
 
                         // Verify device identifier matches
                         if (!string.Equals(request.Identifier, deviceId, StringComparison.OrdinalIgnoreCase))
                         {
                             Logger.Log($"EventUnsubscribe: Identifier mismatch - expected {deviceId}, got {request.Identifier}", LogType.Error);
-                            return BuildResponse("EventUnsubscribe", null, -2, $"Identifier mismatch. Expected: {deviceId}", true, null, null, true);
+                            return BuildResponse("EventUnsubscribe", null, CommonErrors.InvalidArguments, $"Identifier mismatch. Expected: {deviceId}", true, null, null, true);
                         }
                     }
                 }
@@ -1990,7 +1990,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"EventUnsubscribe: Unexpected error - {ex.Message}\n{ex.StackTrace}", LogType.Error);
-                return BuildResponse("EventUnsubscribe", null, -26, ex.Message, true, null, null, true);
+                return BuildResponse("EventUnsubscribe", null, CommonErrors.EventUnsubscriptionFailed, ex.Message, true, null, null, true);
             }
         }
 
@@ -1999,13 +1999,13 @@ namespace proxyServer
             if (!deviceConnectionState)
             {
                 Logger.Log($"EventSubscription: Device not connected", LogType.Error);
-                return ValidationResult.Failure(BuildResponse("EventSubscription", null, -3, "", true, null, null, true));
+                return ValidationResult.Failure(BuildResponse("EventSubscription", null, CommonErrors.DeviceNotConnected, "", true, null, null, true));
             }
 
             if (_events == null)
             {
                 Logger.Log($"EventSubscription: Events capability not available", LogType.Error);
-                return ValidationResult.Failure(BuildResponse("EventSubscription", null, -27, "", true, null, null, true));
+                return ValidationResult.Failure(BuildResponse("EventSubscription", null, CommonErrors.EventsNotSupported, "", true, null, null, true));
             }
 
             return ValidationResult.Success();
