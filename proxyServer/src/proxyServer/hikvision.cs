@@ -68,7 +68,7 @@ namespace proxyServer
                 if (string.IsNullOrEmpty(deviceIP) || string.IsNullOrEmpty(deviceUser) || string.IsNullOrEmpty(devicePassword))
                 {
                     Logger.Log("Invalid connection parameters", LogType.Error);
-                    return BuildResponse("Connect", errorCode: -2, errorMessage: "", errorFlag: true);
+                    return BuildResponse("Connect", errorCode: CommonErrors.InvalidArguments, errorMessage: "", errorFlag: true);
                 }
 
                 if (!_connect.Connect(
@@ -98,7 +98,7 @@ namespace proxyServer
                 status = false;
                 deviceConnectionState = false;
                 Logger.Log($"Connection failed for Hikvision device {deviceId}: {ex.Message}", LogType.Error);
-                return BuildResponse("Connect", errorCode: -1, errorMessage: ex.Message, errorFlag: true);
+                return BuildResponse("Connect", errorCode: CommonErrors.ConnectionFailed, errorMessage: ex.Message, errorFlag: true);
             }
         }
         public override string Disconnect(ref bool status)
@@ -152,7 +152,7 @@ namespace proxyServer
 
             if (string.IsNullOrEmpty(camId))
             {
-                return BuildResponse("Live", camId, -2, "", true);
+                return BuildResponse("Live", camId, CommonErrors.InvalidArguments, "", true);
             }
 
             bool play = (streamingId == null);
@@ -168,18 +168,18 @@ namespace proxyServer
             {
                 if (!deviceConnectionState)
                 {
-                    return BuildResponse("LiveStream", cameraIdentifier, -3, "", true);
+                    return BuildResponse("LiveStream", cameraIdentifier, CommonErrors.DeviceNotConnected, "", true);
                 }
                 if (_streaming == null)
                 {
-                    return BuildResponse("LiveStream", cameraIdentifier, -16, "", true);
+                    return BuildResponse("LiveStream", cameraIdentifier, CommonErrors.LiveStreamingNotSupported, "", true);
                 }
                 return play ? StartLiveStream(cameraIdentifier, streamingMediaType) : StopLiveStream(cameraIdentifier, streamingid);
             }
             catch (Exception ex)
             {
                 Logger.Log($"LiveStream error: {ex.Message}", LogType.Error);
-                return BuildResponse("LiveStream", cameraIdentifier, -7, ex.Message, true);
+                return BuildResponse("LiveStream", cameraIdentifier, CommonErrors.StreamOperationFailed, ex.Message, true);
             }
         }
 
@@ -224,7 +224,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"Error starting live stream: {ex.Message}", LogType.Error);
-                return BuildResponse("LiveStream", cameraId, -20, ex.Message, true);
+                return BuildResponse("LiveStream", cameraId, CommonErrors.FailedToStartStream, ex.Message, true);
             }
         }
 
@@ -263,12 +263,12 @@ namespace proxyServer
                     RemoveQueue(streamId);
                     return BuildResponse("LiveStream", cameraId, 0, $"Live stream stopped for camera {cameraId}", false);
                 }
-                return BuildResponse("LiveStream", cameraId, -18, "", true);
+                return BuildResponse("LiveStream", cameraId, CommonErrors.NoActiveStreamFound, "", true);
             }
             catch (Exception ex)
             {
                 Logger.Log($"Error stopping stream: {ex.Message}", LogType.Error);
-                return BuildResponse("LiveStream", cameraId, -19, ex.Message, true);
+                return BuildResponse("LiveStream", cameraId, CommonErrors.StreamStopError, ex.Message, true);
             }
         }
 
@@ -303,14 +303,14 @@ namespace proxyServer
 
                 if (string.IsNullOrEmpty(camId) || string.IsNullOrEmpty(startTime))
                 {
-                    return BuildResponse("Playback", camId, -2, "", true);
+                    return BuildResponse("Playback", camId, CommonErrors.InvalidArguments, "", true);
                 }
                 return Playback(camId, startTime, endTime, recordType, StreamingMediaType.RAW);
             }
             catch (Exception ex)
             {
                 Logger.Log($"Error starting playback: {ex.Message}", LogType.Error);
-                return BuildResponse("Playback", "", -21, ex.Message, true);
+                return BuildResponse("Playback", "", CommonErrors.FailedToStartPlayback, ex.Message, true);
             }
         }
 
@@ -318,7 +318,7 @@ namespace proxyServer
         {
             if (!int.TryParse(cameraId, out int channel) || channel <= 0)
             {
-                return BuildResponse("Playback", cameraId, -4, "", true);
+                return BuildResponse("Playback", cameraId, CommonErrors.InvalidCameraId, "", true);
             }
             channel--;
 
@@ -369,7 +369,7 @@ namespace proxyServer
 
             if (string.IsNullOrEmpty(playbackId) || string.IsNullOrEmpty(camId) || string.IsNullOrEmpty(flag))
             {
-                return BuildResponse("PlaybackControl", camId, -2, "", true);
+                return BuildResponse("PlaybackControl", camId, CommonErrors.InvalidArguments, "", true);
             }
             return PlaybackControl(playbackId, camId, int.Parse(flag), options);
         }
@@ -380,7 +380,7 @@ namespace proxyServer
             {
                 if (!deviceConnectionState)
                 {
-                    return BuildResponse("PlaybackControl", cameraIdentifier, -3, "", true);
+                    return BuildResponse("PlaybackControl", cameraIdentifier, CommonErrors.DeviceNotConnected, "", true);
                 }
                 if (flag == 2)
                 {
@@ -389,12 +389,12 @@ namespace proxyServer
                     Logger.Log($"Playback stopped and removed from active streams: {playbackId}", LogType.Default);
                     return BuildResponse("PlaybackControl", cameraIdentifier, 0, "Playback stopped successfully", false);
                 }
-                return BuildResponse("PlaybackControl", cameraIdentifier, -15, "", true);
+                return BuildResponse("PlaybackControl", cameraIdentifier, CommonErrors.InvalidPlaybackControlFlag, "", true);
             }
             catch (Exception ex)
             {
                 Logger.Log($"Playback control error: {ex.Message}", LogType.Error);
-                return BuildResponse("PlaybackControl", cameraIdentifier, -8, ex.Message, true);
+                return BuildResponse("PlaybackControl", cameraIdentifier, CommonErrors.PlaybackOperationFailed, ex.Message, true);
             }
         }
 
@@ -412,7 +412,7 @@ namespace proxyServer
             {
                 return ptzControl(camId, action, preset, momentSpeed);
             }
-            return BuildResponse("PTZ", null, -2, "", true);
+            return BuildResponse("PTZ", null, CommonErrors.InvalidArguments, "", true);
         }
 
         public string ptzControl(string cameraIdentifier, string action, string preset, uint momentSpeed)
@@ -421,7 +421,7 @@ namespace proxyServer
             {
                 if (!deviceConnectionState)
                 {
-                    return BuildResponse("PTZ", cameraIdentifier, -3, "", true);
+                    return BuildResponse("PTZ", cameraIdentifier, CommonErrors.DeviceNotConnected, "", true);
                 }
 
                 string requestType = !string.IsNullOrEmpty(action) ? "ptz" : "preset";
@@ -488,7 +488,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"PTZ control error: {ex.Message}", LogType.Error);
-                return BuildResponse("PTZ", cameraIdentifier, -9, ex.Message, true);
+                return BuildResponse("PTZ", cameraIdentifier, CommonErrors.PtzControlFailed, ex.Message, true);
             }
         }
 
@@ -515,7 +515,7 @@ namespace proxyServer
             {
                 return AudioAnnoucementControl(streamingId, identifier, int.Parse(channel), state, isCloudOnly);
             }
-            return BuildResponse("Audio", null, -2, "", true);
+            return BuildResponse("Audio", null, CommonErrors.InvalidArguments, "", true);
         }
 
         public string AudioAnnoucementControl(string streamingId, string identifier, int channelNo, bool state, bool isCloudOnly)
@@ -524,7 +524,7 @@ namespace proxyServer
             {
                 if (!deviceConnectionState)
                 {
-                    return BuildResponse("Audio", channelNo.ToString(), -3, "", true);
+                    return BuildResponse("Audio", channelNo.ToString(), CommonErrors.DeviceNotConnected, "", true);
                 }
 
                 if (state)
@@ -551,7 +551,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"Audio control error: {ex.Message}", LogType.Error);
-                return BuildResponse("Audio", channelNo.ToString(), -10, ex.Message, true);
+                return BuildResponse("Audio", channelNo.ToString(), CommonErrors.AudioControlFailed, ex.Message, true);
             }
         }
 
@@ -584,12 +584,12 @@ namespace proxyServer
                 {
                     return ClipList(camId, startTime, endTime);
                 }
-                return BuildResponse("ClipList", null, -2, "", true);
+                return BuildResponse("ClipList", null, CommonErrors.InvalidArguments, "", true);
             }
             catch (Exception ex)
             {
                 Logger.Log($"ClipList error: {ex.Message}", LogType.Error);
-                return BuildResponse("ClipList", null, -11, ex.Message, true);
+                return BuildResponse("ClipList", null, CommonErrors.ClipListFailed, ex.Message, true);
             }
         }
 
@@ -607,12 +607,12 @@ namespace proxyServer
                 {
                     return BuildResponse("ClipList", cameraIdentifier, 0, "", false, JsonConvert.SerializeObject(clips));
                 }
-                return BuildResponse("ClipList", cameraIdentifier, -11, "", true, JsonConvert.SerializeObject(clips));
+                return BuildResponse("ClipList", cameraIdentifier, CommonErrors.ClipListFailed, "", true, JsonConvert.SerializeObject(clips));
             }
             catch (Exception ex)
             {
                 Logger.Log($"ClipList error: {ex.Message}", LogType.Error);
-                return BuildResponse("ClipList", cameraIdentifier, -11, ex.Message, true);
+                return BuildResponse("ClipList", cameraIdentifier, CommonErrors.ClipListFailed, ex.Message, true);
             }
         }
 
@@ -631,7 +631,7 @@ namespace proxyServer
             {
                 return ClipDownload(camId, startTime, endTime, eventId, path);
             }
-            return BuildResponse("ClipDownload", null, -2, "", true);
+            return BuildResponse("ClipDownload", null, CommonErrors.InvalidArguments, "", true);
         }
 
         public override string ClipDownload(string cameraIdentifier, string startTime, string endTime, string eventId, string downloadPath)
@@ -643,14 +643,14 @@ namespace proxyServer
                 string result = _recordingSearch?.DownloadClip(cameraIdentifier, start, end, eventId, downloadPath, deviceId);
                 if (string.IsNullOrEmpty(result))
                 {
-                    return BuildResponse("ClipDownload", cameraIdentifier, -6, "", true);
+                    return BuildResponse("ClipDownload", cameraIdentifier, CommonErrors.DownloadFailed, "", true);
                 }
                 return result;
             }
             catch (Exception ex)
             {
                 Logger.Log($"ClipDownload error: {ex.Message}", LogType.Error);
-                return BuildResponse("ClipDownload", cameraIdentifier, -6, ex.Message, true);
+                return BuildResponse("ClipDownload", cameraIdentifier, CommonErrors.DownloadFailed, ex.Message, true);
             }
         }
 
@@ -664,11 +664,11 @@ namespace proxyServer
                 {
                     return Snapshot(camId, time);
                 }
-                return BuildResponse("Snapshot", null, -2, "", true);
+                return BuildResponse("Snapshot", null, CommonErrors.InvalidArguments, "", true);
             }
             catch (Exception ex)
             {
-                return BuildResponse("Snapshot", null, -12, ex.Message, true);
+                return BuildResponse("Snapshot", null, CommonErrors.SnapshotFailed, ex.Message, true);
             }
         }
 
@@ -692,7 +692,7 @@ namespace proxyServer
             }
             catch (Exception ex)
             {
-                return BuildResponse("Snapshot", cameraIdentifier, -12, ex.Message, true);
+                return BuildResponse("Snapshot", cameraIdentifier, CommonErrors.SnapshotFailed, ex.Message, true);
             }
         }
 
@@ -703,7 +703,7 @@ namespace proxyServer
             {
                 return GetPreset(camId);
             }
-            return BuildResponse("GetConfig", null, -2, "", true);
+            return BuildResponse("GetConfig", null, CommonErrors.InvalidArguments, "", true);
         }
 
         public string GetPreset(string cameraIdentifier)
@@ -726,13 +726,13 @@ namespace proxyServer
             {
                 if (!deviceConnectionState)
                 {
-                    return BuildResponse("GetDeviceInfo", null, -3, "", true);
+                    return BuildResponse("GetDeviceInfo", null, CommonErrors.DeviceNotConnected, "", true);
                 }
                 return JsonConvert.SerializeObject(_deviceInfo.Discover(_sdkManager.GetDeviceInfo()));
             }
             catch (Exception ex)
             {
-                return BuildResponse("GetDeviceInfo", null, -13, ex.Message, true);
+                return BuildResponse("GetDeviceInfo", null, CommonErrors.GetDeviceInfoFailed, ex.Message, true);
             }
         }
 
