@@ -103,7 +103,7 @@ namespace proxyServer
 
                 Logger.Log($"Connection failed for DorderixProConnect device {deviceId}: {ex.Message}", LogType.Error);
 
-                return BuildResponse("Connect", null, -1, ex.Message, true);
+                return BuildResponse("Connect", null, CommonErrors.ConnectionFailed, ex.Message, true);
             }
         }
 
@@ -168,7 +168,7 @@ namespace proxyServer
 
             if (string.IsNullOrEmpty(cameraIdentifier))
             {
-                return BuildResponse("LiveStream", cameraIdentifier, -2, "", true);
+                return BuildResponse("LiveStream", cameraIdentifier, CommonErrors.InvalidArguments, "", true);
             }
 
             var play = control == null || bool.Parse(control);
@@ -181,12 +181,12 @@ namespace proxyServer
             {
                 if (!deviceConnectionState)
                 {
-                    return BuildResponse("LiveStream", cameraIdentifier, -3, "", true);
+                    return BuildResponse("LiveStream", cameraIdentifier, CommonErrors.DeviceNotConnected, "", true);
                 }
 
                 if (_streaming == null)
                 {
-                    return BuildResponse("LiveStream", cameraIdentifier, -16, "", true);
+                    return BuildResponse("LiveStream", cameraIdentifier, CommonErrors.LiveStreamingNotSupported, "", true);
                 }
 
                 if (play)
@@ -202,7 +202,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"LiveStream error: {ex.Message}", LogType.Error);
-                return BuildResponse("LiveStream", cameraIdentifier, -7, ex.Message, true);
+                return BuildResponse("LiveStream", cameraIdentifier, CommonErrors.StreamOperationFailed, ex.Message, true);
             }
         }
 
@@ -247,7 +247,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"Error starting live stream: {ex.Message}", LogType.Error);
-                return BuildResponse("LiveStream", cameraId, -20, ex.Message, true);
+                return BuildResponse("LiveStream", cameraId, CommonErrors.FailedToStartStream, ex.Message, true);
             }
         }
 
@@ -294,12 +294,12 @@ namespace proxyServer
                     return BuildResponse("LiveStream", cameraId, 0, "Live stream stopped for camera " + cameraId, false);
                 }
 
-                return BuildResponse("LiveStream", cameraId, -18, "", true);
+                return BuildResponse("LiveStream", cameraId, CommonErrors.NoActiveStreamFound, "", true);
             }
             catch (Exception ex)
             {
                 Logger.Log($"Error stopping stream: {ex.Message}", LogType.Error);
-                return BuildResponse("LiveStream", cameraId, -19, ex.Message, true);
+                return BuildResponse("LiveStream", cameraId, CommonErrors.StreamStopError, ex.Message, true);
             }
         }
 
@@ -338,7 +338,7 @@ namespace proxyServer
 
                 if (string.IsNullOrEmpty(cameraId) || string.IsNullOrEmpty(startTime))
                 {
-                    return BuildResponse("Playback", cameraId, -2, "", true);
+                    return BuildResponse("Playback", cameraId, CommonErrors.InvalidArguments, "", true);
                 }
 
                 return Playback(cameraId, startTime, endTime, recordType, streamingMediaType: StreamingMediaType.RAW);
@@ -346,14 +346,14 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"Error starting playback: {ex.Message}", LogType.Error);
-                return BuildResponse("Playback", null, -21, ex.Message, true);
+                return BuildResponse("Playback", null, CommonErrors.FailedToStartPlayback, ex.Message, true);
             }
         }
 
         public string Playback(string cameraId, string startTime, string endTime, string recordType, StreamingMediaType streamingMediaType)
         {
             if (!int.TryParse(cameraId, out int camNumber) || camNumber <= 0)
-                return BuildResponse("Playback", cameraId, -4, "", true);
+                return BuildResponse("Playback", cameraId, CommonErrors.InvalidCameraId, "", true);
 
             // Parse Unix timestamps (milliseconds)
             DateTime startDateTime = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(startTime)).LocalDateTime;
@@ -409,7 +409,7 @@ namespace proxyServer
                 return ptzControl(cameraId, action, preset, momentSpeed);
             }
 
-            return BuildResponse("PTZ", null, -2, "", true);
+            return BuildResponse("PTZ", null, CommonErrors.InvalidArguments, "", true);
         }
 
         public string ptzControl(string cameraIdentifier, string action, string preset, int momentSpeed)
@@ -418,7 +418,7 @@ namespace proxyServer
             {
                 if (!deviceConnectionState)
                 {
-                    return BuildResponse("PTZ", cameraIdentifier, -3, "", true);
+                    return BuildResponse("PTZ", cameraIdentifier, CommonErrors.DeviceNotConnected, "", true);
                 }
 
                 if (!string.IsNullOrEmpty(preset))
@@ -447,7 +447,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"PTZ control error: {ex.Message}", LogType.Error);
-                return BuildResponse("PTZ", cameraIdentifier, -9, ex.Message, true);
+                return BuildResponse("PTZ", cameraIdentifier, CommonErrors.PtzControlFailed, ex.Message, true);
             }
         }
 
@@ -495,7 +495,7 @@ namespace proxyServer
                 return AudioAnnoucementControl(streamingId, identifier, serialNo, channelNo, state);
             }
 
-            return BuildResponse("Audio", null, -2, "", true);
+            return BuildResponse("Audio", null, CommonErrors.InvalidArguments, "", true);
         }
 
         public string AudioAnnoucementControl(string streamingId, string identifier, string devSerial, string channelNo, bool state)
@@ -504,7 +504,7 @@ namespace proxyServer
             {
                 if (!deviceConnectionState)
                 {
-                    return BuildResponse("Audio", channelNo, -3, "", true);
+                    return BuildResponse("Audio", channelNo, CommonErrors.DeviceNotConnected, "", true);
                 }
 
                 if (state)
@@ -533,7 +533,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"Audio control error: {ex.Message}", LogType.Error);
-                return BuildResponse("Audio", channelNo, -10, ex.Message, true);
+                return BuildResponse("Audio", channelNo, CommonErrors.AudioControlFailed, ex.Message, true);
             }
         }
 
@@ -569,12 +569,12 @@ namespace proxyServer
                     return ClipList(cameraId, startTime, endTime);
                 }
 
-                return BuildResponse("ClipList", null, -2, "", true);
+                return BuildResponse("ClipList", null, CommonErrors.InvalidArguments, "", true);
             }
             catch (Exception ex)
             {
                 Logger.Log($"ClipList error: {ex.Message}", LogType.Error);
-                return BuildResponse("ClipList", null, -11, ex.Message, true);
+                return BuildResponse("ClipList", null, CommonErrors.ClipListFailed, ex.Message, true);
             }
         }
         public override string ClipList(string cameraIdentifier, string startTime, string endTime)
@@ -594,7 +594,7 @@ namespace proxyServer
                 }
                 else
                 {
-                    return BuildResponse("ClipList", cameraIdentifier, -11, "", true, JsonConvert.SerializeObject(clips));
+                    return BuildResponse("ClipList", cameraIdentifier, CommonErrors.ClipListFailed, "", true, JsonConvert.SerializeObject(clips));
                 }
             }
 
@@ -602,7 +602,7 @@ namespace proxyServer
             {
                 Logger.Log($"ClipList error: {ex.Message}", LogType.Error);
                 string camid = (int.Parse(cameraIdentifier) - 1).ToString(); // zero-based camera index
-                return BuildResponse("ClipList", camid, -11, ex.Message, true);
+                return BuildResponse("ClipList", camid, CommonErrors.ClipListFailed, ex.Message, true);
             }
         }
 
@@ -630,7 +630,7 @@ namespace proxyServer
                 return ClipDownload(cameraId, startTime, endTime, eventId, downloadPath, callBackURL);
             }
 
-            return BuildResponse("ClipDownload", null, -2, "", true);
+            return BuildResponse("ClipDownload", null, CommonErrors.InvalidArguments, "", true);
         }
 
         private string ClipDownload(string cameraIdentifier, string startTime, string endTime, string eventId, string downloadPath, string callBackURL)
@@ -645,7 +645,7 @@ namespace proxyServer
                 string outputPath = System.IO.Path.Combine(downloadPath, eventId, $"{eventId}.mp4");
                 if (!IsInsideFolder(downloadPath, outputPath))
                 {
-                    return BuildResponse("ClipDownload", cameraIdentifier, -2, "", true);
+                    return BuildResponse("ClipDownload", cameraIdentifier, CommonErrors.InvalidArguments, "", true);
                 }
 
                 string clipSavedPath = _recordingSearch?.DownloadClip(camNumber.ToString(), startDate, endDate, eventId, outputPath, deviceId);
@@ -663,7 +663,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"ClipDownload error: {ex.Message}", LogType.Error);
-                return BuildResponse("ClipDownload", cameraIdentifier, -6, ex.Message, true);
+                return BuildResponse("ClipDownload", cameraIdentifier, CommonErrors.DownloadFailed, ex.Message, true);
             }
         }
 
@@ -690,11 +690,11 @@ namespace proxyServer
                     return Snapshot(cameraId, time);
                 }
 
-                return BuildResponse("Snapshot", null, -2, "", true);
+                return BuildResponse("Snapshot", null, CommonErrors.InvalidArguments, "", true);
             }
             catch (Exception ex)
             {
-                return BuildResponse("Snapshot", null, -12, ex.Message, true);
+                return BuildResponse("Snapshot", null, CommonErrors.SnapshotFailed, ex.Message, true);
             }
 
 
@@ -732,7 +732,7 @@ namespace proxyServer
             }
             catch (Exception ex)
             {
-                return BuildResponse("Snapshot", cameraIdentifier, -12, ex.Message, true);
+                return BuildResponse("Snapshot", cameraIdentifier, CommonErrors.SnapshotFailed, ex.Message, true);
             }
         }
 
@@ -755,7 +755,7 @@ namespace proxyServer
                 return Relay(identifier, action);
             }
 
-            return BuildResponse("Relay", null, -2, "", true);
+            return BuildResponse("Relay", null, CommonErrors.InvalidArguments, "", true);
         }
         public string Relay(string identifier, string action)
         {
@@ -954,7 +954,7 @@ namespace proxyServer
             {
                 if (!deviceConnectionState)
                 {
-                    return BuildResponse("GetDeviceInfo", null, -3, "", true);
+                    return BuildResponse("GetDeviceInfo", null, CommonErrors.DeviceNotConnected, "", true);
                 }
 
                 var info = _deviceInfo.Discover(null);
@@ -962,7 +962,7 @@ namespace proxyServer
             }
             catch (Exception ex)
             {
-                return BuildResponse("GetDeviceInfo", null, -13, ex.Message, true);
+                return BuildResponse("GetDeviceInfo", null, CommonErrors.GetDeviceInfoFailed, ex.Message, true);
             }
         }
 
