@@ -59,21 +59,21 @@ namespace proxyServer
                 if (string.IsNullOrEmpty(this.deviceId))
                 {
                     Logger.Log("Identifier is required", LogType.Error);
-                    return BuildResponse("Connect", errorCode: -2,
+                    return BuildResponse("Connect", errorCode: CommonErrors.InvalidArguments,
                         errorMessage: "Identifier is required", errorFlag: true);
                 }
 
                 if (string.IsNullOrEmpty(this.deviceUser))
                 {
                     Logger.Log("Eagle Eye username is required", LogType.Error);
-                    return BuildResponse("Connect", errorCode: -2,
+                    return BuildResponse("Connect", errorCode: CommonErrors.InvalidArguments,
                         errorMessage: "Username is required", errorFlag: true);
                 }
 
                 if (string.IsNullOrEmpty(this.devicePassword))
                 {
                     Logger.Log("Eagle Eye password is required", LogType.Error);
-                    return BuildResponse("Connect", errorCode: -2,
+                    return BuildResponse("Connect", errorCode: CommonErrors.InvalidArguments,
                         errorMessage: "Password is required", errorFlag: true);
                 }
                 
@@ -86,7 +86,7 @@ namespace proxyServer
                     status = false;
                     deviceConnectionState = false;
                     Logger.Log("Connection to Eagle Eye failed", LogType.Error);
-                    return BuildResponse("Connect", errorCode: -1,
+                    return BuildResponse("Connect", errorCode: CommonErrors.ConnectionFailed,
                         errorMessage: "Failed to retrieve Eagle Eye access token", errorFlag: true);
                 }
 
@@ -110,7 +110,7 @@ namespace proxyServer
                 status = false;
                 deviceConnectionState = false;
                 Logger.Log($"Connection failed for Eagle Eye device {this.deviceId}: {ex.Message}", LogType.Error);
-                return BuildResponse("Connect", errorCode: -1, 
+                return BuildResponse("Connect", errorCode: CommonErrors.ConnectionFailed, 
                     errorMessage: ex.Message, errorFlag: true);
             }
         }
@@ -187,7 +187,7 @@ namespace proxyServer
             if (!string.IsNullOrEmpty(channelId))
                 return AudioAnnoucementControl(streamingId, identifier, channelId, state);
             else
-                return BuildResponse("Audio", errorCode: -2, errorMessage: "Camera ID is required", errorFlag: true);
+                return BuildResponse("Audio", errorCode: CommonErrors.InvalidArguments, errorMessage: "Camera ID is required", errorFlag: true);
         }
         
         /// <summary>
@@ -208,7 +208,7 @@ namespace proxyServer
                 // then fills in "Audio failed for camera <id>" (or a mapped message when -3 counts
                 // as an application error).
                 if (!deviceConnectionState)
-                    return BuildResponse(op, cameraId: channelId, errorCode: -3, errorMessage: "", errorFlag: true);
+                    return BuildResponse(op, cameraId: channelId, errorCode: CommonErrors.DeviceNotConnected, errorMessage: "", errorFlag: true);
                 
                 if (state)
                 {
@@ -237,7 +237,7 @@ namespace proxyServer
             catch (Exception ex)
             {
                 Logger.Log($"Audio control error: {ex.Message}", LogType.Error);
-                return BuildResponse(op, cameraId: channelId, errorCode: -10, errorMessage: ex.Message, errorFlag: true);
+                return BuildResponse(op, cameraId: channelId, errorCode: CommonErrors.AudioControlFailed, errorMessage: ex.Message, errorFlag: true);
             }
         }
         
