@@ -22,7 +22,6 @@ namespace proxyServer
         private readonly IDictionary<string, IDictionary<int, string>> _sensorsMap;
         private readonly IDictionary<string, AudioSession> _audioSessions;
         private readonly IDictionary<string, string> _videoStreamMap;
-        private readonly Dictionary<string, int> _liveStreamRefs = new Dictionary<string, int>();
         private readonly IConnectDevice _connect;
         private INvr _connectedNVR;
 
@@ -293,7 +292,7 @@ namespace proxyServer
                 }
 
                 _videoStreamMap.Clear();
-                _liveStreamRefs.Clear();
+                ClearLiveStreamViewers();
                 _audioSessions.Clear();
 
                 _connectedNVR = null;
@@ -434,7 +433,7 @@ namespace proxyServer
                 // follow.
                 if (_streaming?.IsActive(existingSensorEntry.Value) == true && portDetails != null && portDetails.TCPPort > 0)
                 {
-                    _liveStreamRefs[existingSensorEntry.Value] = (_liveStreamRefs.TryGetValue(existingSensorEntry.Value, out int refs) ? refs : 1) + 1;
+                    ShareLiveStream(existingSensorEntry.Value);
                     return BuildStreamResponse(existingSensorEntry.Value, portDetails.TCPPort, camid, streamingMediaType, isExistingStream: true);
                 }
 
@@ -459,7 +458,7 @@ namespace proxyServer
             // The map is keyed by camera UUID for live streams, so one camera has at most one live
             // entry at a time.
             _videoStreamMap[cameraUuid] = newStreamingId;
-            _liveStreamRefs[newStreamingId] = 1;
+            StartLiveStreamViewers(newStreamingId);
             var details = _streaming?.GetPortDetails(newStreamingId);
             int tcpPort = details?.TCPPort ?? 0;
 
@@ -476,12 +475,10 @@ namespace proxyServer
 
             if (!string.IsNullOrWhiteSpace(streamIdToStop) && (_streaming?.IsActive(streamIdToStop) ?? false))
             {
-                if (_liveStreamRefs.TryGetValue(streamIdToStop, out int refs) && refs > 1)
+                if (ReleaseLiveStream(streamIdToStop))
                 {
-                    _liveStreamRefs[streamIdToStop] = refs - 1;
                     return BuildResponse("LiveStream", cameraId, 0, $"Live stream stopped for camera {cameraId}");
                 }
-                _liveStreamRefs.Remove(streamIdToStop);
                 try
                 {
                     _streaming?.Stop(streamIdToStop);
@@ -510,12 +507,10 @@ namespace proxyServer
 
             if (_videoStreamMap.TryGetValue(cameraUuid, out string liveStreamingId))
             {
-                if (_liveStreamRefs.TryGetValue(liveStreamingId, out int refs) && refs > 1)
+                if (ReleaseLiveStream(liveStreamingId))
                 {
-                    _liveStreamRefs[liveStreamingId] = refs - 1;
                     return BuildResponse("LiveStream", cameraId, 0, $"Live stream stopped for camera {cameraId}");
                 }
-                _liveStreamRefs.Remove(liveStreamingId);
                 try
                 {
                     if (_streaming?.IsActive(liveStreamingId) ?? false)

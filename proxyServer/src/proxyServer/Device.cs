@@ -956,6 +956,45 @@ namespace proxyServer
             }
         }
         /// <summary>
+        /// Viewers of each live stream by streaming id: a second request for a camera that is
+        /// already live shares its stream, so the stream stops only when its last viewer stops it.
+        /// </summary>
+        private readonly System.Collections.Generic.Dictionary<string, int> liveStreamViewers = new System.Collections.Generic.Dictionary<string, int>();
+
+        /// <summary>Counts the first viewer of a newly started live stream.</summary>
+        internal void StartLiveStreamViewers(string streamId)
+        {
+            liveStreamViewers[streamId] = 1;
+        }
+
+        /// <summary>Counts one more viewer of a shared live stream.</summary>
+        internal void ShareLiveStream(string streamId)
+        {
+            liveStreamViewers[streamId] = (liveStreamViewers.TryGetValue(streamId, out int viewers) ? viewers : 1) + 1;
+        }
+
+        /// <summary>
+        /// Takes one viewer off a live stream. Returns true while other viewers remain, so the
+        /// caller keeps the stream running.
+        /// </summary>
+        internal bool ReleaseLiveStream(string streamId)
+        {
+            if (liveStreamViewers.TryGetValue(streamId, out int viewers) && viewers > 1)
+            {
+                liveStreamViewers[streamId] = viewers - 1;
+                return true;
+            }
+            liveStreamViewers.Remove(streamId);
+            return false;
+        }
+
+        /// <summary>Forgets every live stream's viewers, when the device disconnects.</summary>
+        internal void ClearLiveStreamViewers()
+        {
+            liveStreamViewers.Clear();
+        }
+
+        /// <summary>
         /// Returns true even when the identifier had no queue, and refreshes last access either
         /// way.
         /// </summary>

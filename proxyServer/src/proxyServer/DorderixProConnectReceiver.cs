@@ -19,7 +19,6 @@ namespace proxyServer
         public string callBackURL;
         private readonly DorderixProConnectSDKManager _sdkManager;
         private readonly IDictionary<string, StreamInfo> _activeStreams;
-        private readonly Dictionary<string, int> _liveStreamRefs = new Dictionary<string, int>();
         private IConnectDevice _connect;
         private IPtz _ptz;
         private IAudio _audio;
@@ -134,7 +133,7 @@ namespace proxyServer
                 }
 
                 _activeStreams.Clear();
-                _liveStreamRefs.Clear();
+                ClearLiveStreamViewers();
 
                 // Cleanup drivers
                 (_streaming as Streaming)?.Dispose();
@@ -217,7 +216,7 @@ namespace proxyServer
                 {
                     // Share existing stream
                     Logger.Log($"Sharing existing live stream {existingStream.StreamId}", LogType.Default);
-                    _liveStreamRefs[existingStream.StreamId] = (_liveStreamRefs.TryGetValue(existingStream.StreamId, out int refs) ? refs : 1) + 1;
+                    ShareLiveStream(existingStream.StreamId);
                     return CreateLiveStreamResponse(existingStream.StreamId, cameraId, streamingMediaType, isExistingStream: true);
                 }
 
@@ -235,7 +234,7 @@ namespace proxyServer
                 {
                     AddQueue(streamingId);
                 }
-                _liveStreamRefs[streamingId] = 1;
+                StartLiveStreamViewers(streamingId);
 
                 // Track stream
                 _activeStreams[streamingId] = new StreamInfo { StreamId = streamingId, CameraId = cameraId, IsLive = true, CreatedAt = DateTime.UtcNow };
@@ -271,12 +270,10 @@ namespace proxyServer
 
                 if (!string.IsNullOrEmpty(streamIdToStop))
                 {
-                    if (_liveStreamRefs.TryGetValue(streamIdToStop, out int refs) && refs > 1)
+                    if (ReleaseLiveStream(streamIdToStop))
                     {
-                        _liveStreamRefs[streamIdToStop] = refs - 1;
                         return BuildResponse("LiveStream", cameraId, 0, "Live stream stopped for camera " + cameraId, false);
                     }
-                    _liveStreamRefs.Remove(streamIdToStop);
                     // Stop the stream using correct driver based on stream type
                     if (IsLiveStream(streamIdToStop))
                     {

@@ -21,7 +21,6 @@ namespace proxyServer
     {
         private readonly HikvisionSDKManager _sdkManager;
         private readonly IDictionary<string, StreamInfo> _activeStreams;
-        private readonly Dictionary<string, int> _liveStreamRefs = new Dictionary<string, int>();
 
         // Driver instances
         private IConnectDevice _connect;
@@ -126,7 +125,7 @@ namespace proxyServer
                     }
                 }
                 _activeStreams.Clear();
-                _liveStreamRefs.Clear();
+                ClearLiveStreamViewers();
 
                 (_streaming as Streaming)?.Dispose();
                 (_playback as Playback)?.Dispose();
@@ -192,7 +191,7 @@ namespace proxyServer
                 if (existingStream != null)
                 {
                     Logger.Log($"Sharing existing live stream {existingStream.StreamId}", LogType.Default);
-                    _liveStreamRefs[existingStream.StreamId] = (_liveStreamRefs.TryGetValue(existingStream.StreamId, out int refs) ? refs : 1) + 1;
+                    ShareLiveStream(existingStream.StreamId);
                     return CreateLiveStreamResponse(existingStream.StreamId, cameraId, streamingMediaType, true);
                 }
 
@@ -207,7 +206,7 @@ namespace proxyServer
                 {
                     AddQueue(streamId);
                 }
-                _liveStreamRefs[streamId] = 1;
+                StartLiveStreamViewers(streamId);
 
                 _activeStreams[streamId] = new StreamInfo
                 {
@@ -244,12 +243,10 @@ namespace proxyServer
 
                 if (!string.IsNullOrEmpty(streamId))
                 {
-                    if (_liveStreamRefs.TryGetValue(streamId, out int refs) && refs > 1)
+                    if (ReleaseLiveStream(streamId))
                     {
-                        _liveStreamRefs[streamId] = refs - 1;
                         return BuildResponse("LiveStream", cameraId, 0, $"Live stream stopped for camera {cameraId}", false);
                     }
-                    _liveStreamRefs.Remove(streamId);
                     if (IsLiveStream(streamId))
                     {
                         _streaming?.Stop(streamId);
