@@ -12,13 +12,12 @@ namespace Torrolor {
             // At least eight arguments are required; any beyond the eighth are ignored.
             if (args.Length >= 8) {
                   clientParameters.deviceId = args[0];
-                  // Both Parse calls throw on non-numeric input, ending the process; the port must
-                  // fit in a short (at most 32767).
+                  // Both Parse calls throw on non-numeric input, ending the process.
                   clientParameters.sdkPort = int.Parse(args[1]);
                   clientParameters.callbackUrl = args[2];
 
                   clientParameters.ipAddress = args[3];
-                  clientParameters.port = short.Parse(args[4]);
+                  clientParameters.port = int.Parse(args[4]);
                   clientParameters.userName  = args[5];
                   clientParameters.password = args[6];
                   clientParameters.sdkEndpoint = "http://localhost";

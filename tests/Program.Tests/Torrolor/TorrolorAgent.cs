@@ -20,14 +20,14 @@ namespace Program.Tests.Torrolor
         readonly HttpListener callback = new HttpListener();
         readonly BlockingCollection<JObject> posts = new BlockingCollection<JObject>();
 
-        public TorrolorAgent(string password = Password, bool events = false, params string[] args)
+        public TorrolorAgent(string password = Password, bool events = false, string devicePort = "8000", params string[] args)
         {
             int callbackPort = FreePort();
             callback.Prefixes.Add($"http://127.0.0.1:{callbackPort}/");
             callback.Start();
             callback.BeginGetContext(OnPost, null);
             if (args.Length == 0)
-                args = new[] { "dev1", Port.ToString(), $"http://127.0.0.1:{callbackPort}/", "127.0.0.1", "8000", User, password, events ? "true" : "false" };
+                args = new[] { "dev1", Port.ToString(), $"http://127.0.0.1:{callbackPort}/", "127.0.0.1", devicePort, User, password, events ? "true" : "false" };
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Torrolor.exe");
             Process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" " + string.Join(" ", args))
             { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });

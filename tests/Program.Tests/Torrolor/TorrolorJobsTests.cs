@@ -12,11 +12,12 @@ namespace Program.Tests.Torrolor
     public class TorrolorJobsTests
     {
         [Theory]
-        [InlineData(TorrolorAgent.Password, false, "Device connected")]
-        [InlineData("wrong", true, "Connection failed. Error code")]
-        public void StartupPostsConnectResult(string password, bool error, string message)
+        [InlineData(TorrolorAgent.Password, false, "Device connected", "8000")]
+        [InlineData(TorrolorAgent.Password, false, "Device connected", "40000")]
+        [InlineData("wrong", true, "Connection failed. Error code", "8000")]
+        public void StartupPostsConnectResult(string password, bool error, string message, string devicePort)
         {
-            using (var agent = new TorrolorAgent(password))
+            using (var agent = new TorrolorAgent(password, devicePort: devicePort))
             {
                 var post = agent.WaitPost(p => p["connect"] != null);
                 Assert.NotNull(post);
@@ -83,6 +84,8 @@ namespace Program.Tests.Torrolor
             {
                 const string relay = "/executeCommand?index=0&relay=1&action=";
                 Assert.False((bool)agent.Get(relay + "info")["data"]["state"]);
+                Assert.Equal(0, (int)agent.Get(relay + "on")["data"]["errorCode"]);
+                Assert.True((bool)agent.Get(relay + "info")["data"]["state"]);
                 Assert.Equal(0, (int)agent.Get(relay + "on")["data"]["errorCode"]);
                 Assert.True((bool)agent.Get(relay + "info")["data"]["state"]);
                 Assert.Equal(0, (int)agent.Get(relay + "off")["data"]["errorCode"]);

@@ -26,10 +26,7 @@ namespace Torrolor.Utils
     {
         public string deviceId;
         public string ipAddress;
-        /// <summary>
-        /// Because this is a short, ports above 32767 cannot be stored.
-        /// </summary>
-        public short port;
+        public int port;
         public string userName;
         public string password;
         public string callbackUrl;

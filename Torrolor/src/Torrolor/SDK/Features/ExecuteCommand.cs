@@ -8,7 +8,7 @@ using Torrolor.Utils;
 namespace Torrolor.SDK.Features
 {
     /// <summary>
-    /// Reads or toggles one alarm relay output on a device channel and reports the outcome as a
+    /// Reads or sets one alarm relay output on a device channel and reports the outcome as a
     /// JSON object.
     /// </summary>
     public class ExecuteCommand
@@ -53,10 +53,9 @@ namespace Torrolor.SDK.Features
 
             NETDEV_TRIGGER_ALARM_OUTPUT_S trigger = new NETSDKHelper.NETDEV_TRIGGER_ALARM_OUTPUT_S();
             trigger.szName = deviceInfo.m_channelInfoList[channelId].m_IOInfo.stOutPutInfo.astAlarmOutputInfo[ioIndex].szName;
-            // The requested state is the opposite of the default: a default of 1 sends 0, anything
-            // else sends 1.
+            // "on" sends 0, the state that "info" reports as true; any other command sends 1.
             trigger.enOutputState =
-                 (NETDEV_RELAYOUTPUT_STATE_E)(deviceInfo.m_channelInfoList[channelId].m_IOInfo.stOutPutInfo.astAlarmOutputInfo[ioIndex].enDefaultStatus == 1 ? 0 : 1);
+                 (NETDEV_RELAYOUTPUT_STATE_E)("on" == strCommand ? 0 : 1);
 
             // The marshalled size of the struct goes with it, so the native call knows how many
             // bytes to read.
