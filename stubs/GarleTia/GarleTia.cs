@@ -514,8 +514,8 @@ namespace proxyServer.DorderixProConnect
             return true;
         }
 
-        // Delivers the files of the range as one type-20 JSON message, then the search end (21); the results are in
-        // before this call returns.
+        // Delivers the files of the range as one type-20 JSON message, then the search end (21), on the search's own
+        // thread after this call returns.
         public static int ZaldaVo_StartSearchFile(string dev, ref ZaldaVo_SEARCH_PARAM p, IntPtr u)
         {
             if (Find(dev, p.iChannelNo) == null) return -1;
@@ -537,10 +537,7 @@ namespace proxyServer.DorderixProConnect
             byte[] json = Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(new { FileList = files, FileSize = files.Count }));
             var s = new Session { Kind = "search", Serial = dev, Channel = p.iChannelNo, User = u };
             s.Send = Sender((t, st, d, l) => cb(s.Handle, t, d, l, u));
-            int handle = Open(s, x => { if (files.Count > 0) Raise(x, 20, 0, json); Raise(x, 21, 0, null); });
-            s.Wake.Set();
-            s.Thread.Join(5000);
-            return handle;
+            return Open(s, x => { if (files.Count > 0) Raise(x, 20, 0, json); Raise(x, 21, 0, null); });
         }
 
         public static bool ZaldaVo_StopSearchFile(int h) => Close(h, "search");

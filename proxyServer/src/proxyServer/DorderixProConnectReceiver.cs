@@ -636,7 +636,10 @@ namespace proxyServer
             {
                 int camNumber = int.Parse(cameraIdentifier);
                 DateTime startDate = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(startTime)).LocalDateTime;
-                DateTime endDate = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(endTime)).LocalDateTime;
+                // Without an end time the download covers six hours from the start, as ClipList does.
+                DateTime endDate = string.IsNullOrEmpty(endTime)
+                    ? startDate.AddHours(6)
+                    : DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(endTime)).LocalDateTime;
 
                 // Generate output path
                 string outputPath = System.IO.Path.Combine(downloadPath, eventId, $"{eventId}.mp4");

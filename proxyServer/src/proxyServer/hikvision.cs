@@ -636,7 +636,10 @@ namespace proxyServer
             try
             {
                 DateTime start = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(startTime)).LocalDateTime;
-                DateTime end = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(endTime)).LocalDateTime;
+                // Without an end time the download covers six hours from the start, as ClipList does.
+                DateTime end = string.IsNullOrEmpty(endTime)
+                    ? start.AddHours(6)
+                    : DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(endTime)).LocalDateTime;
                 string result = _recordingSearch?.DownloadClip(cameraIdentifier, start, end, eventId, downloadPath, deviceId);
                 if (string.IsNullOrEmpty(result))
                 {

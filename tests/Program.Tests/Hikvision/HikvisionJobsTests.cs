@@ -140,6 +140,9 @@ namespace Program.Tests.Hikvision
                 Assert.Equal(0, (int)reply["errorCode"]);
                 Assert.Equal("ev1.mp4", (string)reply["path"]);
                 Assert.True(HasStartCode(File.ReadAllBytes(folder + "ev1.mp4")));
+                var open = Server.Get($"/clipdownload?identifier=hik-clip&cameraid=0&starttime={start}&eventid=ev2&path={Uri.EscapeDataString(folder)}");
+                Assert.Equal(0, (int)open["errorCode"]);
+                Assert.True(HasStartCode(File.ReadAllBytes(folder + "ev2.mp4")));
             }
             finally { Directory.Delete(folder, true); }
         }

@@ -20,12 +20,14 @@ namespace proxyServer.DorderixProConnect
 
         private static List<SearchFileListItem> m_searchFileList = new List<SearchFileListItem>();
         private static int m_searchHandle = -1;
+        private static System.Threading.ManualResetEvent m_searchEnd = new System.Threading.ManualResetEvent(false);
 
         public List<ClipInfoResponse> SetShowTime(string camid, string identifier, string deviceSerialNo,
                                         Int64 startTime, Int64 endTime)
         {
             _clipInfoResponse = new List<ClipInfoResponse>();
             m_searchFileList.Clear();
+            m_searchEnd.Reset();
             _camid = camid;
             m_channelNo = Convert.ToInt32(camid);
             _identifier = identifier;
@@ -59,6 +61,10 @@ namespace proxyServer.DorderixProConnect
 
             m_searchHandle = iSearchHandle;
             Console.WriteLine("ZaldaVo_StartSearchFile start success! Waitting search result...");
+            if (!m_searchEnd.WaitOne(10000))
+            {
+                Console.WriteLine("Record search timed out!");
+            }
             Console.WriteLine("Search success!");
 
             if (m_searchFileList.Count == 0)
@@ -97,6 +103,10 @@ namespace proxyServer.DorderixProConnect
                         m_searchFileList.Add(_searchFileRoot.FileList[iIndex]);
                     }
                 }
+            }
+            else if (21 == iType || 22 == iType)
+            {
+                m_searchEnd.Set();
             }
         }
 

@@ -287,10 +287,6 @@ namespace proxyServer.DorderixProConnect.Driver
             if (_disposed)
                 return;
 
-            // Set before clearing, so StopTalk inside ClearAudioStreams sees disposed and returns
-            // at once; only the Clear calls then take effect.
-            _disposed = true;
-
             try
             {
                 ClearAudioStreams();
@@ -299,6 +295,10 @@ namespace proxyServer.DorderixProConnect.Driver
             {
                 Logger.Log("Error during Audio disposal: " + ex.Message, LogType.Error);
             }
+
+            // Set after clearing, so StopTalk inside ClearAudioStreams still stops each native
+            // voice talk session.
+            _disposed = true;
         }
     }
 }

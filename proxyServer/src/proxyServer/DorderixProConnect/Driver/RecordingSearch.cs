@@ -44,6 +44,8 @@ namespace proxyServer.DorderixProConnect.Driver
 
         private static int m_searchHandle = -1;
 
+        private static System.Threading.ManualResetEvent m_searchEnd = new System.Threading.ManualResetEvent(false);
+
         private DownloadCallBack fnDOWNLOAD_CB_Func = new DownloadCallBack(downloadDataCB);
 
         public static Dictionary<int, DownloadInstance> dictDownloadHandle = new Dictionary<int, DownloadInstance>();
@@ -319,7 +321,7 @@ namespace proxyServer.DorderixProConnect.Driver
         /// This method:
         /// 1. Configures search parameters with channel and time range
         /// 2. Calls GarleTia.ZaldaVo_StartSearchFile with the configured parameters
-        /// 3. Collects the files gathered by the search callback
+        /// 3. Waits for the search callback to gather the files and end the search
         /// 4. Stops the search
         /// </summary>
         /// <param name="camid">One-based camera id</param>
@@ -332,6 +334,7 @@ namespace proxyServer.DorderixProConnect.Driver
         {
             _clipInfoResponse = new List<ClipInfoResponse>();
             m_searchFileList.Clear();
+            m_searchEnd.Reset();
 
             // save camid
             _camid = camid;
@@ -360,6 +363,10 @@ namespace proxyServer.DorderixProConnect.Driver
 
             m_searchHandle = searchHandle;
             Console.WriteLine("ZaldaVo_StartSearchFile start success! Waitting search result...");
+            if (!m_searchEnd.WaitOne(10000))
+            {
+                Console.WriteLine("Record search timed out!");
+            }
 
             Console.WriteLine("Search success!");
 
@@ -389,6 +396,7 @@ namespace proxyServer.DorderixProConnect.Driver
         /// 1. Handles the search result message (type 20)
         /// 2. Parses the JSON file list delivered by the SDK
         /// 3. Adds each found file to the search file list
+        /// 4. Signals the end of the search (type 21) or its failure (type 22)
         /// </summary>
         /// <param name="iSearchHandle">Search handle identifier</param>
         /// <param name="iType">Type of search notification</param>
@@ -416,6 +424,10 @@ namespace proxyServer.DorderixProConnect.Driver
                         m_searchFileList.Add(root.FileList[i]);
                     }
                 }
+            }
+            else if (21 == iType || 22 == iType)
+            {
+                m_searchEnd.Set();
             }
         }
 
