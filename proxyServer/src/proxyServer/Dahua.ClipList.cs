@@ -60,7 +60,9 @@ namespace proxyServer
                     response.data.Add(value);
                 }
             }
-            return Newtonsoft.Json.JsonConvert.SerializeObject(response.data);
+            // The clip array on success; the error message and code when the query fails or finds
+            // no file.
+            return Newtonsoft.Json.JsonConvert.SerializeObject(response.data ?? response);
         }
 
         public override string ClipDownload(NameValueCollection queryString)

@@ -160,7 +160,7 @@ namespace proxyServer
             string endTime       = queryString["endtime"];
             string recordType    = queryString["recordType"];
 
-            // endTime and recordType may be absent. A missing endTime parses to 0.
+            // endTime and recordType may be absent; without endTime five minutes are played.
             if(cameraid != null && startTime != null)
                 return Playback(cameraid, startTime, endTime, recordType, StreamingMediaType.RAW);
 
@@ -198,10 +198,11 @@ namespace proxyServer
 
 
             // Timestamps are Unix milliseconds, so the start is pulled back by 13 seconds. For
-            // example, 1700000000000 becomes 1699999987000. A string that fails to parse becomes
-            // 0, which gives 1970-01-01, or 1969 after the offset.
+            // example, 1700000000000 becomes 1699999987000. A start that fails to parse becomes
+            // 0, which gives 1970-01-01, or 1969 after the offset; a missing or unparsable end
+            // time plays five minutes from the requested start.
             double epoch_StartTime = AdjustTimestamp(startTime, -13000);
-            double epoch_EndTime = AdjustTimestamp(endTime);
+            double epoch_EndTime = double.TryParse(endTime, out _) ? AdjustTimestamp(endTime) : AdjustTimestamp(startTime, 5 * 60 * 1000);
 
             // Convert Unix timestamps to DateTime and adjust time zones.
             DateTime st = TimestampToDateTime(epoch_StartTime);

@@ -136,6 +136,8 @@ namespace Program.Tests.Dahua
             var clips = JArray.Parse(server.Send("GET", $"/clipinfo?identifier=d1&camid=1&startTime={from}&endTime={to}"));
             Assert.InRange(clips.Count, 3, 4);
             Assert.All(clips, c => Assert.True((long)c["starttime"] < to && (long)c["endtime"] > from && (int)c["camid"] == 1));
+            var none = server.Get($"/clipinfo?identifier=d1&camid=1&startTime={NowMs - 36000000}&endTime={NowMs - 32400000}");
+            Assert.Equal("No Record file!", (string)none["errorMessage"]);
 
             long s = NowMs / 1000 - 600;
             var reply = server.Get($"/clipdownload?identifier=d1&cameraid=1&starttime={s}&endtime={s + 60}&eventid=dahua-test-{s}");
