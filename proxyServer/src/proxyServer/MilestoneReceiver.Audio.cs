@@ -111,12 +111,12 @@ namespace proxyServer
                 if (_speaker != null)
                 {
                     // Action 1 opens the microphone; any other number stops playback. The option
-                    // gives the open time in milliseconds, 30000 when it does not parse.
+                    // gives the open time in seconds, 30 when it does not parse.
                     if (actionValue == 1)
                     {
                         if (!int.TryParse(option, out int openMicTime))
-                            openMicTime = 30000;
-                        Console.WriteLine(PlayAudioFromMic(true, openMicTime));
+                            openMicTime = 30;
+                        Console.WriteLine(PlayAudioFromMic(true, openMicTime * 1000));
                     }
                     else
                     {

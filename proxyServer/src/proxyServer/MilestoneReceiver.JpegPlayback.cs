@@ -236,12 +236,13 @@ namespace proxyServer
 
                         if (jpegData != null)
                         {
-                            // Keeps currentTime at the last frame sent, which the relative seek
+                            // Keeps currentTime at the last frame fetched, which the relative seek
                             // below counts from.
                             currentTime = jpegData.DateTime;
                             // A null liveNoTransmit counts as false, so frames are sent unless the
-                            // caller passes true.
-                            if (!liveNoTransmit ?? true)
+                            // caller passes true. Frames past the end time (the source's times are
+                            // UTC) are not sent, while the controls can still move back into range.
+                            if ((!liveNoTransmit ?? true) && !(jpegData.DateTime > res.EndTime?.ToUniversalTime()))
                             {
                                 Console.WriteLine("* " + streamIdentifier + " : " + jpegData.DateTime.ToString("yyyy-MM-dd HH:mm:ss.fff") + " : " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
                                 WriteToPlayback(jpegData, streamIdentifier, null, scaleStatus, false);

@@ -81,16 +81,15 @@ namespace proxyServer
                     // 1700000008000 becomes 1700000000000 UTC, then local.
                     DateTime _startTime = UtcDateTime.AddMilliseconds(st).ToLocalTime();
 
-                    // End Time
+                    // End Time, after which the fetch thread sends no frame
+                    DateTime _endTime;
                     if (!string.IsNullOrEmpty(endTime) && long.TryParse(endTime, out long et))
                     {
-                        // The end time is scoped to this block only, so it does not reach the
-                        // stream setup below.
-                        DateTime _endTime = UtcDateTime.AddMilliseconds(et).ToLocalTime();
+                        _endTime = UtcDateTime.AddMilliseconds(et).ToLocalTime();
                     }
                     else
                     {
-                        DateTime _endTime = _startTime.AddMinutes(5); // If no end time is given, endTime is analytically resolved as start + 5mins
+                        _endTime = _startTime.AddMinutes(5); // If no end time is given, endTime is analytically resolved as start + 5mins
                     }
 
                     // 3. Fetch item belonging to the cameraID
@@ -161,6 +160,7 @@ namespace proxyServer
 
                                 // 6. Prepare WS host to relay the playback data
                                 proxyServer.models.PortDetails detailsRes = new proxyServer.models.PortDetails(false, _jpegVideoSourceNew, cameraIdentifier, streamingMediaType, fileDump, null, null, null, null, liveWidth, liveHeight, liveFPS, liveCompression, liveNoTransmit, null, camer.Name, null);
+                                detailsRes.EndTime = _endTime;
                                 // portList.Add throws on a duplicate key, which the GUID in the id
                                 // avoids for new streams.
                                 Logger.Log("portList ==> streamIdentifier : " + streamingid, LogType.Default);
@@ -225,10 +225,11 @@ namespace proxyServer
 
                                     if (_localJPEGSource != null)
                                     {
-                                        // Only the seek time is handed over. The running fetch
-                                        // thread is expected to read SeekTime; no new thread is
+                                        // Only the seek and end times are handed over. The running
+                                        // fetch thread is expected to read them; no new thread is
                                         // started.
                                         response.SeekTime = _startTime;
+                                        response.EndTime = _endTime;
                                         _localJPEGSource.SetKeepAspectRatio(true, true);
                                         if (liveWidth.HasValue && liveHeight.HasValue)
                                         {

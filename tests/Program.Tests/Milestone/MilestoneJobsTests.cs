@@ -105,6 +105,24 @@ namespace Program.Tests.Milestone
         }
 
         [Fact]
+        public void PlaybackStopsAtItsEndTime()
+        {
+            Connect();
+            var start = DateTime.UtcNow.AddMinutes(-30);
+            // the playback starts 8 seconds before starttime, so this end time gives one second of video
+            var reply = server.Get($"/playback?identifier=m1&camid={PtzCamera}&starttime={UnixMs(start)}&endtime={UnixMs(start.AddSeconds(-7))}&width=160&height=90");
+            string sid = (string)reply["streamingId"];
+            using (var frames = new FrameReader(server.Port, "m1", sid))
+            {
+                Assert.NotNull(frames.Next());
+                Assert.True(frames.Quiet(1500));
+                // the controls still reach the playback, and a move back into its span plays again
+                server.Get($"/playbackcontrol?identifier=m1&camid={PtzCamera}&streamingid={sid}&speed=1&action=PLAYBACK_FORWARD&starttime={UnixMs(start.AddSeconds(-8))}");
+                Assert.NotNull(frames.Next());
+            }
+        }
+
+        [Fact]
         public void AControlSentBeforeAnyPlaybackLeavesALaterPlaybackControllable()
         {
             Connect();
@@ -172,7 +190,7 @@ namespace Program.Tests.Milestone
         public void AudioTalkOpensAndClosesTheMicrophone()
         {
             Connect();
-            Assert.Equal(0, (int)server.Get($"/audiotalk?identifier=m1&action=1&cameraNumber={PtzCamera}&timeoutSeconds=5000")["response"]);
+            Assert.Equal(0, (int)server.Get($"/audiotalk?identifier=m1&action=1&cameraNumber={PtzCamera}&timeoutSeconds=5")["response"]);
             Assert.Equal(0, (int)server.Get($"/audiotalk?identifier=m1&action=0&cameraNumber={PtzCamera}")["response"]);
         }
 

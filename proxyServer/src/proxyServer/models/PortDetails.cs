@@ -19,6 +19,7 @@ namespace proxyServer.models
         public int TCPPort { get; set; }
         public bool isFileDump { get; set; }
         public DateTime? SeekTime { get; set; }
+        public DateTime? EndTime { get; set; }
         public int? Width { get; set; }
         public int? Height { get; set; }
         public int? FPS { get; set; }
