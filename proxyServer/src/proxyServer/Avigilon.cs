@@ -595,10 +595,9 @@ namespace proxyServer
             {
                 if (!string.IsNullOrEmpty(externalSensorId))
                 {
-                    // On a miss, the entry is added under the one-based number, not the zero-based
-                    // index used for the lookup above, and cameraUuid stays null from the failed
-                    // lookup.
-                    if (!TryAddCameraUuid(cameraId.ToString(), externalSensorId))
+                    // On a miss, the entry is added under the zero-based index used for the
+                    // lookup above, and read back into cameraUuid.
+                    if (!TryAddCameraUuid(cameraIndex.ToString(), externalSensorId) || !TryGetCameraUuid(cameraIndex.ToString(), out cameraUuid))
                     {
                         return BuildResponse("Playback", cameraId, CommonErrors.CameraNotFound, "", true, null, null, true);
                     }
@@ -868,9 +867,9 @@ namespace proxyServer
                     {
                         if (!string.IsNullOrEmpty(uniqueIdFromExternalSensor))
                         {
-                            // The new entry goes under the one-based number, yet the overload
-                            // below reads key cameraIndex - 1, so the two may not line up.
-                            if (!TryAddCameraUuid(cameraNumber.ToString(), uniqueIdFromExternalSensor))
+                            // The new entry goes under the zero-based index, the key the
+                            // overload below reads.
+                            if (!TryAddCameraUuid(camIndex.ToString(), uniqueIdFromExternalSensor))
                             {
                                 return BuildResponse("ClipList", cameraNumber, CommonErrors.CameraNotFound, "", true, null, null, true);
                             }
@@ -1435,6 +1434,10 @@ namespace proxyServer
         {
             if (!int.TryParse(cameraId, out int cameraIndex))
                 return false;
+            // The map is built on demand, so a miss rebuilds it from the NVR once, as
+            // FindCameraEntity does.
+            if (!_sdkManager._deviceIdCameraEntityMap.ContainsKey(externalSensorId))
+                _sdkManager.InitializeCameraMap();
             // When the external id is not in the SDK camera map nothing is added, yet true is
             // still returned, so callers continue with the camera unregistered.
             if (_sdkManager._deviceIdCameraEntityMap.ContainsKey(externalSensorId))

@@ -39,6 +39,13 @@ namespace Program.Tests.Avigilon
                 var stop = site.Get("/playbackcontrol", ("playbackid", (string)restart["streamingid"]), ("cameraid", "2"), ("flag", "2"));
                 Assert.False((bool)stop["errorFlag"]);
                 Assert.False(AvigilonSite.Contains(AvigilonSite.ReadTcp((int)restart["tcpPort"], 300), 0xFF, 0xD8, 0xFF));
+
+                // cameraid 4 is in no sensor list: the external id names its camera, here Cam2, for this and later requests
+                for (int i = 0; i < 2; i++)
+                {
+                    var unmapped = site.Get("/playback", ("cameraid", "4"), ("starttime", start), ("externalSensorId", "1002"));
+                    Assert.True(AvigilonSite.Contains(AvigilonSite.ReadTcp((int)unmapped["tcpPort"]), 0, 0, 0, 1));
+                }
             }
         }
     }
