@@ -342,14 +342,15 @@ namespace proxyServer.Honeywells35.Implementations
 
         /// <summary>
         /// Works on key snapshots. Because the maps are static, this stops playbacks and servers
-        /// from every instance, passing stream ID 0 for each device.
+        /// from every instance, each playback by the device handle and stream handle of its key.
         /// </summary>
         public void Dispose()
         {
             // Stop all active playbacks
-            foreach (var handle in _deviceCallbacks.Keys.ToList())
+            foreach (var key in _streamingIds.Keys.ToList())
             {
-                StopPlayback(handle, 0);
+                var handles = key.Split(':');
+                StopPlayback(new IntPtr(long.Parse(handles[0])), int.Parse(handles[1]));
             }
 
             // Stop TCP servers

@@ -352,11 +352,11 @@ namespace proxyServer.Honeywells35.Implementations
         /// </summary>
         public void Dispose()
         {
-            // Stop all active streams
-            foreach (var handle in _deviceCallbacks.Keys.ToList())
+            // Stop all active streams, each by the device handle and stream handle of its key
+            foreach (var key in _streamingIds.Keys.ToList())
             {
-                // Stream ID 0 is passed because stream handles are not tracked per device.
-                StopLiveStream(handle, 0);
+                var handles = key.Split(':');
+                StopLiveStream(new IntPtr(long.Parse(handles[0])), int.Parse(handles[1]));
             }
 
             // Stop TCP servers
