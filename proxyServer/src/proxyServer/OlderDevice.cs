@@ -76,7 +76,7 @@ namespace proxyServer
 
         public Queue queue = new Queue();
 
-        public Hashtable streamingQueues = new Hashtable();
+        public Hashtable streamingQueues = Hashtable.Synchronized(new Hashtable());
         public Hashtable statusQueues = new Hashtable();
 
         public enum capability

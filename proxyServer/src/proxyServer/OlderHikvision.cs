@@ -220,7 +220,7 @@ namespace proxyServer {
                     retError.ErrorCode = iLastErr;
                     return JsonConvert.SerializeObject(retError);
                 }
-                streamingQueues.Add(cameraIdentifier, new Queue { });
+                streamingQueues.Add(cameraIdentifier, Queue.Synchronized(new Queue()));
                 handleList[c] = m_lRealHandle;
                 dynamic retObj1 = new System.Dynamic.ExpandoObject();
                 retObj1.port = cameraIdentifier;
@@ -340,7 +340,7 @@ namespace proxyServer {
                     return JsonConvert.SerializeObject(retError);
                 }
 
-                streamingQueues[cameraIdentifier] = new Queue { };
+                streamingQueues[cameraIdentifier] = Queue.Synchronized(new Queue());
 
                 // The handle is stored in the same table as live streams, so live and playback for
                 // one camera share a slot.
@@ -441,7 +441,7 @@ namespace proxyServer {
                 // Recreates a missing per-camera queue, so frames that arrive after a stop removed
                 // the queue can bring an entry back.
                 if (cameraQueue == null) {
-                    cameraQueue = new Queue();
+                    cameraQueue = Queue.Synchronized(new Queue());
                     streamingQueues[key.ToString()] = cameraQueue;
                 }
 
